@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace VRSketch4
+{
+    public class TestingPerformance : MonoBehaviour
+    {
+    }
+}
