@@ -1,0 +1,57 @@
+// Stand-in for UnityEngine.Events.UnityEventBase, UnityEvent and UnityEvent<T0..T2>: runtime listeners
+// (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke. No persistent (editor-set) calls.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine.Events
+{
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        // runtime listeners are not serialized: kept outside the object, so a copy made by Instantiate starts
+        // without them, as in Unity
+        static readonly ConditionalWeakTable<UnityEventBase, List<Delegate>> s_calls = new ConditionalWeakTable<UnityEventBase, List<Delegate>>();
+
+        List<Delegate> calls { get { return s_calls.GetValue(this, _ => new List<Delegate>()); } }
+        protected void AddCall(Delegate call) { if (call != null) calls.Add(call); }
+        protected void RemoveCall(Delegate call) { calls.RemoveAll(d => d.Equals(call)); }
+        public void RemoveAllListeners() { calls.Clear(); }
+        public int GetPersistentEventCount() { return 0; }
+
+        // listeners added or removed while invoking take effect at the next Invoke, as in Unity
+        protected Delegate[] Calls() { return calls.ToArray(); }
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) { AddCall(call); }
+        public void RemoveListener(UnityAction call) { RemoveCall(call); }
+        public void Invoke() { foreach (var c in Calls()) ((UnityAction)c)(); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) { AddCall(call); }
+        public void RemoveListener(UnityAction<T0> call) { RemoveCall(call); }
+        public void Invoke(T0 arg0) { foreach (var c in Calls()) ((UnityAction<T0>)c)(arg0); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) { AddCall(call); }
+        public void RemoveListener(UnityAction<T0, T1> call) { RemoveCall(call); }
+        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in Calls()) ((UnityAction<T0, T1>)c)(arg0, arg1); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1, T2> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2> call) { AddCall(call); }
+        public void RemoveListener(UnityAction<T0, T1, T2> call) { RemoveCall(call); }
+        public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (var c in Calls()) ((UnityAction<T0, T1, T2>)c)(arg0, arg1, arg2); }
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for UnityEngine.UI.Mask: marks its Graphic as the masking one.
+// Nothing is drawn, so no stencil material is made.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Mask : UIBehaviour
+    {
+        [SerializeField] bool m_ShowMaskGraphic = true;
+
+        public RectTransform rectTransform { get { return transform as RectTransform; } }
+        public Graphic graphic { get { return GetComponent<Graphic>(); } }
+        public bool showMaskGraphic { get { return m_ShowMaskGraphic; } set { m_ShowMaskGraphic = value; if (graphic != null) graphic.SetMaterialDirty(); } }
+
+        public virtual bool MaskEnabled() { return IsActive() && graphic != null; }
+
+        public virtual Material GetModifiedMaterial(Material baseMaterial) { return baseMaterial; }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            var g = graphic as MaskableGraphic;
+            if (g != null) { g.isMaskingGraphic = true; g.SetMaterialDirty(); }
+        }
+
+        protected override void OnDisable()
+        {
+            base.OnDisable();
+            var g = graphic as MaskableGraphic;
+            if (g != null) { g.isMaskingGraphic = false; g.SetMaterialDirty(); }
+        }
+    }
+}
