@@ -102,6 +102,15 @@ namespace VRSketch.Tests
             Assert.Equal(1, flat.Dimension());
             Assert.True(flat.GrowRandomlyToPlane().Contains(flat));
 
+            // the engine mesh helper grows flat point sets into a volume through these unions
+            Assert.Equal(12, MeshMaker.InflatedFromSetOfPoints(new List<Vector3> { Vector3.zero, Vector3.right, 2 * Vector3.right }).vertices.Length);
+            Assert.Equal(9, MeshMaker.InflatedFromSetOfPoints(new List<Vector3> { Vector3.zero, Vector3.right, Vector3.forward, Vector3.one - Vector3.up }).vertices.Length);
+
+            // clipping a polygon to the positive side of a plane
+            var clipped = Plane.FromPointAndNormal(new Vector3d(0.5, 0, 0), X).BoundaryInHalfSpace(new[] { Vector3d.zero, X, X + Z, Z }).ToList();
+            Assert.Equal(4, clipped.Count);
+            Assert.All(clipped, v => Assert.True(v.x >= 0.5 - 1e-12));
+
             // orthogonal subspace, and the closest point between two lines
             Assert.True(axis.Orthogonal(new Vector3d(7, 0, 0)).SameAs(Plane.FromPointAndNormal(new Vector3d(7, 1, 1), X)));
             Assert.Equal(4, axis.PointAlongLineClosestTo(new Line(new Vector3d(4, 1, 1), Y)), 9);
@@ -136,6 +145,14 @@ namespace VRSketch.Tests
             Assert.Equal(2f, m.ExtractScale().x, 5);
             var fwd = m.ExtractRotation() * Vector3.forward;
             Assert.True((fwd - new Vector3(1, 0, 0)).magnitude < 1e-5f);
+
+            // the engine-side oriented box built from this matrix matches the one built from the float matrix
+            var bounds = new Bounds(new Vector3(1, 1, 1), new Vector3(2, 4, 6));
+            var nab = new NotAlignedBounds(bounds, m);
+            var nabf = new NotAlignedBounds(bounds, (Matrix4x4)m);
+            Assert.True((nab.center - nabf.center).magnitude < 1e-4f && (nab.dz - nabf.dz).magnitude < 1e-4f);
+            Assert.True(nab.Contains((Vector3)m.MultiplyPoint(new Vector3d(1.9, -0.9, 3.9))));
+            Assert.False(nab.Contains((Vector3)m.MultiplyPoint(new Vector3d(2.1, 0, 0))));
 
             // orthogonalized: unit orthogonal axes, same translation and x direction
             var skew = Matrix4x4d.GetMatrixFrom3x3(2 * X, X + Y, 3 * Z);
