@@ -1,5 +1,4 @@
 using UnityEngine;
-using Geometry;
 
 namespace VRSketch4 {
     public static class ClosestFinder {

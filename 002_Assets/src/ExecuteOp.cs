@@ -74,10 +74,10 @@ namespace VRSketch4 {
             exop.id = ++_last_id;
 
             descriptions.Add(new KFeedback() { id = exop.id });
-            bool result = SceneLoader.Get<NetworkConn>().ExecuteOperations(descriptions, send_now: true);
+            bool result = SceneLoader.Get<NetworkConn>().ExecuteOperations(descriptions, report_errors: true);
 
             if (result)
-                SceneLoader.Get<WaitAnimation>().StartWaitAnimation();
+                SceneLoader.Get<WaitAnimation>().StartWaitAnimation(true);
             orig_overlays.Start();
 
             if (ToolBase.GetOverlays() != null) {

@@ -256,7 +256,7 @@ namespace VRSketch4
         {
             try
             {
-                Texture2D copy = CopyTextureFromGPU.CopyTexture(render_tex, TextureFormat.RGB24, linear:true);
+                Texture2D copy = CopyTextureFromGPU.CopyTexture(render_tex, TextureFormat.RGB24);
                 byte[] bytes = copy.EncodeToJPG(95);
                 copy.DestroyTexture(); copy = null;
                 string filename = photoFileNamer.GetNewFileName();
@@ -373,7 +373,7 @@ namespace VRSketch4
                 CustomizeController customize_controller = SceneLoader.Get<CustomizeController>();
                 var color = customize_controller.GetControllersColor();
                 selfHeadset.SetPlayerColor(color);
-                selfHeadset.SetUserName(customize_controller.MyUserName ?? "", role: 0);
+                selfHeadset.SetUserName(customize_controller.MyUserName ?? "", flags: 0);
             }
 
             void OnPostRender()
@@ -415,7 +415,7 @@ namespace VRSketch4
             {
                 var follow_ctrl = this.follow_ctrl;
                 Vector3d pos; Quaternion rot;
-                T_Photo.FetchSavedPosition(follow_ctrl, out pos, out rot, mode: mode);
+                T_Photo.FetchSavedPosition(follow_ctrl, out pos, out rot, active_camera: mode);
 
                 var m = SceneLoader.Get<Model>();
                 Vector3 pos0 = m.transform.TransformPoint((Vector3)pos);

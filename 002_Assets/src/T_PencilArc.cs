@@ -342,7 +342,7 @@ public class T_PencilArc : ToolBase {
                       ref AffineSpace.AffineSubspace fixed_space,
                       Vector3d z_axis)
     {
-        if (closest.GetAbstractGeometries(two_sided: true) is List<AbstractGeometry> agl)
+        if (closest.GetAbstractGeometries(other_groups_ok: true) is List<AbstractGeometry> agl)
         {
             double best_dist = ToolBase.selection.DistanceVertexMin();
 
@@ -416,7 +416,7 @@ public class T_PencilArc : ToolBase {
                         Matrix4x4d parent_matrix = best_face.group_geom.matrix;
                         FaceDefinition fdef = FaceDefinition.TemporaryTransformedFace(
                             best_face.fdef, parent_matrix);
-                        OverlayFace(fdef, material: tangentFaceMat);
+                        OverlayFace(fdef, mat: tangentFaceMat);
                         return true;
                     }
                 }

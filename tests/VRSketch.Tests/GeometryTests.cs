@@ -37,7 +37,7 @@ namespace VRSketch.Tests
             // crossing lines -> a point; the whole space leaves the other side unchanged
             AffineSubspace l = WholeSpace.singleton;
             Assert.True(AffineSubspace.TryIntersect(ref l, new Line(new Vector3d(0, 1, 0), X)));
-            Assert.True(AffineSubspace.TryIntersect(ref l, new Line(new Vector3d(4, 0, 0), Y)));
+            Assert.True(AffineSubspace.TryIntersect(ref l, new Line(new Vector3d(2, -1, 0), (X + Y).normalized)));
             Near(new Vector3d(4, 1, 0), ((SinglePoint)l).position);
 
             // a line inside a plane is kept as it is
@@ -77,6 +77,12 @@ namespace VRSketch.Tests
             Assert.Equal(5, plane.AbsoluteDistanceToPoint(new Vector3d(1, 2, -3)), 9);
             Near(new Vector3d(3, 0, 0), new Line(Vector3d.zero, X).ProjectPointInside(new Vector3d(3, 4, 5)));
 
+            // the coordinate along a unit axis (as the rectangle tool snaps it), read and set
+            var v = new Vector3d(1, 2, 3);
+            v[(X + Y).normalized] = 0;
+            Near(new Vector3d(-0.5, 0.5, 3), v);
+            Assert.Equal(3, v[Z], 12);
+
             // union of points: collinear -> line, coplanar -> plane, then the whole space; none -> null
             Assert.Null(AffineSubspace.UnionOfPoints(new Vector3d[0]));
             Assert.Equal(1, AffineSubspace.UnionOfPoints(new[] { X, 2 * X, 5 * X }).Dimension());
@@ -101,6 +107,10 @@ namespace VRSketch.Tests
             var flat = Plane.FromPointAndNormal(Vector3d.zero, Z).Transform(flatten);
             Assert.Equal(1, flat.Dimension());
             Assert.True(flat.GrowRandomlyToPlane().Contains(flat));
+            // through a mirror, a plane's positive side stays on the image of its positive side
+            var mirror = Matrix4x4d.GetTranslationScalingMatrix(new Vector3d(0, 0, 3), new Vector3d(1, 1, -1));
+            var mirrored = (Plane)Plane.FromPointAndNormal(Vector3d.zero, (Y + Z).normalized).Transform(mirror);
+            Assert.True(mirrored.SignedDistanceToPoint(mirror.MultiplyPoint(new Vector3d(0, 1, 1))) > 1);
 
             // the engine mesh helper grows flat point sets into a volume through these unions
             Assert.Equal(12, MeshMaker.InflatedFromSetOfPoints(new List<Vector3> { Vector3.zero, Vector3.right, 2 * Vector3.right }).vertices.Length);
@@ -207,10 +217,12 @@ namespace VRSketch.Tests
             tree.RemoveObject(expected[0]);
             tree.RemoveObject(expected[0]);   // twice: no effect
             Assert.Same(expected[1], Nearest(tree, q, float.MaxValue));
-            var bounds = tree.GetBounds().Value;
-            Assert.All(leaves.Skip(1), l => Assert.True(bounds.Contains(l.p)));
-            foreach (var l in leaves)
+            Assert.All(leaves.Skip(1), l => Assert.True(tree.GetBounds().Value.Contains(l.p)));
+            foreach (var l in expected.Skip(3))
                 tree.RemoveObject(l);
+            Assert.Equal(BBox.Union(expected[1].p, expected[2].p), tree.GetBounds().Value);   // shrunk to the last two
+            tree.RemoveObject(expected[1]);
+            tree.RemoveObject(expected[2]);
             Assert.Null(tree.GetBounds());
             Assert.Null(Nearest(tree, q, float.MaxValue));
         }

@@ -18,20 +18,22 @@ namespace VRSketch.Tests
         class TestConnection : GenericThreadConnection
         {
             public readonly List<string> logged = new List<string>();
-            public TestConnection(Socket socket) { Start(new SocketBinaryConnection(socket), false); }
+            public TestConnection(Socket socket, bool early) { Start(new SocketBinaryConnection(socket), early); }
             protected override void LogOutboundPacket(string s) { lock (logged) logged.Add(s); }
         }
 
         readonly TcpClient desktop;          // the plug-in's end
         readonly TestConnection conn;        // the app's end
 
-        public LinkTests()
+        public LinkTests() : this(false) { }
+
+        LinkTests(bool early_message_mode)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             desktop = new TcpClient();
             desktop.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            conn = new TestConnection(listener.AcceptSocket());
+            conn = new TestConnection(listener.AcceptSocket(), early_message_mode);
             listener.Stop();
         }
 
@@ -125,6 +127,42 @@ namespace VRSketch.Tests
             lock (conn.logged)
                 Assert.Equal(3, conn.logged.Count);
             Assert.Contains("edit_delete", conn.logged[0]);
+        }
+
+        [Fact]
+        public void EarlyMessageModeServesCachedData()
+        {
+            using var t = new LinkTests(true);
+            var net = t.desktop.GetStream();
+            void Send(object obj, byte[] raw) { var p = GenericThreadConnection.EncodePacket(obj, raw); net.Write(p, 0, p.Length); }
+            string Received() => JObject.Parse(ReadJson(net)).ToString(Newtonsoft.Json.Formatting.None);
+            var hash = new byte[20];
+            new Random().NextBytes(hash);
+            var cache = hash.Concat(Encoding.UTF8.GetBytes(@"{""cmd"":""texture"",""name"":""wood""}")).ToArray();
+            var pixels = new byte[] { 5, 6, 7 };
+
+            Assert.Equal(@"{""cmd"":""fcache"",""get"":0}", Received());
+            Send(new QCommand { cmd = "cache" }, cache);                  // not cached yet: asked for
+            Assert.Equal(@"{""cmd"":""fcache"",""get"":0}", Received());
+            Send(new QCommand { cmd = "fcache" }, pixels);
+            var got = WaitFor(t.conn.GetCommand);
+            Assert.Equal(("texture", "wood"), (got.cmd, got.name));
+            Assert.Equal(pixels, got._rawdata);
+
+            Send(new QCommand { cmd = "cache" }, cache);                  // now served from the cache
+            Assert.Equal(pixels, WaitFor(t.conn.GetCommand)._rawdata);
+            t.conn.StopEarlyMessageMode();
+            Send(new QCommand { cmd = "modelcomplete" }, null);
+            Assert.Equal("modelcomplete", WaitFor(t.conn.GetCommand).cmd);
+            Assert.Equal(@"{""cmd"":""fcache"",""skip"":1}", Received());   // the skipped one, reported at the end
+            File.Delete(Path.Combine(UnityEngine.Application.persistentDataPath, "lcache",
+                                     string.Concat(hash.Select(b => b.ToString("x2")))));
+        }
+
+        static string ReadJson(Stream net)
+        {
+            var reader = new BinaryReader(net);
+            return Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32()));
         }
 
         [Fact]

@@ -201,7 +201,7 @@ public partial class NetworkConn : MonoBehaviour
             {
                 int[] id_list = new int[0];
                 model.StartUpdate(id_list, null, null);
-                model.geometry.bkgnd_thread.RFlush(restore_waiting_blink: false);
+                model.geometry.bkgnd_thread.RFlush(orient_anim_only: false);
             }
         });
     }
@@ -215,7 +215,7 @@ public partial class NetworkConn : MonoBehaviour
                 //force complete recompute
                 int[] id_list = new int[0];
                 model.StartUpdate(id_list, null, null);
-                model.geometry.bkgnd_thread.RFlush(restore_waiting_blink: true);
+                model.geometry.bkgnd_thread.RFlush(orient_anim_only: true);
             }
         });
     }
@@ -346,7 +346,7 @@ public partial class NetworkConn : MonoBehaviour
 
     void CmdModelComplete(int num_textures = 0)
     {
-        model.geometry.bkgnd_thread.RFlush(restore_waiting_blink: false);
+        model.geometry.bkgnd_thread.RFlush(orient_anim_only: false);
         SceneLoader.Get<SplashScreen>().CompleteReceivedAllCDefs(num_textures);
     }
 
@@ -419,8 +419,8 @@ public partial class NetworkConn : MonoBehaviour
                     model.geometry.bkgnd_thread.RAddEntities(command.id, command._rawdata, QCommand.Vec3dList(command.transform), command.name, command.dyncomp);
                     break;
                 case "auto_transform_cdefs_done":
-                    model.geometry.bkgnd_thread.RStartUpdate(new int[0], command.v);
-                    model.geometry.bkgnd_thread.RFlush(restore_waiting_blink: false);
+                    model.geometry.bkgnd_thread.RStartUpdate(new int[0], command.v, null, null);
+                    model.geometry.bkgnd_thread.RFlush(orient_anim_only: false);
                     break;
                 case "remove_cdefs":
                     model.geometry.bkgnd_thread.RRemoveCDefs(command.id_list);
@@ -435,7 +435,7 @@ public partial class NetworkConn : MonoBehaviour
                     CmdTexturesComplete(command.names);
                     break;
                 case "updatecomplete":
-                    model.geometry.bkgnd_thread.RFlush(restore_waiting_blink: false);
+                    model.geometry.bkgnd_thread.RFlush(orient_anim_only: false);
                     break;
                 case "custom_scene_data":
                     CmdCustomSceneData(command.name, command._rawdata);

@@ -198,7 +198,7 @@ namespace VRSketch4
 
             var closest = FindClosest(ctrl, mask);
 
-            AlignmentHapticFeedback(closest, ctrl);
+            AlignmentHapticFeedback(closest, ctrl, true);
 
 
             var closest_isedge = closest as Selection.SelectAlongEdge;
@@ -472,6 +472,18 @@ namespace VRSketch4
             /* "pseudo-global variables" to pass to ExtendSpline() */
             public Vector3Bag<SymEdge> pts_to_edge;
             public HashSet<SymEdge> edges;
+        }
+
+        /* appends to 'dst' the far end of the one remaining edge that continues it; false at an end or a fork */
+        static bool ExtendSpline(List<Vector3d> dst, ref gp remaining)
+        {
+            Vector3d last = dst[dst.Count - 1];
+            var next = remaining.pts_to_edge.EnumValues((Vector3)last).Where(remaining.edges.Contains).Distinct().ToList();
+            if (next.Count != 1)
+                return false;
+            remaining.edges.Remove(next[0]);
+            dst.Add(Vector3d.Distance2(next[0].v1, last) <= Vector3d.Distance2(next[0].v2, last) ? next[0].v2 : next[0].v1);
+            return true;
         }
 
         bool StartSelectEdges(HashSet<SymEdge> current_spline, bool is_sel)

@@ -236,7 +236,7 @@ public class T_Scale : ToolBase
 
 
         Selection.Select new_picked = FindClosest(ctrl, Selection.Filter_GroupsVertices);
-        AlignmentHapticFeedback(new_picked, ctrl);
+        AlignmentHapticFeedback(new_picked, ctrl, true);
 
         if (new_picked is Selection.SelectAlongEdge ||
             new_picked is Selection.SelectOnFace ||
@@ -549,7 +549,7 @@ public class T_Scale : ToolBase
             {
                 token = AutoAdjustStart(ref target,
                                         new AdjustOpt { max_inputpoints = 2, follow_ctrl = follow_ctrl },
-                                        subspace: subspace);
+                                        restrict_subspace: subspace);
             }
             catch (EmptyIntersection)
             {
@@ -783,13 +783,13 @@ public class T_Scale : ToolBase
 
         AllBoxesPosition pos1 = GetBoxesPosition(sel_loc_center, sel_loc_halfsize);
         NotAlignedBounds bounds1 = GetNotAlignedBounds(ref pos1);
-        OverlayBoxEdges(bounds1, blink_seconds: 0, remove: true);
+        OverlayBoxEdges(bounds1, for_removal: true);
 
         Vector3d nloc_center = loc_scaling_matrix.MultiplyPoint(sel_loc_center);
         Vector3d nloc_halfsize = loc_scaling_matrix.MultiplyVector(sel_loc_halfsize);
         AllBoxesPosition pos2 = GetBoxesPosition(nloc_center, nloc_halfsize);
         NotAlignedBounds bounds2 = GetNotAlignedBounds(ref pos2);
-        OverlayBoxEdges(bounds2, blink_seconds: 0, remove: false);
+        OverlayBoxEdges(bounds2, for_removal: false);
 
         List<object> operations = new List<object>();
         foreach (var element in currently_selected)
@@ -836,13 +836,13 @@ public class T_Scale : ToolBase
 
     void BlinkingWhileWaitingOverlay(Matrix4x4 mat)
     {
-        T_Move.BlinkingWhileWaitingOverlaySimpleGroups(picked_groups, muted: true);
+        T_Move.BlinkingWhileWaitingOverlaySimpleGroups(picked_groups, for_removal: true);
         T_Move.BlinkingWhileWaitingOverlayGroups(picked_groups,
-                                    cur_groups_shadow: (groups_shadow != null
+                                    groups_shadows: (groups_shadow != null
                                             ? new List<GameObject> { groups_shadow }
                                             : null),
-                                    blink_mode: 1,  // "current"
-                                    overlay_mat: mat);
+                                    c: 1,  // "current"
+                                    fcdelta: mat);
     }
 
     public override void SwitchToToolOnController(BaroqueUI.Controller ctrl)

@@ -36,7 +36,7 @@ namespace VRSketch4
             var configuration = Instantiate(configurationPrefab, transform.parent);
             configuration.executeCmd = ShowSettingsDialog;
             configuration.transform.localPosition = new Vector3(-0.25f, -0.13f, 0f);
-            add_tool(configuration);
+            add_tool(configuration, GetComponent<GrayTool>());
         }
 
         void ShowSettingsDialog(Controller ctrl)
@@ -248,7 +248,7 @@ namespace VRSketch4
 
             return new[]
             {
-                new PopupMenuItem("curve of teleport arc"),
+                new PopupMenuItem("curve of teleport arc", PopupMenuItem.ECheckbox.Centered),
                 new PopupMenuItem(new[] {
                       ((setting == 0) ? "✓" : "") + "short",
                       ((setting == 1) ? "✓" : "") + "regular",
@@ -257,12 +257,12 @@ namespace VRSketch4
                       delegate (int new_setting)
                       {
                           teleporter.gravity_setting = new_setting;
-                      }, helpMessage:
+                      }, hint:
                           "Shape of the teleport arc, from\n"
                           + "strongly curved reaching only nearby\n"
                           + "locations, to completely straight"),
 
-                new PopupMenuItem("transport mode"),
+                new PopupMenuItem("transport mode", PopupMenuItem.ECheckbox.Centered),
                 new PopupMenuItem(new[] {
                       ((Mathf.Abs(stride - RUNNING_STRIDES[0]) < 0.01f &&
                         Mathf.Abs(frequency - RUNNING_FREQUENCY[0]) < 0.01f) ? "✓" : "") + "teleport",
@@ -280,7 +280,7 @@ namespace VRSketch4
                           MessageBox.WriteRegistry(strideKeyName, string.Format("{0:F2}", _running_stride));
                           MessageBox.WriteRegistry(frequencyKeyName, string.Format("{0:F2}", _running_frequency));
                       },
-                      helpMessage: "How you are transported to the target:\n"
+                      hint: "How you are transported to the target:\n"
                       + "'teleport' is a single blink where you appear\n"
                       + "at the destination immediately; the alternatives\n"
                       + "are going there at walk/jog/run speed.\n"
@@ -289,7 +289,7 @@ namespace VRSketch4
                 new PopupMenuItem("continuous movements",
                       PopupMenuItem.CheckedIf(cont_moves),
                       () => SettingsOptions.SetContinuousMovementOption(!cont_moves),
-                      helpMessage: "Lets you walk around with the joystick up/down\n"
+                      hint: "Lets you walk around with the joystick up/down\n"
                       + "or touching the touchpad near the top/bottom.\n"
                       + "It is more natural at first try than teleporting.\n"
                       + "Known to cause motion sickness to some people, either\n"
@@ -302,7 +302,7 @@ namespace VRSketch4
                 new PopupMenuItem("flip world 90°",
                       PopupMenuItem.CheckedIf(!ScalerRotater.ModelIsStraightUp()),
                       () => ScalerRotater.TiltOrUntiltModel(ctrl),
-                      helpMessage: "Flip the model on its side,\n"
+                      hint: "Flip the model on its side,\n"
                       + "90° from the direction you\n"
                       + "are facing now"),
 
@@ -311,7 +311,7 @@ namespace VRSketch4
                 new PopupMenuItem("go to warehouse", backToWarehouseSprite,
                                   new Color(0.75f, 0, 0),
                                   () => new Model.TeleportingBackToWarehouse().Start(),
-                                  helpMessage: "Go back to the warehouse scene\n"
+                                  hint: "Go back to the warehouse scene\n"
                                   + "where every model starts"),
 
                 new PopupMenuItem("go back", undoViewSprite, new Color(0.75f, 0, 0),
@@ -324,7 +324,7 @@ namespace VRSketch4
                                           if (state != null)
                                               state.Start();
                                       }),
-                                  helpMessage: "Cancel the latest teleport"),
+                                  hint: "Cancel the latest teleport"),
 
                 new PopupMenuItem("list of scenes...", delegate
                 {
@@ -336,7 +336,7 @@ namespace VRSketch4
                   PopupMenuItem.ActionIf(
                       SceneLoader.Get<NetworkConn>().IsConnectedMultiplayer(out IMultiPlayerNetworking _),
                       () => SceneLoader.OneShotEvent(() => SettingsCollaborators.RallyToMe())),
-                      helpMessage: "In multiplayer, this forces everybody\n"
+                      hint: "In multiplayer, this forces everybody\n"
                       + "else to teleport to your location.\n"
                       + "Note: for best results, everybody\n"
                       + "must use VR Sketch version 19 or more."),
@@ -767,7 +767,7 @@ namespace VRSketch4
                 float angle = turning * Time.deltaTime;
                 Model.TeleportingTurnInPlace.TurnModel(angle);
             }
-            ChangedTopLevelScalePositionRotation(movable: true, check_overlaps: false);
+            ChangedTopLevelScalePositionRotation();
 
             continuous_movement = true;
         }

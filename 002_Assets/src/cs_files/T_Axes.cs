@@ -69,7 +69,7 @@ namespace VRSketch4
             {
                 CustomHint(ctrl, "move " + AXIS_COLOR[cone] + " axis");
                 var plane = new AffineSpace.Line(origin, model.axes[cone].normalized);
-                AlignmentHapticFeedback(plane, ctrl);
+                AlignmentHapticFeedback(plane, ctrl, true);
                 this.OverlayPointer(plane.ProjectPointInside(GetPos(ctrl)), current_rotation);
                 DrawInfiniteLine(origin, plane.axis, cone, thickness: HALFTHICK_LINE);
             }
@@ -85,7 +85,7 @@ namespace VRSketch4
             {
                 CustomHint(ctrl, "move origin");
 
-                AlignmentHapticFeedback(new AffineSpace.SinglePoint(origin), ctrl);
+                AlignmentHapticFeedback(new AffineSpace.SinglePoint(origin), ctrl, true);
                 this.OverlayPointer(origin, current_rotation);
 
                 for (int i = 0; i < 3; i++)

@@ -240,7 +240,7 @@ namespace VRSketch4
             Vector3d p1 = model.ReferentialToPosition(p1ref);
             Vector3d p2 = model.ReferentialToPosition(p2ref);
 
-            current_distance[d] = OverlayDistanceKeypad(other_ctrl, p1, p2, fixed_distance[d] != 0.0, OnNumberTyped(d), out th_length[d], absolute: true, darker);
+            current_distance[d] = OverlayDistanceKeypad(other_ctrl, p1, p2, fixed_distance[d] != 0.0, OnNumberTyped(d), out th_length[d], hide_if_zero: true, darker);
 
             darker |= fixed_distance[d] == 0.0;
             p1ref = p2ref;

@@ -153,8 +153,7 @@ namespace VRSketch4
                                 int bytes_per_pixel = need_alpha ? 4 : 3;
 
                                 var copy = CopyTextureFromGPU.CopyTexture(tex,
-                                        need_alpha ? TextureFormat.ARGB32 : TextureFormat.RGB24,
-                                        mipchain: false);
+                                        need_alpha ? TextureFormat.ARGB32 : TextureFormat.RGB24);
                                 var pixels = copy.GetPixels32();
                                 copy.DestroyTexture();
                                 if (pixels.Length == copy.width * copy.height)
@@ -331,7 +330,7 @@ namespace VRSketch4
                                 if (rd.Read(thumb_bytes, 0, thumb_bytes.Length) != thumb_bytes.Length)
                                     throw new HugeSketch.InvalidDataException();
                                 SceneLoader.Get<Materials>().TryLoadTextureDirect(thumb.width, thumb.height, 0, thumb_bytes, "CustomWarehouseMat",
-                                              out thumb._texture, out bool _);
+                                              out thumb._texture, out bool _, check_transparency: false);
                                 texturedefs.Add(thumb);
                                 break;
 

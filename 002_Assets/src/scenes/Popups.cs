@@ -49,7 +49,7 @@ namespace VRSketch4
             this.on_click = on_click;
         }
 
-        public PopupMenuItem(string text, ECheckbox checkbox, UnityEngine.Events.UnityAction on_click,
+        public PopupMenuItem(string text, ECheckbox checkbox, UnityEngine.Events.UnityAction on_click = null,
                              string hint = null)
         {
             this.text = text;

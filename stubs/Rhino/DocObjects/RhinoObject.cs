@@ -17,7 +17,6 @@ namespace Rhino.DocObjects
     {
         public int MaterialIndex { get; set; } = -1;
         public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
-        public ObjectAttributes Duplicate() => (ObjectAttributes)MemberwiseClone();
     }
 
     /// <summary>Which objects ObjectTable.GetObjectList lists: by default the normal objects of the model.</summary>
@@ -133,7 +132,6 @@ namespace Rhino.Geometry
         internal InstanceReferenceGeometry(Rhino.DocObjects.InstanceDefinition definition, Transform xform) { this.definition = definition; this.xform = xform; }
 
         public Transform Xform => xform;
-        public Guid ParentIdefId => definition.Id;
 
         public override BoundingBox GetBoundingBox(bool accurate)
         {

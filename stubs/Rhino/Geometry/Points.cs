@@ -37,9 +37,7 @@ namespace Rhino.Geometry
     {
         public double X, Y, Z;
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public static implicit operator Vector3d(Vector3f v) => new Vector3d(v.X, v.Y, v.Z);
-        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public override string ToString() => $"{X},{Y},{Z}";
     }
 

@@ -33,6 +33,7 @@ namespace UnityEngine
                 Time.s_inFixedTimeStep = true;
                 Time.fixedTime = s_fixedTime;
                 ForEachLive("FixedUpdate");
+                if (Physics.autoSimulation) Physics.Simulate(Time.fixedDeltaTime);
                 Time.s_inFixedTimeStep = false;
                 Coroutines.Resume(Coroutines.Phase.FixedUpdate);
             }
@@ -40,6 +41,7 @@ namespace UnityEngine
             Coroutines.Resume(Coroutines.Phase.Update);
             Coroutines.RunInvokes();
             ForEachLive("LateUpdate");
+            Camera.RenderFrame();
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             for (int i = s_destroyLater.Count - 1; i >= 0; i--)
                 if (s_destroyLater[i].time <= Time.time) { s_destroyQueue.Add(s_destroyLater[i].obj); s_destroyLater.RemoveAt(i); }

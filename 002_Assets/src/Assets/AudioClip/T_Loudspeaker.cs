@@ -34,7 +34,7 @@ namespace VRSketch4
             }
 
             return PressDown(controller)
-                && T_Text.StartSound(controller, dpy, interrupt: true);
+                && T_Text.StartSound(controller, dpy, auto_close: true);
         }
     }
 }

@@ -70,12 +70,12 @@ namespace VRSketch4
         {
             if (initial_ctrl == null)
             {
-                CustomHint(controller, "other controller disappeared", cancel: false);
+                CustomHint(controller, "other controller disappeared");
                 return false;
             }
 
             AddOverlay(hoverHighlightMaterial);
-            CustomHint(controller, "move camera", cancel: false);
+            CustomHint(controller, "move camera");
 
             if (PressDown(controller))
                 return StartDragging(controller);

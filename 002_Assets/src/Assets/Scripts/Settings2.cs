@@ -226,7 +226,7 @@ public class SettingsOptions : PageDlg {
             option_snap_scale_mm = toSnapScale(value);
             updateSnapSliderText();
             MessageBox.WriteRegistryLazy("unity_snapscale", GetSnapScaleMm().ToString());
-            SceneLoader.OneShotEvent(() => ToolBase.ChangedTopLevelScalePositionRotation(inform_network: false));
+            SceneLoader.OneShotEvent(() => ToolBase.ChangedTopLevelScalePositionRotation());
         });
 
         roundAlongAxesToggle.onValueChanged.RemoveAllListeners();

@@ -313,7 +313,7 @@ namespace VRSketch4 {
                         god_text.text = rich_text;
                         god_text.alignment = TextAnchor.MiddleCenter;
                     }
-                    GetComponent<Dialog>().ScheduleRendering();
+                    GetComponent<BaroqueUI.Dialog>().ScheduleRendering();
                 }
                 foreach (var ctrl in Baroque.GetControllers()) {
                     var extra_instance = ctrl.GetAdditionalData(ref instances);

@@ -374,7 +374,7 @@ namespace VRSketch4 {
 
 			string tooltip = LockableInputPointSetting.CurrentlyLocked() ? null : "Lock movements to the current\naxis or plane, even if you\nmove the controller away\n(like the shift key in SketchUp)";
 			if (text == null) {
-				return new PopupMenuItem("lock direction", action: null, tooltip);
+				return new PopupMenuItem("lock direction", on_click: null, tooltip);
 			}
 			else {
 				return new PopupMenuItem(text,
@@ -385,7 +385,7 @@ namespace VRSketch4 {
 
 		protected void AddDigitsMenu(List<PopupMenuItem> cmds, string title,
 						  int[][] numbers, int current, UnityEngine.Events.UnityAction<int> onChanged) {
-			cmds.Add(new PopupMenuItem(title, PopupMenuItem.ECheckbox.Centered, action: null));
+			cmds.Add(new PopupMenuItem(title, PopupMenuItem.ECheckbox.Centered, on_click: null));
 			foreach (int[] number_columns in numbers) {
 				var linesep = from i in number_columns
 							  let s = i.ToString()
@@ -525,7 +525,7 @@ namespace VRSketch4 {
 		}
 
 		// Displays a line or a thick cylinder.
-		public static void OverlayEdge(Vector3d p1d, Vector3d p2d, UnityEngine.Material mat, float thickness,
+		public static void OverlayEdge(Vector3d p1d, Vector3d p2d, UnityEngine.Material mat = null, float thickness = 0.0f,
 				bool use_uv = false, bool for_removal = false) {
 			UnityEngine.Vector3 p1 = p1d;
 			UnityEngine.Vector3 p2 = p2d;
@@ -917,7 +917,7 @@ namespace VRSketch4 {
 			OverlayBoxEdges(new NotAlignedBounds(bounds, UnityEngine.Matrix4x4.identity), mat, thickness, use_uv, for_removal);
 		}
 
-		public static void OverlayBoxEdges(NotAlignedBounds nabounds, UnityEngine.Material mat, float thickness, bool use_uv = false, bool for_removal = false) {
+		public static void OverlayBoxEdges(NotAlignedBounds nabounds, UnityEngine.Material mat = null, float thickness = 0.0f, bool use_uv = false, bool for_removal = false) {
 			Vector3d center = (Vector3d)nabounds.center;
 			Vector3d dx = (Vector3d)nabounds.dx;
 			Vector3d dy = (Vector3d)nabounds.dy;
@@ -1997,7 +1997,7 @@ namespace VRSketch4 {
 		}
 
 		// Set custom hint (to controller).
-		public static void CustomHint(BaroqueUI.Controller ctrl, string hint, bool others = false,
+		public static void CustomHint(BaroqueUI.Controller ctrl, string hint = null, bool others = false,
 				 bool all_hints_disabled = false, string touchpad_hint = null, string joystick_hint = null,
 				 BaroqueUI.Controller.CreateCustomHint create_custom_hint = null) {
 			AnyCustomHint v = ctrl.GetAdditionalData(ref custom_hint);
@@ -2049,7 +2049,7 @@ namespace VRSketch4 {
 
 		// To be called when the closest selected object is a hint (an input point).
 		protected static void CustomHintAndInputPoint(BaroqueUI.Controller ctrl, Selection.Select closest,
-				 string hint, InputPoint ip = null) {
+				 string hint = null, InputPoint ip = null) {
 			InputPointCandidate fk = ctrl.GetAdditionalData(ref input_point_candidates);
 			fk.MaterializeNewInputPoint(ctrl, closest, ip);
 
@@ -2212,7 +2212,7 @@ namespace VRSketch4 {
 
 		public static void ChangedTopLevelScalePositionRotation(bool more_changes_coming = false, bool screen_is_black = false) {
 			ChangedSnapDistance();
-			T_SectionPlane.UpdateCutPlaneEffect();
+			T_SectionPlane.UpdateCutPlaneEffect(update_shadows: false);
 			model.ChangedModelScale();
 			model.ChangeHoleInGround();
 			if (!more_changes_coming && selection != null && selection.currently_selected != null)
@@ -2438,7 +2438,7 @@ namespace VRSketch4 {
 			hf.extra_alignment = extra_alignment;
 		}
 
-		protected static void SendHapticPulse(BaroqueUI.Controller ctrl, bool hovering) {
+		protected static void SendHapticPulse(BaroqueUI.Controller ctrl, bool hovering = false) {
 			HapticFeedback data = ctrl.GetAdditionalData(ref haptic_feedback);
 			BaroqueUI.Timed.Time time_now = BaroqueUI.Timed.time;
 

@@ -124,10 +124,10 @@ namespace VRSketch4
                 Material lightmat, darkmat;
                 T_Rectangle.GetEdgeMaterials(axX, axY, out lightmat, out darkmat);
 
-                OverlayEdge(p0 - axX - axY, p0 - axX + axY, darkmat, HALFTHICK_LINE, double_face: false);
-                OverlayEdge(p0 - axX + axY, p0 + axX + axY, lightmat, HALFTHICK_LINE, double_face: false);
-                OverlayEdge(p0 + axX + axY, p0 + axX - axY, darkmat, HALFTHICK_LINE, double_face: false);
-                OverlayEdge(p0 + axX - axY, p0 - axX - axY, lightmat, HALFTHICK_LINE, double_face: false);
+                OverlayEdge(p0 - axX - axY, p0 - axX + axY, darkmat, HALFTHICK_LINE);
+                OverlayEdge(p0 - axX + axY, p0 + axX + axY, lightmat, HALFTHICK_LINE);
+                OverlayEdge(p0 + axX + axY, p0 + axX - axY, darkmat, HALFTHICK_LINE);
+                OverlayEdge(p0 + axX - axY, p0 - axX - axY, lightmat, HALFTHICK_LINE);
             }
             else
                 normal = Vector3d.zero;

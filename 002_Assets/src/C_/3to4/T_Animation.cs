@@ -654,6 +654,7 @@ namespace VRSketch4
                 switch (draw_mode)
                 {
                     case DrawMode.Highlight:
+                    case DrawMode.HighlightOpaque:
                         mat = cube_material_highlight;
                         break;
                 
@@ -704,7 +705,7 @@ namespace VRSketch4
 
         public enum DrawMode
         {
-            Highlight, HighlightAtDistance, Edit, Invalid
+            Highlight, HighlightAtDistance, Edit, Invalid, HighlightOpaque
         }
 
         class Animator : MonoBehaviour
@@ -1826,7 +1827,7 @@ namespace VRSketch4
                 new BkgndThread.Compute<FaceGeometry>(() =>
                 {
                     using (var readaccess = geometry1.WaitBVHAccess())  /* does not require writelock */
-                        return LaserFinder.Th_RayTrace(readaccess, ray1, float.PositiveInfinity, prefer_center_of_box: false);
+                        return LaserFinder.Th_RayTrace(readaccess, ray1, float.PositiveInfinity, in_any_group: false);
                 });
             
             FaceGeometry closest_face;
@@ -1944,7 +1945,7 @@ namespace VRSketch4
             var lst = new List<PopupMenuItem>();
 
             lst.Add(new PopupMenuItem($"reset all original positions", () => DeactivateAnimations(),
-                    menu_item_tooltip:
+                    hint:
                     "Unlike in SketchUp, animating a group does\n" +
                     "not actually move it in the original model.\n" +
                     "All animations change back to their in-model\n" +
@@ -2010,7 +2011,7 @@ namespace VRSketch4
             });
             lst.Add(apply_remove_animation);
 
-            ExecuteOp.ExecuteOperations(lst, marked_nodes: ExecuteOp.BlinkSelected.Ignore);
+            ExecuteOp.ExecuteOperations(lst, blink_selected: ExecuteOp.BlinkSelected.Ignore);
         }
 
         void SetAnimSpeed(GroupGeometry anim_ggeom, float new_speed)
@@ -2028,7 +2029,7 @@ namespace VRSketch4
             lst.Add(k);
             lst.Add(apply_set_anim_speed);
 
-            ExecuteOp.ExecuteOperations(lst, marked_nodes: ExecuteOp.BlinkSelected.Ignore);
+            ExecuteOp.ExecuteOperations(lst, blink_selected: ExecuteOp.BlinkSelected.Ignore);
         }
 
         protected override void InitializeTool()

@@ -1054,7 +1054,7 @@ namespace VRSketch4
                         if (mesh == null)
                             continue;
 
-                        var overlay_mesh = OverlayMesh();
+                        var overlay_mesh = OverlayMesh(null);
                         Vector3[] vertices = mesh.vertices;
                         for (int j = 0; j < vertices.Length; j++)
                             vertices[j] = fcdelta.MultiplyPoint(vertices[j]);
@@ -1131,8 +1131,8 @@ namespace VRSketch4
 
                 list.Add(new(
                     "divide distance in steps",
-                    chose: PopupMenuItem.CheckedIf(ncopies < -1),
-                    perform: delegate
+                    checkbox: PopupMenuItem.CheckedIf(ncopies < -1),
+                    on_click: delegate
                     {
                         int new_ncopies = -ncopies;
                         if (ncopies >= -1 && ncopies <= 1)
@@ -1143,14 +1143,14 @@ namespace VRSketch4
                 list.Add(PopupMenuItem.separator);
             }
             list.Add(new("copy",
-                chose: PopupMenuItem.BulletIf(is_active && ncopies != 0),
-                perform: PopupMenuItem.ActionIf(is_active && can_ever_copy, delegate{ if (ncopies == 0) ChangeNCopies(1); })));
+                checkbox: PopupMenuItem.BulletIf(is_active && ncopies != 0),
+                on_click: PopupMenuItem.ActionIf(is_active && can_ever_copy, delegate{ if (ncopies == 0) ChangeNCopies(1); })));
             list.Add(new("move",
-                chose: PopupMenuItem.BulletIf(!is_active || ncopies == 0),
-                perform: PopupMenuItem.ActionIf(is_active, delegate { ChangeNCopies(0); })));
+                checkbox: PopupMenuItem.BulletIf(!is_active || ncopies == 0),
+                on_click: PopupMenuItem.ActionIf(is_active, delegate { ChangeNCopies(0); })));
 
             list.Add(PopupMenuItem.separator);
-            list.Add(LockMenuItem(lock_move: true));
+            list.Add(LockMenuItem(active: true));
             list.Add(DistanceMenuItem("set distance...", ctrl, current_distance, OnNumbersRecognized));
 
             return list;

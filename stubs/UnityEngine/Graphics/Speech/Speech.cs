@@ -32,7 +32,9 @@ namespace UnityEngine.Windows.Speech
     public abstract class PhraseRecognizer : IDisposable
     {
         public delegate void PhraseRecognizedDelegate(PhraseRecognizedEventArgs args);
+#pragma warning disable CS0414   // nothing is ever heard, so the event is never raised
         public event PhraseRecognizedDelegate OnPhraseRecognized;
+#pragma warning restore CS0414
 
         public bool IsRunning { get; private set; }
         public void Start() { IsRunning = true; }

@@ -45,6 +45,7 @@ namespace VRSketch4
 	}
 	
 	private const float RULER_SCALE = 1.6f;
+	private const float MARGIN_FAT = CircularRuler.DEFAULT_SIZE * RULER_SCALE, INCHES_IN_METER = 1f / 0.0254f;
 
 	private T_Animation t_animation;
 

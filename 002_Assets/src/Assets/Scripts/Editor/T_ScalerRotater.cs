@@ -266,7 +266,7 @@ namespace VRSketch4 {
             trmodel.position = new_position;
 
             grip_globalcenter = new_gg;
-            ToolBase.ChangedTopLevelScalePositionRotation(direct: true, just_started: false);
+            ToolBase.ChangedTopLevelScalePositionRotation();
 
             if (rotation_has_changed)
                 model.SetShadowInfo();
@@ -424,7 +424,7 @@ namespace VRSketch4 {
             else
             {
                 Model model = SceneLoader.Get<Model>();
-                if (!model.WarehouseAppearsOrDisappears(null, null, false, in_proportion:true))
+                if (!model.WarehouseAppearsOrDisappears(null, null, false, allow_in_ground:true))
                     model.WarehouseDisappearsIfHighlyOutOfBounds();
             }
         }
@@ -436,7 +436,7 @@ namespace VRSketch4 {
             Vector3 m = trmodel.TransformVector(new_vector_up);
             Quaternion q_rot = Quaternion.FromToRotation(m, Vector3.up);
             Quaternion new_rotation = q_rot * trmodel.rotation;   /* note that "m" points from Earth's center, in world coord */
-            model.WarehouseAppearsOrDisappears(new_rotation, center, tilt_event: true, false);
+            model.WarehouseAppearsOrDisappears(new_rotation, center, true, false);
         }
 
         bool line_active;
@@ -498,7 +498,7 @@ namespace VRSketch4 {
 
             if (text_hint == null)
                 text_hint = Instantiate(textHintPrefab);
-            text_hint.SetPositionAndText(start, end, 3, text, set_direction:null, dynamic:false);
+            text_hint.SetPositionAndText(start, end, 3, text, pcenter:null, from_near_headset:false);
         }
         void HideVisualFeedback()
         {

@@ -995,6 +995,7 @@ public partial class HugeSketch : MonoBehaviour
         [Flags]
         public enum EFlags : byte
         {
+            None = 0,
             UseTexcoordQ = 1,
             Transparent = 2,
             HasTexture = 4,
@@ -1025,6 +1026,7 @@ public partial class HugeSketch : MonoBehaviour
             return result;
         }
 
+        public HSMaterial(Color color) : this(color, EFlags.None) { }
         public HSMaterial(Color color, EFlags flags)
           : this(color, flags, null) { }
         public HSMaterial(Color color, EFlags flags, HSTexture texture)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using HugeSketch;
+using static HugeSketch;
 
 namespace VRSketch4 {
 

@@ -120,7 +120,7 @@ public class T_TapeMeasure : ToolBase {
             items.Add(new PopupMenuItem(desc.ui_name,
                                         desc.class_type == current_desc.class_type ?
                                             PopupMenuItem.ECheckbox.Checked :
-                                            PopupMenuItem.ECheckbox.Unchecked,
+                                            PopupMenuItem.ECheckbox.NotChecked,
                                         () => ChangeSubTool(desc),
                                         desc.tool_menu_hint));
         }

@@ -425,7 +425,7 @@ namespace VRSketch4
             var nc = SceneLoader.Get<NetworkConn>();
             if (nc.IsConnectedForEdits())
             {
-                bool ok = nc.ExecuteOperations(msgs, applyTo_toSketchMaster: true);
+                bool ok = nc.ExecuteOperations(msgs);
                 return ok;
             }
             else

@@ -244,7 +244,7 @@ namespace VRSketch4
             erase_dpy = T_Text.PickTextEntity(ctrl.position, out col);
             if (erase_dpy != null)
             {
-                TextNotes.Highlight(erase_dpy, highlight: true);
+                TextNotes.Highlight(erase_dpy, for_erase: true);
                 AlignmentHapticFeedback(new AffineSpace.SinglePoint(erase_dpy.d_textpivot), 
                                         ctrl, true);
                 SphereCollider scol = col as SphereCollider;

@@ -247,7 +247,7 @@ namespace VRSketch4 {
 			if (fixed_distance == 0) {
 				OverlayPointer(start_point, Quaternion.identity,
 					selection.verySmallSpherePrefab, lineToEdgeMat);
-				closest.FlashSnatchIcon(app: true);
+				closest.FlashSnatchIcon(includes_void: true);
 				Vector3d pt = closest.GetPoint();
 				pt = s_vertices_plane.ProjectPointInside(pt);
 				OverlayEdge(closest.GetPoint(), pt, lineToLineMat);

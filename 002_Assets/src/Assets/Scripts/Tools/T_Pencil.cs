@@ -27,7 +27,7 @@ namespace VRSketch4 {
 			AutoAdjust(ref closest, new AdjustOpt { hovering = true, follow_ctrl = ctrl });
 			CustomHintAndInputPoint(ctrl, closest, "line" + closest.GetText(" from "));
 			FlashFlat(ctrl, closest, Selection.SELECTED_COLOR);
-			closest.FlashSnatchIcon(app: true);
+			closest.FlashSnatchIcon(includes_void: true);
 			OverlayPointer(closest.GetPoint(), GetRot(ctrl));
 			if (PressDown(ctrl)) {
 				StartPencil(closest);
@@ -72,7 +72,7 @@ namespace VRSketch4 {
 				follow_ctrl = follow_ctrl,
 				ignore_snaps = ignore_snaps
 			};
-			AutoAdjust(ref closest, autoadj, initialip: initial_input_point);
+			AutoAdjust(ref closest, autoadj, ip: initial_input_point);
 
 			bool too_short = (initial_selection.GetPoint() == closest.GetPoint());
 			string action = too_short ? "stop drawing" :
@@ -85,7 +85,7 @@ namespace VRSketch4 {
 			}
 			else {
 				target_selection = closest;
-				closest.FlashSnatchIcon(app: false);
+				closest.FlashSnatchIcon(includes_void: false);
 				current_distance = OverlayDistanceKeypad(
 					other_ctrl, initial_selection.GetPoint(), closest.GetPoint(), fixed_distance != 0,
 					OnNumbersRecognized);

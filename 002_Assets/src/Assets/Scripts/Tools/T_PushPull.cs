@@ -39,7 +39,7 @@ namespace VRSketch4
                 OverlayPointer(GetPos(ctrl), GetRot(ctrl));
             }
 
-            AlignmentHapticFeedback(closest, ctrl);
+            AlignmentHapticFeedback(closest, ctrl, true);
             return false;
         }
 

@@ -1382,7 +1382,7 @@ public class GeomBkgndThread
                         var uvs = new UnityEngine.Vector3[] {
                             new UnityEngine.Vector3(0, 0, 1), new UnityEngine.Vector3(1f/0.0254f, 0, 0),
                             new UnityEngine.Vector3(0, 1f/0.0254f, 0), new UnityEngine.Vector3(0, 1f/0.0254f, 0)};
-                        var face_def = new FaceDefinition(1, face_def0, null, plane,
+                        var image_face_def = new FaceDefinition(1, face_def0, null, plane,
                                                           mat, mat)
                         {
                             uv1 = uvs,
@@ -1390,7 +1390,7 @@ public class GeomBkgndThread
                         };
 
                         gdef.cdef.face_edge_definitions = new List<FaceEdgeDefinition> {
-                            face_def,
+                            image_face_def,
                         };
                         gdef.cdef.is_image = true;
                         gdef.cdef._build_flag.cookie = cookie_got_data;

@@ -61,7 +61,7 @@ public class InputPoint
        typically means that 'position_subspace' is the same as or a projection of 'select.GetSubspace()'. */
     public void SetPosition(Selection.Select single_selection, AffineSubspace position_subspace)
     {
-        var fegeoms = single_selection.GetAbstractGeometries(show_faces: true);
+        var fegeoms = single_selection.GetAbstractGeometries(other_groups_ok: true);
         this.SetPosition(single_selection.GetPoint(), position_subspace, fegeoms, single_selection);
     }
 

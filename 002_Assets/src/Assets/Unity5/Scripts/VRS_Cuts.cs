@@ -341,7 +341,7 @@ public class T_SectionPlane : ToolBase
                 OverlaySectionPlanePointer(prefabs.starPlaneSelectPrefab);
             }
             else {
-                CustomHintAndInputPoint(follow_ctrl, closest, inputpoint_origin: initial_input_point);
+                CustomHintAndInputPoint(follow_ctrl, closest, ip: initial_input_point);
                 closest_existing_plane.MoveHandleDrag(dragging);
             }
             return;
@@ -361,7 +361,7 @@ public class T_SectionPlane : ToolBase
             follow_ctrl = follow_ctrl,
         };
         AutoAdjust(ref closest, adjust_opt, initial_input_point);
-        CustomHintAndInputPoint(follow_ctrl, closest, inputpoint_origin: initial_input_point);
+        CustomHintAndInputPoint(follow_ctrl, closest, ip: initial_input_point);
 
         Vector3d p_start = initial_input_point.GetPosition();
         target_point = closest.GetPoint();

@@ -70,13 +70,18 @@ namespace VRSketch4.AffineSpace
 		}
 
 		// the image of this subspace by the affine transformation 'matrix' (possibly of
-		// a lower dimension if the matrix flattens it)
+		// a lower dimension if the matrix flattens it); a plane keeps its positive side
+		// on the image of its positive side, even through a mirroring matrix
 		public AffineSubspace Transform(Matrix4x4d matrix)
 		{
 			var dirs = new List<Vector3d>();
 			foreach (var dir in Directions())
 				dirs.Add(matrix.MultiplyVector(dir));
-			return Span(matrix.MultiplyPoint(AnyPoint()), dirs);
+			var result = Span(matrix.MultiplyPoint(AnyPoint()), dirs);
+			if (this is Plane plane && result is Plane image &&
+					Vector3d.Dot(image.normal, matrix.MultiplyVector(plane.normal)) < 0)
+				result = new Plane(-image.normal, -image.distance);
+			return result;
 		}
 
 		// the orthogonal projection of 'other' into this subspace

@@ -26,7 +26,13 @@ namespace VRSketch4
         Thread reader_thread, writer_thread;
         volatile bool disconnected, shut_down;
 
-        readonly Queue<QCommand> in_queue = new Queue<QCommand>();
+        /* commands received, waiting for the main thread; the reader thread waits while it is full */
+        readonly BoundedSizeQueue<QCommand> in_queue = new BoundedSizeQueue<QCommand>(256);
+        /* in early message mode (a connection that is not the desktop's socket), the "cache" messages
+         * are answered from the local cache until StopEarlyMessageMode(); only the reader thread uses
+         * it, so it is stopped there, before the next command (never while the main thread waits) */
+        EarlyCache early_cache;
+        volatile bool early_stop_requested;
         readonly Queue<byte[]> out_queue = new Queue<byte[]>();
         byte[] out_position_packet;       /* the latest position update not sent yet: a newer one replaces it */
         readonly AutoResetEvent out_queue_ready = new AutoResetEvent(false);
@@ -34,6 +40,8 @@ namespace VRSketch4
         protected void Start(IBinaryConnection binary_conn, bool early_message_mode)
         {
             this.binary_conn = binary_conn;
+            if (early_message_mode)
+                early_cache = new EarlyCache(obj => SendObj(obj, null));
             reader_thread = new Thread(Th_Reader) { IsBackground = true, Name = "GenericThreadConnection reader" };
             writer_thread = new Thread(Th_Writer) { IsBackground = true, Name = "GenericThreadConnection writer" };
             reader_thread.Start();
@@ -43,8 +51,7 @@ namespace VRSketch4
         /* Main thread: the next command received, or null if none is waiting. */
         public QCommand GetCommand()
         {
-            lock (in_queue)
-                return in_queue.Count > 0 ? in_queue.Dequeue() : null;
+            return in_queue.LockNonBlockingDequeue();
         }
 
         /* Sends 'obj' as JSON, followed by 'rawdata' if not null.  Any thread.  'log' = false for the
@@ -88,6 +95,21 @@ namespace VRSketch4
 
         public void StopEarlyMessageMode()
         {
+            early_stop_requested = true;
+        }
+
+        void Th_StopEarlyCache()
+        {
+            var cache = early_cache;
+            early_cache = null;
+            try
+            {
+                cache.Done();
+            }
+            catch (Exception e)
+            {
+                UnityEngine.Debug.LogWarning("early cache: " + e.Message);
+            }
         }
 
         protected virtual void LogOutboundPacket(string s)
@@ -104,8 +126,12 @@ namespace VRSketch4
                     var command = ReadPacket(stream);
                     if (command == null)
                         break;
-                    lock (in_queue)
-                        in_queue.Enqueue(command);
+                    if (early_cache != null && early_stop_requested)
+                        Th_StopEarlyCache();
+                    if (early_cache != null)
+                        early_cache.Th_Enqueue(command, in_queue);
+                    else
+                        in_queue.LockEnqueue(command);
                 }
             }
             catch (Exception e)      /* a socket error, or a stream that doesn't follow the framing */
@@ -113,11 +139,12 @@ namespace VRSketch4
                 if (!shut_down)
                     UnityEngine.Debug.LogWarning("connection lost: " + e.Message);
             }
+            if (early_cache != null && early_stop_requested)
+                Th_StopEarlyCache();
             disconnected = true;
             out_queue_ready.Set();
             if (!shut_down)
-                lock (in_queue)
-                    in_queue.Enqueue(new QCommand { cmd = "disconnected", _rawdata = Array.Empty<byte>() });
+                in_queue.LockEnqueue(new QCommand { cmd = "disconnected", _rawdata = Array.Empty<byte>() });
         }
 
         void Th_Writer()

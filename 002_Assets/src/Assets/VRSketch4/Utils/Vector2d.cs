@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace VRSketch4
@@ -19,7 +18,6 @@ namespace VRSketch4
 		public static Vector2d operator /(Vector2d a, double d) { return new Vector2d(a.x / d, a.y / d); }
 
 		public static implicit operator Vector2d(Vector2 v) { return new Vector2d(v.x, v.y); }
-		public static explicit operator Vector2(Vector2d v) { return new Vector2((float)v.x, (float)v.y); }
 
 		public override string ToString()
 		{

@@ -54,6 +54,13 @@ namespace VRSketch4
 			}
 		}
 
+		// the coordinate along the unit vector 'axis'; setting it moves the vector along 'axis'
+		public double this[Vector3d axis]
+		{
+			get { return Dot(this, axis); }
+			set { this += axis * (value - Dot(this, axis)); }
+		}
+
 		public double sqrMagnitude { get { return x * x + y * y + z * z; } }
 		public double magnitude { get { return Math.Sqrt(x * x + y * y + z * z); } }
 

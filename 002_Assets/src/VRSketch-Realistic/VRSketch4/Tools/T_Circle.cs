@@ -49,7 +49,7 @@ namespace VRSketch4
 
         private IEnumerable<Plane> ComputeSnapRulerToPlanes()
         {
-            var fegeoms = start_input_point.single_selection.GetAbstractGeometries(fully_applied_only: true);
+            var fegeoms = start_input_point.single_selection.GetAbstractGeometries(other_groups_ok: true);
             if (fegeoms != null)
                 foreach (var fegeom in fegeoms)
                     if (fegeom is FaceGeometry)
@@ -64,7 +64,7 @@ namespace VRSketch4
         void StartDrawingCircle(Selection.Select closest)
         {
             start_input_point = new InputPoint(selection);
-            start_input_point.SetPosition(closest);
+            start_input_point.SetPosition(closest, null);
             ignore_snaps = IgnoreSnaps.AtPoint(start_input_point.GetPosition());
 
             snap_ruler_to_planes = ComputeSnapRulerToPlanes().ToArray();
@@ -203,7 +203,7 @@ namespace VRSketch4
             HandleCancel();
             if (planar_curve == null) return;
 
-            OverlayConvexPolygon(planar_curve.Take(nsides).ToArray(), expected_plane);
+            OverlayConvexPolygon(planar_curve.Take(nsides).ToArray(), expected_plane, null);
 
             Vector3d center = start_input_point.GetPosition();
             var centiX = circle_radius_vector;
@@ -290,13 +290,13 @@ namespace VRSketch4
             });
 
             result.Add(PopupMenuItem.separator);
-            result.Add(DistanceMenuItem("set radius...", ctrl, current_radius, OnNumbersRecognized, absolute: true));
+            result.Add(DistanceMenuItem("set radius...", ctrl, current_radius, OnNumbersRecognized, active: true));
             if (!smoothed)
             {
                 bool circumscribed = GetCircumscribed(ctrl);
                 result.Add(new PopupMenuItem("circumscribed", PopupMenuItem.CheckedIf(circumscribed),
                                              () => SwitchCircumscribed(ctrl),
-                                             tooltip:
+                                             hint:
                     "Inscribed: the radius you draw ends on\na vertex of the new polygon.\nCircumscribed: the radius ends on\nthe middle of an edge instead."));
             }
 

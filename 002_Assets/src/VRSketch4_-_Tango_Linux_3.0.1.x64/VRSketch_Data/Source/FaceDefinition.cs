@@ -769,6 +769,7 @@ public class TextDefinition
     public enum Style : byte
     {
         NoLeader, NoArrow, Dot, Arrow,
+        None = NoLeader,
     };
 };
 

@@ -476,7 +476,7 @@ namespace VRSketchCloud
                     message = "This model doesn't exist on the server. It may have been deleted or the URL is otherwise invalid.";
                 else
                     message = "This model has been deleted on the server. It was previously cached on this device (at least partially), so for now you may still see it here.";
-                SceneLoader.Get<NetworkConn>().ShowMessageBox(title: "Invalid or deleted model", disconnect: true, message: message);
+                SceneLoader.Get<NetworkConn>().ShowMessageBox(title: "Invalid or deleted model", is_red: true, text: message);
                 break;
 
             default:

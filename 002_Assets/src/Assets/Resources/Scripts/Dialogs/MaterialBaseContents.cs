@@ -485,7 +485,7 @@ namespace VRSketch4.Dialog
                 {
                     // update sphere color
                     srcmat.color = new_color;
-                    materials.UpdateSolidColor(srcmat, save: true);      // save in the meantime
+                    materials.UpdateSolidColor(srcmat, quick_only: true);      // save in the meantime
                     PageUpdateMat(srcmat);
                 }
             };
@@ -496,7 +496,7 @@ namespace VRSketch4.Dialog
                       if (!srcmat.has_texture)
                       {
                       // restore saved color
-                      materials.UpdateSolidColor(srcmat, save: false);
+                      materials.UpdateSolidColor(srcmat, quick_only: false);
                           T_Bucket.UpdateMaterialInPaintBucket();
                       }
                   });
@@ -504,7 +504,7 @@ namespace VRSketch4.Dialog
 
             string title = string.Format("Color of '{0}'", srcmat.display_name);
             ColorDialog.OpenColorDialog(ctrl, title, srcmat.color,
-              accept_color, changing_color, changed_color, parent: this.transform);
+              accept_color, changing_color, changed_color, in_front_of: this.transform);
             GetComponentInParent<PopupDialogCanvas>().HideCursor(ctrl);
         }
 
@@ -545,7 +545,7 @@ namespace VRSketch4.Dialog
                 "Texture image file",
                 accept_file_name,
                 folder_context: texture_ctx,
-                parent: this.transform);
+                in_front_of: this.transform);
 
             GetComponentInParent<PopupDialogCanvas>().HideCursor(ctrl);
         }

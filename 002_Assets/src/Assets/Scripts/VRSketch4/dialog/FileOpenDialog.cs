@@ -1,4 +1,4 @@
-using BkgndThread;
+using static BkgndThread;
 using BaroqueUI;
 using UnityEngine;
 using UnityEngine.UI;

@@ -56,7 +56,7 @@ namespace VRSketch4.Dialog
             {
                 /* Layer 0 is special and never included in the tree here.
                  */
-                var layer_or_folder = model.all_layers[i];
+                Model.LayerOrFolder layer_or_folder = model.all_layers[i];
                 while (true)
                 {
                     FolderContent(layer_or_folder.folder).Add(layer_or_folder);
@@ -384,7 +384,7 @@ namespace VRSketch4.Dialog
             var tool = GetComponentInChildren<T_ApplyLayer>();
             tool.StartTool(layer);
             tool.reenable = () => { if (mask) mask.SetActive(false); };
-            ToolBase.StartUsingTool(tool, ctrl, start_already_triggered: true);
+            ToolBase.StartUsingTool(tool, ctrl, wait_for_press_and_release: true);
         }
 
 

@@ -1,5 +1,5 @@
 using UnityEngine;
-using VRSketch4.Materials;
+using static VRSketch4.Materials;
 using System;
 using System.Collections.Generic;
 
@@ -278,8 +278,8 @@ namespace VRSketch4 {
             Vector4 vt = torm.MultiplyVector(-(Vector3)adjust_p0);
             vt.w = 1;
             torm.SetColumn(3, vt);
-            OverlayFace(adjust_fdef, adjust_opaque_mat, to_uv:torm);
-            OverlayGeneralPolygon(adjust_fdef, blackMaterial, width:THICK_LINE);
+            OverlayFace(adjust_fdef, adjust_opaque_mat, tex_uv:torm);
+            OverlayGeneralPolygon(adjust_fdef, blackMaterial, thickness:THICK_LINE);
             DrawOverlayUVRectangle();
         }
 

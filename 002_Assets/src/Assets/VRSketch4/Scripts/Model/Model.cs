@@ -415,7 +415,7 @@ namespace VRSketch4
             if (Dialog.SettingsRendering.GetOptionHideRestOfModel())
                 no_group_visibility = GroupGeometry.Visibility.Hidden;
 
-            geometry.bkgnd_thread.RStartUpdate(id_list, path_group_id, no_group_visibility, materials: materials);
+            geometry.bkgnd_thread.RStartUpdate(id_list, path_group_id, no_group_visibility, srcmaterials: materials);
         }
 
         public const int AA_TELEPORTING = 0;
@@ -426,6 +426,8 @@ namespace VRSketch4
         public const int AA_SAVING = 11;
         public const int AA_READONLY = 13;
         public const int _AA_COUNT = 14;
+        public enum Actions { GrabSketch = AA_MOVE_ROTATE }
+        public enum TouchpadAction { Global_Move = AA_MOVE_ROTATE, ChooseTool = AA_EDITING }
 
         public Vector3d ReferentialToPosition(Vector3d refpos)
         {
@@ -864,7 +866,7 @@ namespace VRSketch4
                     ? NewTableau(model)
                     : TableauChanger.Tableau.Outside);
                 model.SetShadowInfo();
-                ToolBase.ChangedTopLevelScalePositionRotation(keep_cameraman_on_top_of_floor: true);
+                ToolBase.ChangedTopLevelScalePositionRotation();
                 SceneLoader.Get<VSM_VRSketch>().RecomputeIncremental();
                 SceneLoader.Get<CustomizeController>().ResetTouchpadHighlights();
 
@@ -992,7 +994,7 @@ namespace VRSketch4
                     foreach (GameObject obj in remove)
                         obj.DestroyGameObject();
                 }
-                T_SectionPlane.UpdateCutPlaneEffect(force: true);   // recreates the section plane, when loading the stock model
+                T_SectionPlane.UpdateCutPlaneEffect(update_shadows: false);   // recreates the section plane, when loading the stock model
 
                 if (model.initial_scale == 0)
                 {

@@ -2,10 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using BaroqueUI;
-using VRSketch4.Connection;
-using VRSketch4.Drawing;
-using VRSketch4.SDK;
-using VRSketch4.SDK.Scalpel;
 
 namespace VRSketch4.Dialog
 {

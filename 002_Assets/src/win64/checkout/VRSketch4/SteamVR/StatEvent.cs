@@ -1,5 +1,6 @@
 using System;
 using BaroqueUI;
+using Sentry;
 using Time = BaroqueUI.Timed.Time;
 
 

@@ -62,7 +62,7 @@ namespace VRSketch4
             if (copy) mask |= 1 << 0;
             var closest = ToolBase.FindClosest(ctrl, mask);
 
-            AlignmentHapticFeedback(closest, ctrl);
+            AlignmentHapticFeedback(closest, ctrl, true);
 
             string txt;
             Selection.SelectGroup group = null;

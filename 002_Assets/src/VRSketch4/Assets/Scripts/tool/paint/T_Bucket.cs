@@ -377,7 +377,7 @@ namespace VRSketch4
             {
                 DrawOverlayOneFace(face_closest.face, null, on_front, mat);
             }
-            else if (closest.IsSubgroup(top_level: true))
+            else if (closest.IsSubgroup(realgroup: true))
             {
                 var subgroup = (Selection.SelectGroup)closest;
                 if (GetWholeGroupsOption())
@@ -476,7 +476,7 @@ namespace VRSketch4
                     face_group_name = "face";
                     ok = true;
                 }
-                else if (closest != null && closest.IsSubgroup(top_level: true))
+                else if (closest != null && closest.IsSubgroup(realgroup: true))
                 {
                     if (!dig_subgroups)
                     {
@@ -737,7 +737,7 @@ namespace VRSketch4
                 if (face != null)
                     return on_front ? face.mat1 : face.mat2;
             }
-            else if (closest.IsSubgroup(top_level: true))
+            else if (closest.IsSubgroup(realgroup: true))
             {
                 if (dig_subgroups)
                 {
@@ -780,7 +780,7 @@ namespace VRSketch4
                 }
                 ggeom_is_current = true;
             }
-            else if (closest.IsSubgroup(top_level: true))
+            else if (closest.IsSubgroup(realgroup: true))
             {
                 ggeom = ((Selection.SelectGroup)closest).ggeom;
                 closest = ((Selection.SelectGroup)closest).item_select;
@@ -792,7 +792,7 @@ namespace VRSketch4
                 }
             }
             else
-                is_image = closest.IsSubgroup(top_level: false);  // won't get any further
+                is_image = closest.IsSubgroup(realgroup: false);  // won't get any further
             return fdef;
         }
 

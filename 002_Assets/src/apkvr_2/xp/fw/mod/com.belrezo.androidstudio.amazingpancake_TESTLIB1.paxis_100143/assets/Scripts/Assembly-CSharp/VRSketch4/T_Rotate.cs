@@ -25,6 +25,7 @@ namespace VRSketch4
 
 		const int NCOPIES_MIN = -100;
 		const int NCOPIES_MAX = 100;
+		const double EPSILON_POINT2 = EPSILON * EPSILON;
 
 		InputPoint start_input_point;
 		InputPoint rotation_initial_input_point;
@@ -291,7 +292,7 @@ namespace VRSketch4
 
 		IEnumerable<AffineSpace.Plane> ComputeSnapRulerToPlanes()
 		{
-			List<AbstractGeometry> fegeoms = start_input_point.single_selection.GetAbstractGeometries(snap_to_geometry: true);
+			List<AbstractGeometry> fegeoms = start_input_point.single_selection.GetAbstractGeometries(other_groups_ok: true);
 
 			if (fegeoms != null)
 			{
@@ -470,7 +471,7 @@ namespace VRSketch4
 			ruler_orientation.SetOrientation(plane.normal, rotation_initial_vector);
 
 			float distance = CircularRuler.OverlayRuler(start, ruler_orientation,
-				0.2f, 0, overlay_color: null);  /* bad but ok: this overlays ruler arcs and subdivisions,
+				0.2f, 0, forced_color: null);  /* bad but ok: this overlays ruler arcs and subdivisions,
 								   which doesn't look too good here */
 			{
 				Vector3d ruler_vec = rotation_initial_vector;
@@ -527,7 +528,7 @@ namespace VRSketch4
 						closest.Adjust(point);
 
 						if (angle != old_angle_for_haptics)
-							SendHapticPulse(ctrl, pulse: true);
+							SendHapticPulse(ctrl);
 
 						s = string.Format("rotate by {0:F0}°", Math.Abs(angle));
 						ruler_point = closest_point = closest.GetPoint();   /* <- op with geometry */

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+
+namespace VRSketch4 {
+
+/* A queue between two threads: one end enqueues without waiting, the other end blocks in
+ * BlockDequeue() until an item is there.
+ */
+public class TwoEndedQueue<T>
+{
+    readonly Queue<T> queue = new Queue<T>();
+
+    public void Enqueue(T item)
+    {
+        lock (queue)
+        {
+            queue.Enqueue(item);
+            Monitor.Pulse(queue);
+        }
+    }
+
+    public T BlockDequeue()
+    {
+        lock (queue)
+        {
+            while (queue.Count == 0)
+                Monitor.Wait(queue);
+            return queue.Dequeue();
+        }
+    }
+
+    public bool TryPeek(out T item)
+    {
+        lock (queue)
+            return queue.TryPeek(out item);
+    }
+}
+
+}   // namespace
