@@ -1,5 +1,4 @@
 using BaroqueUI;
-using ExtensionMethods;
 using HtmlAgilityPack;
 using System;
 using System.Collections;

@@ -1,4 +1,3 @@
-using ExtensionMethods;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Snapping;
 using BaroqueUI;
 using System.Linq;
 using Math = System.Math;

@@ -6,7 +6,6 @@ using System.Linq;
 using BaroqueUI;
 using VRSketch4.AffineSpace;
 using VRSketch4.Dialog;
-using VRSketch4.Keypad;
 
 namespace VRSketch4
 {

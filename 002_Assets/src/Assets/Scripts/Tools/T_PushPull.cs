@@ -3,7 +3,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using BaroqueUI;
 using VRSketch4.AffineSpace;
-using VRSketch4.Keypad;
 using Plane = VRSketch4.AffineSpace.Plane;
 
 namespace VRSketch4

@@ -77,6 +77,29 @@ namespace VRSketch4
             return value * (mul < 3 ? METRES_PER_INCH : 1.0) / (div < 3 ? METRES_PER_INCH : 1.0);
         }
 
+        /* A face's texture mapping: 'uvs' gives (u, v, q) at four points, the origin and one inch
+         * along the X, Y and Z axes (inches, Z up), with (u, v) in texture repeats.  'uv' becomes
+         * as FaceDefinition holds it: (u, v, q) at the origin, then per metre along the model's
+         * X, Y and Z (metres, Y up), with (u, v) in inches of the material's texture.  No texture
+         * or no uvs gives null. */
+        public static void UVList(double[] uvs, out Vector3[] uv, SourceMaterial mat)
+        {
+            if (uvs == null || uvs.Length < 12 || mat == null || !mat.has_texture)
+            {
+                uv = null;
+                return;
+            }
+            Vector3 At(int i) => new Vector3((float)(uvs[3 * i] * mat.width_inches), (float)(uvs[3 * i + 1] * mat.height_inches), (float)uvs[3 * i + 2]);
+            var origin = At(0);
+            uv = new Vector3[]
+            {
+                origin,
+                (At(1) - origin) / (float)METRES_PER_INCH,
+                (At(3) - origin) / (float)METRES_PER_INCH,
+                (At(2) - origin) / (float)METRES_PER_INCH,
+            };
+        }
+
         public static Color ColRGB(uint color)
         {
             return new Color((color & 0xff) / 255f, ((color >> 8) & 0xff) / 255f, ((color >> 16) & 0xff) / 255f);

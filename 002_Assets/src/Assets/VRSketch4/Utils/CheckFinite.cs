@@ -22,6 +22,14 @@ namespace VRSketch4
 			return true;
 		}
 
+		public static bool IsFinite(float[] array)
+		{
+			foreach (var f in array)
+				if (!float.IsFinite(f))
+					return false;
+			return true;
+		}
+
 		public static bool IsFinite(Vector3[] array)
 		{
 			foreach (var v in array)
@@ -43,5 +51,6 @@ namespace VRSketch4
 		public static void Check(Vector3d v) { _Check(IsFinite(v), v); }
 		public static void Check(Quaterniond q) { _Check(IsFinite(q), q); }
 		public static void Check(Vector3[] array) { _Check(IsFinite(array), "array of Vector3"); }
+		public static void Check(System.Collections.Generic.List<Vector2> list) { _Check(list.TrueForAll(v => IsFinite(v)), "list of Vector2"); }
 	}
 }
