@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using VRSketch4;
 using VRSketch4.DynComp;
 using Xunit;
 
@@ -68,5 +69,37 @@ namespace VRSketch.Tests
             Assert.Throws<Parser.AnimationError>(() => Compile("NOSUCHFUNCTION(1)").ComputeDouble());
             Assert.Throws<Parser.AnimationError>(() => Compile("missing + 1").ComputeDouble());
         }
-    }
+    
+        static GroupGeometry Group(GroupGeometry parent, params string[] attrs)
+        {
+            var gdef = new GroupDefinition();
+            gdef.SetAllDynCompAttrs(attrs);
+            var ggeom = new GroupGeometry(null, gdef, Matrix4x4d.identity, null, false, false) { parent = parent };
+            if (parent != null)
+                parent.children = new[] { ggeom };
+            return ggeom;
+        }
+
+        [Fact]
+        public void OnClickAnimatesACellAndTheFormulasThatDependOnIt()
+        {
+            var door = Group(null, "_name", "Door", "onclick", "ANIMATE(rotz, 0, 90)", "rotz", "0");
+            var handle = Group(door, "_name", "Handle", "x", "0", "_x_formula", "parent!rotz * 2");
+
+            var reports = new List<string>();
+            Assert.True(AnimationContext.IsComplexAnimation(door, reports.Add, out AnimationContext ac));
+            Assert.Empty(reports);
+            AnimationContext.ExtractAnimation(ac, 0, out Action<double> activate_time, out double end_time,
+                                              out List<Cell> cells, out List<Func<string>> alerts);
+            Assert.Equal(0.5, end_time);
+            Assert.Null(alerts);
+            activate_time(end_time);
+            Assert.Equal(90, cells.Find(c => c.name == "rotz").value.AsDouble);
+            Assert.Equal(180, cells.Find(c => c.name == "x").value.AsDouble);
+
+            var broken = Group(null, "_name", "Broken", "onclick", "ANIMATE(rotz, 0, ");
+            Assert.False(AnimationContext.IsComplexAnimation(broken, reports.Add, out _));
+            Assert.Single(reports);
+        }
+}
 }
