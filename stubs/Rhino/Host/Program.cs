@@ -41,6 +41,10 @@ namespace RhinoHost
                 Console.Error.WriteLine("usage: Host DOCUMENT.json");
                 return 2;
             }
+            // Rhino's web access stays on this machine: the plug-in's update check goes through the local
+            // services address (the same setting as the Player's), where it fails or gets no answer.
+            System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(
+                Environment.GetEnvironmentVariable("VRSKETCH_LOCAL_SERVICES") ?? "http://127.0.0.1:9004");
             RhinoDoc.ActiveDoc = ReadDocument(File.ReadAllText(args[0]));
             LoadPlugIn("VRSketchRhino");
             RhinoApp.RunScript("VRSketch", true);
