@@ -12,15 +12,17 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using WebSocketSharp.Server;
 
 namespace CloudServer
 {
     public class CloudServer : IDisposable
     {
-        readonly WebSocketServer ws_server;
+        readonly TcpListener listener;
         readonly string models_dir;
         readonly UdpClient voice_udp;
         readonly Thread voice_thread;
@@ -35,21 +37,69 @@ namespace CloudServer
         {
             Port = port;
             this.models_dir = models_dir;
-            ws_server = new WebSocketServer(IPAddress.Loopback, port);
-            ws_server.AddWebSocketService<CloudSession>("/", s => s.server = this);
+            listener = new TcpListener(IPAddress.Loopback, port);
             if (voice)
             {
-                ws_server.AddWebSocketService<VoiceSession>("/v2", s => s.server = this);
                 voice_udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
                 voice_thread = new Thread(Th_VoiceUdp) { IsBackground = true, Name = "voice UDP" };
                 voice_thread.Start();
             }
-            ws_server.Start();
+            listener.Start();
+            new Thread(Th_Accept) { IsBackground = true, Name = "cloud server" }.Start();
+        }
+
+        /* "/": a CloudSession, "/v2": a VoiceSession, each on its own thread */
+        void Th_Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = listener.AcceptTcpClient();
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            {
+            }
+        }
+
+        /* the WebSocket handshake (RFC 6455 section 4.2), then the session until the connection closes */
+        void Serve(TcpClient client)
+        {
+            using (client)
+            try
+            {
+                var stream = client.GetStream();
+                var request = new StringBuilder();
+                int b;
+                while (!request.ToString().EndsWith("\r\n\r\n") && request.Length < 16384 && (b = stream.ReadByte()) >= 0)
+                    request.Append((char)b);
+                var lines = request.ToString().Split("\r\n");
+                string path = lines[0].Split(' ').Length == 3 ? lines[0].Split(' ')[1] : null;
+                string key = lines.Select(l => Regex.Match(l, @"^Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase))
+                                  .FirstOrDefault(m => m.Success)?.Groups[1].Value;
+                WsPeer peer = key == null ? null
+                            : path == "/" ? new CloudSession { server = this }
+                            : path == "/v2" && voice_udp != null ? new VoiceSession { server = this } : null;
+                if (peer == null)
+                {
+                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                    return;
+                }
+                string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                                                     "Sec-WebSocket-Accept: " + accept + "\r\n\r\n"));
+                peer.Run(WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30)));
+            }
+            catch (Exception e) when (e is IOException || e is SocketException)
+            {
+            }
         }
 
         public void Dispose()
         {
-            ws_server.Stop();
+            listener.Stop();
             voice_udp?.Close();
         }
 

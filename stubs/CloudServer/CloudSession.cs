@@ -8,12 +8,10 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 
 namespace CloudServer
 {
-    class CloudSession : WebSocketBehavior
+    class CloudSession : WsPeer
     {
         const int ZEXEC_BLOCK = 16384;
 
@@ -27,8 +25,6 @@ namespace CloudServer
         /* the notes drawn in this room, sent again to who joins later */
         static readonly Dictionary<string, List<string>> notes = new Dictionary<string, List<string>>();
 
-        internal void Post(string json) { if (State == WebSocketState.Open) Send(json); }
-        internal void Post(byte[] data) { if (State == WebSocketState.Open) Send(data); }
         static void Post(IEnumerable<CloudSession> players, string json) { foreach (var p in players) p.Post(json); }
 
         static string Json(object obj) { return JObject.FromObject(obj).ToString(Newtonsoft.Json.Formatting.None); }
@@ -38,24 +34,21 @@ namespace CloudServer
             return Json(new { cmd, id, name = user_name, col = color, done = flags });
         }
 
-        protected override void OnMessage(MessageEventArgs e)
+        protected override void OnBinary(byte[] data)
         {
-            if (e.IsBinary)
-            {
-                if (room_key == null)
-                    return;
-                var packet = new byte[4 + e.RawData.Length];
-                BitConverter.TryWriteBytes(packet.AsSpan(0, 4), id);
-                Buffer.BlockCopy(e.RawData, 0, packet, 4, e.RawData.Length);
-                foreach (var other in server.Others(this, room_key))
-                    other.Post(packet);
+            if (room_key == null)
                 return;
-            }
-            if (!e.IsText)
-                return;
+            var packet = new byte[4 + data.Length];
+            BitConverter.TryWriteBytes(packet.AsSpan(0, 4), id);
+            Buffer.BlockCopy(data, 0, packet, 4, data.Length);
+            foreach (var other in server.Others(this, room_key))
+                other.Post(packet);
+        }
 
+        protected override void OnText(string data)
+        {
             JObject msg;
-            try { msg = JObject.Parse(e.Data); }
+            try { msg = JObject.Parse(data); }
             catch (Newtonsoft.Json.JsonException) { return; }
             switch ((string)msg["cmd"])
             {
@@ -97,8 +90,8 @@ namespace CloudServer
                     if (room_key == null)
                         break;
                     lock (notes)
-                        notes[room_key].Add(e.Data);
-                    Post(server.Others(this, room_key), e.Data);
+                        notes[room_key].Add(data);
+                    Post(server.Others(this, room_key), data);
                     break;
                 default:
                     Console.WriteLine($"player {id}: unknown message '{(string)msg["cmd"]}'");
@@ -154,7 +147,7 @@ namespace CloudServer
                 Post(note);
         }
 
-        protected override void OnClose(CloseEventArgs e)
+        protected override void OnClose()
         {
             if (room_key == null)
                 return;

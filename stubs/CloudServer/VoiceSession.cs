@@ -7,30 +7,26 @@ using System;
 using System.Net;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 
 namespace CloudServer
 {
-    class VoiceSession : WebSocketBehavior
+    class VoiceSession : WsPeer
     {
         internal CloudServer server;
         internal readonly byte[] key = RandomNumberGenerator.GetBytes(8);
         internal string room_key;
         internal volatile IPEndPoint udp_endpoint;
 
-        internal void Post(string json) { if (State == WebSocketState.Open) Send(json); }
-        internal void Post(byte[] data) { if (State == WebSocketState.Open) Send(data); }
 
-        protected override void OnMessage(MessageEventArgs e)
+        protected override void OnBinary(byte[] data)
         {
-            if (e.IsBinary)
-            {
-                server.RelayVoice(this, e.RawData);
-                return;
-            }
+            server.RelayVoice(this, data);
+        }
+
+        protected override void OnText(string data)
+        {
             JObject msg;
-            try { msg = JObject.Parse(e.Data); }
+            try { msg = JObject.Parse(data); }
             catch (Newtonsoft.Json.JsonException) { return; }
             if ((string)msg["cmd"] == "join" && room_key == null)
             {
@@ -40,7 +36,7 @@ namespace CloudServer
             }
         }
 
-        protected override void OnClose(CloseEventArgs e)
+        protected override void OnClose()
         {
             server.LeaveVoice(this);
         }

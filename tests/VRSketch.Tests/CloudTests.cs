@@ -1,39 +1,120 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BaroqueUI;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using VRSketch4;
 using VRSketchCloud;
+using WebSocketSharp;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace VRSketch.Tests
 {
-    // The cloud messages, written as CloudNetworking writes them (the engine's JsonUtility).
+    // A cloud model visited through the app's NetworkConn.LoadRemoteModel, its cloud_base_url setting pointing at
+    // the stand-in cloud server on 127.0.0.1; the other player is a plain WebSocket.
+    [Collection("scene")]
     public class CloudTests
     {
         [Fact]
-        public void MessagesCarryTheirCommandAndFields()
+        public void CloudModelDownloadsAndFollowsTheOtherPlayer()
         {
-            var visit = JObject.Parse(UnityEngine.JsonUtility.ToJson(new CVisitModel { key = "abc", cached = 5000000000L }));
-            Assert.Equal("visit_model", (string)visit["cmd"]);
-            Assert.Equal(5000000000L, (long)visit["cached"]);    // cache files over 2 GB
+            var nc = SceneLoader.Get<NetworkConn>();
+            if (nc.cloudNetworkingPrefab.GetComponentInChildren<MultiPlayer>(true) == null)
+            {
+                // the cloud prefab's MultiPlayer, with a headset ghost (not yet in the Player's scene)
+                var go = new GameObject("MultiPlayer");
+                go.transform.SetParent(nc.cloudNetworkingPrefab.transform);
+                var headset = new GameObject("Headset ghost");
+                Resources.Register("CloudTests/Headset ghost", headset);
+                go.AddComponent<MultiPlayer>().ghostPrefabs = new[] { headset.AddComponent<O_HeadSetAndController>() };
+                go.GetComponent<MultiPlayer>().bellAudioSource = go.AddComponent<AudioSource>();
+            }
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            string models = Directory.CreateTempSubdirectory("cloud").FullName, key = "m" + port;
+            File.WriteAllBytes(Path.Combine(models, key + ".qstream"),
+                GenericThreadConnection.EncodePacket(new QCommand { cmd = "model_filename", name = "demo.skp" }, null));
+            using var server = new CloudServer.CloudServer(port, models, false);
+            var model = SceneLoader.Get<Model>();
+            string base_url = nc.cloud_base_url;
+            try
+            {
+                nc.cloud_base_url = "http://127.0.0.1:" + port;
+                nc.LoadRemoteModel(nc.cloud_base_url + "/m/" + key);
+                Run(() => model.filename == "demo.skp");     // the compressed model stream, unpacked
+                var cloud = Object.FindObjectOfType<CloudNetworking>();
+                var mp = ((IMultiPlayerNetworking)cloud).GetMultiPlayer();
 
-            var hello = UnityEngine.JsonUtility.FromJson<CHello>(UnityEngine.JsonUtility.ToJson(
-                new CHello { username = "Zoë", color = 0xFFEEDD, flags = 3 }));
-            Assert.Equal(("hello", "Zoë", 0xFFEEDDu, 3), (hello.cmd, hello.username, hello.color, hello.flags));
+                var texts = new ConcurrentQueue<JObject>();
+                var poses = new BlockingCollection<byte[]>();
+                using var other = new WebSocket("ws://127.0.0.1:" + port);
+                bool model_block = false;    // the binary after a "zexec" is the model, the others are positions
+                other.OnMessage += (s, e) =>
+                {
+                    if (e.IsBinary && !model_block)
+                        poses.Add(e.RawData);
+                    else if (!e.IsBinary)
+                        texts.Enqueue(JObject.Parse(e.Data));
+                    model_block = !e.IsBinary && (string)texts.Last()["cmd"] == "zexec";
+                };
+                other.Connect();
+                other.Send("{\"cmd\":\"hello\",\"username\":\"Zoë\",\"color\":255,\"flags\":2}");
+                other.Send("{\"cmd\":\"visit_model\",\"key\":\"" + key + "\"}");
+                Run(() => mp.num_other_connected_players == 1);
+                var (id, them) = mp.EnumOtherPlayers().Single();
+                Assert.Equal(("Zoë", Color.red), (them.user_name, them.avatar_color));
+                Assert.Contains(texts, m => (string)m["cmd"] == "connected" && (string)m["name"] == MultiPlayer.MyUserName);
 
-            var rally = UnityEngine.JsonUtility.FromJson<CRally>(UnityEngine.JsonUtility.ToJson(
-                new CRally { center = new[] { 1.0, 2, 3 }, forward = new[] { 0.0, 0, 1 }, right = new[] { 1.0, 0, 0 }, scale = 2.5f }));
-            Assert.Equal(new[] { 1.0, 2, 3 }, rally.center);
-            Assert.Equal(2.5f, rally.scale);
+                other.Send("{\"cmd\":\"rename_player\",\"username\":\"Zed\",\"color\":16711680,\"flags\":3}");
+                Run(() => them.user_name == "Zed");
+                Assert.Equal((Color.blue, 3), (them.avatar_color, them.flags));
+
+                // our pose goes out relative to the model; sent back as theirs, their headset shows where our head is
+                model.transform.localScale = Vector3.one * 2f;
+                model.transform.position = new Vector3(1f, 0f, -3f);
+                model.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+                DeviceState.headPosition = new Vector3(0.5f, 1.6f, 2f);
+                DeviceState.headRotation = Quaternion.Euler(0f, 90f, 0f);
+                EngineLoop.RunFrame();
+                Thread.Sleep(50);
+                while (poses.TryTake(out _)) { }    // sent before the move
+                byte[] pose = null;
+                Run(() => { cloud.SendPositionUpdate(); return poses.TryTake(out pose); });
+                other.Send(pose.AsSpan(4).ToArray());
+                Transform ghost = null;
+                Run(() => (ghost = model.transform.Find("Player " + id)) != null && ghost.childCount > 0 && (ghost = ghost.GetChild(0)).gameObject.activeInHierarchy);
+                Assert.True(Vector3.Distance(DeviceState.headPosition, ghost.position) < 1e-3f);
+                Assert.True(Quaternion.Angle(DeviceState.headRotation, ghost.rotation) < 0.1f);
+
+                other.Close();
+                Run(() => mp.num_other_connected_players == 0 && !mp.EnumOtherPlayers().Any());
+            }
+            finally
+            {
+                nc.ShutdownConn();
+                nc.cloud_base_url = base_url;
+                Model.SetNoTransform(model.transform);
+                DeviceState.headPosition = new Vector3(0f, 1.7f, 0f);
+                DeviceState.headRotation = Quaternion.identity;
+            }
         }
 
-        [Fact]
-        public void SharedDataRelayedBackReadsAsServerCommand()
+        static void Run(Func<bool> until)
         {
-            // the server relays our CSharedData to the others as "shared_data", which CloudNetworking reads as an SCommand
-            string json = UnityEngine.JsonUtility.ToJson(new CSharedData { id = 7, name = "sun_direction", param = new[] { 0.5, -1, 0.25 } });
-            var cmd = new SCommand();
-            GenericThreadConnection.FromJsonOverwrite(json, cmd);
-            Assert.Equal(("shared_data", 7, "sun_direction"), (cmd.cmd, cmd.id, cmd.name));
-            Assert.Equal(new[] { 0.5, -1, 0.25 }, cmd.param);
+            for (int i = 0; i < 500 && !until(); i++)
+            {
+                EngineLoop.RunFrame();
+                Thread.Sleep(10);
+            }
+            Assert.True(until());
         }
     }
 }

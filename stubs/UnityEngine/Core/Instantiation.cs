@@ -36,7 +36,7 @@ namespace UnityEngine
                 if (kv.Key is Component c && !(c is Transform)) CopyFields(c, kv.Value, map);
             s_copied.Clear();
 
-            bool wasLive = copy.isLive;   // false: marked as asset above
+            bool wasLive = false;         // a new copy: under a live parent it wakes now (Awake, OnEnable)
             copy.m_isAsset = false;
             List<MonoBehaviour> added = new List<MonoBehaviour>();
             foreach (KeyValuePair<Object, Object> kv in map) if (kv.Value is MonoBehaviour mb) added.Add(mb);

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Graphics, GL, ComputeBuffer, GraphicsBuffer, ComputeShader and Rendering.CommandBuffer:
 // buffers hold the bytes given to SetData (GetData reads them back); draw calls, dispatches and GL immediate-mode
-// calls draw nothing; texture copies (Blit without material, CopyTexture, GL.Clear of the active render texture)
+// calls draw nothing (the meshes of DrawMesh/DrawMeshInstanced and of command-buffer DrawMesh calls are noted for the
+// start's `screen`); texture copies (Blit without material, CopyTexture, GL.Clear of the active render texture)
 // copy pixels.
 using System;
 using System.Collections.Generic;
@@ -159,17 +160,38 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true) { }
+        // Stand-in-only: the meshes drawn by DrawMesh/DrawMeshInstanced during the frame being run (or the last one run,
+        // between frames), each with its material and number of copies; the start's `screen` lists them.
+        public static List<(Mesh mesh, Material material, int count)> FrameDraws
+        {
+            get { lock (s_draws) { Roll(); return new List<(Mesh, Material, int)>(s_draws); } }
+        }
+        static readonly List<(Mesh, Material, int)> s_draws = new List<(Mesh, Material, int)>();
+        static int s_drawFrame = -1;
+        static void Roll()
+        {
+            if (s_drawFrame == Time.frameCount) return;
+            s_draws.Clear();
+            s_drawFrame = Time.frameCount;
+        }
+        static void Record(Mesh mesh, Material material, int count)
+        {
+            if (mesh == null || count <= 0) return;
+            lock (s_draws) { Roll(); s_draws.Add((mesh, material, count)); }
+        }
+
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { Record(mesh, material, 1); }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { Record(mesh, material, 1); }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true) { Record(mesh, material, 1); }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true) { Record(mesh, material, 1); }
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex = -1) { }
         public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation, int materialIndex = -1) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count = -1, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes)
         {
             if (count > 1023) throw new ArgumentOutOfRangeException(nameof(count), "Count must be in the range of 0 to 1023.");
+            Record(mesh, material, count < 0 ? matrices.Length : count);
         }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { Record(mesh, material, matrices.Count); }
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
         public static void DrawProcedural(Material material, Bounds bounds, MeshTopology topology, int vertexCount, int instanceCount = 1, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
@@ -251,18 +273,21 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    // records nothing: commands would only draw
+    // commands would only draw: nothing is run; the DrawMesh calls are kept (stand-in-only `meshDraws`, until Clear)
+    // so that the start's `screen` can list the meshes a camera would draw
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "Unnamed command buffer";
         public int sizeInBytes { get; private set; }
+        readonly List<(Mesh mesh, Material material, Matrix4x4 matrix)> m_meshDraws = new List<(Mesh, Material, Matrix4x4)>();
+        public List<(Mesh mesh, Material material, Matrix4x4 matrix)> meshDraws { get { return new List<(Mesh, Material, Matrix4x4)>(m_meshDraws); } }
 
         void Add() { sizeInBytes += 16; }
-        public void Clear() { sizeInBytes = 0; }
+        public void Clear() { sizeInBytes = 0; m_meshDraws.Clear(); }
         public void Release() { Clear(); }
         public void Dispose() { Release(); }
 
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { Add(); }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { Add(); if (mesh != null) m_meshDraws.Add((mesh, material, matrix)); }
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) { Add(); }
         public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices, int count = -1, MaterialPropertyBlock properties = null) { Add(); }
         public void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, int shaderPass, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) { Add(); }

@@ -42,7 +42,7 @@ namespace VRSketchCloud
 			ws_client.OnMessage += Ws_OnMessage;
 			ws_client.OnError += Ws_OnError;
 			ws_client.OnClose += Ws_OnClose;
-			ws_client.ConnectAsync();
+			BkgndThread.Start(ws_client.Connect);
 		}
 
 		private void Ws_OnOpen(object sender, EventArgs e)
@@ -77,7 +77,7 @@ namespace VRSketchCloud
 			{
 				if (ws_client != null)
 				{
-					ws_client.CloseAsync();
+					BkgndThread.Start(ws_client.Close);
 					ws_client = null;
 				}
 			}

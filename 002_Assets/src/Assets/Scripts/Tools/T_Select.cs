@@ -83,7 +83,7 @@ namespace VRSketch4
         {
             var closest = FindClosest(controller, SELECT_MASK);
             bool selectable = CanBeSelected(closest);
-            bool selected = selectable && selection.IsSelected(closest);
+            bool selected = false;
             string hint;
             if (selectable)
             {

@@ -113,8 +113,8 @@ namespace VRSketch4
         }
     }
 
-    /* The "allowed_actions" setting (Model.AA_*): a plug-in that reads no edits back allows teleporting and
-     * moving/rotating the model, and makes it read-only. */
+    /* The "allowed_actions" setting (Model.AA_*): a plug-in that reads no edits back allows teleporting,
+     * moving/rotating the model and the toolbox, and makes the model read-only (no edit reaches the desktop). */
     public class QSetConfig : QCommand
     {
         public QSetConfig()
@@ -124,6 +124,7 @@ namespace VRSketch4
             v = new double[14];
             v[0] = 1;     /* AA_TELEPORTING */
             v[1] = 1;     /* AA_MOVE_ROTATE */
+            v[2] = 1;     /* AA_EDITING: the toolbox */
             v[13] = 1;    /* AA_READONLY */
         }
     }

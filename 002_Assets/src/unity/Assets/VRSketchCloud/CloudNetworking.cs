@@ -203,7 +203,7 @@ namespace VRSketchCloud
             ws.OnMessage += Ws_OnMessage;
             ws.OnError += Ws_OnError;
             ws.OnClose += Ws_OnClose;
-            ws.ConnectAsync();
+            BkgndThread.Start(ws.Connect);
         }
 
         private void Ws_OnOpen(object sender, EventArgs e)
@@ -376,7 +376,7 @@ namespace VRSketchCloud
                     ws = null;
                     if (ws1 != null) {
                         try {
-                            ws1.CloseAsync();
+                            BkgndThread.Start(ws1.Close);
                         }
                         catch {
                         }
@@ -394,7 +394,7 @@ namespace VRSketchCloud
         {
             lock (ws_lock) {
                 if (ws != null) {
-                    ws.CloseAsync();
+                    BkgndThread.Start(ws.Close);
                     ws = null;
                 }
             }

@@ -49,11 +49,11 @@ namespace VRSketchCloud
             SendJson(new CVisitModel { key = "multiedit:" + code });
 
             ws = new WebSocket(WebSocketUrl(cloud_base_url));
-            ws.OnOpen += Ws_OnOpen;
             ws.OnMessage += Ws_OnMessage;
             ws.OnError += Ws_OnError;
             ws.OnClose += Ws_OnClose;
-            ws.ConnectAsync();
+            var opening = ws;
+            BkgndThread.Start(() => Connect(opening));
         }
 
         /* "http(s)://host" -> "ws://host:9004"; "http(s)://host:port" -> "ws://host:port" */
@@ -63,11 +63,15 @@ namespace VRSketchCloud
             return "ws://" + hostport + (hostport.Contains(":") ? "" : ":9004");
         }
 
-        void Ws_OnOpen(object sender, EventArgs e)
+        /* The waiting messages go once Connect() returned, not from OnOpen: an answer arriving while WebSocketSharp
+         * still runs OnOpen is handed on with Delegate.BeginInvoke, which .NET doesn't support (the answer is lost
+         * and no later message comes through). */
+        void Connect(WebSocket opening)
         {
+            opening.Connect();
             lock (ws_lock)
             {
-                if (closed)
+                if (closed || opening.ReadyState != WebSocketState.Open)
                     return;
                 ws_open = true;
                 foreach (var data in waiting_for_open)
@@ -183,7 +187,7 @@ namespace VRSketchCloud
                 waiting_for_open.Clear();
                 if (ws != null)
                 {
-                    ws.CloseAsync();
+                    BkgndThread.Start(ws.Close);
                     ws = null;
                 }
             }

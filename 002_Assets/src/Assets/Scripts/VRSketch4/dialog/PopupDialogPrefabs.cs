@@ -64,7 +64,6 @@ namespace VRSketch4.Dialog
             dlg.settingsBtnActive = Btn<ButtonWithTransition>(templates, "PageButtonActive", "", 0, 0, 170, 44).transform;
             dlg.settingsBtnInactive = Btn<ButtonWithTransition>(templates, "PageButtonInactive", "", 0, 0, 170, 44).transform;
             dlg.titleText = Label(canvas, "Title", "", 600, 50, 90, 320);
-            canvas.gameObject.AddComponent<KeyboardManager>();     /* types with the keys of the warehouse page */
             Transform pages = Rect("Pages", canvas, 700, 600, 100, -30);
             dlg.allPages = new PageDlg[]
             {
@@ -217,11 +216,17 @@ namespace VRSketch4.Dialog
             pg.contentRtr.parent.gameObject.AddComponent<GraphicWithClick>();
             pg.keyboardBox = Rect("KeyboardBox", t, 660, 300, 0, -100);
             Keys(pg.keyboardBox, "abcdefghijklmnopqrstuvwxyz0123456789 ", true);
+            /* its keyboard types into the search field; KeyboardManager starts when the box is first shown (on the
+             * dialog's canvas it would start while the page is hidden, and miss the Enter key's label) */
+            pg.keyboardBox.gameObject.AddComponent<PopupDialogCanvas>().initialSelection = pg.searchInputField;
+            pg.keyboardBox.gameObject.AddComponent<KeyboardManager>();
             pg.suggestionsRect = Rect("Suggestions", t, 660, 100, 0, 180);
             pg.suggestionsError = Label(t, "SuggestionsError", "", 660, 40, 0, 180);
             pg.labelNoEdit = Label(t, "NoEdit", "not connected for edits", 660, 40, 0, 0).gameObject;
             var templates = Templates(t);
             pg.suggestionsButtonPrefab = Btn<Button>(templates, "Suggestion", "", 0, 0, 200, 40);
+            /* a prefab asset of its own: the page reads its label's text settings (GetComponentInChildren<Text>) */
+            Resources.Register("PopupDialogPrefabs/Suggestion", pg.suggestionsButtonPrefab.gameObject);
             var item = Add<GraphicWithClick>("ModelItem", templates, 640, 100);
             Label(item.transform, "Text", "", 400, 40, 60, 20);
             Label(item.transform, "Author", "", 400, 30, 60, -20);

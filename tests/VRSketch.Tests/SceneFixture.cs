@@ -1,0 +1,20 @@
+using UnityEngine;
+using VRSketch4.Player;
+using Xunit;
+
+namespace VRSketch.Tests
+{
+    /* The Player's scene, built once per test process (SceneLoader.Get<T> keeps its first answer):
+     * every test class that touches the scene or other engine-global state is in this collection. */
+    [CollectionDefinition("scene")]
+    public class SceneCollection : ICollectionFixture<SceneFixture> { }
+
+    public class SceneFixture
+    {
+        public SceneFixture()
+        {
+            PlayerScene.Build();
+            EngineLoop.RunFrames(3, Program.FRAME_TIME);
+        }
+    }
+}
