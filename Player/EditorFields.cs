@@ -129,8 +129,14 @@ namespace VRSketch4.Player
             if (ft == typeof(Mesh))
                 return new Mesh { name = name };
             bool child = owner != null && !IsPrefabName(name);
+            if (ft == typeof(GameObject) && child)
+                return Child(owner, name).gameObject;
             if (ft == typeof(GameObject))
-                return child ? Child(owner, name).gameObject : NewAsset(name);
+            {
+                var asset = NewAsset(name);     /* a prefab's blank art: a mesh with its material */
+                AddMesh(asset, name);
+                return asset;
+            }
             if (!typeof(Component).IsAssignableFrom(ft) || ft.IsAbstract)
                 return null;
             bool engine_part = ft.Assembly == typeof(Object).Assembly || ft.Assembly == typeof(Text).Assembly;

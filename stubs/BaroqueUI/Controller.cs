@@ -107,8 +107,9 @@ namespace BaroqueUI
         {
             if (array == null || array.Length <= index)
                 Array.Resize(ref array, Math.Max(2, index + 1));
-            if (array[index] == null)
-                array[index] = new T();
+            for (int i = 0; i < array.Length; i++)      /* every controller's slot holds its data */
+                if (array[i] == null)
+                    array[i] = new T();
             return ref array[index];
         }
 

@@ -89,10 +89,9 @@ namespace VRSketch.Tests
                 byte[] pose = null;
                 Run(() => { cloud.SendPositionUpdate(); return poses.TryTake(out pose); });
                 other.Send(pose.AsSpan(4).ToArray());
-                Transform ghost = null;
-                Run(() => (ghost = model.transform.Find("Player " + id)) != null && ghost.childCount > 0 && (ghost = ghost.GetChild(0)).gameObject.activeInHierarchy);
-                Assert.True(Vector3.Distance(DeviceState.headPosition, ghost.position) < 1e-3f);
-                Assert.True(Quaternion.Angle(DeviceState.headRotation, ghost.rotation) < 0.1f);
+                Transform ghost = null;     // (it glides there in 0.1 s)
+                Run(() => (ghost = model.transform.Find("Player " + id)) != null && ghost.childCount > 0 && (ghost = ghost.GetChild(0)).gameObject.activeInHierarchy
+                           && Vector3.Distance(DeviceState.headPosition, ghost.position) < 1e-3f && Quaternion.Angle(DeviceState.headRotation, ghost.rotation) < 0.1f);
 
                 other.Close();
                 Run(() => mp.num_other_connected_players == 0 && !mp.EnumOtherPlayers().Any());
@@ -104,6 +103,7 @@ namespace VRSketch.Tests
                 Model.SetNoTransform(model.transform);
                 DeviceState.headPosition = new Vector3(0f, 1.7f, 0f);
                 DeviceState.headRotation = Quaternion.identity;
+                Directory.Delete(models, true);
             }
         }
 

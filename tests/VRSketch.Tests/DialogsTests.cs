@@ -24,7 +24,7 @@ namespace VRSketch.Tests
         {
             readonly TcpClient client = new TcpClient();
             public Desktop()
-            { Console.SetOut(new StreamWriter("/tmp/dialogs2.log") { AutoFlush = true });
+            {
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
                 client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);

@@ -115,7 +115,7 @@ namespace VRSketch.Tests
             var hand = BaroqueUI.DeviceState.right;
             var rest = hand.position;
             hand.position = SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(5, 0.2f, 5) * 0.0254f);   // on face 10
-            Frames(5);
+            Frames(10);
             Drain();
             void Click() { hand.trigger = true; Frames(3); hand.trigger = false; Frames(3); }
 

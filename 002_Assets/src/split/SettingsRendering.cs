@@ -355,8 +355,8 @@ namespace VRSketch4.Dialog
                     date_txt = string.Format("{0}.{1:D2}", months[option_shadow_time.Value.Month - 1],
                                                            option_shadow_time.Value.Day);
                 }
-                shadowTimeSlider.GetComponentInChildren<Text>().text = time_txt;
-                shadowDateSlider.GetComponentInChildren<Text>().text = date_txt;
+                shadowTimeSlider.GetComponentInChildren<Text>(true).text = time_txt;
+                shadowDateSlider.GetComponentInChildren<Text>(true).text = date_txt;
             };
 
             UnityAction<float> update_time_and_date_cb = delegate(float _) {

@@ -83,7 +83,7 @@ namespace VRSketch4
         {
             var closest = FindClosest(controller, SELECT_MASK);
             bool selectable = CanBeSelected(closest);
-            bool selected = false;
+            bool selected = selectable && selection.IsSelected(closest);
             string hint;
             if (selectable)
             {
