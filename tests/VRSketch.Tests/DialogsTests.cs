@@ -39,7 +39,13 @@ namespace VRSketch.Tests
                 }
                 Frames(20);
             }
-            public void Dispose() { PopupDialogsContainer.CloseDialog<MessageBoxDialog>(); Frames(2); client.Dispose(); }
+            public void Dispose()
+            {
+                PopupDialogsContainer.CloseDialog<MessageBoxDialog>();
+                SceneLoader.Get<NetworkConn>().ShutdownConn();
+                Frames(2);
+                client.Dispose();
+            }
         }
 
         public DialogsTests(SceneFixture scene, Desktop desktop) { }

@@ -11,6 +11,7 @@ using Xunit;
 namespace VRSketch.Tests
 {
     // The app's persisted settings, and its background threads handing results back.
+    [Collection("scene")]
     public class ModelStorageTests
     {
         static T WaitFor<T>(Func<(bool, T)> poll)
@@ -28,6 +29,7 @@ namespace VRSketch.Tests
         [Fact]
         public void SettingsWrittenAreReadBackOnTheNextStart()
         {
+            string old_path = MessageBox.SettingsPath;
             string path = Path.Combine(Path.GetTempPath(), "vrsketch-test-" + Guid.NewGuid(), "settings.json");
             MessageBox.SettingsPath = path;
             Assert.Equal("1", MessageBox.ReadRegistry("unity_show_all_tools", "1"));    // nothing saved yet: the default
@@ -44,6 +46,7 @@ namespace VRSketch.Tests
             File.WriteAllText(path, "not json");      // a damaged file: the defaults, no crash
             MessageBox.SettingsPath = path;
             Assert.Equal("1", MessageBox.ReadRegistry("unity_skybox", "1"));
+            MessageBox.SettingsPath = old_path;
             Directory.Delete(Path.GetDirectoryName(path), true);
         }
 

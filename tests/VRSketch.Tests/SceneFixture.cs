@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using UnityEngine;
+using VRSketch4;
 using VRSketch4.Player;
 using Xunit;
 
@@ -13,6 +16,8 @@ namespace VRSketch.Tests
     {
         public SceneFixture()
         {
+            /* the tests' settings, not the user's */
+            MessageBox.SettingsPath = Path.Combine(Path.GetTempPath(), "vrsketch-tests-" + Guid.NewGuid(), "settings.json");
             PlayerScene.Build();
             EngineLoop.RunFrames(3, Program.FRAME_TIME);
         }
