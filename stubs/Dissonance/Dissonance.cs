@@ -36,7 +36,6 @@ namespace Dissonance
         readonly string name;
         internal Log(LogCategory category, string name) { this.name = category + "/" + name; }
         public void Debug(string message) { }
-        public void Info(string message) { UnityEngine.Debug.Log("[Dissonance:" + name + "] " + message); }
     }
 
     public static class Logs

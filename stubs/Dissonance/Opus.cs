@@ -25,9 +25,7 @@ namespace Dissonance.Audio.Codecs.Opus
     {
         public enum Application
         {
-            Voip = 2048,
-            Audio = 2049,
-            RestrictedLowDelay = 2051,
+            Audio = 2049
         }
 
         public sealed class OpusEncoder : IDisposable

@@ -16,7 +16,6 @@ namespace LibTessDotNet
         public ContourVertex[] Vertices { get; private set; }
         public int VertexCount { get { return Vertices == null ? 0 : Vertices.Length; } }
         public int[] Elements { get; private set; }
-        public int ElementCount { get { return Elements == null ? 0 : Elements.Length / 3; } }
 
         public void AddContour(ContourVertex[] vertices)
         {

@@ -6,24 +6,16 @@ namespace LibTessDotNet
     {
         public float X, Y, Z;
 
-        public Vec3(float x, float y, float z) { X = x; Y = y; Z = z; }
-
         public override string ToString() { return string.Format("{0}, {1}, {2}", X, Y, Z); }
     }
 
     public enum WindingRule
     {
-        EvenOdd,
-        NonZero,
-        Positive,
-        Negative,
-        AbsGeqTwo,
+        EvenOdd
     }
 
     public enum ElementType
     {
-        Polygons,
-        ConnectedPolygons,
-        BoundaryContours,
+        Polygons
     }
 }

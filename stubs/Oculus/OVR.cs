@@ -7,10 +7,7 @@ public static class OVRPlugin
     public enum SystemHeadset
     {
         None = 0,
-        Oculus_Quest = 8,
-        Oculus_Quest_2 = 9,
-        Rift_CV1 = 4096,
-        Rift_S = 4097,
+        Oculus_Quest = 8
     }
 
     public static SystemHeadset GetSystemHeadsetType() { return SystemHeadset.None; }

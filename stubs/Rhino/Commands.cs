@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, CancelModelessDialog = 5, ExitRhino = 0x0FFFFFFF }
+    public enum Result { Success = 0, Failure = 3 }
 
     public enum RunMode { Interactive = 0, Scripted = 1 }
 

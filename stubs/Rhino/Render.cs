@@ -104,7 +104,6 @@ namespace Rhino.Runtime.InteropWrappers
     {
         byte[] data;
         public SimpleArrayByte(IEnumerable<byte> values) { data = new List<byte>(values).ToArray(); }
-        public int Count => data.Length;
         public byte[] ToArray() => (byte[])data.Clone();
         public void Dispose() { data = Array.Empty<byte>(); }
     }

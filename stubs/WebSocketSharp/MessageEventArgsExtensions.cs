@@ -3,15 +3,13 @@
 // RawDataSize. Compiled into the app beside the package, which does the WebSocket work.
 namespace WebSocketSharp
 {
-    /* the frame types of RFC 6455 */
+    /* the frame types of RFC 6455 that Type reports */
     public enum Opcode : byte
     {
         Cont = 0x0,
         Text = 0x1,
         Binary = 0x2,
-        Close = 0x8,
-        Ping = 0x9,
-        Pong = 0xa,
+        Ping = 0x9
     }
 
     internal static class MessageEventArgsExtensions

@@ -84,14 +84,15 @@ namespace VRSketch.Tests
                 DeviceState.headPosition = new Vector3(0.5f, 1.6f, 2f);
                 DeviceState.headRotation = Quaternion.Euler(0f, 90f, 0f);
                 EngineLoop.RunFrame();
-                Thread.Sleep(50);
-                while (poses.TryTake(out _)) { }    // sent before the move
-                byte[] pose = null;
-                Run(() => { cloud.SendPositionUpdate(); return poses.TryTake(out pose); });
-                other.Send(pose.AsSpan(4).ToArray());
-                Transform ghost = null;     // (it glides there in 0.1 s)
-                Run(() => (ghost = model.transform.Find("Player " + id)) != null && ghost.childCount > 0 && (ghost = ghost.GetChild(0)).gameObject.activeInHierarchy
-                           && Vector3.Distance(DeviceState.headPosition, ghost.position) < 1e-3f && Quaternion.Angle(DeviceState.headRotation, ghost.rotation) < 0.1f);
+                Transform ghost = null;     // (it glides there in 0.1 s; poses sent before the move come back first)
+                Run(() =>
+                {
+                    cloud.SendPositionUpdate();
+                    while (poses.TryTake(out byte[] pose))
+                        other.Send(pose.AsSpan(4).ToArray());
+                    return (ghost = model.transform.Find("Player " + id)) != null && ghost.childCount > 0 && (ghost = ghost.GetChild(0)).gameObject.activeInHierarchy
+                           && Vector3.Distance(DeviceState.headPosition, ghost.position) < 1e-3f && Quaternion.Angle(DeviceState.headRotation, ghost.rotation) < 0.1f;
+                });
 
                 other.Close();
                 Run(() => mp.num_other_connected_players == 0 && !mp.EnumOtherPlayers().Any());

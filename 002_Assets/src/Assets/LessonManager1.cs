@@ -9,11 +9,8 @@ namespace VRSketch4
     {
         public TutorialStand tutorialStand;
 
-        public int currentLesson { get; private set; } = -1;
-
         public void StartTutorial(int lesson)
         {
-            currentLesson = lesson;
             if (tutorialStand != null)
                 tutorialStand.ShowLesson(lesson);
         }
@@ -27,7 +24,6 @@ namespace VRSketch4
 
         public void StopTutorial()
         {
-            currentLesson = -1;
             TutorialStand.HideTutorialStand();
         }
     }

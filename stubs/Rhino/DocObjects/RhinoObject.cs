@@ -11,7 +11,7 @@ using Rhino.Render;
 
 namespace Rhino.DocObjects
 {
-    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1, MaterialFromParent = 3 }
+    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1 }
 
     public class ObjectAttributes
     {
@@ -81,7 +81,6 @@ namespace Rhino.DocObjects
             this.objects = objects;
         }
 
-        public Guid Id { get; } = Guid.NewGuid();
         public int Index { get; }
         public string Name { get; }
         public string Description { get; }

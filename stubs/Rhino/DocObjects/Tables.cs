@@ -65,7 +65,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<InstanceDefinition> definitions = new List<InstanceDefinition>();
         internal InstanceDefinitionTable(RhinoDoc doc) { this.doc = doc; }
 
-        public int Count => definitions.Count;
         public int ActiveCount => definitions.Count(d => !d.IsDeleted);
         public InstanceDefinition this[int index] => definitions[index];
 

@@ -8,7 +8,7 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+    public enum MeshType { Default = 0, Render = 1 }
 
     public class MeshingParameters
     {
@@ -19,7 +19,6 @@ namespace Rhino.Geometry
         public int A, B, C, D;
         public MeshFace(int a, int b, int c) { A = a; B = b; C = D = c; }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
-        public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
     }
 
@@ -156,7 +155,6 @@ namespace Rhino.Geometry.Collections
             }
         }
 
-        public int Count => locations.Count;
         public Point3f this[int topologyVertexIndex] => locations[topologyVertexIndex];
         public int TopologyVertexIndex(int vertexIndex) => topology_index[vertexIndex];
     }
@@ -195,8 +193,6 @@ namespace Rhino.Geometry.Collections
                 }
             }
         }
-
-        public int Count => faces.Count;
 
         /// <summary>The edge between two topology vertices (in either order), or -1.</summary>
         public int GetEdgeIndex(int topologyVertex1, int topologyVertex2) =>

@@ -79,15 +79,7 @@ namespace UnityEngine
 
         static void Finish(Coroutine co) { co.done = true; co.stack.Clear(); }
 
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_running.Where(c => c.owner == owner && c.root == routine).ToArray()) Finish(co);
-        }
         internal static void Stop(MonoBehaviour owner, Coroutine routine) { if (routine != null && routine.owner == owner) Finish(routine); }
-        internal static void Stop(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine co in s_running.Where(c => c.owner == owner && c.methodName == methodName).ToArray()) Finish(co);
-        }
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_running.Where(c => ReferenceEquals(c.owner, owner)).ToArray()) Finish(co);
@@ -102,10 +94,6 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour owner, string method)
         {
             s_invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            return s_invokes.Any(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
         }
         internal static void RunInvokes()
         {

@@ -38,7 +38,6 @@ namespace UnityEngine
         public string tag { get { return m_tag; } set { m_tag = value ?? "Untagged"; } }
         public bool CompareTag(string tag) { return m_tag == tag; }
         public bool isStatic { get; set; }
-        public SceneManagement.Scene scene { get { return new SceneManagement.Scene(transform.root.m_gameObject.m_sceneHandle); } }
 
         public bool activeSelf { get { return m_activeSelf; } }
         public bool activeInHierarchy
@@ -61,7 +60,6 @@ namespace UnityEngine
             m_activeSelf = value;
             EngineLoop.OnLiveChanged(this, was);
         }
-        [Obsolete] public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
 
         // ---- components ----
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -103,11 +101,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (Component c in LiveComponents()) if (c is T t) return t; return default(T); }
         public Component GetComponent(Type type) { return LiveComponents().FirstOrDefault(type.IsInstanceOfType); }
-        public Component GetComponent(string type) { return LiveComponents().FirstOrDefault(c => c.GetType().Name == type || c.GetType().FullName == type); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return LiveComponents().OfType<T>().ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(LiveComponents().OfType<T>()); }
-        public Component[] GetComponents(Type type) { return LiveComponents().Where(type.IsInstanceOfType).ToArray(); }
 
         IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -124,30 +118,17 @@ namespace UnityEngine
         // Unity: GetComponentInChildren finds nothing on an inactive object unless includeInactive
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents()).OfType<T>().FirstOrDefault(); }
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-        public Component GetComponentInChildren(Type type, bool includeInactive) { return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents()).FirstOrDefault(type.IsInstanceOfType); }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents()).OfType<T>().ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) { return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents()).Where(type.IsInstanceOfType).ToArray(); }
         public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
         public T GetComponentInParent<T>(bool includeInactive) { return SelfAndAncestors(includeInactive).SelectMany(g => g.LiveComponents()).OfType<T>().FirstOrDefault(); }
-        public Component GetComponentInParent(Type type) { return SelfAndAncestors(false).SelectMany(g => g.LiveComponents()).FirstOrDefault(type.IsInstanceOfType); }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return SelfAndAncestors(includeInactive).SelectMany(g => g.LiveComponents()).OfType<T>().ToArray(); }
 
-        // ---- messages ----
-        public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (!Deliver(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
-        public void SendMessageUpwards(string methodName) { SendMessageUpwards(methodName, null, SendMessageOptions.RequireReceiver); }
         public void SendMessageUpwards(string methodName, object value) { SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver); }
         public void SendMessageUpwards(string methodName, SendMessageOptions options) { SendMessageUpwards(methodName, null, options); }
         public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
@@ -155,15 +136,6 @@ namespace UnityEngine
             bool any = false;
             foreach (GameObject g in SelfAndAncestors(false).ToArray()) any |= Deliver(g, methodName, value);
             if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName) { BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, object parameter) { BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, SendMessageOptions options) { BroadcastMessage(methodName, null, options); }
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            bool any = false;
-            foreach (GameObject g in SelfAndDescendants(false).ToArray()) any |= Deliver(g, methodName, parameter);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
         }
         static bool Deliver(GameObject g, string methodName, object value)
         {
@@ -202,12 +174,8 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag) { return FindGameObjectsWithTag(tag).FirstOrDefault(); }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { return s_all.Where(g => g.isLive && g.m_tag == tag).ToArray(); }
         public static GameObject CreatePrimitive(PrimitiveType type) { return Primitives.Create(type); }
 
-        internal static int SceneRootIndex(Transform t) { return Array.IndexOf(SceneRoots().Select(g => g.transform).ToArray(), t); }
         internal static IEnumerable<GameObject> SceneRoots() { return s_all.Where(g => g.isInScene && g.transform.m_parent == null).ToArray(); }
 
 

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.JsonUtility, on Newtonsoft.Json with Unity's rules: the fields Unity serializes (public
 // non-[NonSerialized] and [SerializeField] private instance fields, no properties, no dictionaries), nested
 // [Serializable] classes, arrays and List<T>; null strings written as "" and null serializable objects as
-// default-valued objects; unknown JSON members ignored; FromJsonOverwrite keeps fields absent from the JSON.
+// default-valued objects (writing only: the project reads no JSON through it).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -98,23 +98,6 @@ namespace UnityEngine
                 ser.Serialize(w, obj);
             }
             return sw.ToString();
-        }
-
-        public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
-        public static object FromJson(string json, Type type)
-        {
-            if (string.IsNullOrEmpty(json)) return null;
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
-            object target = type.IsValueType ? Activator.CreateInstance(type) : Activator.CreateInstance(type, true);
-            JsonConvert.PopulateObject(json, target, s_settings);
-            return target;
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            JsonConvert.PopulateObject(json, objectToOverwrite, s_settings);
         }
     }
 }

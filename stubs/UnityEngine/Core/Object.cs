@@ -15,9 +15,7 @@ namespace UnityEngine
         string m_name;
 
         public virtual string name { get { return m_name ?? ""; } set { m_name = value; } }
-        public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() { return m_id; }
         public override int GetHashCode() { return m_id; }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && IsNull(this); }
         public override string ToString() { return IsNull(this) ? "null" : name + " (" + GetType().FullName + ")"; }
@@ -36,13 +34,9 @@ namespace UnityEngine
         public static Object Instantiate(Object original) { return Instantiation.Clone(original, null, false, null); }
         public static Object Instantiate(Object original, Transform parent) { return Instantiate(original, parent, false); }
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return Instantiation.Clone(original, parent, instantiateInWorldSpace, null); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Instantiation.Clone(original, null, false, (position, rotation)); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return Instantiation.Clone(original, parent, false, (position, rotation)); }
         public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Instantiate((Object)original, position, rotation, parent); }
 
         // ---- Destroy ----
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
@@ -65,14 +59,9 @@ namespace UnityEngine
         // ---- Find ----
         public static T FindObjectOfType<T>() where T : Object { return FindObjectOfType<T>(false); }
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
-        public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
         public static Object FindObjectOfType(Type type, bool includeInactive) { return FindAll(type, includeInactive).FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return FindAll(typeof(T), includeInactive).Cast<T>().ToArray(); }
-        public static Object[] FindObjectsOfType(Type type) { return FindObjectsOfType(type, false); }
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return FindAll(type, includeInactive).ToArray(); }
-        public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
-        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
@@ -89,7 +78,4 @@ namespace UnityEngine
             }
         }
     }
-
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 }

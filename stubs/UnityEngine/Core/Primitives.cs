@@ -5,7 +5,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Cube = 3, Plane = 4, Quad = 5 }
 
     internal static class Primitives
     {

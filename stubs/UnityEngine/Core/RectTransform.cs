@@ -8,9 +8,7 @@ namespace UnityEngine
     {
         public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
 #pragma warning disable 67
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
 #pragma warning restore 67
 
         Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f);
@@ -44,11 +42,6 @@ namespace UnityEngine
         {
             get { Vector2 r = AnchorReference; return new Vector2(m_localPosition.x - r.x, m_localPosition.y - r.y); }
             set { Vector2 r = AnchorReference; localPosition = new Vector3(value.x + r.x, value.y + r.y, m_localPosition.z); }
-        }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, m_localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); localPosition = new Vector3(m_localPosition.x, m_localPosition.y, value.z); }
         }
         public Vector2 anchorMin { get { return m_anchorMin; } set { KeepPosition(() => m_anchorMin = value); } }
         public Vector2 anchorMax { get { return m_anchorMax; } set { KeepPosition(() => m_anchorMax = value); } }
@@ -124,13 +117,6 @@ namespace UnityEngine
             fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
             fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
         }
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            GetLocalCorners(fourCornersArray);
-            if (fourCornersArray == null || fourCornersArray.Length < 4) return;
-            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
-        public void ForceUpdateRectTransforms() { }
 
         internal override void CopyFrom(Transform other)
         {

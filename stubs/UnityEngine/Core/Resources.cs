@@ -45,12 +45,7 @@ namespace UnityEngine
         public static Object Load(string path) { return Load(path, typeof(Object)); }
         public static Object Load(string path, Type systemTypeInstance) { Object o = At(path, systemTypeInstance).FirstOrDefault(); return o == null ? null : As(o, systemTypeInstance); }
         public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
-        public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
-        public static ResourceRequest LoadAsync(string path, Type type) { return new ResourceRequest { asset = Load(path, type) }; }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
 
-        // every asset at `path` or in the folder `path` and its sub-folders
-        public static Object[] LoadAll(string path) { return LoadAll(path, typeof(Object)); }
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
             string p = Norm(path);
@@ -59,16 +54,5 @@ namespace UnityEngine
                            .Select(a => As(a.obj, systemTypeInstance)).ToArray();
         }
         public static T[] LoadAll<T>(string path) where T : Object { return LoadAll(path, typeof(T)).Cast<T>().ToArray(); }
-        public static T GetBuiltinResource<T>(string path) where T : Object { return Load<T>(path); }
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.FindAll(type, true).Concat(s_assets.Select(a => a.obj).Where(type.IsInstanceOfType)).Distinct().ToArray(); }
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray(); }
-
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
     }
 }

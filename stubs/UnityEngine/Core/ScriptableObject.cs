@@ -7,18 +7,6 @@ namespace UnityEngine
     {
         internal bool m_enableCalled;
 
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type t = null;
-                try { foreach (Type x in asm.GetTypes()) if ((x.Name == className || x.FullName == className) && typeof(ScriptableObject).IsAssignableFrom(x)) { t = x; break; } }
-                catch (System.Reflection.ReflectionTypeLoadException) { }
-                if (t != null) return CreateInstance(t);
-            }
-            Debug.LogError("Instance of " + className + " couldn't be created because there is no script with that name.");
-            return null;
-        }
         public static ScriptableObject CreateInstance(Type type)
         {
             ScriptableObject so = (ScriptableObject)Activator.CreateInstance(type, true);

@@ -15,22 +15,13 @@ namespace UnityEngine
         public static double timeAsDouble { get { return s_time; } }
         public static float deltaTime { get { return s_inFixedTimeStep ? fixedDeltaTime : s_deltaTime; } }
         public static float unscaledTime { get { return (float)s_unscaledTime; } }
-        public static double unscaledTimeAsDouble { get { return s_unscaledTime; } }
-        public static float unscaledDeltaTime { get { return s_unscaledDeltaTime; } }
-        public static float smoothDeltaTime { get { return s_deltaTime; } }
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime { get { return fixedTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static int renderedFrameCount { get { return frameCount; } }
-        public static float timeSinceLevelLoad { get { return time - s_levelLoadTime; } }
         public static float realtimeSinceStartup { get { return (float)s_clock.Elapsed.TotalSeconds; } }
         public static double realtimeSinceStartupAsDouble { get { return s_clock.Elapsed.TotalSeconds; } }
-        public static bool inFixedTimeStep { get { return s_inFixedTimeStep; } }
-        public static int captureFramerate { get; set; }
         static float s_levelLoadTime;
 
         internal static void BeginFrame(float dt)

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's yield instructions: YieldInstruction, Coroutine, WaitForSeconds(Realtime),
-// WaitForFixedUpdate, WaitForEndOfFrame, CustomYieldInstruction (keepWaiting), WaitUntil, WaitWhile, AsyncOperation.
+// WaitForFixedUpdate, WaitForEndOfFrame, CustomYieldInstruction (keepWaiting), AsyncOperation.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -57,31 +57,9 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntilTime = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return m_Predicate(); } }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress { get { return isDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value?.Invoke(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
         Action<AsyncOperation> m_completed;
         internal void Complete() { isDone = true; m_completed?.Invoke(this); m_completed = null; }
     }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.EventSystems.AbstractEventData, BaseEventData, PointerEventData, AxisEventData,
-// MoveDirection and RaycastResult: the data an event carries to its handlers.
+// Stand-in for UnityEngine.EventSystems.AbstractEventData, BaseEventData, PointerEventData, AxisEventData
+// and RaycastResult: the data an event carries to its handlers.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -7,30 +7,17 @@ namespace UnityEngine.EventSystems
     public abstract class AbstractEventData
     {
         protected bool m_Used;
-        public virtual void Reset() { m_Used = false; }
-        public virtual void Use() { m_Used = true; }
-        public virtual bool used { get { return m_Used; } }
     }
 
     public class BaseEventData : AbstractEventData
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule { get { return m_EventSystem != null ? m_EventSystem.currentInputModule : null; } }
-        public GameObject selectedObject
-        {
-            get { return m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null; }
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
-
-    public enum MoveDirection { Left, Up, Right, Down, None }
 
     public class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 moveVector { get; set; }
-        public MoveDirection moveDir { get; set; }
     }
 
     public struct RaycastResult
@@ -46,15 +33,12 @@ namespace UnityEngine.EventSystems
         public Vector3 worldNormal;
         public Vector2 screenPosition;
         public int displayIndex;
-        public bool isValid { get { return gameObject != null; } }
-        public void Clear() { this = default(RaycastResult); }
         public override string ToString() { return "Name: " + gameObject + "\nworldPosition: " + worldPosition + "\ndistance: " + distance; }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
+        public enum InputButton { Left = 0 }
 
         GameObject m_PointerPress;
 
@@ -71,7 +55,6 @@ namespace UnityEngine.EventSystems
         public GameObject lastPress { get; private set; }
         public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
         public GameObject pointerPress
         {
             get { return m_PointerPress; }
@@ -82,16 +65,9 @@ namespace UnityEngine.EventSystems
         public List<GameObject> hovered = new List<GameObject>();
         public bool eligibleForClick { get; set; }
         public int pointerId { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
-        public int clickCount { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public bool useDragThreshold { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public bool IsPointerMoving() { return delta.sqrMagnitude > 0f; }
-        public bool IsScrolling() { return scrollDelta.sqrMagnitude > 0f; }
     }
 }

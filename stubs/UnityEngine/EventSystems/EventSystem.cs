@@ -56,8 +56,6 @@ namespace UnityEngine.EventSystems
             m_SelectionGuard = false;
         }
 
-        public bool IsPointerOverGameObject() { return false; }
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -92,13 +90,7 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseInputModule : UIBehaviour
     {
-        public EventSystem eventSystem { get { return GetComponent<EventSystem>(); } }
         public abstract void Process();
         public virtual void UpdateModule() { }
-        public virtual bool IsModuleSupported() { return true; }
-        public virtual bool ShouldActivateModule() { return enabled && gameObject.activeInHierarchy; }
-        public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual bool IsPointerOverGameObject(int pointerId) { return false; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.EventSystems.UIBehaviour: base of the UI components; the engine messages as
-// protected virtual methods (so UI classes and the project's subclasses override them), IsActive, IsDestroyed.
+// protected virtual methods (so UI classes and the project's subclasses override them), IsActive.
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
@@ -11,11 +11,5 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDestroy() { }
         public virtual bool IsActive() { return isActiveAndEnabled; }
         protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnBeforeTransformParentChanged() { }
-        protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnDidApplyAnimationProperties() { }
-        protected virtual void OnCanvasGroupChanged() { }
-        protected virtual void OnCanvasHierarchyChanged() { }
-        public bool IsDestroyed() { return this == null; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Events.UnityEventBase, UnityEvent and UnityEvent<T0..T2>: runtime listeners
+// Stand-in for UnityEngine.Events.UnityEventBase, UnityEvent and UnityEvent<T0>: runtime listeners
 // (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke. No persistent (editor-set) calls.
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,6 @@ namespace UnityEngine.Events
         protected void AddCall(Delegate call) { if (call != null) calls.Add(call); }
         protected void RemoveCall(Delegate call) { calls.RemoveAll(d => d.Equals(call)); }
         public void RemoveAllListeners() { calls.Clear(); }
-        public int GetPersistentEventCount() { return 0; }
 
         // listeners added or removed while invoking take effect at the next Invoke, as in Unity
         protected Delegate[] Calls() { return calls.ToArray(); }
@@ -27,7 +26,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { AddCall(call); }
-        public void RemoveListener(UnityAction call) { RemoveCall(call); }
         public void Invoke() { foreach (var c in Calls()) ((UnityAction)c)(); }
     }
 
@@ -37,21 +35,5 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) { AddCall(call); }
         public void RemoveListener(UnityAction<T0> call) { RemoveCall(call); }
         public void Invoke(T0 arg0) { foreach (var c in Calls()) ((UnityAction<T0>)c)(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) { AddCall(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { RemoveCall(call); }
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in Calls()) ((UnityAction<T0, T1>)c)(arg0, arg1); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) { AddCall(call); }
-        public void RemoveListener(UnityAction<T0, T1, T2> call) { RemoveCall(call); }
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (var c in Calls()) ((UnityAction<T0, T1, T2>)c)(arg0, arg1, arg2); }
     }
 }

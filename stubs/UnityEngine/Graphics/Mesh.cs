@@ -12,7 +12,7 @@ namespace UnityEngine
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     [Flags]
-    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
+    public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
 
     public struct BoneWeight
     {
@@ -50,15 +50,11 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; }
         public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
-        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
         public bool isReadable { get; private set; } = true;
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
-        public bool isDynamic { get; private set; }
         public Bounds bounds { get { return m_bounds; } set { m_bounds = value; } }
         public int vertexCount { get { return m_vertexCount; } }
-        public int vertexBufferCount { get { return 1; } }
-        public int vertexAttributeCount { get { return m_layout.Length; } }
 
         // ---- vertex attributes ----
         public Vector3[] vertices
@@ -67,49 +63,16 @@ namespace UnityEngine
             set { m_vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); m_vertexCount = m_vertices.Length; RecalculateBounds(); }
         }
         public Vector3[] normals { get { return (Vector3[])m_normals.Clone(); } set { m_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); } }
-        public Vector4[] tangents { get { return (Vector4[])m_tangents.Clone(); } set { m_tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); } }
-        public Color[] colors { get { return (Color[])m_colors.Clone(); } set { m_colors = (Color[])(value ?? new Color[0]).Clone(); } }
-        public Color32[] colors32
-        {
-            get { return m_colors.Select(c => (Color32)c).ToArray(); }
-            set { m_colors = (value ?? new Color32[0]).Select(c => (Color)c).ToArray(); }
-        }
         public Vector2[] uv { get { return GetUV2(0); } set { SetUVs(0, value); } }
-        public Vector2[] uv2 { get { return GetUV2(1); } set { SetUVs(1, value); } }
-        public Vector2[] uv3 { get { return GetUV2(2); } set { SetUVs(2, value); } }
-        public Vector2[] uv4 { get { return GetUV2(3); } set { SetUVs(3, value); } }
-        public Vector2[] uv5 { get { return GetUV2(4); } set { SetUVs(4, value); } }
-        public Vector2[] uv6 { get { return GetUV2(5); } set { SetUVs(5, value); } }
-        public Vector2[] uv7 { get { return GetUV2(6); } set { SetUVs(6, value); } }
-        public Vector2[] uv8 { get { return GetUV2(7); } set { SetUVs(7, value); } }
 
         Vector2[] GetUV2(int channel) { return (m_uvs[channel] ?? new Vector4[0]).Select(v => new Vector2(v.x, v.y)).ToArray(); }
 
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices?.ToArray(); }
-        public void SetVertices(Vector3[] inVertices, int start, int length) { vertices = inVertices.Skip(start).Take(length).ToArray(); }
-        public void SetVertices(List<Vector3> inVertices, int start, int length) { vertices = inVertices.Skip(start).Take(length).ToArray(); }
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_vertices); }
-        public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals?.ToArray(); }
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_normals); }
-        public void SetTangents(Vector4[] inTangents) { tangents = inTangents; }
-        public void SetTangents(List<Vector4> inTangents) { tangents = inTangents?.ToArray(); }
-        public void SetColors(Color[] inColors) { colors = inColors; }
-        public void SetColors(List<Color> inColors) { colors = inColors?.ToArray(); }
-        public void SetColors(Color32[] inColors) { colors32 = inColors; }
-        public void SetColors(List<Color32> inColors) { colors32 = inColors?.ToArray(); }
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(m_colors); }
 
         public void SetUVs(int channel, Vector2[] uvs) { m_uvs[channel] = uvs?.Select(v => new Vector4(v.x, v.y, 0f, 0f)).ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { SetUVs(channel, uvs?.ToArray()); }
         public void SetUVs(int channel, Vector3[] uvs) { m_uvs[channel] = uvs?.Select(v => new Vector4(v.x, v.y, v.z, 0f)).ToArray(); }
-        public void SetUVs(int channel, List<Vector3> uvs) { SetUVs(channel, uvs?.ToArray()); }
-        public void SetUVs(int channel, Vector4[] uvs) { m_uvs[channel] = (Vector4[])uvs?.Clone(); }
-        public void SetUVs(int channel, List<Vector4> uvs) { SetUVs(channel, uvs?.ToArray()); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); uvs.AddRange((m_uvs[channel] ?? new Vector4[0]).Select(v => new Vector3(v.x, v.y, v.z))); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(m_uvs[channel] ?? new Vector4[0]); }
 
         // ---- sub-meshes and indices ----
         public int subMeshCount
@@ -135,9 +98,7 @@ namespace UnityEngine
         }
 
         public MeshTopology GetTopology(int submesh) { CheckSubmesh(submesh); return m_submeshes[submesh].topology; }
-        public uint GetIndexStart(int submesh) { CheckSubmesh(submesh); return (uint)m_submeshes[submesh].indexStart; }
         public uint GetIndexCount(int submesh) { CheckSubmesh(submesh); return (uint)m_submeshes[submesh].indexCount; }
-        public uint GetBaseVertex(int submesh) { CheckSubmesh(submesh); return (uint)m_submeshes[submesh].baseVertex; }
         public SubMeshDescriptor GetSubMesh(int index) { CheckSubmesh(index); return m_submeshes[index]; }
 
         public int[] GetIndices(int submesh) { return GetIndices(submesh, true); }
@@ -150,13 +111,10 @@ namespace UnityEngine
             for (int i = 0; i < r.Length; i++) r[i] = m_indices[d.indexStart + i] + bv;
             return r;
         }
-        public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(GetIndices(submesh)); }
         public int[] GetTriangles(int submesh) { return GetTopology(submesh) == MeshTopology.Triangles ? GetIndices(submesh) : new int[0]; }
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
 
         public void SetTriangles(int[] triangles, int submesh) { SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0); }
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, 0); }
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) { SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex); }
         public void SetTriangles(List<int> triangles, int submesh) { SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, true, 0); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, 0); }
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetIndices(indices, topology, submesh, true, 0); }
@@ -203,12 +161,6 @@ namespace UnityEngine
             m_submeshes[index] = desc;
             if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0) RecalculateBounds();
         }
-        public void SetSubMeshes(SubMeshDescriptor[] desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            subMeshCount = desc.Length;
-            for (int i = 0; i < desc.Length; i++) SetSubMesh(i, desc[i], flags | MeshUpdateFlags.DontRecalculateBounds);
-            if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0) RecalculateBounds();
-        }
 
         void CheckSubmesh(int submesh)
         {
@@ -231,10 +183,6 @@ namespace UnityEngine
             for (int i = 0; i < n; i++)
                 m_indices[start + i] = isize == 2 ? BitConverter.ToUInt16(src.Slice(i * 2, 2)) : BitConverter.ToInt32(src.Slice(i * 4, 4));
         }
-        public void SetIndexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-        {
-            SetIndexBufferData(data.ToArray(), dataStart, meshBufferStart, count, flags);
-        }
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
@@ -243,8 +191,6 @@ namespace UnityEngine
             m_vertexData = new byte[vertexCount * VertexStride(0)];
             Array.Resize(ref m_vertices, vertexCount);
         }
-        public VertexAttributeDescriptor[] GetVertexAttributes() { return (VertexAttributeDescriptor[])m_layout.Clone(); }
-        public int GetVertexBufferStride(int stream) { return VertexStride(stream); }
 
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
         {
@@ -265,10 +211,6 @@ namespace UnityEngine
                 }
             }
         }
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-        {
-            SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
-        }
 
         int VertexStride(int stream)
         {
@@ -285,12 +227,6 @@ namespace UnityEngine
             var gb = new GraphicsBuffer(indexBufferTarget, Math.Max(m_indices.Length, 1), isize);
             if (isize == 4) gb.SetData(m_indices);
             else gb.SetData(m_indices.Select(i => (ushort)i).ToArray());
-            return gb;
-        }
-        public GraphicsBuffer GetVertexBuffer(int index)
-        {
-            var gb = new GraphicsBuffer(vertexBufferTarget, Math.Max(m_vertexData.Length, 1), 1);
-            gb.SetData(m_vertexData);
             return gb;
         }
 
@@ -338,11 +274,7 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_normals = n;
         }
-        public void RecalculateTangents() { m_tangents = new Vector4[m_vertices.Length]; }
 
-        public void MarkDynamic() { isDynamic = true; }
-        public void MarkModified() { }
-        public void Optimize() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     }
 }

@@ -11,21 +11,16 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13,
-        BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, YUY2 = 21,
-        BC4 = 26, BC5 = 27, BC6H = 24, BC7 = 25, DXT1Crunched = 28, DXT5Crunched = 29, ETC_RGB4 = 34, ETC2_RGBA8 = 47, R8 = 63, RG16 = 62,
+        Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, R8 = 63
     }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2, Anisotropic = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1, Anisotropic = 3 }
     public enum RenderTextureFormat
     {
-        ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8,
-        DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17,
-        RGInt = 18, RInt = 19, BGRA32 = 20, RGB111110Float = 22, RG32 = 23, RGBAUShort = 24, RG16 = 25, R16 = 28,
+        ARGB32 = 0, Default = 7, RGFloat = 12
     }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum RenderTextureMemoryless { None = 0, Color = 1, Depth = 2, MSAA = 4 }
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum RenderTextureReadWrite { Default = 0 }
+    public enum TextureDimension { None = 0, Tex2D = 2 }
 
     public class Texture : Object
     {
@@ -39,15 +34,8 @@ namespace UnityEngine
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount { get { return 1; } }
-        public virtual bool isReadable { get { return false; } }
-        public TextureDimension dimension { get { return TextureDimension.Tex2D; } }
-        public Vector2 texelSize { get { return new Vector2(1f / Math.Max(m_width, 1), 1f / Math.Max(m_height, 1)); } }
         public uint updateCount { get; internal set; }
-        public IntPtr GetNativeTexturePtr() { return IntPtr.Zero; }
-        public void IncrementUpdateCount() { updateCount++; }
 
         internal Color32[] Pixels { get { return m_pixels ?? (m_pixels = new Color32[Math.Max(m_width * m_height, 0)]); } }
         internal void Resize0(int w, int h) { m_width = w; m_height = h; m_pixels = null; }
@@ -94,17 +82,11 @@ namespace UnityEngine
             m_width = width; m_height = height; format = textureFormat; m_mipChain = mipChain;
             name = "";
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
-            : this(width, height, textureFormat, mipCount != 1, linear) { }
-        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
-            : this(width, height, TextureFormat.RGBA32, (flags & TextureCreationFlags.MipChain) != 0, false) { }
 
         public TextureFormat format { get; private set; }
         public override int width { get { return m_width; } set { throw new NotSupportedException("Texture2D.width is read-only; use Reinitialize"); } }
         public override int height { get { return m_height; } set { throw new NotSupportedException("Texture2D.height is read-only; use Reinitialize"); } }
-        public override bool isReadable { get { return m_readable; } }
         public override int mipmapCount { get { return m_mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(Math.Max(m_width, m_height), 1), 2)) : 1; } }
-        public bool alphaIsTransparency { get; set; }
 
         static Texture2D s_white, s_black, s_gray, s_red, s_normal, s_clear;
         static Texture2D Solid(ref Texture2D cache, string name, Color32 c)
@@ -119,12 +101,7 @@ namespace UnityEngine
             return cache;
         }
         public static Texture2D whiteTexture { get { return Solid(ref s_white, "UnityWhite", new Color32(255, 255, 255, 255)); } }
-        public static Texture2D blackTexture { get { return Solid(ref s_black, "UnityBlack", new Color32(0, 0, 0, 255)); } }
         public static Texture2D grayTexture { get { return Solid(ref s_gray, "UnityGrey", new Color32(128, 128, 128, 255)); } }
-        public static Texture2D redTexture { get { return Solid(ref s_red, "UnityRed", new Color32(255, 0, 0, 255)); } }
-        public static Texture2D normalTexture { get { return Solid(ref s_normal, "UnityNormalMap", new Color32(128, 128, 255, 255)); } }
-        public static Texture2D linearGrayTexture { get { return grayTexture; } }
-        public static Texture2D clearTexture { get { return Solid(ref s_clear, "UnityClear", new Color32(0, 0, 0, 0)); } }
 
         void CheckReadable()
         {
@@ -155,17 +132,6 @@ namespace UnityEngine
             }
             return p;
         }
-        public Color[] GetPixels() { return GetPixels(0); }
-        public Color[] GetPixels(int miplevel) { return GetPixels32(miplevel).Select(c => (Color)c).ToArray(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    r[j * blockWidth + i] = Pixels[(y + j) * m_width + x + i];
-            return r;
-        }
         public Color GetPixel(int x, int y)
         {
             CheckReadable();
@@ -173,7 +139,6 @@ namespace UnityEngine
             x = Wrap(x, m_width, wrapModeU); y = Wrap(y, m_height, wrapModeV);
             return Pixels[y * m_width + x];
         }
-        public Color GetPixelBilinear(float u, float v) { CheckReadable(); return Sample(u - (float)Math.Floor(u), v - (float)Math.Floor(v)); }
         static int Wrap(int i, int n, TextureWrapMode mode)
         {
             return mode == TextureWrapMode.Repeat ? ((i % n) + n) % n : Math.Clamp(i, 0, n - 1);
@@ -186,16 +151,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != m_width * m_height) throw new ArgumentException("Array size must be at least width*height");
             if (miplevel == 0) m_pixels = (Color32[])colors.Clone();
         }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
-        {
-            CheckReadable();
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    Pixels[(y + j) * m_width + x + i] = colors[j * blockWidth + i];
-        }
-        public void SetPixels(Color[] colors) { SetPixels(colors, 0); }
-        public void SetPixels(Color[] colors, int miplevel) { SetPixels32(colors.Select(c => (Color32)c).ToArray(), miplevel); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) { SetPixels32(x, y, blockWidth, blockHeight, colors.Select(c => (Color32)c).ToArray()); }
         public void SetPixel(int x, int y, Color color)
         {
             CheckReadable();
@@ -204,7 +159,6 @@ namespace UnityEngine
         }
 
         public void Apply() { Apply(true, false); }
-        public void Apply(bool updateMipmaps) { Apply(updateMipmaps, false); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
@@ -220,8 +174,6 @@ namespace UnityEngine
             Resize0(width, height);
             return true;
         }
-        public bool Resize(int width, int height) { return Reinitialize(width, height); }
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) { return Reinitialize(width, height, format, hasMipMap); }
 
         // raw bytes in the texture's format (8-bit formats only)
         public void LoadRawTextureData(byte[] data)
@@ -244,28 +196,6 @@ namespace UnityEngine
                 }
             }
             m_pixels = p;
-        }
-        public byte[] GetRawTextureData()
-        {
-            CheckReadable();
-            int bpp = BytesPerPixel(format);
-            if (bpp == 0) throw new UnityException("GetRawTextureData: format " + format + " is not supported by this stand-in");
-            var r = new byte[m_width * m_height * bpp];
-            var px = Pixels;
-            for (int i = 0; i < px.Length; i++)
-            {
-                var c = px[i]; int k = i * bpp;
-                switch (format)
-                {
-                    case TextureFormat.RGB24: r[k] = c.r; r[k + 1] = c.g; r[k + 2] = c.b; break;
-                    case TextureFormat.RGBA32: r[k] = c.r; r[k + 1] = c.g; r[k + 2] = c.b; r[k + 3] = c.a; break;
-                    case TextureFormat.ARGB32: r[k] = c.a; r[k + 1] = c.r; r[k + 2] = c.g; r[k + 3] = c.b; break;
-                    case TextureFormat.BGRA32: r[k] = c.b; r[k + 1] = c.g; r[k + 2] = c.r; r[k + 3] = c.a; break;
-                    case TextureFormat.Alpha8: r[k] = c.a; break;
-                    default: r[k] = c.r; break;
-                }
-            }
-            return r;
         }
         static int BytesPerPixel(TextureFormat f)
         {
@@ -331,20 +261,7 @@ namespace UnityEngine
                 }
             return b;
         }
-        bool HasAlphaFormat { get { return format != TextureFormat.RGB24 && format != TextureFormat.RGB565 && format != TextureFormat.R8 && format != TextureFormat.DXT1; } }
 
-        public byte[] EncodeToPNG()
-        {
-            CheckReadable();
-            using (var ms = new MemoryStream())
-            {
-                bool alpha = HasAlphaFormat;
-                new StbImageWriteSharp.ImageWriter().WritePng(TopDownBytes(alpha), m_width, m_height,
-                    alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
-                return ms.ToArray();
-            }
-        }
-        public byte[] EncodeToJPG() { return EncodeToJPG(75); }
         public byte[] EncodeToJPG(int quality)
         {
             CheckReadable();
@@ -360,7 +277,6 @@ namespace UnityEngine
     public struct RenderTextureDescriptor
     {
         public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat) : this(width, height, colorFormat, 0) { }
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
         {
             this.width = width; this.height = height; this.colorFormat = colorFormat; depthBufferBits_ = depthBufferBits;
@@ -368,8 +284,6 @@ namespace UnityEngine
         }
         public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
             : this(width, height, RenderTextureFormat.Default, depthBufferBits) { graphicsFormat = colorFormat; }
-        public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits, int mipCount)
-            : this(width, height, colorFormat, depthBufferBits) { this.mipCount = mipCount; }
 
         int depthBufferBits_;
         public int width { get; set; }
@@ -377,16 +291,11 @@ namespace UnityEngine
         public int msaaSamples { get; set; }
         public int volumeDepth { get; set; }
         public int mipCount { get; set; }
-        public int depthBufferBits { get { return depthBufferBits_; } set { depthBufferBits_ = value; } }
         public RenderTextureFormat colorFormat { get; set; }
         public GraphicsFormat graphicsFormat { get; set; }
         public TextureDimension dimension { get; set; }
         public bool sRGB { get; set; }
         public bool bindMS { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public bool enableRandomWrite { get; set; }
-        public RenderTextureMemoryless memoryless { get; set; }
     }
 
     public class RenderTexture : Texture
@@ -397,8 +306,6 @@ namespace UnityEngine
         RenderTexture() : this(1, 1, 0) { }
         public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth)) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(new RenderTextureDescriptor(width, height, format, depth)) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
-        public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(new RenderTextureDescriptor(width, height, format, depth)) { }
         public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.descriptor) { }
         public RenderTexture(RenderTextureDescriptor desc)
         {
@@ -410,27 +317,12 @@ namespace UnityEngine
         public override int width { get { return m_width; } set { m_width = value; m_desc.width = value; m_pixels = null; } }
         public override int height { get { return m_height; } set { m_height = value; m_desc.height = value; m_pixels = null; } }
         public RenderTextureDescriptor descriptor { get { var d = m_desc; d.width = m_width; d.height = m_height; return d; } set { m_desc = value; Resize0(value.width, value.height); } }
-        public int depth { get { return m_desc.depthBufferBits; } set { m_desc.depthBufferBits = value; } }
-        public RenderTextureFormat format { get { return m_desc.colorFormat; } set { m_desc.colorFormat = value; } }
-        public GraphicsFormat graphicsFormat { get { return m_desc.graphicsFormat; } set { m_desc.graphicsFormat = value; } }
-        public int antiAliasing { get { return m_desc.msaaSamples; } set { m_desc.msaaSamples = value; } }
-        public bool sRGB { get { return m_desc.sRGB; } }
-        public bool useMipMap { get { return m_desc.useMipMap; } set { m_desc.useMipMap = value; } }
-        public bool autoGenerateMips { get { return m_desc.autoGenerateMips; } set { m_desc.autoGenerateMips = value; } }
-        public bool enableRandomWrite { get { return m_desc.enableRandomWrite; } set { m_desc.enableRandomWrite = value; } }
-        public int volumeDepth { get { return m_desc.volumeDepth; } set { m_desc.volumeDepth = value; } }
-        public bool bindTextureMS { get { return m_desc.bindMS; } set { m_desc.bindMS = value; } }
 
         public static RenderTexture active { get; set; }
 
         public bool Create() { m_created = true; return true; }
         public void Release() { m_created = false; m_pixels = null; }
-        public bool IsCreated() { return m_created; }
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
-        public void GenerateMips() { }
 
-        public static RenderTexture GetTemporary(int width, int height) { return GetTemporary(width, height, 0); }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default); }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { return GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default); }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing = 1)
@@ -446,35 +338,21 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect { get { return rect; } }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds { get { return new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f)); } }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return Create(texture, rect, pivot, 100f); }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
         }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-        {
-            var s = Create(texture, rect, pivot, pixelsPerUnit);
-            s.border = border;
-            return s;
-        }
     }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
     public enum GraphicsFormat
     {
-        None = 0, R8_SRGB = 1, R8G8B8A8_SRGB = 8, R8_UNorm = 5, R8G8B8A8_UNorm = 12, B8G8R8A8_SRGB = 57, B8G8R8A8_UNorm = 61,
-        R16_SFloat = 45, R16G16B16A16_SFloat = 48, R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32A32_SFloat = 52,
-        D16_UNorm = 90, D24_UNorm_S8_UInt = 92, D32_SFloat = 93,
+        None = 0, R32_SFloat = 49
     }
-    [Flags]
-    public enum TextureCreationFlags { None = 0, MipChain = 1, Crunch = 64 }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         readonly byte[] m_bytes;
 
         public WWW(string url) : this(url, null, null) { }
-        public WWW(string url, byte[] postData) : this(url, postData, null) { }
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             this.url = url;
@@ -35,21 +34,13 @@ namespace UnityEngine
         public string url { get; }
         public string error { get; }
         public bool isDone { get { return true; } }
-        public float progress { get { return 1f; } }
-        public float uploadProgress { get { return 1f; } }
-        public int bytesDownloaded { get { return m_bytes.Length; } }
         public Dictionary<string, string> responseHeaders { get; }
         public byte[] bytes { get { return (byte[])m_bytes.Clone(); } }
         public string text { get { return Encoding.UTF8.GetString(m_bytes); } }
-        public Texture2D texture { get { var t = new Texture2D(2, 2); t.LoadImage(m_bytes); return t; } }
-        public Texture2D textureNonReadable { get { var t = new Texture2D(2, 2); t.LoadImage(m_bytes, true); return t; } }
-        public void LoadImageIntoTexture(Texture2D texture) { texture.LoadImage(m_bytes); }
         public override bool keepWaiting { get { return !isDone; } }
         public void Dispose() { }
 
         public static string EscapeURL(string s) { return EscapeURL(s, Encoding.UTF8); }
         public static string EscapeURL(string s, Encoding e) { return s == null ? null : WebUtility.UrlEncode(s); }
-        public static string UnEscapeURL(string s) { return s == null ? null : WebUtility.UrlDecode(s); }
-        public static string UnEscapeURL(string s, Encoding e) { return UnEscapeURL(s); }
     }
 }

@@ -40,20 +40,13 @@ namespace UnityEngine
         }
         public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
 
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 amin = min, amax = max, bmin = bounds.min, bmax = bounds.max;
-            return amin.x <= bmax.x && amax.x >= bmin.x && amin.y <= bmax.y && amax.y >= bmin.y && amin.z <= bmax.z && amax.z >= bmin.z;
-        }
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;
             return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
         }
         public Vector3 ClosestPoint(Vector3 point) { return Vector3.Min(Vector3.Max(point, min), max); }
-        public float SqrDistance(Vector3 point) { return (ClosestPoint(point) - point).sqrMagnitude; }
 
-        public bool IntersectRay(Ray ray) { return IntersectRay(ray, out float distance); }
         // Slab test; distance is where the ray enters the box (negative when the origin is inside).
         public bool IntersectRay(Ray ray, out float distance)
         {
@@ -92,7 +85,6 @@ namespace UnityEngine
         public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
 
         public override string ToString() { return ToString(null, null); }
-        public string ToString(string format) { return ToString(format, null); }
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";

@@ -9,13 +9,6 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
-    }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -23,27 +16,17 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
         internal SceneManager.SceneData Data { get { return SceneManager.Get(m_Handle); } }
 
-        public int handle { get { return m_Handle; } }
         public string name { get { return Data?.name; } set { if (Data != null) Data.name = value; } }
-        public string path { get { return Data == null ? null : "Assets/Scenes/" + Data.name + ".unity"; } }
-        public int buildIndex { get { return Data?.buildIndex ?? -1; } }
-        public bool isLoaded { get { return Data != null && Data.loaded; } }
-        public bool isDirty { get { return false; } }
-        public bool isSubScene { get; set; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public bool IsValid() { return Data != null; }
         public GameObject[] GetRootGameObjects()
         {
             int h = m_Handle;
             return GameObject.SceneRoots().Where(g => g.m_sceneHandle == h).ToArray();
         }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
 
         public bool Equals(Scene other) { return m_Handle == other.m_Handle; }
         public override bool Equals(object other) { return other is Scene s && Equals(s); }
         public override int GetHashCode() { return m_Handle; }
-        public static bool operator ==(Scene lhs, Scene rhs) { return lhs.m_Handle == rhs.m_Handle; }
-        public static bool operator !=(Scene lhs, Scene rhs) { return lhs.m_Handle != rhs.m_Handle; }
         public override string ToString() { return name; }
     }
 
@@ -58,7 +41,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         internal static SceneData Get(int handle) { return s_scenes.FirstOrDefault(s => s.handle == handle); }
         internal static int activeHandle { get { return s_active; } }
@@ -68,41 +50,10 @@ namespace UnityEngine.SceneManagement
         public static void RegisterSceneBuilder(string sceneName, Action build) { s_builders[sceneName] = build; }
         public static void SetFirstSceneName(string sceneName) { s_scenes[0].name = sceneName; }
 
-        public static int sceneCount { get { return s_scenes.Count; } }
-        public static int loadedSceneCount { get { return s_scenes.Count(s => s.loaded); } }
-        public static int sceneCountInBuildSettings { get { return s_builders.Count; } }
-        public static Scene GetActiveScene() { return new Scene(s_active); }
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid()) return false;
-            Scene old = GetActiveScene();
-            s_active = scene.m_Handle;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) { return new Scene(s_scenes[index].handle); }
         public static Scene GetSceneByName(string name) { SceneData d = s_scenes.FirstOrDefault(s => s.name == name); return new Scene(d?.handle ?? 0); }
-        public static Scene GetSceneByPath(string scenePath) { return GetSceneByName(System.IO.Path.GetFileNameWithoutExtension(scenePath)); }
-        public static Scene GetSceneByBuildIndex(int buildIndex) { SceneData d = s_scenes.FirstOrDefault(s => s.buildIndex == buildIndex); return new Scene(d?.handle ?? 0); }
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneData d = new SceneData { handle = s_nextHandle++, name = sceneName };
-            s_scenes.Add(d);
-            return new Scene(d.handle);
-        }
 
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode) { s_pending.Add((sceneName, mode, null)); }
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { LoadScene(sceneName, parameters.loadSceneMode); return default(Scene); }
-        public static void LoadScene(int sceneBuildIndex) { LoadScene(s_builders.Keys.ElementAtOrDefault(sceneBuildIndex) ?? ("Scene " + sceneBuildIndex)); }
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            AsyncOperation op = new AsyncOperation { isDone = false };
-            s_pending.Add((sceneName, mode, op));
-            return op;
-        }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             SceneData d = scene.Data;
@@ -113,21 +64,6 @@ namespace UnityEngine.SceneManagement
             if (s_active == d.handle) s_active = s_scenes[0].handle;
             sceneUnloaded?.Invoke(scene);
             return new AsyncOperation();
-        }
-        public static void MergeScenes(Scene sourceScene, Scene destinationScene)
-        {
-            foreach (GameObject g in sourceScene.GetRootGameObjects()) g.m_sceneHandle = destinationScene.m_Handle;
-            SceneData d = sourceScene.Data;
-            if (d == null) return;
-            s_scenes.Remove(d);
-            d.loaded = false;
-            if (s_active == d.handle) s_active = destinationScene.m_Handle;
-            sceneUnloaded?.Invoke(sourceScene);
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go.transform.parent != null) throw new ArgumentException("Gameobject is not a root in a scene");
-            go.m_sceneHandle = scene.m_Handle;
         }
 
         // run by EngineLoop at the end of a frame

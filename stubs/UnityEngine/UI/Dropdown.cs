@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI.Dropdown: the options list (text and image), value kept within the options (a change
-// fires onValueChanged; not SetValueWithoutNotify) and shown in captionText/captionImage. A click or submit
+// fires onValueChanged) and shown in the caption text and image. A click or submit
 // marks it expanded (Show); no item list is built, since nothing is drawn.
 using System;
 using System.Collections.Generic;
@@ -19,8 +19,6 @@ namespace UnityEngine.UI
             public Sprite image { get { return m_Image; } set { m_Image = value; } }
             public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
         }
 
         [Serializable]
@@ -44,18 +42,11 @@ namespace UnityEngine.UI
         [SerializeField] float m_AlphaFadeSpeed = 0.15f;
         [NonSerialized] bool m_Expanded;
 
-        public RectTransform template { get { return m_Template; } set { m_Template = value; RefreshShownValue(); } }
         public Text captionText { get { return m_CaptionText; } set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get { return m_CaptionImage; } set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Text itemText { get { return m_ItemText; } set { m_ItemText = value; RefreshShownValue(); } }
-        public Image itemImage { get { return m_ItemImage; } set { m_ItemImage = value; RefreshShownValue(); } }
         public List<OptionData> options { get { return m_Options.options; } set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
-        public float alphaFadeSpeed { get { return m_AlphaFadeSpeed; } set { m_AlphaFadeSpeed = value; } }
-        public bool IsExpanded { get { return m_Expanded; } }
 
         public int value { get { return m_Value; } set { Set(value); } }
-        public void SetValueWithoutNotify(int input) { Set(input, false); }
 
         void Set(int value, bool sendCallback = true)
         {
@@ -84,16 +75,9 @@ namespace UnityEngine.UI
             }
         }
 
-        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
-        public void AddOptions(List<string> options) { foreach (var s in options) this.options.Add(new OptionData(s)); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { foreach (var s in options) this.options.Add(new OptionData(s)); RefreshShownValue(); }
-        public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
-
         public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
-        public void Hide() { m_Expanded = false; }
 
         public virtual void OnPointerClick(PointerEventData eventData) { Show(); }
         public virtual void OnSubmit(BaseEventData eventData) { Show(); }
-        public virtual void OnCancel(BaseEventData eventData) { Hide(); }
     }
 }

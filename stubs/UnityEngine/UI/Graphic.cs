@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI.Graphic and MaskableGraphic: base of the drawn UI elements. Holds color, material,
-// raycastTarget; dirty flags are kept but nothing is drawn (no canvas rebuild calls UpdateGeometry/UpdateMaterial).
+// the raycast-target flag; dirty flags are kept but nothing is drawn (no canvas rebuild calls UpdateGeometry/UpdateMaterial).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -17,7 +17,6 @@ namespace UnityEngine.UI
             get { return m_Color; }
             set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); }
         }
-        public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
         public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
         public CanvasRenderer canvasRenderer
@@ -40,7 +39,6 @@ namespace UnityEngine.UI
                 return m;
             }
         }
-        public virtual Texture mainTexture { get { return Texture2D.whiteTexture; } }
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetLayoutDirty() { m_LayoutDirty = true; }
@@ -51,15 +49,10 @@ namespace UnityEngine.UI
         protected virtual void UpdateMaterial() { m_MaterialDirty = false; }
 
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) { return isActiveAndEnabled; }
-        public virtual void SetNativeSize() { }
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
             if (!useAlpha) targetColor.a = canvasRenderer.GetColor().a;
             canvasRenderer.SetColor(targetColor);
-        }
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
-        {
-            CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha);
         }
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
         {
@@ -69,17 +62,13 @@ namespace UnityEngine.UI
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
         protected override void OnDisable() { base.OnDisable(); }
         protected override void OnRectTransformDimensionsChange() { SetLayoutDirty(); SetVerticesDirty(); }
-        protected override void OnTransformParentChanged() { base.OnTransformParentChanged(); SetAllDirty(); }
     }
 
     public abstract class MaskableGraphic : Graphic, IMaterialModifier
     {
         [SerializeField] bool m_Maskable = true;
-        public bool maskable { get { return m_Maskable; } set { if (value == m_Maskable) return; m_Maskable = value; SetMaterialDirty(); } }
         public bool isMaskingGraphic { get; set; }
         public virtual Material GetModifiedMaterial(Material baseMaterial) { return baseMaterial; }
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() { SetMaterialDirty(); }
     }
 
     public interface IMaterialModifier { Material GetModifiedMaterial(Material baseMaterial); }

@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.UI.InputField: text (truncated to characterLimit, filtered by the content type's
-// character validation; a change fires onValueChanged, not SetTextWithoutNotify), focus (a click, submit or
-// selection activates it; deselection deactivates it and fires onEndEdit), caret and selection positions, and
+// Stand-in for UnityEngine.UI.InputField: text (truncated to the character limit, filtered by the content type's
+// character validation; a change fires onValueChanged), focus (a click, submit or
+// selection activates it; deselection deactivates it and fires the end-edit event), caret and selection positions, and
 // the label (textComponent, placeholder) kept up to date. Keyboard text is set through `text` by the caller.
 using System;
 using UnityEngine.Events;
@@ -39,27 +39,13 @@ namespace UnityEngine.UI
         [NonSerialized] string m_OriginalText = "";
 
         public Text textComponent { get { return m_TextComponent; } set { m_TextComponent = value; UpdateLabel(); } }
-        public Graphic placeholder { get { return m_Placeholder; } set { m_Placeholder = value; UpdateLabel(); } }
-        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
         public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
         public OnValidateInput onValidateInput { get; set; }
-        public int characterLimit { get { return m_CharacterLimit; } set { m_CharacterLimit = Math.Max(0, value); UpdateLabel(); } }
-        public char asteriskChar { get { return m_AsteriskChar; } set { m_AsteriskChar = value; UpdateLabel(); } }
-        public bool readOnly { get { return m_ReadOnly; } set { m_ReadOnly = value; } }
-        public bool multiLine { get { return m_LineType != LineType.SingleLine; } }
-        public bool wasCanceled { get { return m_WasCanceled; } }
-        public float caretBlinkRate { get { return m_CaretBlinkRate; } set { m_CaretBlinkRate = value; } }
-        public int caretWidth { get { return m_CaretWidth; } set { m_CaretWidth = value; } }
-        public Color selectionColor { get { return m_SelectionColor; } set { m_SelectionColor = value; } }
         public bool isFocused { get { return m_AllowInput; } }
 
-        public ContentType contentType { get { return m_ContentType; } set { m_ContentType = value; EnforceContentType(); } }
         public LineType lineType { get { return m_LineType; } set { m_LineType = value; SetToCustomIfContentTypeIsNot(ContentType.Standard, ContentType.Autocorrected); } }
-        public InputType inputType { get { return m_InputType; } set { m_InputType = value; SetToCustom(); } }
-        public CharacterValidation characterValidation { get { return m_CharacterValidation; } set { m_CharacterValidation = value; SetToCustom(); } }
 
         public string text { get { return m_Text; } set { SetText(value, true); } }
-        public void SetTextWithoutNotify(string input) { SetText(input, false); }
 
         public int caretPosition
         {
@@ -124,29 +110,10 @@ namespace UnityEngine.UI
             }
         }
 
-        void EnforceContentType()
-        {
-            switch (m_ContentType)
-            {
-                case ContentType.Standard: m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.None; break;
-                case ContentType.Autocorrected: m_InputType = InputType.AutoCorrect; m_CharacterValidation = CharacterValidation.None; break;
-                case ContentType.IntegerNumber: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Integer; break;
-                case ContentType.DecimalNumber: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Decimal; break;
-                case ContentType.Alphanumeric: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Alphanumeric; break;
-                case ContentType.Name: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Name; break;
-                case ContentType.EmailAddress: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.EmailAddress; break;
-                case ContentType.Password: m_LineType = LineType.SingleLine; m_InputType = InputType.Password; m_CharacterValidation = CharacterValidation.None; break;
-                case ContentType.Pin: m_LineType = LineType.SingleLine; m_InputType = InputType.Password; m_CharacterValidation = CharacterValidation.Integer; break;
-            }
-            UpdateLabel();
-        }
-
         void SetToCustomIfContentTypeIsNot(params ContentType[] allowed)
         {
             if (Array.IndexOf(allowed, m_ContentType) < 0) m_ContentType = ContentType.Custom;
         }
-
-        void SetToCustom() { if (m_ContentType != ContentType.Custom) m_ContentType = ContentType.Custom; }
 
         public void ForceLabelUpdate() { UpdateLabel(); }
 
@@ -158,8 +125,6 @@ namespace UnityEngine.UI
                 m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
 
-        public void MoveTextEnd(bool shift) { m_CaretSelectPosition = m_Text.Length; if (!shift) m_CaretPosition = m_CaretSelectPosition; }
-        public void MoveTextStart(bool shift) { m_CaretSelectPosition = 0; if (!shift) m_CaretPosition = 0; }
         protected void SelectAll() { m_CaretPosition = m_Text.Length; m_CaretSelectPosition = 0; }
 
         public void ActivateInputField()

@@ -8,13 +8,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] bool m_ShowMaskGraphic = true;
 
-        public RectTransform rectTransform { get { return transform as RectTransform; } }
         public Graphic graphic { get { return GetComponent<Graphic>(); } }
-        public bool showMaskGraphic { get { return m_ShowMaskGraphic; } set { m_ShowMaskGraphic = value; if (graphic != null) graphic.SetMaterialDirty(); } }
-
-        public virtual bool MaskEnabled() { return IsActive() && graphic != null; }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) { return baseMaterial; }
 
         protected override void OnEnable()
         {

@@ -9,8 +9,8 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Unrestricted, Elastic }
+        public enum ScrollbarVisibility { Permanent }
 
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -38,11 +38,6 @@ namespace UnityEngine.UI
         public ScrollRectEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
         protected RectTransform viewRect { get { return m_Viewport != null ? m_Viewport : (RectTransform)transform; } }
 
-        public Scrollbar horizontalScrollbar
-        {
-            get { return m_HorizontalScrollbar; }
-            set { Link(m_HorizontalScrollbar, value, SetHorizontalNormalizedPosition); m_HorizontalScrollbar = value; }
-        }
         public Scrollbar verticalScrollbar
         {
             get { return m_VerticalScrollbar; }
@@ -114,8 +109,6 @@ namespace UnityEngine.UI
                 velocity = v;
             }
         }
-
-        public virtual void StopMovement() { velocity = Vector2.zero; }
 
         protected override void OnEnable()
         {

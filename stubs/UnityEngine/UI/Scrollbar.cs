@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Scrollbar: value and size in 0..1 (value stepped when numberOfSteps > 1), a change
+// Stand-in for UnityEngine.UI.Scrollbar: value and size in 0..1 (value stepped when it has steps), a change
 // fires onValueChanged (not SetValueWithoutNotify); the handle rect's anchors follow value and size.
 using System;
 using UnityEngine.Events;
@@ -33,7 +33,6 @@ namespace UnityEngine.UI
         }
         public virtual void SetValueWithoutNotify(float input) { Set(input, false); }
         public float size { get { return m_Size; } set { float s = Mathf.Clamp01(value); if (s == m_Size) return; m_Size = s; UpdateVisuals(); } }
-        public int numberOfSteps { get { return m_NumberOfSteps; } set { if (m_NumberOfSteps == value) return; m_NumberOfSteps = value; Set(m_Value); UpdateVisuals(); } }
         public ScrollEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
 
         void Set(float input, bool sendCallback = true)

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI.Slider: value kept within minValue..maxValue (rounded when wholeNumbers), a change
-// fires onValueChanged (not SetValueWithoutNotify); the fill and handle rects' anchors follow the value.
+// fires onValueChanged; the fill and handle rects' anchors follow the value.
 using System;
 using UnityEngine.Events;
 
@@ -23,12 +23,10 @@ namespace UnityEngine.UI
 
         public RectTransform fillRect { get { return m_FillRect; } set { m_FillRect = value; UpdateVisuals(); } }
         public RectTransform handleRect { get { return m_HandleRect; } set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get { return m_Direction; } set { m_Direction = value; UpdateVisuals(); } }
         public float minValue { get { return m_MinValue; } set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
         public float maxValue { get { return m_MaxValue; } set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }
         public bool wholeNumbers { get { return m_WholeNumbers; } set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value); UpdateVisuals(); } }
         public virtual float value { get { return m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; } set { Set(value); } }
-        public virtual void SetValueWithoutNotify(float input) { Set(input, false); }
         public float normalizedValue
         {
             get { return Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value); }

@@ -21,7 +21,6 @@ namespace UnityEngine.UI
         [SerializeField] float m_LineSpacing = 1f;
         [System.NonSerialized] TextGenerator m_TextCache, m_TextCacheForLayout;
 
-        public TextGenerator cachedTextGenerator { get { return m_TextCache ?? (m_TextCache = new TextGenerator()); } }
         public TextGenerator cachedTextGeneratorForLayout { get { return m_TextCacheForLayout ?? (m_TextCacheForLayout = new TextGenerator()); } }
 
         public virtual string text
@@ -46,21 +45,8 @@ namespace UnityEngine.UI
 
         public Font font { get { return m_Font; } set { if (m_Font == value) return; m_Font = value; SetAllDirty(); } }
         public int fontSize { get { return m_FontSize; } set { if (m_FontSize == value) return; m_FontSize = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public FontStyle fontStyle { get { return m_FontStyle; } set { m_FontStyle = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public bool resizeTextForBestFit { get { return m_BestFit; } set { m_BestFit = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public int resizeTextMinSize { get { return m_MinSize; } set { m_MinSize = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public int resizeTextMaxSize { get { return m_MaxSize; } set { m_MaxSize = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public TextAnchor alignment { get { return m_Alignment; } set { m_Alignment = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public bool alignByGeometry { get { return m_AlignByGeometry; } set { m_AlignByGeometry = value; SetVerticesDirty(); } }
         public bool supportRichText { get { return m_RichText; } set { m_RichText = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public HorizontalWrapMode horizontalOverflow { get { return m_HorizontalOverflow; } set { m_HorizontalOverflow = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public VerticalWrapMode verticalOverflow { get { return m_VerticalOverflow; } set { m_VerticalOverflow = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public float lineSpacing { get { return m_LineSpacing; } set { m_LineSpacing = value; SetVerticesDirty(); SetLayoutDirty(); } }
-
-        public override Texture mainTexture
-        {
-            get { return m_Font != null && m_Font.material != null && m_Font.material.mainTexture != null ? m_Font.material.mainTexture : base.mainTexture; }
-        }
 
         public float pixelsPerUnit
         {
@@ -101,20 +87,11 @@ namespace UnityEngine.UI
             return s;
         }
 
-        public static Vector2 GetTextAnchorPivot(TextAnchor anchor)
-        {
-            int i = (int)anchor;
-            return new Vector2((i % 3) * 0.5f, 1f - (i / 3) * 0.5f);
-        }
-
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth { get { return 0; } }
         public virtual float preferredWidth
         {
             get { return cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit; }
         }
-        public virtual float flexibleWidth { get { return -1; } }
         public virtual float minHeight { get { return 0; } }
         public virtual float preferredHeight
         {
@@ -125,7 +102,6 @@ namespace UnityEngine.UI
                 return cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(width, 0f))) / pixelsPerUnit;
             }
         }
-        public virtual float flexibleHeight { get { return -1; } }
         public virtual int layoutPriority { get { return 0; } }
     }
 }

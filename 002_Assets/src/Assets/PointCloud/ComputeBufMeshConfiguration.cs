@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 using BAPointCloudRenderer.ObjectCreation;
 
 
@@ -33,20 +32,6 @@ namespace VRSketch4
         {
             operations.Clear();
             PointsAreVisibleByDefault = true;
-        }
-
-        /* the rule the renderer applies to each point */
-        public bool IsPointVisible(Vector3 point)
-        {
-            bool visible = true;
-            foreach (var op in operations)
-            {
-                if (op == null)
-                    visible = !visible;
-                else if (op.Value.Contains(point))
-                    visible = false;
-            }
-            return visible;
         }
     }
 }

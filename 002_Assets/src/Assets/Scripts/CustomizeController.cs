@@ -54,11 +54,6 @@ namespace VRSketch4
             ResetTouchpadHighlights();
         }
 
-        public ETouchpadHighlight GetTouchpadHighlight(Controller ctrl)
-        {
-            return highlights.TryGetValue(ctrl, out var h) ? h : ETouchpadHighlight.Plain;
-        }
-
         void Update()
         {
             if (!customizing)

@@ -12,25 +12,17 @@ namespace UnityEngine.Rendering
         BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha,
         BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares,
     }
-    public enum LightEvent { BeforeShadowMap, AfterShadowMap, BeforeScreenspaceMask, AfterScreenspaceMask, BeforeShadowMapPass, AfterShadowMapPass }
-    public enum RenderBufferLoadAction { Load = 0, Clear = 1, DontCare = 2 }
-    public enum RenderBufferStoreAction { Store = 0, Resolve = 1, StoreAndResolve = 2, DontCare = 3 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum LightEvent { BeforeShadowMap }
+    public enum RenderBufferLoadAction { Load = 0, DontCare = 2 }
+    public enum RenderBufferStoreAction { Store = 0, Resolve = 1 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum BuiltinRenderTextureType
     {
-        PropertyName = -4, BufferPtr = -3, RenderTexture = -2, BindableTexture = -1, None = 0, CurrentActive = 1, CameraTarget = 2,
-        Depth = 3, DepthNormals = 4, ResolvedDepth = 5, PrepassNormalsSpec = 7, PrepassLight = 8, PrepassLightSpec = 9,
-        GBuffer0 = 10, GBuffer1 = 11, GBuffer2 = 12, GBuffer3 = 13, Reflections = 14, MotionVectors = 15,
+        PropertyName = -4, None = 0, CameraTarget = 2
     }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { Off, Front, Back }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum DefaultReflectionMode { Skybox, Custom }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum VertexAttribute { Position }
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
 
     public struct SubMeshDescriptor
@@ -79,13 +71,9 @@ namespace UnityEngine.Rendering
 
         public RenderTargetIdentifier(BuiltinRenderTextureType type) { this.type = type; nameID = -1; texture = null; }
         public RenderTargetIdentifier(int nameID) { type = BuiltinRenderTextureType.PropertyName; this.nameID = nameID; texture = null; }
-        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
-        public RenderTargetIdentifier(Texture tex) { type = BuiltinRenderTextureType.RenderTexture; nameID = -1; texture = tex; }
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) { return new RenderTargetIdentifier(type); }
         public static implicit operator RenderTargetIdentifier(int nameID) { return new RenderTargetIdentifier(nameID); }
-        public static implicit operator RenderTargetIdentifier(string name) { return new RenderTargetIdentifier(name); }
-        public static implicit operator RenderTargetIdentifier(Texture tex) { return new RenderTargetIdentifier(tex); }
     }
 
     public struct GlobalKeyword
@@ -107,23 +95,10 @@ namespace UnityEngine.Rendering
             get { return m_c == null ? 0f : m_c[rgb * 9 + coefficient]; }
             set { var c = (float[])C.Clone(); c[rgb * 9 + coefficient] = value; m_c = c; }
         }
-        public void Clear() { m_c = null; }
-        public void AddAmbientLight(Color color)
-        {
-            var c = (float[])C.Clone();
-            c[0] += color.r; c[9] += color.g; c[18] += color.b;
-            m_c = c;
-        }
         public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 lhs, float rhs)
         {
             var r = new SphericalHarmonicsL2();
             for (int i = 0; i < 27; i++) r.C[i] = lhs.m_c == null ? 0f : lhs.m_c[i] * rhs;
-            return r;
-        }
-        public static SphericalHarmonicsL2 operator +(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)
-        {
-            var r = new SphericalHarmonicsL2();
-            for (int i = 0; i < 27; i++) r.C[i] = (lhs.m_c == null ? 0f : lhs.m_c[i]) + (rhs.m_c == null ? 0f : rhs.m_c[i]);
             return r;
         }
         public bool Equals(SphericalHarmonicsL2 other)
@@ -133,8 +108,6 @@ namespace UnityEngine.Rendering
         }
         public override bool Equals(object obj) { return obj is SphericalHarmonicsL2 o && Equals(o); }
         public override int GetHashCode() { return 0; }
-        public static bool operator ==(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) { return a.Equals(b); }
-        public static bool operator !=(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) { return !a.Equals(b); }
     }
 }
 

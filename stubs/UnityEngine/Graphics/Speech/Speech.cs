@@ -4,9 +4,7 @@ using System;
 
 namespace UnityEngine.Windows.Speech
 {
-    public enum ConfidenceLevel { High = 0, Medium = 1, Low = 2, Rejected = 3 }
-    public enum SpeechSystemStatus { Stopped = 0, Running = 1, Failed = 2 }
-    public enum SpeechError { NoError = 0, TopicLanguageNotSupported = 1, GrammarLanguageMismatch = 2, GrammarCompilationFailure = 3, AudioQualityFailure = 4, PauseLimitExceeded = 5, TimeoutExceeded = 6, NetworkFailure = 7, MicrophoneUnavailable = 8, UnknownError = 9 }
+    public enum ConfidenceLevel { High = 0, Medium = 1 }
 
     public struct SemanticMeaning
     {
@@ -21,12 +19,6 @@ namespace UnityEngine.Windows.Speech
         public readonly string text;
         public readonly DateTime phraseStartTime;
         public readonly TimeSpan phraseDuration;
-
-        public PhraseRecognizedEventArgs(string text, ConfidenceLevel confidence, SemanticMeaning[] semanticMeanings, DateTime phraseStartTime, TimeSpan phraseDuration)
-        {
-            this.text = text; this.confidence = confidence; this.semanticMeanings = semanticMeanings;
-            this.phraseStartTime = phraseStartTime; this.phraseDuration = phraseDuration;
-        }
     }
 
     public abstract class PhraseRecognizer : IDisposable
@@ -47,20 +39,5 @@ namespace UnityEngine.Windows.Speech
         public GrammarRecognizer(string grammarFilePath) : this(grammarFilePath, ConfidenceLevel.Medium) { }
         public GrammarRecognizer(string grammarFilePath, ConfidenceLevel minimumConfidence) { GrammarFilePath = grammarFilePath; }
         public string GrammarFilePath { get; }
-    }
-
-    public sealed class KeywordRecognizer : PhraseRecognizer
-    {
-        public KeywordRecognizer(string[] keywords) : this(keywords, ConfidenceLevel.Medium) { }
-        public KeywordRecognizer(string[] keywords, ConfidenceLevel minimumConfidence) { Keywords = keywords; }
-        public string[] Keywords { get; }
-    }
-
-    public static class PhraseRecognitionSystem
-    {
-        public static bool isSupported { get { return false; } }
-        public static SpeechSystemStatus Status { get { return SpeechSystemStatus.Stopped; } }
-        public static void Restart() { }
-        public static void Shutdown() { }
     }
 }

@@ -68,14 +68,6 @@ namespace VRSketch4
             return result.ToArray();
         }
 
-        public static double[] Vec3a(IEnumerable<Vector3> vs)
-        {
-            var result = new List<double>();
-            foreach (var v in vs)
-                result.AddRange(Vec3a(v));
-            return result.ToArray();
-        }
-
         /* 16 numbers, column after column, in inches with Z up (as QCommand.Matrix reads them) */
         public static double[] Matrix16a(Matrix4x4d m)
         {

@@ -68,7 +68,7 @@ namespace VRSketch4
                 {
                     PopupDialogCanvas canvas;
                     GameObject target = FindTarget(pos, out canvas);
-                    Release(ctrl, st, target);
+                    Release(st, target);
                 }
                 st.was_pressed = pressed;
                 return;
@@ -169,7 +169,7 @@ namespace VRSketch4
             st.canvas = pdc;
         }
 
-        static void Release(Controller ctrl, PointerState st, GameObject target_now)
+        static void Release(PointerState st, GameObject target_now)
         {
             var data = st.data;
             if (data.pointerPress != null)
@@ -207,11 +207,11 @@ namespace VRSketch4
             var pdc = target.GetComponentInParent<PopupDialogCanvas>();
             var st = GetState(ctrl);
             if (st.press != null)
-                Release(ctrl, st, null);
+                Release(st, null);
             MoveHover(ctrl, st, pdc, target, target.transform.position);
             Press(ctrl, st, pdc, target);
             if (st.press != null)
-                Release(ctrl, st, target);
+                Release(st, target);
         }
 
         /* the object that 'ctrl' is pressing on in 'canvas' (any canvas if null) */
@@ -245,7 +245,7 @@ namespace VRSketch4
                 if (st.press != null)
                 {
                     st.data.eligibleForClick = false;
-                    Release(null, st, null);
+                    Release(st, null);
                 }
                 st.was_pressed = true;      /* wait for the trigger to be released before pressing again */
             }

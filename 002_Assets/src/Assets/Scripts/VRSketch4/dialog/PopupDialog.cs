@@ -1,5 +1,4 @@
 using UnityEngine;
-using BaroqueUI;
 using VRSketch4.Dialog;
 
 namespace VRSketch4
@@ -10,20 +9,14 @@ namespace VRSketch4
      * current tool or presses the menu button; at most one is open at a time. */
     public class PopupDialog : MonoBehaviour
     {
-        public bool temporary;
         public bool modal;
-        public bool permanently;
-        public Controller openedBy;
 
         static PopupDialog temporary_dialog;
         object suspended_controllers_update;
 
-        internal void Opened(Controller ctrl, bool permanently, bool modal, bool temporary)
+        internal void Opened(bool modal, bool temporary)
         {
-            this.openedBy = ctrl;
-            this.permanently = permanently;
             this.modal = modal;
-            this.temporary = temporary;
             if (temporary)
             {
                 CloseExistingTemporaryDialog();

@@ -2,7 +2,6 @@
 // popup dialog the first commit opens with PopupDialogsContainer.OpenDialog<T> or PopupMenu.ShowPopup, with just
 // the controls its code looks up or binds, under the names it uses, and the button/slider events its prefab wired.
 // The start (Player) calls Build() when it creates the scene.
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;

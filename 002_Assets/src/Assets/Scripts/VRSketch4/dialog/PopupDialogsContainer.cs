@@ -47,7 +47,7 @@ namespace VRSketch4.Dialog
 
         /* Opens the dialog T (closing the one already open) in front of the user, near 'ctrl', or just in front of
          * 'in_front_of' if given.  windowWidth: extra distance (m) by which it comes closer to the user;
-         * permanently: recorded on its PopupDialog; modal: the tools wait while it is open (see PopupDialog);
+         * permanently: changes nothing here; modal: the tools wait while it is open (see PopupDialog);
          * onMenu: attached to the controller, following it. */
         public static T OpenDialog<T>(Controller ctrl, float windowWidth = 0f, Transform in_front_of = null,
                                       bool permanently = false, bool modal = false, bool onMenu = false)
@@ -60,15 +60,15 @@ namespace VRSketch4.Dialog
                 Debug.LogError("PopupDialogsContainer: no dialog prefab with a " + typeof(T).Name);
                 return null;
             }
-            GameObject go = OpenFromPrefab(prefab, ctrl, windowWidth, in_front_of, permanently, modal, onMenu);
+            GameObject go = OpenFromPrefab(prefab, ctrl, windowWidth, in_front_of, modal, onMenu);
             return go.GetComponentInChildren<T>(true);
         }
 
         /* opens an instance of 'prefab' as a dialog (see OpenDialog); a temporary one is closed by
          * PopupDialog.CloseExistingTemporaryDialog */
         internal static GameObject OpenFromPrefab(GameObject prefab, Controller ctrl, float windowWidth = 0f,
-                                                  Transform in_front_of = null, bool permanently = false,
-                                                  bool modal = false, bool onMenu = false, bool temporary = false)
+                                                  Transform in_front_of = null, bool modal = false,
+                                                  bool onMenu = false, bool temporary = false)
         {
             var container = SceneLoader.Get<PopupDialogsContainer>();
             GameObject go = Instantiate(prefab, container.transform);
@@ -78,7 +78,7 @@ namespace VRSketch4.Dialog
             var pd = go.GetComponent<PopupDialog>();
             if (pd == null)
                 pd = go.AddComponent<PopupDialog>();
-            pd.Opened(ctrl, permanently, modal, temporary);
+            pd.Opened(modal, temporary);
             open_dialogs.Add(pd);
             if (ctrl != null)
                 PopupDialogCanvas.most_recent_ctrl = ctrl;
