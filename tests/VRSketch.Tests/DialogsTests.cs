@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -25,11 +24,7 @@ namespace VRSketch.Tests
             readonly TcpClient client = new TcpClient();
             public Desktop()
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-                SceneLoader.Get<NetworkConn>().AcceptedCloudConnection(new SocketBinaryConnection(listener.AcceptSocket()), null, false);
-                listener.Stop();
+                SceneFixture.ConnectDesktop(client);
                 foreach (var cmd in new[] {
                     new QCommand { cmd = "clearmodel", id = 190000, v = new double[] { 2, 0 }, transform = new double[] { 0, 0, 0, 1, 1, 1 } },
                     new QCommand { cmd = "modelcomplete", v = new double[] { 0 } } })

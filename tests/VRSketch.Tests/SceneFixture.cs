@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using VRSketch4;
 using VRSketch4.Player;
@@ -20,6 +22,16 @@ namespace VRSketch.Tests
             MessageBox.SettingsPath = Path.Combine(Path.GetTempPath(), "vrsketch-tests-" + Guid.NewGuid(), "settings.json");
             PlayerScene.Build();
             EngineLoop.RunFrames(3, Program.FRAME_TIME);
+        }
+
+        /* a desktop plug-in connected to the scene's NetworkConn through a loopback socket */
+        public static void ConnectDesktop(TcpClient desktop)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            desktop.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            SceneLoader.Get<NetworkConn>().AcceptedCloudConnection(new SocketBinaryConnection(listener.AcceptSocket()), null, false);
+            listener.Stop();
         }
     }
 }

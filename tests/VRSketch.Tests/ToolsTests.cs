@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -74,11 +73,7 @@ namespace VRSketch.Tests
 
         static void LoadModel(TcpClient desktop)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            desktop.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            SceneLoader.Get<NetworkConn>().AcceptedCloudConnection(new SocketBinaryConnection(listener.AcceptSocket()), null, false);
-            listener.Stop();
+            SceneFixture.ConnectDesktop(desktop);
             desktop.ReceiveTimeout = 5000;
             desktop_out = desktop.GetStream();
             desktop_in = new BinaryReader(desktop_out);
