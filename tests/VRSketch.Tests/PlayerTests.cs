@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -112,6 +113,18 @@ namespace VRSketch.Tests
             using var desktop = Send(packets);
             string screen = RunUntil(s => s.Contains("Version mismatch"));
             Assert.True(screen.Contains("Title: Version mismatch"), screen);
+        }
+
+        [Fact]
+        public void SketchUpExampleFile_LoadsAsTheCurrentExtension()
+        {
+            VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.MessageBoxDialog>();
+            using var desktop = new TcpClient();
+            desktop.Connect(IPAddress.Loopback, port);
+            desktop.GetStream().Write(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "example.qstream")));
+            // the textured quad and triangle (a half-transparent texture), with no version box
+            string screen = RunUntil(s => s.Contains(" (5 transparent sides), 32 vertices, 3 triangles;"));
+            Assert.DoesNotContain("Version mismatch", screen);
         }
     }
 }
