@@ -37,7 +37,15 @@ namespace SketchUp
                 return 2;
             }
             var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, 17352);
+            try
+            {
+                client.Connect(IPAddress.Loopback, 17352);
+            }
+            catch (SocketException e)
+            {
+                Console.Error.WriteLine("VR Sketch is not listening on 127.0.0.1:17352: " + e.Message);
+                return 1;
+            }
             client.NoDelay = true;
             stream = client.GetStream();
             Send(File.ReadAllBytes(args[0]));
