@@ -32,7 +32,7 @@ namespace VRSketch4.Player
         /* left empty in the editor: set by the code (or meaning "none") */
         static readonly HashSet<string> left_empty = new HashSet<string>
         {
-            "GrayTool.submenuFrom", "GrayTool.toolPrefab",
+            "GrayTool.submenuFrom", "GrayTool.toolPrefab", "O_HeadSetAndController.headSetUserName",
         };
 
         static readonly Color[] palette =

@@ -9,6 +9,7 @@ using BaroqueUI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VRSketch4;
+using VRSketch4.Player;
 using VRSketchCloud;
 using WebSocketSharp;
 using Xunit;
@@ -17,7 +18,8 @@ using Object = UnityEngine.Object;
 namespace VRSketch.Tests
 {
     // A cloud model visited through the app's NetworkConn.LoadRemoteModel, its cloud_base_url setting pointing at
-    // the stand-in cloud server on 127.0.0.1; the other player is a plain WebSocket.
+    // the stand-in cloud server on 127.0.0.1; the other player is a plain WebSocket.  The MultiPlayer, its ghosts'
+    // name tags and its voice child are the Player's (PlayerScene).
     [Collection("scene")]
     public class CloudTests
     {
@@ -25,16 +27,6 @@ namespace VRSketch.Tests
         public void CloudModelDownloadsAndFollowsTheOtherPlayer()
         {
             var nc = SceneLoader.Get<NetworkConn>();
-            if (nc.cloudNetworkingPrefab.GetComponentInChildren<MultiPlayer>(true) == null)
-            {
-                // the cloud prefab's MultiPlayer, with a headset ghost (not yet in the Player's scene)
-                var go = new GameObject("MultiPlayer");
-                go.transform.SetParent(nc.cloudNetworkingPrefab.transform);
-                var headset = new GameObject("Headset ghost");
-                Resources.Register("CloudTests/Headset ghost", headset);
-                go.AddComponent<MultiPlayer>().ghostPrefabs = new[] { headset.AddComponent<O_HeadSetAndController>() };
-                go.GetComponent<MultiPlayer>().bellAudioSource = go.AddComponent<AudioSource>();
-            }
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -42,7 +34,10 @@ namespace VRSketch.Tests
             string models = Directory.CreateTempSubdirectory("cloud").FullName, key = "m" + port;
             File.WriteAllBytes(Path.Combine(models, key + ".qstream"),
                 GenericThreadConnection.EncodePacket(new QCommand { cmd = "model_filename", name = "demo.skp" }, null));
-            using var server = new CloudServer.CloudServer(port, models, false);
+            using var server = new CloudServer.CloudServer(port, models, true);
+            bool voice = false;     // the voice client joined the relay
+            Application.LogCallback on_log = (text, stack, type) => voice |= text == "DSound connected";
+            Application.logMessageReceivedThreaded += on_log;
             var model = SceneLoader.Get<Model>();
             string base_url = nc.cloud_base_url;
             try
@@ -50,6 +45,7 @@ namespace VRSketch.Tests
                 nc.cloud_base_url = "http://127.0.0.1:" + port;
                 nc.LoadRemoteModel(nc.cloud_base_url + "/m/" + key);
                 Run(() => model.filename == "demo.skp");     // the compressed model stream, unpacked
+                Run(() => DeviceCommands.Screen().Contains("text  DownloadPanel/Canvas/text: network speed: "));
                 var cloud = Object.FindObjectOfType<CloudNetworking>();
                 var mp = ((IMultiPlayerNetworking)cloud).GetMultiPlayer();
 
@@ -71,7 +67,9 @@ namespace VRSketch.Tests
                 Run(() => mp.num_other_connected_players == 1);
                 var (id, them) = mp.EnumOtherPlayers().Single();
                 Assert.Equal(("Zoë", Color.red), (them.user_name, them.avatar_color));
-                Assert.Contains(texts, m => (string)m["cmd"] == "connected" && (string)m["name"] == MultiPlayer.MyUserName);
+                var us = texts.Single(m => (string)m["cmd"] == "connected");
+                Assert.Equal(MultiPlayer.MyUserName, (string)us["name"]);
+                Run(() => voice);
 
                 other.Send("{\"cmd\":\"rename_player\",\"username\":\"Zed\",\"color\":16711680,\"flags\":3}");
                 Run(() => them.user_name == "Zed");
@@ -94,11 +92,29 @@ namespace VRSketch.Tests
                            && Vector3.Distance(DeviceState.headPosition, ghost.position) < 1e-3f && Quaternion.Angle(DeviceState.headRotation, ghost.rotation) < 0.1f;
                 });
 
+                Run(() => DeviceCommands.Screen().Contains("text  dialogPrefab(Clone)/Canvas/Text: Zed"));     // its name tag
+
+                // a force_mute received mutes us, which they see; rally and our section plane reach them, theirs us
+                other.Send("{\"cmd\":\"force_mute\",\"id\":" + us["id"] + ",\"done\":1}");
+                Run(() =>
+                {
+                    cloud.SendPositionUpdate();
+                    return !mp.IsSendingVoiceData && texts.Any(m => (string)m["cmd"] == "rename_player" && ((int)m["done"] & 1) == 1);
+                });
+                mp.IsSendingVoiceData = true;
+                other.Send("{\"cmd\":\"shared_data\",\"name\":\"section_plane\",\"param\":[0,1,0,0,0,1]}");
+                Run(() => T_SectionPlane.GotSectionPlane());
+                T_SectionPlane.EraseSectionPlane();
+                SettingsCollaborators.RallyToMe();
+                Run(() => texts.Any(m => (string)m["cmd"] == "teleport") && texts.Any(m => (string)m["name"] == "section_plane"));
+
                 other.Close();
                 Run(() => mp.num_other_connected_players == 0 && !mp.EnumOtherPlayers().Any());
             }
             finally
             {
+                Application.logMessageReceivedThreaded -= on_log;
+                T_SectionPlane.EraseSectionPlaneNoImmediateUpdate();
                 nc.ShutdownConn();
                 nc.cloud_base_url = base_url;
                 Model.SetNoTransform(model.transform);

@@ -65,6 +65,10 @@ namespace VRSketch.Tests
             return client;
         }
 
+        // this document's faces (a quad and a triangle: 3 triangles) and edges (2 segments)
+        static bool Loaded(string s) => s.Contains("material faces (opaque)\ndraw  Camera (head) / BigMesh-opaque: BigEdgeMesh0, 62 vertices, 2 lines;")
+                                        && s.Contains("/ BigMesh-opaque: BigMesh 2 (0 transparent sides), 32 vertices, 3 triangles;");
+
         static string RunUntil(Func<string, bool> done)
         {
             string screen = DeviceCommands.Screen();
@@ -86,10 +90,7 @@ namespace VRSketch.Tests
             packets.Add((edit, null));
             using var desktop = Send(packets);
 
-            // this document's faces (a quad and a triangle: 3 triangles) and edges (2 segments); the tools active
             var tsel = SceneLoader.Get<ToolSelectionUI>();
-            bool Loaded(string s) => s.Contains("material faces (opaque)\ndraw  Camera (head) / BigMesh-opaque: BigEdgeMesh0, 62 vertices, 2 lines;")
-                                     && s.Contains("/ BigMesh-opaque: BigMesh 2 (0 transparent sides), 32 vertices, 3 triangles;");
             string screen = RunUntil(s => Loaded(s) && tsel.tools_activated);
             Assert.True(Loaded(screen) && tsel.tools_activated, screen);
 
@@ -102,6 +103,47 @@ namespace VRSketch.Tests
             EngineLoop.RunFrames(3, Program.FRAME_TIME);
             Assert.Empty(tsel.GetComponentsInChildren<GrayTool>());
             Assert.True(tsel.tools_activated);
+        }
+
+        [Fact]
+        public void DesktopViewCommands_FogOnTheSky_MouseArrow_Tutorial_AndTheFps()
+        {
+            var fog = new QCommand { cmd = "shadow_info", v = new double[] { 0, -1, 1 }, transform = new double[] { 3, 0x336699, 100, 1000 } };
+            var mouse = new QCommand { cmd = "mouse", v = new double[] { 0, 1, 0, 0, 1, 2 } };
+            using var desktop = Send(new[] { (fog, (byte[])null), (mouse, null), (new QCommand { cmd = "start_tutorial", id = 3 }, null) });
+            bool Shown(string s) => s.Contains("/Arrow: 24 vertices") && s.Contains("TutorialStand/Canvas/lessonText: Lesson 3")
+                                    && System.Text.RegularExpressions.Regex.IsMatch(s, "text  FPSDisplay/Canvas/text: [0-9]+ FPS");
+            string screen = RunUntil(Shown);
+            Assert.True(Shown(screen) && RenderSettings.skybox.GetColor("_Tint") == RenderSettings.fogColor, screen);
+            var stream = desktop.GetStream();
+            stream.Write(GenericThreadConnection.EncodePacket(new QCommand { cmd = "mouse" }, null));
+            Assert.DoesNotContain("/Arrow: ", RunUntil(s => !s.Contains("/Arrow: ")));
+        }
+
+        [Fact]
+        public void CustomWarehouse_IsSaved_ReloadedAtTheNextStart_AndSurvivesTeleports()
+        {
+            using var desktop = Send(Document());
+            Assert.True(Loaded(RunUntil(Loaded)));
+            try
+            {
+                // the Display page's "custom warehouse" then OK (SettingsRendering.ClickCustomWarehouseNow)
+                CustomWarehouse.DumpNew();
+                CustomWarehouse.Reload(false);
+                CustomWarehouse.ConfirmNewFile();
+                CustomWarehouse.StoreUpdatedRegistry();
+                CustomWarehouse.ResetStandardWarehouse();
+                CustomWarehouse.LoadFromRegistry();         // as NetworkConn.Start at the next start
+                Assert.True(CustomWarehouse.HasGotCustomWarehouse);
+                TableauChanger.UpdateTableau(TableauChanger.Tableau.Outside);
+                TableauChanger.UpdateTableau(TableauChanger.Tableau.Warehouse);
+            }
+            finally
+            {
+                CustomWarehouse.ResetStandardWarehouse();
+                CustomWarehouse.RemoveOldFile();
+                CustomWarehouse.StoreUpdatedRegistry();
+            }
         }
 
         [Fact]

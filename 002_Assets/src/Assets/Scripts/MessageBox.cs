@@ -24,7 +24,7 @@ namespace VRSketch4
 
         static readonly object settings_lock = new object();
         static string settings_path = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VRSketch", "settings.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "VRSketch", "settings.json");
         static Dictionary<string, string> settings;
         static Timer lazy_timer;
         static bool lazy_pending;
