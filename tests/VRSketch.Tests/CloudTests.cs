@@ -67,7 +67,8 @@ namespace VRSketch.Tests
                 Run(() => mp.num_other_connected_players == 1);
                 var (id, them) = mp.EnumOtherPlayers().Single();
                 Assert.Equal(("Zoë", Color.red), (them.user_name, them.avatar_color));
-                var us = texts.Single(m => (string)m["cmd"] == "connected");
+                JObject us = null;
+                Run(() => (us = texts.FirstOrDefault(m => (string)m["cmd"] == "connected")) != null);
                 Assert.Equal(MultiPlayer.MyUserName, (string)us["name"]);
                 Run(() => voice);
 
