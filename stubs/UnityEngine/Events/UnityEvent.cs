@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Events.UnityEventBase, UnityEvent and UnityEvent<T0>: runtime listeners
-// (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke. No persistent (editor-set) calls.
+// (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke, after the persistent (editor-set) calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine.Events
@@ -18,8 +19,12 @@ namespace UnityEngine.Events
         protected void RemoveCall(Delegate call) { calls.RemoveAll(d => d.Equals(call)); }
         public void RemoveAllListeners() { calls.Clear(); }
 
+        // persistent calls are serialized: Instantiate copies them, pointed at the copy's objects (UnityEventTools adds them)
+        [SerializeField] List<Delegate> m_PersistentCalls = new List<Delegate>();
+        internal void AddPersistentCall(Delegate call) { m_PersistentCalls.Add(call); }
+
         // listeners added or removed while invoking take effect at the next Invoke, as in Unity
-        protected Delegate[] Calls() { return calls.ToArray(); }
+        protected Delegate[] Calls() { return m_PersistentCalls.Concat(calls).ToArray(); }
     }
 
     [Serializable]

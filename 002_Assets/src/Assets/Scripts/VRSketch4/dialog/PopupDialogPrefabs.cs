@@ -3,6 +3,7 @@
 // the controls its code looks up or binds, under the names it uses, and the button/slider events its prefab wired.
 // The start (Player) calls Build() when it creates the scene.
 using System.Linq;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -101,14 +102,14 @@ namespace VRSketch4.Dialog
             pg.shadowTimeSlider = Sld(hint.transform, "ShadowTimeSlider", 0, 1439, true, 0, 20);
             pg.shadowDateSlider = Sld(hint.transform, "ShadowDateSlider", 0, 364, true, 0, -20);
             pg.buttonPickSun = Btn<Button>(t, "PickSun", "pick sun direction", -170, y -= 45);
-            pg.buttonPickSun.onClick.AddListener(pg.PickSunDirection);
+            UnityEventTools.AddPersistentListener(pg.buttonPickSun.onClick, pg.PickSunDirection);
             pg.fogSilder = Sld(t, "Fog", 0, 100, true, -170, y -= 45);
             pg.fogBrightnessSlider = Sld(t, "FogBrightness", 0, 1, false, 170, y);
             pg.noFogText = Label(t, "NoFog", "no fog", 300, 30, 170, y);
             var sky = Btn<Button>(t, "Skybox", "sky image...", -170, y -= 45);
-            sky.onClick.AddListener(pg.SkyboxImageButton);
+            UnityEventTools.AddPersistentListener(sky.onClick, pg.SkyboxImageButton);
             pg.skyboxOrientationButton = Btn<Button>(t, "SkyOrientation", "sky orientation", 170, y);
-            pg.skyboxOrientationButton.onClick.AddListener(pg.ChangeSkyOrientation);
+            UnityEventTools.AddPersistentListener(pg.skyboxOrientationButton.onClick, pg.ChangeSkyOrientation);
             pg.passthroughDropdown = Drop(t, "Passthrough", -170, y -= 45, "no passthrough");
             pg.buttonCustomWarehouse = Btn<Button>(t, "CustomWarehouse", "set custom warehouse", 170, y);
             pg.buttonCustomWarehouse.gameObject.AddComponent<HintInPopupDialog>();
@@ -211,6 +212,7 @@ namespace VRSketch4.Dialog
             var search = Rect("Search", t, 660, 50, 0, 270);
             Add<GraphicWithClick>("SearchClick", search, 660, 50);
             pg.searchInputField = Input<InputFieldWithClick>(search, "SearchInput", 0, 0, 600);
+            UnityEventTools.AddPersistentListener(pg.searchInputField.onValueChanged, pg.SearchFieldValueChanged);
             pg.contentRtr = ScrollList(t, "Results", 660, 500, 0, -30);
             pg.contentRtr.parent.gameObject.AddComponent<GraphicWithClick>();
             pg.keyboardBox = Rect("KeyboardBox", t, 660, 300, 0, -100);
@@ -286,7 +288,7 @@ namespace VRSketch4.Dialog
         {
             var dlg = Dialog<DistanceKeypad>("DistanceKeypad", parent, 500, 420, out var canvas);
             dlg.inputField = Input<InputField>(canvas, "InputField", 0, 170, 460);
-            dlg.inputField.onValueChanged.AddListener(dlg.InputFieldChanged);
+            UnityEventTools.AddPersistentListener(dlg.inputField.onValueChanged, dlg.InputFieldChanged);
             canvas.GetComponent<PopupDialogCanvas>().initialSelection = dlg.inputField;
             canvas.gameObject.AddComponent<KeyboardManager>();
             dlg.digitPanel = Rect("Digits", canvas, 300, 280, -80, -20);
@@ -300,14 +302,14 @@ namespace VRSketch4.Dialog
                 var setter = b.gameObject.AddComponent<QuarterButton>();
                 setter.keypad = dlg;
                 setter.quarters = q;
-                b.onClick.AddListener(setter.Click);
+                UnityEventTools.AddPersistentListener(b.onClick, setter.Click);
             }
             var ops = Rect("Operations", canvas, 120, 280, 180, -20);
             dlg.operationColumn = ops.gameObject;
-            Btn<Button>(ops, "Add", "+", 0, 105, 100).onClick.AddListener(dlg.ClickAdd);
-            Btn<Button>(ops, "Sub", "-", 0, 35, 100).onClick.AddListener(dlg.ClickSub);
-            Btn<Button>(ops, "Mul", "*", 0, -35, 100).onClick.AddListener(dlg.ClickMul);
-            Btn<Button>(ops, "Div", "/", 0, -105, 100).onClick.AddListener(dlg.ClickDiv);
+            UnityEventTools.AddPersistentListener(Btn<Button>(ops, "Add", "+", 0, 105, 100).onClick, dlg.ClickAdd);
+            UnityEventTools.AddPersistentListener(Btn<Button>(ops, "Sub", "-", 0, 35, 100).onClick, dlg.ClickSub);
+            UnityEventTools.AddPersistentListener(Btn<Button>(ops, "Mul", "*", 0, -35, 100).onClick, dlg.ClickMul);
+            UnityEventTools.AddPersistentListener(Btn<Button>(ops, "Div", "/", 0, -105, 100).onClick, dlg.ClickDiv);
             dlg.typingColumn = Column(canvas, "Metric", ("m", dlg.ClickM), ("mm", dlg.ClickMm));
             dlg.typingColumnFeet = Column(canvas, "Feet", ("'", dlg.ClickFeet), ("\"", dlg.ClickInches));
             dlg.typingColumnInches = Column(canvas, "Inches", ("\"", dlg.ClickInches));
@@ -327,8 +329,8 @@ namespace VRSketch4.Dialog
         {
             var col = Rect(name, canvas, 120, 280, 180, -20);
             for (int i = 0; i < buttons.Length; i++)
-                Btn<Button>(col, buttons[i].label == "\"" ? "Inches" : buttons[i].label, buttons[i].label, 0, 70 - 70 * i, 100)
-                    .onClick.AddListener(buttons[i].action);
+                UnityEventTools.AddPersistentListener(Btn<Button>(col, buttons[i].label == "\"" ? "Inches" : buttons[i].label, buttons[i].label,
+                    0, 70 - 70 * i, 100).onClick, buttons[i].action);
             col.gameObject.SetActive(false);
             return col.gameObject;
         }
@@ -342,7 +344,7 @@ namespace VRSketch4.Dialog
             for (int i = 0; i < 4; i++)
             {
                 sliders[i] = Sld(canvas, "Slider" + names[i], 0, 1, false, 130, 120 - 60 * i);
-                sliders[i].onValueChanged.AddListener(dlg.ColorChangedFromSliders);
+                UnityEventTools.AddPersistentListener(sliders[i].onValueChanged, dlg.ColorChangedFromSliders);
             }
             dlg.sliderR = sliders[0]; dlg.sliderG = sliders[1]; dlg.sliderB = sliders[2]; dlg.sliderA = sliders[3];
             var wheel = Add<ColorWheel>("ColorWheel", canvas, 220, 220, -170, 40);
@@ -351,7 +353,7 @@ namespace VRSketch4.Dialog
             wheel.vrColorPicker = wheel.gameObject.AddComponent<VRColorPicker>();
             wheel.vrColorPicker.radius = 110;
             dlg.colorWheel = wheel;
-            Btn<Button>(canvas, "OK", "OK", 0, -200, 160).onClick.AddListener(dlg.ClickButtonOk);
+            UnityEventTools.AddPersistentListener(Btn<Button>(canvas, "OK", "OK", 0, -200, 160).onClick, dlg.ClickButtonOk);
             return dlg.gameObject;
         }
 
@@ -379,9 +381,9 @@ namespace VRSketch4.Dialog
         {
             var dlg = Dialog<MaterialsDialog>("MaterialsDialog", parent, 700, 800, out var canvas);
             dlg.choosePageDropdown = Drop(canvas, "ChoosePage", 60, 360, "home palette");
-            dlg.choosePageDropdown.onValueChanged.AddListener(dlg.ChoosePage);
+            UnityEventTools.AddPersistentListener(dlg.choosePageDropdown.onValueChanged, dlg.ChoosePage);
             dlg.buttonHome = Btn<Button>(canvas, "Home", "⌂", -280, 360, 60);
-            dlg.buttonHome.onClick.AddListener(dlg.DoClickHome);
+            UnityEventTools.AddPersistentListener(dlg.buttonHome.onClick, dlg.DoClickHome);
             var ui_mat = new Material(Shader.Find("UI/Default"));
             var home = Rect("HomePanel", canvas, 680, 700, 0, -30);
             dlg.spheresContent = MaterialContent<MaterialSphereContent>(home, ui_mat);
@@ -423,15 +425,15 @@ namespace VRSketch4.Dialog
             bar.handleRect = Add<Image>("Handle", Rect("Sliding Area", bar.transform, 360, 30), 20, 30).rectTransform;
             dlg.scrollbar = bar;
             dlg.playButton = Btn<Button>(canvas, "Play", "▶", -60, 30, 70, 70);
-            dlg.playButton.onClick.AddListener(dlg.ClickPlay);
+            UnityEventTools.AddPersistentListener(dlg.playButton.onClick, dlg.ClickPlay);
             dlg.pauseButton = Btn<Button>(canvas, "Pause", "❚❚", -60, 30, 70, 70);
-            dlg.pauseButton.onClick.AddListener(dlg.ClickPause);
+            UnityEventTools.AddPersistentListener(dlg.pauseButton.onClick, dlg.ClickPause);
             dlg.recButton = Btn<Button>(canvas, "Rec", "●", 40, 30, 70, 70);
             Label(dlg.recButton.transform, "Text2", "●", 70, 70);
             dlg.recButton.gameObject.AddComponent<HintInPopupDialog>();
-            dlg.recButton.onClick.AddListener(dlg.ClickRec);
+            UnityEventTools.AddPersistentListener(dlg.recButton.onClick, dlg.ClickRec);
             dlg.closeButton = Btn<Button>(canvas, "Close", "✕", 200, 60, 60, 60);
-            dlg.closeButton.onClick.AddListener(dlg.GetComponent<PopupDialog>().DoCloseDialog);
+            UnityEventTools.AddPersistentListener(dlg.closeButton.onClick, dlg.GetComponent<PopupDialog>().DoCloseDialog);
             dlg.recordingText = Label(canvas, "Recording", "recording...", 360, 30, 30, -60);
             return dlg.gameObject;
         }
@@ -448,8 +450,8 @@ namespace VRSketch4.Dialog
             canvas.GetComponent<PopupDialogCanvas>().initialSelection = dlg.inputField;
             canvas.gameObject.AddComponent<KeyboardManager>();
             Keys(dlg.articulation, "1234567890qwertyuiopasdfghjklzxcvbnm .,-'?!", true);
-            Btn<Button>(dlg.articulation, "OK", "OK", 200, -220, 140).onClick.AddListener(dlg.ClickOK);
-            Btn<Button>(dlg.articulation, "Cancel", "Cancel", -200, -220, 140).onClick.AddListener(dlg.ClickCancel);
+            UnityEventTools.AddPersistentListener(Btn<Button>(dlg.articulation, "OK", "OK", 200, -220, 140).onClick, dlg.ClickOK);
+            UnityEventTools.AddPersistentListener(Btn<Button>(dlg.articulation, "Cancel", "Cancel", -200, -220, 140).onClick, dlg.ClickCancel);
             return dlg.gameObject;
         }
 
