@@ -8,6 +8,7 @@
 //   ctrl L|R trigger|grip|menu down|up    press or release a button
 //   ctrl L|R pad X Y touch|press|release  the touchpad (X, Y in -1..1)
 //   click PATH                            the UI object at that hierarchy path gets a pointer click
+//   click PATH: TEXT                      the same, for the text at PATH reading TEXT (as `screen` shows it)
 //   type TEXT                             keyboard text to the focused input field
 //   screen                                what would be drawn
 //   quit
@@ -124,10 +125,18 @@ namespace VRSketch4.Player
 
         void Click(string path)
         {
-            GameObject go = GameObject.Find(path);
+            int colon = path.IndexOf(": ", StringComparison.Ordinal);    /* "PATH: TEXT", a text line of `screen` */
+            GameObject go = colon < 0 ? GameObject.Find(path)
+                          : Object.FindObjectsOfType<Text>().FirstOrDefault(x => Path(x.transform) == path.Substring(0, colon)
+                                                                                 && x.text == path.Substring(colon + 2))?.gameObject;
             if (go == null)
             {
                 output.WriteLine("click: no active object at " + path);
+                return;
+            }
+            if (go.GetComponentInParent<PopupDialogCanvas>() != null)   /* in a dialog: the pointer's press and release */
+            {
+                PopupVRInputModule.Click(go);
                 return;
             }
             var data = new PointerEventData(EventSystem.current);

@@ -18,7 +18,7 @@ namespace VRSketch4.Player
         public const string LOCAL_SERVICES_VARIABLE = "VRSKETCH_LOCAL_SERVICES";
         public const string DEFAULT_LOCAL_SERVICES = "http://127.0.0.1:9004";
 
-        /* the base URL that replaces every outside address of the app (the cloud server's) */
+        /* the base URL that replaces every outside address of the app (the cloud server's, the 3D warehouse's) */
         public static string LocalServices = DEFAULT_LOCAL_SERVICES;
 
         public const int PORT = 17352;      /* fixed in NetworkConn */
@@ -65,6 +65,7 @@ namespace VRSketch4.Player
                 throw new InvalidOperationException("the scene is built once per process");
             built = true;
             LocalServices = local_services ?? Environment.GetEnvironmentVariable(LOCAL_SERVICES_VARIABLE) ?? DEFAULT_LOCAL_SERVICES;
+            WWW.localServices = LocalServices;
 
             EditorFields.DefaultShader = new Shader("Standard", EditorFields.ShaderPasses, null);
             RegisterPrimitives();
@@ -92,6 +93,8 @@ namespace VRSketch4.Player
             var ui = new GameObject("UI");
             ui.SetActive(false);
             var container = PopupDialogPrefabs.Build(ui.transform);
+            foreach (var tool in container.GetComponentsInChildren<ToolBase>(true))      /* the dialog pages' tools */
+                EditorFields.Fill(tool);
             Resources.Register(RESOURCE_PATH + "/PopupDialogsContainer", container.gameObject);
             container.gameObject.name = "PopupDialogsContainer";
             ui.SetActive(true);

@@ -4,7 +4,7 @@
 //
 // Commands on standard input, one a line, one frame after each (see DeviceCommands); with no command waiting, frames
 // run at 90 per second.  The end of standard input quits as `quit` does.  The setting VRSKETCH_LOCAL_SERVICES (or
-// --local-services) is the base URL that replaces the app's outside addresses (the cloud server's, cloud_base_url);
+// --local-services) is the base URL that replaces the app's outside addresses (the cloud server's, cloud_base_url; WWW's);
 // by default http://127.0.0.1:9004, where the cloud stand-in (stubs/CloudServer) listens.
 using System;
 using System.Collections.Concurrent;

@@ -31,6 +31,7 @@ namespace CloudServer
         int last_player_id;
 
         public int Port { get; }
+        public Warehouse Warehouse { get; set; }      /* the 3D warehouse's "/wh/" requests, if set */
         public int VoiceUdpPort => voice_udp == null ? 0 : ((IPEndPoint)voice_udp.Client.LocalEndPoint).Port;
 
         public CloudServer(int port, string models_dir, bool voice)
@@ -79,6 +80,8 @@ namespace CloudServer
                 string path = lines[0].Split(' ').Length == 3 ? lines[0].Split(' ')[1] : null;
                 string key = lines.Select(l => Regex.Match(l, @"^Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase))
                                   .FirstOrDefault(m => m.Success)?.Groups[1].Value;
+                if (key == null && Warehouse != null && Warehouse.Serve(stream, path, "http://127.0.0.1:" + Port))
+                    return;
                 WsPeer peer = key == null ? null
                             : path == "/" ? new CloudSession { server = this }
                             : path == "/v2" && voice_udp != null ? new VoiceSession { server = this } : null;

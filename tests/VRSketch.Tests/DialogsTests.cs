@@ -21,7 +21,7 @@ namespace VRSketch.Tests
         // a desktop on a loopback socket sending an empty model: message boxes wait until a model is loaded
         public class Desktop : IDisposable
         {
-            readonly TcpClient client = new TcpClient();
+            internal readonly TcpClient client = new TcpClient();
             public Desktop()
             {
                 SceneFixture.ConnectDesktop(client);
@@ -67,7 +67,7 @@ namespace VRSketch.Tests
         }
 
         /* the teleport tool's "configuration" icon, clicked in the toolbox */
-        static SettingsDialog OpenSettings()
+        internal static SettingsDialog OpenSettings()
         {
             GrayTool configuration = null;
             ToolBase.FindTool<T_Teleport>().PrepareMenuOptions((gt, parent) => configuration = gt);
