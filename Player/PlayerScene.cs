@@ -92,6 +92,8 @@ namespace VRSketch4.Player
             var ui = new GameObject("UI");
             ui.SetActive(false);
             var container = PopupDialogPrefabs.Build(ui.transform);
+            foreach (var tool in container.GetComponentsInChildren<ToolBase>(true))      /* the dialog pages' tools */
+                EditorFields.Fill(tool);
             Resources.Register(RESOURCE_PATH + "/PopupDialogsContainer", container.gameObject);
             container.gameObject.name = "PopupDialogsContainer";
             ui.SetActive(true);

@@ -77,17 +77,33 @@ namespace VRSketch.Tests
             return PopupDialogsContainer.GetDialog<SettingsDialog>();
         }
 
-        static SettingsOptions OpenOptionsPage()
+        static T OpenPage<T>(string name) where T : PageDlg
         {
             var dlg = OpenSettings();
-            var button = dlg.GetComponentsInChildren<ButtonWithTransition>().First(b => b.GetComponentInChildren<Text>().text == "Options");
-            Click(button);
+            Click(dlg.GetComponentsInChildren<ButtonWithTransition>().First(b => b.GetComponentInChildren<Text>().text == name));
             Frames(2);
-            return SettingsDialog.GetPage<SettingsOptions>();
+            return SettingsDialog.GetPage<T>();
         }
 
+        /* the controller pressing on 'slider' at 'from' (0..1 along it), dragging to 'to' and releasing there */
+        static void Slide(Slider slider, float from, float to)
+        {
+            var area = (RectTransform)slider.handleRect.parent;
+            Vector3 At(float f) => area.TransformPoint(new Vector3(area.rect.xMin + f * area.rect.width, 0, 0));
+            var hand = DeviceState.right;
+            var rest = hand.position;
+            hand.position = At(from); Frames(2);
+            hand.trigger = true; Frames(2);
+            hand.position = At(to); Frames(2);
+            hand.trigger = false; Frames(2);
+            hand.position = rest;
+        }
+
+        /* a dialog's button by its name */
+        internal static Button Btn(Component dlg, string name) => dlg.GetComponentsInChildren<Button>().First(b => b.name == name);
+
         [Fact]
-        public void OptionsPage_ClickedOptionsAreWrittenToTheSettings_AndShownAgainAfterARestart()
+        public void OptionsPage_ClickedOptionsDropdownAndSliderAreWrittenToTheSettings_AndShownAgainAfterARestart()
         {
             string saved_path = MessageBox.SettingsPath;
             object[] saved = options.Select(f => f.GetValue(null)).ToArray();
@@ -97,7 +113,7 @@ namespace VRSketch.Tests
             {
                 Restart(path);
                 MessageBox.WriteRegistry("unity_continuous_movement", "1");     // not the first start: no welcome box
-                var page = OpenOptionsPage();
+                var page = OpenPage<SettingsOptions>("Options");
                 Assert.True(page.pageActive && page.gameObject.activeInHierarchy);
                 Assert.False(page.toolboxShowAllTools.isOn);                   // nothing saved: not all tools
 
@@ -106,16 +122,21 @@ namespace VRSketch.Tests
                 Click(page.toolboxContinuousMovement);      // ...which turned off greys it out, and keeps its flag
                 Frames(2);
                 Assert.False(page.toolboxWalkThroughWalls.interactable);
+                Click(page.toolboxTurnAngle);               // its list shows; "45°" clicked in it
+                Click(page.GetComponentInParent<Canvas>().GetComponentsInChildren<Toggle>().First(t => t.GetComponentInChildren<Text>().text == "45°"));
+                Slide(page.toolboxSizeSlider, 0.2f, 1f);    // to its end: 40
 
                 PopupDialogsContainer.CloseDialog<SettingsDialog>();
                 Restart(path);
                 Assert.Equal("1", MessageBox.ReadRegistry("unity_show_all_tools"));
                 Assert.Equal("2", MessageBox.ReadRegistry("unity_continuous_movement"));
-                page = OpenOptionsPage();
+                page = OpenPage<SettingsOptions>("Options");
                 Assert.True(page.toolboxShowAllTools.isOn);
                 Assert.True(SettingsOptions.GetShowAllToolsOption());
                 Assert.False(page.toolboxContinuousMovement.isOn);
                 Assert.True(page.toolboxWalkThroughWalls.isOn);
+                Assert.Equal(1, page.toolboxTurnAngle.value);
+                Assert.Equal(40, page.toolboxSizeSlider.value);
             }
             finally
             {
@@ -126,6 +147,52 @@ namespace VRSketch.Tests
                     options[i].SetValue(null, saved[i]);
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void DisplayPage_SliderSunAndSkyButtonsAct_AndASkyPickedInTheFileBrowserIsUsed()
+        {
+            string pictures = MessageBox.GetKnownFolderPath(MessageBox.FOLDERID_Pictures), sky = Path.Combine(pictures, "vrsketch-test-sky.jpg");
+            Directory.CreateDirectory(pictures);
+            File.WriteAllBytes(sky, new Texture2D(32, 16).EncodeToJPG(90));
+            var hand = DeviceState.right;
+            void ClickTrigger() { hand.trigger = true; Frames(2); hand.trigger = false; Frames(2); }
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    var page = OpenPage<SettingsRendering>("Display");
+                    Slide(page.settingSliders[0].slider, 0.5f, 0.25f);         // quality
+                    Assert.Equal("25", MessageBox.ReadRegistry("unity_quality2", ""));
+                    if (page.useTimeDateToggle.isOn)
+                        Click(page.useTimeDateToggle);
+                    Click(page.buttonPickSun);                                 // the sun follows the controller until a click
+                    Assert.Equal("T_PickSunDirection", ToolBase.GetCurrentlyUsedTool().GetType().Name);
+                    hand.rotation = Quaternion.Euler(30, 40, 0);
+                    Frames(3);
+                    ClickTrigger();
+                    Assert.True(Quaternion.Angle(Quaternion.Euler(30, 40, 0), SettingsRendering.GetOptionSunDirectionClampedToHorizon()) < 0.01f);
+
+                    Click(Btn(page, "Skybox"));
+                    Frames(3);
+                    Click(PopupDialogsContainer.GetDialog<FileOpenDialog>().GetComponentsInChildren<ButtonWithTransition>()
+                          .First(b => b.GetComponentInChildren<Text>().text == Path.GetFileName(sky)));
+                    Frames(3);
+                    Assert.True(SkyboxPicker.CustomSkybox);
+                    Assert.Equal(sky, SkyboxPicker.CustomSkyboxFilename);
+                    Click(SettingsDialog.GetPage<SettingsRendering>().skyboxOrientationButton);
+                    Assert.Equal("T_PickSkyOrientation", ToolBase.GetCurrentlyUsedTool().GetType().Name);
+                    Frames(3);
+                    ClickTrigger();
+                }));
+            }
+            finally
+            {
+                hand.rotation = Quaternion.identity;
+                PopupDialogsContainer.CloseDialog<SettingsDialog>();
+                Frames(2);
+                File.Delete(sky);
             }
         }
 
@@ -159,6 +226,60 @@ namespace VRSketch.Tests
             Assert.Equal(1, oks);
             Frames(3);
             Assert.Null(PopupDialogsContainer.GetDialog<MessageBoxDialog>());
+        }
+    }
+
+    // The dialogs that edit the model (issue 17), with ToolsTests' desktop and its model: what they send it.
+    [Collection("scene")]
+    public class DialogEditsTests : IClassFixture<ToolsTests.Desktop>
+    {
+        public DialogEditsTests(SceneFixture scene, ToolsTests.Desktop desktop)
+        {
+            ToolsTests.Send(new QCommand { cmd = "setconfig", name = "allowed_actions", v = Enumerable.Repeat(1.0, Model.AA_READONLY).ToArray() });
+        }
+
+        static Controller Ctrl(int i) => Baroque.GetControllers()[i];
+        static Vector3 ModelPoint(float x, float y) => SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(x, 0, y) * 0.0254f);
+
+        static void UseTool<T>() where T : ToolBase
+            => SceneLoader.Get<ToolSelectionUI>().ChangeSelectedTool(Ctrl(1), ToolBase.FindTool<T>().GetComponent<GrayTool>());
+
+        [Fact]
+        public void DistanceKeypad_TakesALengthByItsKeysAndCloses_AndTheLineIsDrawnThatLong()
+        {
+            DeviceState.Hand right = DeviceState.right, left = DeviceState.left;
+            var (right_rest, left_rest) = (right.position, left.position);
+            try
+            {
+                UseTool<T_Pencil>();
+                right.position = ModelPoint(0, 0);
+                ToolsTests.Frames(3);
+                right.trigger = true;                       // drawing a line...
+                ToolsTests.Frames(3);
+                right.position = ModelPoint(20, -20);
+                ToolsTests.Frames(3);
+                ToolBase.GetOverlays().EnumActiveOverlays().OfType<O_TextHint>().Single().GetClickZone(out var length_label, out _, out _);
+                left.position = length_label;               // ...the other controller clicks its length
+                ToolsTests.Frames(2);
+                left.trigger = true; ToolsTests.Frames(2); left.trigger = false; ToolsTests.Frames(2);
+                var keypad = PopupDialogsContainer.GetDialog<DistanceKeypad>();
+                foreach (var key in new[] { "K-1", "K-.", "K-5" })
+                    PopupVRInputModule.Click(DialogsTests.Btn(keypad, key).gameObject, Ctrl(0));
+                PopupVRInputModule.Click(DialogsTests.Btn(keypad.typingColumn.transform, "m").gameObject, Ctrl(0));
+                ToolsTests.Frames(2);
+                Assert.Null(PopupDialogsContainer.GetDialog<DistanceKeypad>());
+                ToolsTests.Drain();
+                right.trigger = false;
+                ToolsTests.Frames(3);
+                var edge = ToolsTests.Received("edit_add_edge");
+                var (v1, v2) = (edge["v1"].ToObject<double[]>(), edge["v2"].ToObject<double[]>());
+                Assert.Equal(1.5 / 0.0254, Math.Sqrt(v1.Zip(v2, (a, b) => (a - b) * (a - b)).Sum()), 6);
+            }
+            finally
+            {
+                (right.trigger, right.position, left.position) = (false, right_rest, left_rest);
+                UseTool<T_Teleport>();
+            }
         }
     }
 }

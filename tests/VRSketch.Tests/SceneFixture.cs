@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -22,6 +23,17 @@ namespace VRSketch.Tests
             MessageBox.SettingsPath = Path.Combine(Path.GetTempPath(), "vrsketch-tests-" + Guid.NewGuid(), "settings.json");
             PlayerScene.Build();
             EngineLoop.RunFrames(3, Program.FRAME_TIME);
+        }
+
+        /* the exceptions the app logged while 'run' ran (the engine logs them and goes on, as Unity does) */
+        public static List<string> Exceptions(Action run)
+        {
+            var logged = new List<string>();
+            Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) logged.Add(text + stack); };
+            Application.logMessageReceived += log;
+            try { run(); }
+            finally { Application.logMessageReceived -= log; }
+            return logged;
         }
 
         /* a desktop plug-in connected to the scene's NetworkConn through a loopback socket */

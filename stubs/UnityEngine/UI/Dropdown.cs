@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.UI.Dropdown: the options list (text and image), value kept within the options (a change
-// fires onValueChanged) and shown in the caption text and image. A click or submit
-// marks it expanded (Show); no item list is built, since nothing is drawn.
+// fires onValueChanged) and shown in the caption text and image. A click or submit shows the list (Show): a copy of
+// the template with its Toggle item copied once per option (the item's Text shows the option), put on the dialog's
+// canvas over the other controls (Unity draws it on a canvas sorted on top); a click on an item sets the value and
+// hides the list.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -40,7 +42,9 @@ namespace UnityEngine.UI
         [SerializeField] OptionDataList m_Options = new OptionDataList();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
         [SerializeField] float m_AlphaFadeSpeed = 0.15f;
-        [NonSerialized] bool m_Expanded;
+        [NonSerialized] GameObject m_Dropdown;
+
+        public RectTransform template { get { return m_Template; } set { m_Template = value; } }
 
         public Text captionText { get { return m_CaptionText; } set { m_CaptionText = value; RefreshShownValue(); } }
         public List<OptionData> options { get { return m_Options.options; } set { m_Options.options = value; RefreshShownValue(); } }
@@ -75,7 +79,38 @@ namespace UnityEngine.UI
             }
         }
 
-        public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || m_Template == null || m_Dropdown != null) return;
+            m_Dropdown = Instantiate(m_Template.gameObject, m_Template.parent, false);
+            m_Dropdown.name = "Dropdown List";
+            m_Dropdown.SetActive(true);
+            m_Dropdown.transform.SetParent(GetComponentInParent<Canvas>().transform, true);
+            var item = m_Dropdown.GetComponentInChildren<Toggle>(true);
+            Vector3 first = item.transform.localPosition;
+            float height = ((RectTransform)item.transform).rect.height;
+            for (int i = 0; i < options.Count; i++)
+            {
+                var toggle = i == 0 ? item : Instantiate(item, item.transform.parent, false);
+                toggle.transform.localPosition = first - new Vector3(0f, height * i, 0f);
+                toggle.GetComponentInChildren<Text>(true).text = options[i].text;
+                toggle.SetIsOnWithoutNotify(i == m_Value);
+                int index = i;
+                toggle.onValueChanged.AddListener(on => { value = index; Hide(); });
+            }
+        }
+
+        public void Hide()
+        {
+            if (m_Dropdown != null) Destroy(m_Dropdown);
+            m_Dropdown = null;
+        }
+
+        protected override void OnDisable()
+        {
+            Hide();
+            base.OnDisable();
+        }
 
         public virtual void OnPointerClick(PointerEventData eventData) { Show(); }
         public virtual void OnSubmit(BaseEventData eventData) { Show(); }

@@ -17,6 +17,7 @@ namespace UnityEngine.UI
             get { return m_Color; }
             set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); }
         }
+        public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
         public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
         public CanvasRenderer canvasRenderer

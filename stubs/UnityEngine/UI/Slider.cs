@@ -1,11 +1,13 @@
 // Stand-in for UnityEngine.UI.Slider: value kept within minValue..maxValue (rounded when wholeNumbers), a change
-// fires onValueChanged; the fill and handle rects' anchors follow the value.
+// fires onValueChanged; the fill and handle rects' anchors follow the value. A pointer down or drag sets the value from
+// where the pointer (its raycast's world position) is along the handle's sliding area.
 using System;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
 
@@ -55,6 +57,26 @@ namespace UnityEngine.UI
             base.OnEnable();
             Set(m_Value, false);
             UpdateVisuals();
+        }
+
+        bool MayDrag(PointerEventData eventData) { return IsActive() && IsInteractable() && eventData.button == PointerEventData.InputButton.Left; }
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            if (!MayDrag(eventData)) return;
+            base.OnPointerDown(eventData);
+            UpdateDrag(eventData);
+        }
+
+        public virtual void OnDrag(PointerEventData eventData) { if (MayDrag(eventData)) UpdateDrag(eventData); }
+
+        void UpdateDrag(PointerEventData eventData)
+        {
+            var clickRect = (m_HandleRect != null ? m_HandleRect.parent : m_FillRect != null ? m_FillRect.parent : null) as RectTransform;
+            if (clickRect == null || clickRect.rect.size[axis] <= 0) return;
+            Vector2 local = (Vector2)clickRect.InverseTransformPoint(eventData.pointerCurrentRaycast.worldPosition) - clickRect.rect.position;
+            float val = Mathf.Clamp01(local[axis] / clickRect.rect.size[axis]);
+            normalizedValue = reverseValue ? 1f - val : val;
         }
 
         int axis { get { return m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1; } }

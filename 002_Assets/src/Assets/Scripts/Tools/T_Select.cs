@@ -166,6 +166,8 @@ namespace VRSketch4
                 result.Add(new PopupMenuItem("laser", PopupMenuItem.CheckedIf(laser),
                     () => tsel_ui.ChangeSelectedTool(ctrl, tool.GetComponent<GrayTool>()),
                     "select far away faces and groups\nwith a laser ray"));
+            result.Add(new PopupMenuItem("entity info", () => Dialog.PopupDialogsContainer.OpenDialog<Dialog.EntityInfoDlg>(ctrl),
+                "Show information about the selection\n(updated when it changes)"));
             result.Add(PopupMenuItem.separator);
             result.AddRange(T_Eraser.HideMenuItems());
             result.Add(new PopupMenuItem("save", PopupMenuItem.ActionIf(model.allowed_actions[Model.AA_SAVING], () => ExecuteSave(null)),

@@ -119,8 +119,10 @@ namespace VRSketch4
             SetRaycast(st, target, pos);
             if (st.hover != target)
             {
-                if (st.hover != null)
-                    ExecuteEvents.ExecuteHierarchy(st.hover, st.data, ExecuteEvents.pointerExitHandler);
+                /* as Unity: exit the objects left (up to the one holding both), enter the new ones below it */
+                Transform common = CommonRoot(st.hover, target);
+                for (Transform t = st.hover != null ? st.hover.transform : null; t != null && t != common; t = t.parent)
+                    ExecuteEvents.Execute(t.gameObject, st.data, ExecuteEvents.pointerExitHandler);
                 if (st.hint_bubble != null)
                     Destroy(st.hint_bubble);
                 st.hint_bubble = null;
@@ -129,7 +131,8 @@ namespace VRSketch4
                 st.data.pointerEnter = target;
                 if (target != null)
                 {
-                    ExecuteEvents.ExecuteHierarchy(target, st.data, ExecuteEvents.pointerEnterHandler);
+                    for (Transform t = target.transform; t != common; t = t.parent)
+                        ExecuteEvents.Execute(t.gameObject, st.data, ExecuteEvents.pointerEnterHandler);
                     var hint = target.GetComponentInParent<HintInPopupDialog>();
                     while (hint != null && hint.delegateTo != null && hint.delegateTo != hint)
                         hint = hint.delegateTo;
@@ -139,6 +142,15 @@ namespace VRSketch4
             }
             if (target != null)
                 ExecuteEvents.ExecuteHierarchy(target, st.data, hoverHandler);
+        }
+
+        static Transform CommonRoot(GameObject a, GameObject b)
+        {
+            for (Transform t = a != null && b != null ? a.transform : null; t != null; t = t.parent)
+                for (Transform u = b.transform; u != null; u = u.parent)
+                    if (u == t)
+                        return t;
+            return null;
         }
 
         /* sent each frame to the object under the pointer */

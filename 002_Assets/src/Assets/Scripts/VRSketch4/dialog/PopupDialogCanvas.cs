@@ -106,7 +106,7 @@ namespace VRSketch4
             GameObject best = gameObject;
             foreach (var child in GetComponentsInChildren<RectTransform>())
             {
-                if (child == rtr || !HasHandler(child.gameObject))
+                if (child == rtr || !HasHandler(child.gameObject) || child.GetComponent<Graphic>() is Graphic g && !g.raycastTarget)
                     continue;
                 Vector3 p = child.InverseTransformPoint(world_pos);
                 if (child.rect.Contains(new Vector2(p.x, p.y)))

@@ -99,7 +99,7 @@ namespace VRSketch4.Dialog
             pg.turnsWithModelToggle = Tgl(t, "TurnsWithModel", "sun turns with model", 170, y);
             pg.useTimeDateToggle = Tgl(t, "UseTimeDate", "time of day", -170, y -= 45);
             var hint = Rect("ShadowTime", t, 300, 80, 170, y - 20).gameObject.AddComponent<HintInPopupDialog>();
-            pg.shadowTimeSlider = Sld(hint.transform, "ShadowTimeSlider", 0, 1439, true, 0, 20);
+            pg.shadowTimeSlider = Sld(hint.transform, "ShadowTimeSlider", 0, 86399, true, 0, 20);
             pg.shadowDateSlider = Sld(hint.transform, "ShadowDateSlider", 0, 364, true, 0, -20);
             pg.buttonPickSun = Btn<Button>(t, "PickSun", "pick sun direction", -170, y -= 45);
             UnityEventTools.AddPersistentListener(pg.buttonPickSun.onClick, pg.PickSunDirection);
@@ -158,13 +158,13 @@ namespace VRSketch4.Dialog
             foreach (var name in new[] { "Knob", "Notes", "Group" })
                 Add<Image>("Image", Add<GraphicWithClick>(name, item.transform, 40, 40, name == "Knob" ? 290 : name == "Notes" ? 240 : 190, 0).transform, 40, 40);
             Add<Image>("Mask", item.transform, 640, 50).gameObject.SetActive(false);
-            pg.layerItemPrefab = (RectTransform)item.transform;
+            pg.layerItemPrefab = (RectTransform)FromLeft(item).transform;
             var folder = Add<GraphicWithClick>("FolderItem", templates, 640, 50);
             Label(folder.transform, "Text", "", 400, 50, 0, 0);
             Tgl(folder.transform, "Visible", "", -290, 0).gameObject.AddComponent<HintInPopupDialog>();
             Label(Add<GraphicWithClick>("Expand", folder.transform, 40, 40, -240, 0).transform, "Text", "▸", 40, 40);
             Add<Image>("Image", Add<GraphicWithClick>("Knob", folder.transform, 40, 40, 290, 0).transform, 40, 40);
-            pg.folderItemPrefab = (RectTransform)folder.transform;
+            pg.folderItemPrefab = (RectTransform)FromLeft(folder).transform;
             pg.addLayerPrefab = Btn<Button>(templates, "AddLayer", "add tag", 0, 0);
             Tool<T_ApplyLayer>(t, "ApplyLayer");
             return pg;
@@ -180,10 +180,10 @@ namespace VRSketch4.Dialog
             var templates = Templates(t);
             var scene = Btn<ButtonWithTransition>(templates, "SceneItem", "", 0, 0, 640, 50);
             Add<Image>("Image", Add<GraphicWithClick>("Knob", scene.transform, 40, 40, 290, 0).transform, 40, 40);
-            pg.sceneItemPrefab = scene;
+            pg.sceneItemPrefab = FromLeft(scene);
             var wh = Rect("WarehouseItems", templates, 640, 60);
             Btn<ButtonWithTransition>(wh, "Warehouse", "back to the warehouse", 0, 0, 640, 60);
-            pg.warehouseItemsPrefab = wh;
+            pg.warehouseItemsPrefab = FromLeft(wh);
             pg.addScenesPrefab = Btn<Button>(templates, "AddScenes", "add scenes...", 0, 0);
             pg.gameObject.AddComponent<T_PickNewScenes>();
             return pg;
@@ -200,7 +200,7 @@ namespace VRSketch4.Dialog
             Add<RawImage>("RawImage", item.transform, 100, 100, -270, 0).gameObject.AddComponent<Outline>();
             Add<Image>("Image", Add<GraphicWithClick>("Knob", item.transform, 40, 40, 290, 0).transform, 40, 40);
             Add<Image>("Mask", item.transform, 640, 100).gameObject.SetActive(false);
-            pg.componentItemPrefab = item.transform;
+            pg.componentItemPrefab = FromLeft(item).transform;
             Tool<T_PlaceComponent>(t, "PlaceComponent");
             return pg;
         }
@@ -233,7 +233,7 @@ namespace VRSketch4.Dialog
             Label(item.transform, "Author", "", 400, 30, 60, -20);
             Add<RawImage>("RawImage", item.transform, 100, 100, -270, 0);
             Add<Image>("Mask", item.transform, 640, 100).gameObject.SetActive(false);
-            pg.componentItemPrefab = item.transform;
+            pg.componentItemPrefab = FromLeft(item).transform;
             pg.waitIconPrefab = Add<Image>("WaitIcon", templates, 60, 60).transform;
             var more = Rect("LoadMore", templates, 640, 60);
             Btn<Button>(more, "Button", "more...", 0, 0);
@@ -292,7 +292,7 @@ namespace VRSketch4.Dialog
             canvas.GetComponent<PopupDialogCanvas>().initialSelection = dlg.inputField;
             canvas.gameObject.AddComponent<KeyboardManager>();
             dlg.digitPanel = Rect("Digits", canvas, 300, 280, -80, -20);
-            Keys(dlg.digitPanel, "7894561230.'", false);
+            Keys(dlg.digitPanel, "7894561230.'", false, 3);
             dlg.digitPanelScaleWithQuartersRow = new Vector3(1f, 0.8f, 1f);
             dlg.quartersRow = Rect("Quarters", canvas, 300, 40, -80, -180).gameObject;
             string[] quarters = { "¼", "½", "¾" };
@@ -367,13 +367,13 @@ namespace VRSketch4.Dialog
             dlg.filesRtr = ScrollList<Mask>(canvas, "Files", 560, 600, 150, -20);
             dlg.waitIcon = Add<Image>("Wait", canvas, 60, 60, 150, 0).gameObject;
             var templates = Templates(canvas);
-            dlg.fileItemPrefab = (RectTransform)Btn<ButtonWithTransition>(templates, "FileItem", "", 0, 0, 540, 40).transform;
+            dlg.fileItemPrefab = (RectTransform)FromLeft(Btn<ButtonWithTransition>(templates, "FileItem", "", 0, 0, 540, 40)).transform;
             var image_item = Btn<ButtonWithTransition>(templates, "FileImageItem", "", 0, 0, 540, 120);
-            Add<RawImage>("RawImage", image_item.transform, 160, 120, -190, 0);
-            dlg.fileItemImagePrefab = (RectTransform)image_item.transform;
+            Add<RawImage>("Icon", image_item.transform, 160, 120, -190, 0);
+            dlg.fileItemImagePrefab = (RectTransform)FromLeft(image_item).transform;
             var extra = Rect("ExtraButton", templates, 260, 50);
             Btn<Button>(extra, "Button", "", 0, 0, 260, 50);
-            dlg.fileExtraBtnPrefab = extra;
+            dlg.fileExtraBtnPrefab = FromLeft(extra);
             return dlg.gameObject;
         }
 
@@ -406,8 +406,11 @@ namespace VRSketch4.Dialog
             mbc.spherePrefab = Add<MaterialSphere>("Sphere", templates, 80, 80);
             mbc.sphereCurrentPrefab = Add<Image>("Current", templates, 88, 88).transform;
             var highlight = Add<MaterialSphere>("Highlight", templates, 88, 88);
-            Add<Image>("Image", Add<GraphicWithClick>("Knob", highlight.transform, 36, 36, 50, 30).transform, 36, 36);
-            Btn<Button>(highlight.transform, "ButtonPlus", "+", 50, 30, 36, 36);
+            highlight.raycastTarget = false;        /* a border drawn over the sphere: the pointer goes through to it */
+            var knob = Add<GraphicWithClick>("Knob", highlight.transform, 36, 36, 50, 30);
+            Add<Image>("Image", knob.transform, 36, 36);
+            knob.gameObject.SetActive(false);       /* the one it wants is activated */
+            Btn<Button>(highlight.transform, "ButtonPlus", "+", 50, 30, 36, 36).gameObject.SetActive(false);
             Label(highlight.transform, "Name", "", 200, 30, 0, -55);
             mbc.sphereHighlightPrefab = highlight.transform;
             return mbc;
@@ -425,8 +428,10 @@ namespace VRSketch4.Dialog
             bar.handleRect = Add<Image>("Handle", Rect("Sliding Area", bar.transform, 360, 30), 20, 30).rectTransform;
             dlg.scrollbar = bar;
             dlg.playButton = Btn<Button>(canvas, "Play", "▶", -60, 30, 70, 70);
+            Label(dlg.playButton.transform, "Text2", "▶", 70, 70);      /* shown while it can be clicked (SetButtonActive) */
             UnityEventTools.AddPersistentListener(dlg.playButton.onClick, dlg.ClickPlay);
             dlg.pauseButton = Btn<Button>(canvas, "Pause", "❚❚", -60, 30, 70, 70);
+            Label(dlg.pauseButton.transform, "Text2", "❚❚", 70, 70);
             UnityEventTools.AddPersistentListener(dlg.pauseButton.onClick, dlg.ClickPause);
             dlg.recButton = Btn<Button>(canvas, "Rec", "●", 40, 30, 70, 70);
             Label(dlg.recButton.transform, "Text2", "●", 70, 70);
@@ -463,7 +468,7 @@ namespace VRSketch4.Dialog
             dlg.infoPanelGameObject = content.parent.parent.gameObject;
             dlg.contentTransform = content;
             dlg.contentScrollbar = dlg.infoPanelGameObject.GetComponent<ScrollRect>().verticalScrollbar;
-            dlg.entityInfoText = Label(content, "EntityInfo", "", 540, 300);
+            dlg.entityInfoText = FromLeft(Label(content, "EntityInfo", "", 540, 300));
             dlg.fullScrollAreaMarginsY = 20;
             dlg.dynCompFontSize = 20;
             dlg.firstGapBeforeIfcBox = 20;
@@ -473,7 +478,7 @@ namespace VRSketch4.Dialog
             var item = Add<Image>("IfcItem", box, 520, 90, 0, -100);
             Label(item.transform, "Key", "", 250, 80, -130, 0);
             Label(Add<Image>("ValueBox", item.transform, 250, 80, 130, 0).transform, "Value", "", 240, 80);
-            dlg.entityIfcBoxPrefab = box;
+            dlg.entityIfcBoxPrefab = FromLeft(box);
             return dlg.gameObject;
         }
 
@@ -510,6 +515,16 @@ namespace VRSketch4.Dialog
         static void Tool<T>(Transform page, string name) where T : ToolBase
         {
             Rect(name, page, 0, 0).gameObject.AddComponent<T>();
+        }
+
+        /* a list item placed from the list's left edge (its parts stay where they were in it) */
+        static T FromLeft<T>(T item) where T : Component
+        {
+            var rt = (RectTransform)item.transform;
+            rt.pivot = new Vector2(0f, 0.5f);
+            foreach (Transform part in rt)
+                part.localPosition += new Vector3(rt.rect.width * 0.5f, 0f, 0f);
+            return item;
         }
 
         static Transform Templates(Transform page)
@@ -594,6 +609,7 @@ namespace VRSketch4.Dialog
             d.targetGraphic = img;
             d.captionText = Label(img.transform, "Label", "", 280, 40);
             d.options = options.Select(o => new Dropdown.OptionData(o)).ToList();
+            d.template = (RectTransform)Tgl(Templates(img.transform), "Item", "", 0, -40).transform.parent;
             return d;
         }
 
@@ -620,7 +636,7 @@ namespace VRSketch4.Dialog
             var content = Rect("Content", viewport.transform, w, h);
             content.anchorMin = new Vector2(0f, 1f);
             content.anchorMax = new Vector2(1f, 1f);
-            content.pivot = new Vector2(0.5f, 1f);
+            content.pivot = new Vector2(0f, 1f);       /* the pages lay out their items from its left edge */
             content.sizeDelta = new Vector2(0f, h);
             content.anchoredPosition = Vector2.zero;
             var bar = Add<Scrollbar>("Scrollbar", sr.transform, 20, h, w * 0.5f + 10, 0);
@@ -633,17 +649,16 @@ namespace VRSketch4.Dialog
         }
 
         /* VR keyboard keys read by KeyboardManager: "K-x" types x; with 'letters', also back, clear and Enter (S28) */
-        static void Keys(Transform parent, string chars, bool letters)
+        static void Keys(Transform parent, string chars, bool letters, int per_row = 10)
         {
-            const int PER_ROW = 10;
             int n = 0;
             foreach (char c in chars)
             {
                 string name = "K-" + c;
-                Btn<Button>(parent, name, c == ' ' ? "space" : c.ToString(), -225 + 50 * (n % PER_ROW), 100 - 50 * (n / PER_ROW), 46, 46);
+                Btn<Button>(parent, name, c == ' ' ? "space" : c.ToString(), -25 * (per_row - 1) + 50 * (n % per_row), 100 - 50 * (n / per_row), 46, 46);
                 n++;
             }
-            int row = (n + PER_ROW - 1) / PER_ROW;
+            int row = (n + per_row - 1) / per_row;
             Btn<Button>(parent, "K-back", "⌫", -150, 100 - 50 * row, 96, 46);
             if (letters)
             {
