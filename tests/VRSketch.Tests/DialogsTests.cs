@@ -47,12 +47,12 @@ namespace VRSketch.Tests
 
         static Controller Ctrl => Baroque.GetControllers()[1];
 
-        static void Frames(int n)
+        internal static void Frames(int n)
         {
             for (int i = 0; i < n; i++) { Thread.Sleep(10); EngineLoop.RunFrame(); }
         }
 
-        static void Click(Component c) => PopupVRInputModule.Click(c.gameObject, Ctrl);
+        internal static void Click(Component c) => PopupVRInputModule.Click(c.gameObject, Ctrl);
 
         /* the options the page remembers once read */
         static readonly FieldInfo[] options = typeof(SettingsOptions).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
@@ -77,7 +77,7 @@ namespace VRSketch.Tests
             return PopupDialogsContainer.GetDialog<SettingsDialog>();
         }
 
-        static T OpenPage<T>(string name) where T : PageDlg
+        internal static T OpenPage<T>(string name) where T : PageDlg
         {
             var dlg = OpenSettings();
             Click(dlg.GetComponentsInChildren<ButtonWithTransition>().First(b => b.GetComponentInChildren<Text>().text == name));

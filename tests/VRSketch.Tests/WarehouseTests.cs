@@ -5,14 +5,13 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using BaroqueUI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using VRSketch4;
 using VRSketch4.Dialog;
 using Xunit;
+using static VRSketch.Tests.DialogsTests;
 
 namespace VRSketch.Tests
 {
@@ -24,19 +23,12 @@ namespace VRSketch.Tests
         readonly TcpClient desktop;
         public WarehouseTests(SceneFixture scene, DialogsTests.Desktop d) { desktop = d.client; }
 
-        static void Frames(int n)
-        {
-            for (int i = 0; i < n; i++) { Thread.Sleep(10); EngineLoop.RunFrame(); }
-        }
-
-        static void Click(Component c) => PopupVRInputModule.Click(c.gameObject, Baroque.GetControllers()[1]);
-
         [Fact]
         public void SearchShowsSuggestions_PagesOfMatchingModelsWithThumbnails_NothingForNoMatch_AndAPlacedOneIsDownloaded()
         {
             string dir = Directory.CreateTempSubdirectory("warehouse").FullName;
             foreach (var name in new[] { "garden chair", "office chair", "rocking chair", "table" })
-                File.WriteAllText(Path.Combine(dir, name + ".json"), "{\"objects\":[]," + name.Length + "}");
+                File.WriteAllText(Path.Combine(dir, name + ".json"), name);
             File.WriteAllBytes(Path.Combine(dir, "office chair.png"), new Texture2D(2, 2).EncodeToJPG(90));
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -47,9 +39,7 @@ namespace VRSketch.Tests
             WWW.localServices = "http://127.0.0.1:" + port;
             try
             {
-                Click(DialogsTests.OpenSettings().GetComponentsInChildren<ButtonWithTransition>().First(b => b.GetComponentInChildren<Text>().text == "3D Warehouse"));
-                Frames(2);
-                var page = SettingsDialog.GetPage<SettingsWarehouse>();
+                var page = OpenPage<SettingsWarehouse>("3D Warehouse");
                 void Keys(string keys) { foreach (var k in keys.Split(' ')) Click(page.keyboardBox.Find(k)); }
                 string[] Texts(Transform t) => t.GetComponentsInChildren<Text>().Where(x => x.name == "Text").Select(x => x.text).ToArray();
                 GraphicWithClick[] Items() => page.contentRtr.GetComponentsInChildren<GraphicWithClick>().Where(g => g.name.StartsWith("ModelItem")).ToArray();
@@ -81,8 +71,7 @@ namespace VRSketch.Tests
                     op = JObject.Parse(Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32())));
                     reader.ReadBytes((int?)op["rawlength"] ?? 0);
                 } while ((string)op["cmd"] != "edit_download_model");
-                Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "rocking chair.json")),
-                             new HttpClient().GetByteArrayAsync((string)op["model_url"]).Result);
+                Assert.Equal("rocking chair", new HttpClient().GetStringAsync((string)op["model_url"]).Result);
             }
             finally
             {
