@@ -1,6 +1,6 @@
 // Stand-in for the VR Sketch cloud server: one app visiting a cloud model (CloudNetworking's WebSocket).
 //
-// in:  hello, visit_model, rename_player, force_mute, shared_data, rally, note, note_del (JSON text);
+// in:  hello, host_session (CollabSession.cs), visit_model, rename_player, force_mute, shared_data, rally, note, note_del (JSON text);
 //      a binary message alone is our player position.
 // out: zexec (+ binary), invalid_hash, sound_server, connected, disconnected, rename_player, force_mute,
 //      shared_data, shared_data_ack, teleport, note, note_del; binary = another player's position,
@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 
 namespace CloudServer
 {
-    class CloudSession : WsPeer
+    partial class CloudSession : WsPeer
     {
         const int ZEXEC_BLOCK = 16384;
 
@@ -36,7 +36,7 @@ namespace CloudServer
 
         protected override void OnBinary(byte[] data)
         {
-            if (room_key == null)
+            if (SessionBinary(data) || room_key == null)
                 return;
             var packet = new byte[4 + data.Length];
             BitConverter.TryWriteBytes(packet.AsSpan(0, 4), id);
@@ -54,6 +54,9 @@ namespace CloudServer
             {
                 case "hello":
                     ReadSettings(msg);
+                    break;
+                case "host_session":
+                    HostSession((string)msg["key"]);
                     break;
                 case "visit_model":
                     Visit((string)msg["key"], (long?)msg["cached"] ?? 0);
@@ -110,7 +113,7 @@ namespace CloudServer
         {
             if (room_key != null)
                 return;
-            var model = server.CompressedModel(key);
+            var model = SessionModel(key) ?? server.CompressedModel(key);
             if (model == null)
             {
                 Post(Json(new { cmd = "invalid_hash" }));
@@ -145,10 +148,12 @@ namespace CloudServer
             }
             foreach (var note in room_notes)
                 Post(note);
+            SessionChange("connected");
         }
 
         protected override void OnClose()
         {
+            SessionChange("disconnected");
             if (room_key == null)
                 return;
             var remaining = server.Leave(this, room_key);

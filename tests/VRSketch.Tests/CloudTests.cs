@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,6 +10,7 @@ using BaroqueUI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VRSketch4;
+using VRSketch4.Dialog;
 using VRSketchCloud;
 using WebSocketSharp;
 using Xunit;
@@ -35,10 +37,7 @@ namespace VRSketch.Tests
                 go.AddComponent<MultiPlayer>().ghostPrefabs = new[] { headset.AddComponent<O_HeadSetAndController>() };
                 go.GetComponent<MultiPlayer>().bellAudioSource = go.AddComponent<AudioSource>();
             }
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = FreePort();
             string models = Directory.CreateTempSubdirectory("cloud").FullName, key = "m" + port;
             File.WriteAllBytes(Path.Combine(models, key + ".qstream"),
                 GenericThreadConnection.EncodePacket(new QCommand { cmd = "model_filename", name = "demo.skp" }, null));
@@ -106,6 +105,84 @@ namespace VRSketch.Tests
                 DeviceState.headRotation = Quaternion.identity;
                 Directory.Delete(models, true);
             }
+        }
+
+        // A collaboration session: the host desktop and a second player are plain WebSockets on the stand-in server.
+        [Fact]
+        public void CollaborationSessionRelaysTheHostsModelTheEditsAndTheOtherPlayer()
+        {
+            var nc = SceneLoader.Get<NetworkConn>();
+            var model = SceneLoader.Get<Model>();
+            int port = FreePort();
+            using var server = new CloudServer.CloudServer(port, ".", false);
+            string base_url = nc.cloud_base_url;
+            try
+            {
+                nc.cloud_base_url = "http://127.0.0.1:" + port;
+                var host_in = new BlockingCollection<byte[]>();
+                var host_events = new ConcurrentQueue<JObject>();
+                using var host = Peer(port, host_in, host_events, "{\"cmd\":\"host_session\",\"key\":\"C42\"}");
+                nc.LoadRemoteModel("multiedit:C42");
+                Run(() => host_events.Any(m => (string)m["cmd"] == "connected"));
+                int me = (int)host_events.Single()["id"];
+                foreach (var cmd in new[] { new QCommand { cmd = "clearmodel", id = 190000, v = new double[] { 1, 0 }, transform = new double[6] },
+                                            new QCommand { cmd = "model_filename", name = "collab.skp" }, new QCommand { cmd = "modelcomplete", v = new double[1] } })
+                    host.Send(BitConverter.GetBytes(me).Concat(GenericThreadConnection.EncodePacket(cmd, null)).ToArray());
+                Run(() => model.filename == "collab.skp" && Object.FindObjectOfType<CollabCode>().codeText.text == "C42");
+
+                nc.ExecuteOperations(new List<object> { new T_Pencil.KAddEdge() });     // our edit reaches the host
+                bool edit = false;
+                Run(() => edit || (edit = host_in.TryTake(out byte[] d) && BitConverter.ToInt32(d) == me && (string)Packet(d.AsSpan(4).ToArray()).json["cmd"] == "edit_add_edge"));
+
+                // a second player: our pose reaches it inside the host's stream; sent back as its own, it is its ghost
+                var other_in = new BlockingCollection<byte[]>();
+                using var other = Peer(port, other_in, new ConcurrentQueue<JObject>(),
+                                       "{\"cmd\":\"hello\",\"username\":\"Zoë\"}", "{\"cmd\":\"visit_model\",\"key\":\"multiedit:C42\"}");
+                nc.IsConnectedMultiplayer(out IMultiPlayerNetworking session);
+                var mp = session.GetMultiPlayer();
+                Run(() => mp.num_other_connected_players == 1);
+                int them = mp.EnumOtherPlayers().Single().Key;
+                Run(() =>
+                {
+                    while (other_in.TryTake(out byte[] d))
+                        other.Send(GenericThreadConnection.EncodePacket(new KSimpleCommand(""), Packet(d).raw.AsSpan(4).ToArray()));
+                    return model.transform.Find("Player " + them)?.childCount > 0;
+                });
+
+                nc.LoadRemoteModel("multiedit:C43");
+                Run(() => PopupDialogsContainer.GetDialog<MessageBoxDialog>()?.titleText.text == "Invalid collaboration code");
+                PopupDialogsContainer.CloseDialog<MessageBoxDialog>();
+            }
+            finally
+            {
+                nc.ShutdownConn();
+                nc.cloud_base_url = base_url;
+            }
+        }
+
+        static WebSocket Peer(int port, BlockingCollection<byte[]> binary, ConcurrentQueue<JObject> texts, params string[] send)
+        {
+            var ws = new WebSocket("ws://127.0.0.1:" + port);
+            ws.OnMessage += (s, e) => { if (e.IsBinary) binary.Add(e.RawData); else texts.Enqueue(JObject.Parse(e.Data)); };
+            ws.Connect();
+            foreach (var m in send)
+                ws.Send(m);
+            return ws;
+        }
+
+        static (JObject json, byte[] raw) Packet(byte[] data)
+        {
+            int n = BitConverter.ToInt32(data);
+            return (JObject.Parse(System.Text.Encoding.UTF8.GetString(data, 4, n)), data.AsSpan(4 + n).ToArray());
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         static void Run(Func<bool> until)
