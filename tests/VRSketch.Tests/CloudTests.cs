@@ -134,7 +134,7 @@ namespace VRSketch.Tests
                 bool edit = false;
                 Run(() => edit || (edit = host_in.TryTake(out byte[] d) && BitConverter.ToInt32(d) == me && (string)Packet(d.AsSpan(4).ToArray()).json["cmd"] == "edit_add_edge"));
 
-                // a second player: our pose reaches it inside the host's stream; sent back as its own, it is its ghost
+                // a second player: our pose reaches it inside the host's stream; sent back as its own, it is its ghost, with its name
                 var other_in = new BlockingCollection<byte[]>();
                 using var other = Peer(port, other_in, new ConcurrentQueue<JObject>(),
                                        "{\"cmd\":\"hello\",\"username\":\"Zoë\"}", "{\"cmd\":\"visit_model\",\"key\":\"multiedit:C42\"}");
@@ -146,7 +146,7 @@ namespace VRSketch.Tests
                 {
                     while (other_in.TryTake(out byte[] d))
                         other.Send(GenericThreadConnection.EncodePacket(new KSimpleCommand(""), Packet(d).raw.AsSpan(4).ToArray()));
-                    return model.transform.Find("Player " + them)?.childCount > 0;
+                    return model.transform.Find("Player " + them)?.childCount > 0 && Object.FindObjectsOfType<UnityEngine.UI.Text>().Any(t => t.text == "Zoë");
                 });
 
                 nc.LoadRemoteModel("multiedit:C43");
