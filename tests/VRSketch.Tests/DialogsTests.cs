@@ -58,12 +58,14 @@ namespace VRSketch.Tests
         static readonly FieldInfo[] options = typeof(SettingsOptions).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
                                                                      .Where(f => f.Name.StartsWith("option_")).ToArray();
 
-        /* as a new start of the app: the settings file read again, the options page's remembered values forgotten */
-        static void Restart(string settings_path)
+        /* as a new start of the app: the settings file (with 'content' if given) read again, the options page's
+         * remembered values forgotten; returns what the file held */
+        static string Restart(string content = null)
         {
-            MessageBox.SettingsPath = settings_path;
+            string old = SceneFixture.RestartSettings(content);
             foreach (var f in options)
                 f.SetValue(null, null);
+            return old;
         }
 
         /* the teleport tool's "configuration" icon, clicked in the toolbox */
@@ -89,13 +91,10 @@ namespace VRSketch.Tests
         [Fact]
         public void OptionsPage_ClickedOptionsAreWrittenToTheSettings_AndShownAgainAfterARestart()
         {
-            string saved_path = MessageBox.SettingsPath;
             object[] saved = options.Select(f => f.GetValue(null)).ToArray();
-            string dir = Path.Combine(Path.GetTempPath(), "vrsketch-dialogs-" + Guid.NewGuid());
-            string path = Path.Combine(dir, "settings.json");
+            string saved_settings = Restart("{}");
             try
             {
-                Restart(path);
                 MessageBox.WriteRegistry("unity_continuous_movement", "1");     // not the first start: no welcome box
                 var page = OpenOptionsPage();
                 Assert.True(page.pageActive && page.gameObject.activeInHierarchy);
@@ -108,7 +107,7 @@ namespace VRSketch.Tests
                 Assert.False(page.toolboxWalkThroughWalls.interactable);
 
                 PopupDialogsContainer.CloseDialog<SettingsDialog>();
-                Restart(path);
+                Restart();
                 Assert.Equal("1", MessageBox.ReadRegistry("unity_show_all_tools"));
                 Assert.Equal("2", MessageBox.ReadRegistry("unity_continuous_movement"));
                 page = OpenOptionsPage();
@@ -121,11 +120,9 @@ namespace VRSketch.Tests
             {
                 PopupDialogsContainer.CloseDialog<SettingsDialog>();
                 Frames(2);
-                MessageBox.SettingsPath = saved_path;        // the settings as they were for the other tests
+                SceneFixture.RestartSettings(saved_settings);        // the settings as they were for the other tests
                 for (int i = 0; i < options.Length; i++)
                     options[i].SetValue(null, saved[i]);
-                if (Directory.Exists(dir))
-                    Directory.Delete(dir, true);
             }
         }
 

@@ -127,6 +127,17 @@ namespace VRSketch.Tests
             Assert.True(double.IsNaN(axis.PointAlongLineClosestTo(new Line(Y, X))));
         }
 
+        [Fact]
+        public void FaceArea_IsTheLoopsAreaLessItsHoles()
+        {
+            // a face of 1 m x 0.5 m in the plane y=0, and the same with a hole of 0.5 m x 0.2 m
+            var plane = Plane.FromPointAndNormal(Vector3d.zero, Y);
+            var loop = new FaceDefinition.Loop(new[] { Vector3d.zero, Z * 0.5, X + Z * 0.5, X });
+            Assert.Equal(0.5, new FaceDefinition(1, loop, null, plane, null, null).FaceArea(), 9);
+            var hole = new FaceDefinition.Loop(new[] { X * 0.2 + Z * 0.1, X * 0.7 + Z * 0.1, X * 0.7 + Z * 0.3, X * 0.2 + Z * 0.3 });
+            Assert.Equal(0.4, new FaceDefinition(1, loop, new[] { hole }, plane, null, null).FaceArea(), 9);
+        }
+
         // ---------- matrices ----------
 
         [Fact]

@@ -29,25 +29,20 @@ namespace VRSketch.Tests
         [Fact]
         public void SettingsWrittenAreReadBackOnTheNextStart()
         {
-            string old_path = MessageBox.SettingsPath;
-            string path = Path.Combine(Path.GetTempPath(), "vrsketch-test-" + Guid.NewGuid(), "settings.json");
-            MessageBox.SettingsPath = path;
+            string old = SceneFixture.RestartSettings("{}");
             Assert.Equal("1", MessageBox.ReadRegistry("unity_show_all_tools", "1"));    // nothing saved yet: the default
             MessageBox.WriteRegistry("unity_skybox", "sunset");
             MessageBox.WriteRegistryLazy("unity_edge_width", "2.5");
             MessageBox.WriteRegistryLazy("unity_edge_width", "3");                      // the last lazy value wins
 
-            MessageBox.SettingsPath = path;          // as a new start: pending values written, the file read again
-            Assert.True(File.Exists(path));
+            SceneFixture.RestartSettings();          // as a new start: pending values written, the file read again
             Assert.Equal("sunset", MessageBox.ReadRegistry("unity_skybox"));
             Assert.Equal("3", MessageBox.ReadRegistry("unity_edge_width", ""));
             Assert.Equal("", MessageBox.ReadRegistry("unity_note_laser"));
 
-            File.WriteAllText(path, "not json");      // a damaged file: the defaults, no crash
-            MessageBox.SettingsPath = path;
+            SceneFixture.RestartSettings("not json");     // a damaged file: the defaults, no crash
             Assert.Equal("1", MessageBox.ReadRegistry("unity_skybox", "1"));
-            MessageBox.SettingsPath = old_path;
-            Directory.Delete(Path.GetDirectoryName(path), true);
+            SceneFixture.RestartSettings(old);
         }
 
         [Fact]

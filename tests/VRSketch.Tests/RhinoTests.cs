@@ -13,6 +13,7 @@ using QCommand = VRSketch4.QCommand;
 
 namespace VRSketch.Tests
 {
+    [Collection("scene")]
     public class RhinoTests
     {
         static void Near(double[] expected, double[] actual)
@@ -64,9 +65,9 @@ namespace VRSketch.Tests
             string dir = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs/Rhino/Host/doc.json")))
                 dir = Path.GetDirectoryName(dir);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            VRSketch4.Player.PlayerScene.ReleasePort();     // the plug-in's port, from the scene's app
+            var listener = new TcpListener(IPAddress.Loopback, VRSketch4.Player.PlayerScene.PORT);
             listener.Start();
-            LocalConnection.port = ((IPEndPoint)listener.LocalEndpoint).Port;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");  // the update check stays on this machine (and fails)
             Program.LoadPlugIn("VRSketchRhino");
             RhinoDoc.ActiveDoc = Program.ReadDocument(File.ReadAllText(Path.Combine(dir, "stubs/Rhino/Host/doc.json")));
@@ -130,6 +131,19 @@ namespace VRSketch.Tests
                 Assert.Equal(2, b.Count(x => x.type == (5 | 96)));
                 Assert.Equal(0x21, Edge(b, a, c).type);
             }
+        }
+
+        [Fact]
+        public void SerializeMesh_TextureCoordinatesDoNotDependOnTheDocumentUnits()
+        {
+            // one textured triangle of 2 m, in metres and in centimetres
+            double[] Face(double meters_per_unit, int size)
+            {
+                var s = new Serializer(meters_per_unit);
+                s.SerializeMesh(MeshOf("{\"vertices\":[[0,0,0],[" + size + ",0,0],[0," + size + ",0]],\"faces\":[[0,1,2]],\"uvs\":[[0,0],[2,0],[0,2]]}"), 0, 0);
+                return Blocks(s.GetBytes()).Single(x => x.type == (5 | 96)).data;
+            }
+            Near(Face(1, 2), Face(0.01, 200));
         }
 
         [Fact]

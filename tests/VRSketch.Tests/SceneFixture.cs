@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using VRSketch4;
 using VRSketch4.Player;
@@ -16,12 +18,30 @@ namespace VRSketch.Tests
 
     public class SceneFixture
     {
+        /* the tests' settings and files (MessageBox's, Application.persistentDataPath) in a temporary folder, not the user's */
+        [ModuleInitializer]
+        internal static void ConfigFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("vrsketch-tests").FullName);
+
         public SceneFixture()
         {
-            /* the tests' settings, not the user's */
-            MessageBox.SettingsPath = Path.Combine(Path.GetTempPath(), "vrsketch-tests-" + Guid.NewGuid(), "settings.json");
             PlayerScene.Build();
             EngineLoop.RunFrames(3, Program.FRAME_TIME);
+        }
+
+        /* as a new start of the app with the settings file holding 'content' (null: as it is): pending values
+         * written, the file read again on next use; returns what the file held */
+        public static string RestartSettings(string content = null)
+        {
+            typeof(MessageBox).GetMethod("FlushLazyWrites", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VRSketch", "settings.json");
+            string old = File.Exists(path) ? File.ReadAllText(path) : "{}";
+            if (content != null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, content);
+            }
+            typeof(MessageBox).GetField("settings", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            return old;
         }
 
         /* a desktop plug-in connected to the scene's NetworkConn through a loopback socket */

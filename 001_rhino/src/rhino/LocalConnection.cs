@@ -12,9 +12,6 @@ namespace VRSketchRhino
   /// </summary>
   public class LocalConnection : Connection
   {
-    /// <summary>The port VR Sketch listens on (tests point it at their own listener).</summary>
-    public static int port = 17352;
-
     TcpClient client;
     Stream stream;
 
@@ -22,7 +19,7 @@ namespace VRSketchRhino
     public LocalConnection()
     {
       client = new TcpClient();
-      client.Connect(IPAddress.Loopback, port);
+      client.Connect(IPAddress.Loopback, 17352);
       client.NoDelay = true;
       stream = new BufferedStream(client.GetStream(), 1 << 16);
     }

@@ -246,7 +246,7 @@ namespace VRSketchRhino
           CalcUV(9, inv_mat.M30, inv_mat.M31, inv_mat.M32, inv_mat.M33);
           // Last thing to take into account is unit conversion.
           for (int i = 3; i < 12; i++)  // for the first 3 it doesn't matter
-            out_tcoords[i] = (out_tcoords[i] * 0.0254) + out_tcoords[i % 3];
+            out_tcoords[i] = (out_tcoords[i] / inch_per_docunit) + out_tcoords[i % 3];
         }
 
         SerializeMeshTriangle(new int[] { e0, e1, e2 }, out_tcoords);

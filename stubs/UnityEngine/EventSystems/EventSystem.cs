@@ -17,8 +17,6 @@ namespace UnityEngine.EventSystems
             set { int i = s_systems.IndexOf(value); if (i > 0) { s_systems.RemoveAt(i); s_systems.Insert(0, value); } }
         }
 
-        public bool sendNavigationEvents = true;
-        public int pixelDragThreshold = 10;
         public GameObject firstSelectedGameObject;
         public GameObject currentSelectedGameObject { get { return m_CurrentSelected; } }
         public bool alreadySelecting { get { return m_SelectionGuard; } }

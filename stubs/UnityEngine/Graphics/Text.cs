@@ -83,7 +83,6 @@ namespace UnityEngine
         public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents;
         public Vector2 pivot;
-        public bool generateOutOfBounds;
     }
 
     public struct UILineInfo { public int startCharIdx; public int height; public float topY; public float leading; }

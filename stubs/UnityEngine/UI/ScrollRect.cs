@@ -9,8 +9,6 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic }
-        public enum ScrollbarVisibility { Permanent }
 
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -25,12 +23,8 @@ namespace UnityEngine.UI
 
         public bool horizontal = true;
         public bool vertical = true;
-        public MovementType movementType = MovementType.Elastic;
         public float elasticity = 0.1f;
         public bool inertia = true;
-        public float decelerationRate = 0.135f;
-        public float scrollSensitivity = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility, verticalScrollbarVisibility;
         public Vector2 velocity { get; set; }
 
         public RectTransform content { get { return m_Content; } set { m_Content = value; } }

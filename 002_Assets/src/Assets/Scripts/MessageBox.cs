@@ -34,22 +34,6 @@ namespace VRSketch4
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => FlushLazyWrites();
         }
 
-        /* The settings file.  Setting it writes any pending value to the previous file, and reads the
-         * new one on next use, as a new start of the app would. */
-        public static string SettingsPath
-        {
-            get { lock (settings_lock) return settings_path; }
-            set
-            {
-                FlushLazyWrites();
-                lock (settings_lock)
-                {
-                    settings_path = value;
-                    settings = null;
-                }
-            }
-        }
-
         public static void Show(string text, string caption)
         {
             Console.WriteLine($"[{caption}] {text}");

@@ -6,19 +6,9 @@ namespace UnityEngine.Windows.Speech
 {
     public enum ConfidenceLevel { High = 0, Medium = 1 }
 
-    public struct SemanticMeaning
-    {
-        public string key;
-        public string[] values;
-    }
-
     public struct PhraseRecognizedEventArgs
     {
-        public readonly ConfidenceLevel confidence;
-        public readonly SemanticMeaning[] semanticMeanings;
         public readonly string text;
-        public readonly DateTime phraseStartTime;
-        public readonly TimeSpan phraseDuration;
     }
 
     public abstract class PhraseRecognizer : IDisposable

@@ -9,7 +9,7 @@ namespace VRSketch4
      * SetHSMaterial(), which records in the Materials' updates what the HugeSketch must redo. */
     public class SourceMaterial
     {
-        public string name;
+        public string name = "";
         public string display_name;
         public Color color;
         public bool is_default_material;

@@ -14,7 +14,7 @@ namespace VRSketch4
     public class Selection : ScriptableObject
     {
         public const double EPSILON = 1e-5;
-        public const int Filter_Points = 32 | 6, Filter_GroupsVertices = 32 | 512 | 6;   /* FindClosest masks: vertices only (+ group frames) */
+        public const int Filter_Points = 32 | 6, Filter_GroupsVertices = 32 | 256 | 512;   /* FindClosest masks: vertices only; edges, faces and groups, no vertices (+ group frames) */
 
         public static readonly Color ADD_COLOR        = new Color(0.25f, 1.0f, 0.25f);
         public static readonly Color SELECTED_COLOR   = new Color(0.75f, 0.44f, 0.81f);

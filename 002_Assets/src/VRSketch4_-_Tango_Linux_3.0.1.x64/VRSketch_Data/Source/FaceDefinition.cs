@@ -647,7 +647,7 @@ public class FaceDefinition : FaceEdgeDefinition
             result += (prev_x - next_x) * (prev_y + next_y);
             prev = next;
         }
-        return Math.Abs(result);
+        return Math.Abs(result) / 2;
     }
 
     public double FaceArea()
