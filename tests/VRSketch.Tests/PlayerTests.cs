@@ -105,6 +105,22 @@ namespace VRSketch.Tests
         }
 
         [Fact]
+        public void CustomSceneFromTheDesktop_ReplacesTheStaticLighting_UntilTheNextModel()
+        {
+            using var desktop = Send(new[] { "win64_t.unitybundle", "win64_s.unitybundle" }.Select(
+                name => (new QCommand { cmd = "custom_scene_data", name = name }, new byte[] { 1, 2, 3 })));
+            var lighting = SceneLoader.FindObjectByName("Static Lighting");
+            RunUntil(_ => CustomSceneData.custom_scene_ready);
+            Assert.True(CustomSceneData.custom_scene_ready);
+            Assert.False(lighting.activeSelf);
+            Assert.Equal(2, UnityEngine.SceneManagement.SceneManager.sceneCount);
+
+            SceneLoader.Get<CustomSceneData>().ClearCustomSceneData();     // as the next model does: the custom scene merged away
+            Assert.True(lighting.activeSelf);
+            Assert.Equal(1, UnityEngine.SceneManagement.SceneManager.sceneCount);
+        }
+
+        [Fact]
         public void DocumentOfAnotherVersion_ShowsTheVersionMismatchBox()
         {
             var packets = Document();

@@ -154,7 +154,6 @@ namespace VRSketch4
             Debug.Log("New scene now in use");
         }
 #else
-        public static bool custom_scene_ready => false;
         public void ClearCustomSceneData() { }
         public static bool IsCorrectPlatform(string name) => false;
         public static bool IsCorrectPlatform(string name, out char kind) { kind = '\0'; return false; }

@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.SceneManagement (SceneManager, Scene, LoadSceneMode): scenes are named sets of root
 // GameObjects. Their content is not an asset here: the start registers, per scene name, code that builds it
 // (stand-in-only API: SceneManager.RegisterSceneBuilder(string name, Action build)). LoadScene takes effect at the
-// end of the current frame, as in Unity (Single mode first destroys every object not marked DontDestroyOnLoad).
+// end of the current frame, as in Unity (Single mode first destroys every object not marked DontDestroyOnLoad);
+// LoadSceneAsync's operation is done then.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,6 +55,24 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode) { s_pending.Add((sceneName, mode, null)); }
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        {
+            var op = new AsyncOperation { isDone = false };
+            s_pending.Add((sceneName, mode, op));
+            return op;
+        }
+
+        public static int sceneCount { get { return s_scenes.Count; } }
+        public static Scene GetSceneAt(int index) { return new Scene(s_scenes[index].handle); }
+        public static bool SetActiveScene(Scene scene) { if (scene.Data == null) return false; s_active = scene.m_Handle; return true; }
+
+        /// <summary>Moves the source scene's root objects into the destination scene and removes the source scene.</summary>
+        public static void MergeScenes(Scene sourceScene, Scene destinationScene)
+        {
+            foreach (GameObject g in sourceScene.GetRootGameObjects()) g.m_sceneHandle = destinationScene.m_Handle;
+            s_scenes.Remove(sourceScene.Data);
+            if (s_active == sourceScene.m_Handle) s_active = destinationScene.m_Handle;
+        }
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             SceneData d = scene.Data;
