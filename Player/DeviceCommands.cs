@@ -192,7 +192,20 @@ namespace VRSketch4.Player
             return string.Join(", ", mats.Select(m => m == null ? "(none)" : m.name));
         }
 
-        static string MeshText(Mesh mesh)
+        /* the sides of the HugeSketch face mesh's triangles that its vertices mark as stems (edges drawn on the faces) */
+        static int Stems(Mesh mesh, MaterialPropertyBlock properties)
+        {
+            var buffer = properties?.GetComputeBuffer(Shader.PropertyToID("MCompactVertices"));
+            if (buffer == null)
+                return 0;
+            var vertices = new HugeSketch.CompactVertex[buffer.count];
+            buffer.GetData(vertices);
+            int[] t = mesh.GetIndices(0);
+            return Enumerable.Range(0, t.Length).Count(i => t[i] != t[i % 3 == 2 ? i - 2 : i + 1] &&
+                HugeSketchStemPacker.IsStem(vertices[t[i]].packed, vertices[t[i % 3 == 2 ? i - 2 : i + 1]].packed));
+        }
+
+        static string MeshText(Mesh mesh, int stems = 0)
         {
             var sb = new StringBuilder();
             sb.Append(mesh.vertexCount).Append(" vertices");
@@ -210,6 +223,7 @@ namespace VRSketch4.Player
             if (tris > 0 || (lines == 0 && quads == 0)) sb.Append(", ").Append(tris).Append(" triangles");
             if (quads > 0) sb.Append(", ").Append(quads).Append(" quads");
             if (lines > 0) sb.Append(", ").Append(lines).Append(" lines");
+            if (stems > 0) sb.Append(", ").Append(stems).Append(" face edges");
             return sb.ToString();
         }
 
@@ -230,9 +244,9 @@ namespace VRSketch4.Player
             foreach (Camera cam in Camera.allCameras)
                 foreach (CameraEvent ev in Enum.GetValues(typeof(CameraEvent)).Cast<CameraEvent>().Distinct())
                     foreach (CommandBuffer cb in cam.GetCommandBuffers(ev))
-                        foreach (var (mesh, mat, _) in cb.meshDraws)
+                        foreach (var (mesh, mat, _, properties) in cb.meshDraws)
                             sb.Append("draw  ").Append(cam.name).Append(" / ").Append(cb.name).Append(": ").Append(mesh.name == "" ? "(unnamed)" : mesh.name)
-                              .Append(", ").Append(MeshText(mesh)).Append("; material ").AppendLine(Mats(new[] { mat }));
+                              .Append(", ").Append(MeshText(mesh, Stems(mesh, properties))).Append("; material ").AppendLine(Mats(new[] { mat }));
             foreach (var (mesh, mat, count) in Graphics.FrameDraws)
                 sb.Append("draw  ").Append(mesh.name).Append(" x").Append(count).Append(": ").Append(MeshText(mesh))
                   .Append("; material ").AppendLine(Mats(new[] { mat }));

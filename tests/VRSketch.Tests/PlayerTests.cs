@@ -86,10 +86,11 @@ namespace VRSketch.Tests
             packets.Add((edit, null));
             using var desktop = Send(packets);
 
-            // this document's faces (a quad and a triangle: 3 triangles) and edges (2 segments); the tools active
+            // this document's faces (a quad and a triangle: 3 triangles) with their visible borders (the shared edge is
+            // hidden) and edges (2 segments); the tools active
             var tsel = SceneLoader.Get<ToolSelectionUI>();
             bool Loaded(string s) => s.Contains("material faces (opaque)\ndraw  Camera (head) / BigMesh-opaque: BigEdgeMesh0, 62 vertices, 2 lines;")
-                                     && s.Contains("/ BigMesh-opaque: BigMesh 2 (0 transparent sides), 32 vertices, 3 triangles;");
+                                     && s.Contains("/ BigMesh-opaque: BigMesh 2 (0 transparent sides), 32 vertices, 3 triangles, 5 face edges;");
             string screen = RunUntil(s => Loaded(s) && tsel.tools_activated);
             Assert.True(Loaded(screen) && tsel.tools_activated, screen);
 

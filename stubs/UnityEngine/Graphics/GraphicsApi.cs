@@ -190,21 +190,21 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    // commands would only draw: nothing is run; the DrawMesh calls are kept (stand-in-only `meshDraws`, until Clear)
-    // so that the start's `screen` can list the meshes a camera would draw
+    // commands would only draw: nothing is run; the DrawMesh calls are kept (stand-in-only `meshDraws`, until Clear,
+    // with their property blocks) so that the start's `screen` can list the meshes a camera would draw
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "Unnamed command buffer";
         public int sizeInBytes { get; private set; }
-        readonly List<(Mesh mesh, Material material, Matrix4x4 matrix)> m_meshDraws = new List<(Mesh, Material, Matrix4x4)>();
-        public List<(Mesh mesh, Material material, Matrix4x4 matrix)> meshDraws { get { return new List<(Mesh, Material, Matrix4x4)>(m_meshDraws); } }
+        readonly List<(Mesh mesh, Material material, Matrix4x4 matrix, MaterialPropertyBlock properties)> m_meshDraws = new List<(Mesh, Material, Matrix4x4, MaterialPropertyBlock)>();
+        public List<(Mesh mesh, Material material, Matrix4x4 matrix, MaterialPropertyBlock properties)> meshDraws { get { return new List<(Mesh, Material, Matrix4x4, MaterialPropertyBlock)>(m_meshDraws); } }
 
         void Add() { sizeInBytes += 16; }
         public void Clear() { sizeInBytes = 0; m_meshDraws.Clear(); }
         public void Release() { Clear(); }
         public void Dispose() { Release(); }
 
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { Add(); if (mesh != null) m_meshDraws.Add((mesh, material, matrix)); }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { Add(); if (mesh != null) m_meshDraws.Add((mesh, material, matrix, properties)); }
         public void DrawProceduralIndirect(GraphicsBuffer indexBuffer, Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) { Add(); }
 
         public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc) { Add(); }

@@ -122,6 +122,8 @@ namespace UnityEngine
         public void SetBuffer(int nameID, ComputeBuffer value) { m_p.SetBuffer(nameID, value); }
         public void SetConstantBuffer(int nameID, GraphicsBuffer value, int offset, int size) { m_p.SetConstantBuffer(nameID, value, offset, size); }
         public void SetVectorArray(int nameID, Vector4[] values) { m_p.SetVectorArray(nameID, values); }
+        /// <summary>Stand-in only: the compute buffer set under that name (for the start's `screen`).</summary>
+        public ComputeBuffer GetComputeBuffer(int nameID) { return m_p.Get<ComputeBuffer>(nameID); }
 
         internal void CopyTo(Dictionary<int, object> target) { lock (m_p.m_values) foreach (var kv in m_p.m_values) target[kv.Key] = kv.Value; }
         internal void CopyFrom(MaterialPropertyBlock other) { Clear(); if (other != null) other.CopyTo(m_p.m_values); }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 
@@ -8,8 +9,8 @@ namespace VRSketch4 {
 /* Puts the faces and edges of one rendered group (a GroupGeometry, placed by 'transform' in the
  * model) into the HugeSketch, on the background thread.  Faces are triangulated (or use the mesh
  * they came with), drawn with their front and back materials (the group's material where a side
- * has the default one) and their texture coordinates; edges go to the edge meshes.  The stems
- * (edges drawn by the face shader itself) are not packed: the edge meshes draw all edges.
+ * has the default one) and their texture coordinates, with the visible edges of their loops packed
+ * as stems (edges drawn by the face shader itself); stand-alone edges go to the edge meshes.
  */
 public class GeomGroup
 {
@@ -63,7 +64,7 @@ public class GeomGroup
         var ggeom = face_geom.group_geom;
 
         Vector3[] vertices;
-        int[] triangles;
+        int[] triangles, v_map = null;
         if (fdef.custom_mesh != null)
         {
             vertices = fdef.custom_mesh.points;
@@ -71,7 +72,7 @@ public class GeomGroup
             for (int i = 0; i < triangles.Length; i++)       // 1-based, the sign tells about the edge
                 triangles[i] = Math.Abs(fdef.custom_mesh.triangles[i]) - 1;
         }
-        else if (!triangulator.TriangulateFace(fdef, out _, out triangles, out vertices))
+        else if (!triangulator.TriangulateFace(fdef, out v_map, out triangles, out vertices))
             return false;
         if (triangles == null || triangles.Length < 3 || vertices.Length < 3)
             return false;
@@ -90,9 +91,23 @@ public class GeomGroup
             flags |= HugeSketch.EFaceFlags.NoCastsShadows;
 
         Vector3 normal = transform.MultiplyVector((Vector3)fdef.plane.normal).normalized;
+        var stems = new HashSet<(int, int)>();      // the visible edges of the loops, as pairs of vertices
+        int first = 0;
+        foreach (var loop in v_map == null ? new FaceDefinition.Loop[0] : new[] { fdef.loop }.Concat(fdef.holes ?? new FaceDefinition.Loop[0]))
+        {
+            for (int j = 0; j < loop.Length; j++)
+                if (!loop.EdgeHidden(j))
+                {
+                    int a = v_map[first + j], b = v_map[first + (j + 1) % loop.Length];
+                    stems.Add((Math.Min(a, b), Math.Max(a, b)));
+                }
+            first += loop.Length;
+        }
+        var stem_colors = HugeSketchStemPacker.Pack(triangles, vertices.Length, stems);
+
         large_sketch.Th_StartAddFace(normal, front, back, flags, ggeom._hs_zshift);
-        foreach (var v in vertices)
-            large_sketch.Th_AddVertex(transform.MultiplyPoint3x4(v), normal, HugeSketchStemPacker.TColor.None);
+        for (int j = 0; j < vertices.Length; j++)
+            large_sketch.Th_AddVertex(transform.MultiplyPoint3x4(vertices[j]), normal, stem_colors[j]);
         large_sketch.Th_AddTriangulation(triangles);
         large_sketch.Th_AddTextureCoord(MakeUVQMatrixTex(fdef, fdef.uv1, ggeom),
                                         MakeUVQMatrixTex(fdef, fdef.uv2, ggeom));
