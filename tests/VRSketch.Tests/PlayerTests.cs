@@ -66,9 +66,10 @@ namespace VRSketch.Tests
             return client;
         }
 
-        // this document's faces (a quad and a triangle: 3 triangles) and edges (2 segments)
+        // this document's faces (a quad and a triangle: 3 triangles) with their visible borders (the shared edge is
+        // hidden) and edges (2 segments)
         static bool Loaded(string s) => s.Contains("material faces (opaque)\ndraw  Camera (head) / BigMesh-opaque: BigEdgeMesh0, 62 vertices, 2 lines;")
-                                        && s.Contains("/ BigMesh-opaque: BigMesh 2 (0 transparent sides), 32 vertices, 3 triangles;");
+                                        && s.Contains("/ BigMesh-opaque: BigMesh 2 (0 transparent sides), 32 vertices, 3 triangles, 5 face edges;");
 
         static string RunUntil(Func<string, bool> done)
         {
@@ -145,6 +146,22 @@ namespace VRSketch.Tests
                 CustomWarehouse.RemoveOldFile();
                 CustomWarehouse.StoreUpdatedRegistry();
             }
+        }
+
+        [Fact]
+        public void CustomSceneFromTheDesktop_ReplacesTheStaticLighting_UntilTheNextModel()
+        {
+            using var desktop = Send(new[] { "win64_t.unitybundle", "win64_s.unitybundle" }.Select(
+                name => (new QCommand { cmd = "custom_scene_data", name = name }, new byte[] { 1, 2, 3 })));
+            var lighting = SceneLoader.FindObjectByName("Static Lighting");
+            RunUntil(_ => CustomSceneData.custom_scene_ready);
+            Assert.True(CustomSceneData.custom_scene_ready);
+            Assert.False(lighting.activeSelf);
+            Assert.Equal(2, UnityEngine.SceneManagement.SceneManager.sceneCount);
+
+            SceneLoader.Get<CustomSceneData>().ClearCustomSceneData();     // as the next model does: the custom scene merged away
+            Assert.True(lighting.activeSelf);
+            Assert.Equal(1, UnityEngine.SceneManagement.SceneManager.sceneCount);
         }
 
         [Fact]
