@@ -148,6 +148,10 @@ namespace VRSketch4.Player
             var pcs = ScriptableObject.CreateInstance<PointCloudStarter>();
             pcs.name = "PointCloudStarter";
             pcs.pointCloudGrayPrefab = GrayToolPrefab<T_PointCloud>("Point cloud");
+            pcs.modelPointCloudPrefab = EditorFields.NewAsset("modelPointCloudPrefab").transform;
+            foreach (Type t in new[] { typeof(ComputeBufMeshConfiguration), typeof(BAPointCloudRenderer.CloudController.PointCloudLoader),
+                                       typeof(BAPointCloudRenderer.CloudController.DynamicPointCloudSet) })
+                pcs.modelPointCloudPrefab.gameObject.AddComponent(t);
             EditorFields.Fill(pcs);
             Resources.Register(RESOURCE_PATH + "/PointCloudStarter", pcs);
 
@@ -209,7 +213,10 @@ namespace VRSketch4.Player
             for (int i = 0; i < 2; i++)
                 EditorFields.Fill(frames.gameObject.AddComponent<O_InstancedBoxEdges>());
 
-            EditorFields.Fill(Prefab<ScalerRotater>("ScalerRotater"));
+            var scaler = Prefab<ScalerRotater>("ScalerRotater");     /* its line between the two controllers */
+            scaler.gameObject.AddComponent<MeshFilter>();
+            scaler.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(EditorFields.DefaultShader) { name = "ScalerRotater line" };
+            EditorFields.Fill(scaler);
             EditorFields.Fill(Prefab<CustomizeController>("CustomizeController"));
             var mouse = Prefab<MouseReporter>("Model_MouseReporter");
             mouse.gameObject.SetActive(false);
@@ -313,6 +320,10 @@ namespace VRSketch4.Player
                     Child(Child(tr.GetComponent<GrayTool>().toolPrefab.transform, "Bucket"), "Paint", typeof(MeshRenderer))
                         .GetComponent<MeshRenderer>().sharedMaterial = new Material(EditorFields.DefaultShader) { name = "Paint" };
                 EditorFields.Fill(tool);
+                if (tool is T_Note note)            /* the ring's last colour is the eraser */
+                    note.allColors[note.allColors.Length - 1] = Color.clear;
+                else if (tool is T_Select select)   /* the toolbox's undo and redo items */
+                    (select.undoPrefab.toolName, select.redoPrefab.toolName) = ("Undo", "Redo");
             }
             EditorFields.Fill(tsel);
         }

@@ -28,20 +28,20 @@ namespace VRSketch.Tests
         static BinaryReader desktop_in;
         static NetworkStream desktop_out;
 
-        static void Send(QCommand cmd, byte[] raw = null)
+        internal static void Send(QCommand cmd, byte[] raw = null)
         {
             var p = GenericThreadConnection.EncodePacket(cmd, raw);
             desktop_out.Write(p, 0, p.Length);
             Frames(6);
         }
 
-        static void Frames(int n)      // with time for the background threads (geometry, closest finder)
+        internal static void Frames(int n)      // with time for the background threads (geometry, closest finder)
         {
             for (int i = 0; i < n; i++) { Thread.Sleep(20); EngineLoop.RunFrame(); }
         }
 
         /* the next outbound packet 'only' (or any but usage statistics, selection and headset updates) */
-        static JObject Received(string only = null)
+        internal static JObject Received(string only = null)
         {
             while (true)
             {
@@ -53,7 +53,7 @@ namespace VRSketch.Tests
             }
         }
 
-        static void Drain()
+        internal static void Drain()
         {
             while (desktop_out.DataAvailable)
                 desktop_in.ReadBytes(desktop_in.ReadInt32());

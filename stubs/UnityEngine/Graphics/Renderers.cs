@@ -94,7 +94,7 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        [SerializeField] Vector3[] m_positions = new Vector3[0];
+        [SerializeField] Vector3[] m_positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };     /* a new one has 2, as in Unity */
 
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;

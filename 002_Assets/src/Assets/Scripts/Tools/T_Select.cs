@@ -12,7 +12,7 @@ namespace VRSketch4
      */
     public class T_Select : ToolBase
     {
-        public GrayTool undoPrefab, redoPrefab;       // command items of the toolbox, below this tool
+        public GrayTool undoPrefab, redoPrefab;       // command items of the toolbox, above this tool
 
         const int SELECT_MASK = 40;     // like the eraser: faces, edges and groups (also inside them)
 
@@ -127,15 +127,16 @@ namespace VRSketch4
 
         public override void PrepareMenuOptions(AddGrayedToolDelegate add_tool)
         {
-            AddCommandItem(add_tool, undoPrefab, ctrl => ExecuteUndoRedo("edit_undo"));
-            AddCommandItem(add_tool, redoPrefab, ctrl => ExecuteUndoRedo("edit_redo"));
+            AddCommandItem(add_tool, undoPrefab, -0.025f, ctrl => ExecuteUndoRedo("edit_undo"));
+            AddCommandItem(add_tool, redoPrefab, 0.025f, ctrl => ExecuteUndoRedo("edit_redo"));
         }
 
-        void AddCommandItem(AddGrayedToolDelegate add_tool, GrayTool prefab, GrayTool.ExecuteCmdDelegate cmd)
+        void AddCommandItem(AddGrayedToolDelegate add_tool, GrayTool prefab, float dx, GrayTool.ExecuteCmdDelegate cmd)
         {
             if (prefab == null)
                 return;
             var gt = Instantiate(prefab, transform.parent);
+            gt.transform.localPosition = GetComponent<GrayTool>().original_xyz + new UnityEngine.Vector3(dx, 0.05f, 0f);
             gt.executeCmd = cmd;
             add_tool(gt, GetComponent<GrayTool>());
         }

@@ -457,7 +457,7 @@ namespace VRSketch4
                 ReactivateTools();
             }
 
-            GrayTool undo_gt = grayedTools[0];
+            GrayTool undo_gt = ToolBase.FindTool<T_Select>().undoPrefab;
             string undo_name = undo_gt.toolName;
             if (model.allowed_actions[(int)Permissions.ACTION.UNDO])
                 undo_gt.SetExtensionToolName("");
