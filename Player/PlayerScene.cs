@@ -192,11 +192,21 @@ namespace VRSketch4.Player
             var notes = Prefab<TextNotes>("Model_TextNotes");
             for (int i = 0; i < 3; i++)
                 EditorFields.Fill(notes.gameObject.AddComponent<O_InstancedEdges>());
+            /* a label: the spheres at its text pivot and arrow end, its text's box, on the layer the text tool touches */
             var note_prefab = EditorFields.NewAsset("textNotePrefab");
-            var note_text = Child(note_prefab.transform, "Text", typeof(TextMesh), typeof(TextNoteDisplay));
-            note_text.GetComponent<TextNoteDisplay>().mesh = note_text.GetComponent<TextMesh>();
+            note_prefab.layer = TEXT_NOTE_LAYER;
+            for (int i = 0; i < 2; i++)
+                note_prefab.AddComponent<SphereCollider>().radius = 0.01f;
+            var note_text = Child(note_prefab.transform, "Text", typeof(MeshRenderer), typeof(TextMesh), typeof(TextNoteDisplay), typeof(BoxCollider));
+            note_text.gameObject.layer = TEXT_NOTE_LAYER;
+            note_text.localScale = Vector3.one * 0.005f;
+            var note_mesh = note_text.GetComponent<TextMesh>();
+            (note_mesh.font, note_mesh.fontSize, note_mesh.characterSize) = (new Font { name = "Arial" }, 100, 0.4f);
+            note_text.GetComponent<TextNoteDisplay>().mesh = note_mesh;
             EditorFields.Fill(note_text.GetComponent<TextNoteDisplay>());
             notes.textNotePrefab = note_prefab.transform;
+            notes.loudspeakerInactive = Loudspeaker("loudspeakerInactive", 2);
+            notes.loudspeakerOnText = Loudspeaker("loudspeakerOnText", 1);
             EditorFields.Fill(notes);
 
             var tele = Prefab<Teleporter>("Teleporter");
@@ -220,6 +230,23 @@ namespace VRSketch4.Player
             EditorFields.Fill(Prefab<CustomizeController>("CustomizeController"));
             var mouse = Prefab<MouseReporter>("Model_MouseReporter");
             mouse.gameObject.SetActive(false);
+        }
+
+        const int TEXT_NOTE_LAYER = 9;      /* T_Text's */
+
+        /* a label's loudspeaker: its art (the one without a sound has two parts), its sphere for the text tool, and a
+         * child touched by the other tools, which then play the recording (T_Loudspeaker) */
+        static O_Pointer Loudspeaker(string name, int parts)
+        {
+            var speaker = EditorFields.NewAsset<O_Pointer>(name);
+            if (parts == 2)
+                EditorFields.AddIcon(speaker.gameObject, name + " (cone)");
+            speaker.gameObject.layer = TEXT_NOTE_LAYER;
+            speaker.gameObject.AddComponent<SphereCollider>().radius = 0.01f;
+            var touch = Child(speaker.transform, "Touch", typeof(SphereCollider), typeof(T_Loudspeaker), typeof(LocalToolForLoudspeaker));
+            touch.GetComponent<SphereCollider>().radius = 0.01f;
+            EditorFields.Fill(touch.GetComponent<T_Loudspeaker>());
+            return speaker;
         }
 
         static void BuildSplashScreen()

@@ -99,5 +99,67 @@ namespace VRSketch.Tests
             Assert.Single(hidden);
             pcs.ClearPointCloud();
         }
+
+        /* the trigger held while the right controller moves by 'by' */
+        static void Stroke(Vector3 by)
+        {
+            DeviceState.right.trigger = true;
+            Frames(3);
+            MoveRight(DeviceState.right.position + by, 10);
+            DeviceState.right.trigger = false;
+            Frames(3);
+        }
+
+        [Fact]
+        public void NoteEraserOfTheColourRingErasesANote()
+        {
+            PickFromToolbox("Note");
+            Drain();
+            Stroke(new Vector3(0.1f, 0f, 0f));
+            int key = (int)Received("edit_set_note")["key"];
+            DeviceState.SetTouchpad(DeviceState.right, -0.7f, -0.7f, "touch");      // the ring's last colour
+            Frames(40);
+            DeviceState.SetTouchpad(DeviceState.right, 0, 0, "release");
+            Frames(3);
+            Stroke(new Vector3(0.1f, 0f, 0f));
+            var erase = Received("edit_set_note");
+            Assert.Equal((key, 1), ((int)erase["key"], (int)erase["erase"]));
+        }
+
+        [Fact]
+        public void TextLabelIsMovedByTheTextTool_AndItsLoudspeakerOpensTheTapePlayer()
+        {
+            // group 20's definition again, with a label (leader, arrow, sound) pointing at its triangle
+            var label = new double[] { 6 + 32 + 64 + 256, 40, 2, 2, 30, 2, 2, 36, 2, 'h', 'i' };
+            Send(new QCommand { cmd = "start_update", id_list = new[] { 7 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
+            Send(new QCommand { cmd = "setentities", id = 7 }, Entities(Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64),
+                                                                          Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, 31, 32, 33), label));
+            Send(new QCommand { cmd = "updatecomplete" });
+            Frames(10);
+            var label_tr = SceneLoader.Get<TextNotes>().GetTextNoteDisplayById(40).transform.parent;
+            Drain();
+
+            PickFromToolbox("Text");        // the text pivot's sphere, dragged
+            var pivot = label_tr.GetComponents<SphereCollider>()[0];
+            DeviceState.right.position = label_tr.TransformPoint(pivot.center);
+            Frames(3);
+            Stroke(new Vector3(0f, 0.1f, 0f));
+            Assert.Equal(40, (int)Received("edit_move_text")["id"]);
+            Send(new QCommand { cmd = "cancelwait", id = (int)Received("feedback")["id"] });   // the desktop has done it
+
+            var box = label_tr.GetComponentInChildren<BoxCollider>();      // its text's box: edited
+            DeviceState.right.position = box.transform.TransformPoint(box.center);
+            Frames(3);
+            Stroke(Vector3.zero);
+            Assert.NotNull(Object.FindObjectOfType<TextNoteEdit>());
+            VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<TextNoteEdit>();
+
+            PickFromToolbox("Teleport");    // another tool on the loudspeaker
+            DeviceState.right.position = label_tr.GetComponentInChildren<T_Loudspeaker>().transform.position;
+            Frames(3);
+            Stroke(Vector3.zero);
+            Assert.NotNull(Object.FindObjectOfType<VRSketch4.Dialog.AudioDlgPlayer>());
+            VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.AudioDlgPlayer>();
+        }
     }
 }

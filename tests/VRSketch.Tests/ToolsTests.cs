@@ -59,14 +59,14 @@ namespace VRSketch.Tests
                 desktop_in.ReadBytes(desktop_in.ReadInt32());
         }
 
-        static byte[] Entities(params double[][] blocks)
+        internal static byte[] Entities(params double[][] blocks)
         {
             return blocks.SelectMany(b => new double[] { b[0] + (b.Length << 10) }.Concat(b.Skip(1)))
                          .SelectMany(BitConverter.GetBytes).ToArray();
         }
-        static double[] Edge(int id, double x1, double y1, double z1, double x2, double y2, double z2, int flags = 0)
+        internal static double[] Edge(int id, double x1, double y1, double z1, double x2, double y2, double z2, int flags = 0)
             => new double[] { 1 + flags, id, x1, y1, z1, x2, y2, z2 };
-        static double[] Face(int id, params double[] loop)      // horizontal, default materials
+        internal static double[] Face(int id, params double[] loop)      // horizontal, default materials
             => new double[] { 5, id, 0, 0, 1, -1, -1 }.Concat(loop).Append(0).ToArray();
         static double[] Group(int id, int cdef, int flags = 0)
             => new double[] { 3 + flags, id, cdef, -1, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
