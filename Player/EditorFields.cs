@@ -17,6 +17,7 @@ namespace VRSketch4.Player
     {
         const int ARRAY_LENGTH = 8;
         const int MAX_DEPTH = 4;
+        const float CANVAS_SCALE = 0.0005f;     /* a world-space canvas unit: 0.5 mm, as the dialogs' */
         static int asset_count, overlay_count;
 
         static readonly Dictionary<string, int> array_lengths = new Dictionary<string, int>
@@ -182,6 +183,7 @@ namespace VRSketch4.Player
                 return c.transform;
             var go = new GameObject("Canvas", typeof(RectTransform));
             go.transform.SetParent(owner.transform, false);
+            go.transform.localScale = Vector3.one * CANVAS_SCALE;
             go.AddComponent<Canvas>();
             return go.transform;
         }

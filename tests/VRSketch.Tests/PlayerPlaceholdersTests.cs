@@ -21,6 +21,7 @@ namespace VRSketch.Tests
             Send(new QCommand { cmd = "texturescomplete" });
             Send(new QCommand { cmd = "setconfig", name = "allowed_actions", v = Enumerable.Repeat(1.0, Model.AA_READONLY).ToArray() });
             DeviceState.right.position = new Vector3(0.2f, 1.2f, 0.3f);
+            DeviceState.left.position = new Vector3(-0.2f, 1.2f, 0.3f);
             DeviceState.right.rotation = Quaternion.identity;
             Frames(3);
         }
@@ -160,6 +161,46 @@ namespace VRSketch.Tests
             Stroke(Vector3.zero);
             Assert.NotNull(Object.FindObjectOfType<VRSketch4.Dialog.AudioDlgPlayer>());
             VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.AudioDlgPlayer>();
+        }
+
+        [Fact]
+        public void CameraToolWritesAJpegInPicturesVRSketch()
+        {
+            string folder = System.IO.Path.Combine(MessageBox.GetKnownFolderPath(MessageBox.FOLDERID_Pictures), "VR Sketch");
+            var before = System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder) : new string[0];
+            PickFromToolbox("Camera");
+            Stroke(Vector3.zero);
+            Frames(10);
+            var added = System.IO.Directory.GetFiles(folder).Except(before).ToArray();
+            foreach (string f in added)
+                System.IO.File.Delete(f);
+            Assert.EndsWith(".jpg", added.Single());
+        }
+
+        [Fact]
+        public void LengthLabelOpensTheKeypadOnlyFromTheLabel()
+        {
+            PickFromToolbox("Line");
+            DeviceState.right.trigger = true;
+            Frames(3);
+            MoveRight(DeviceState.right.position + new Vector3(0.3f, 0f, 0f), 10);
+            var label = Object.FindObjectsOfType<O_TextHint>().Single(h => h.gameObject.activeInHierarchy);
+            bool KeypadAfterPressAt(Vector3 p)
+            {
+                DeviceState.left.position = p;
+                Frames(3);
+                DeviceState.left.trigger = true;
+                Frames(3);
+                DeviceState.left.trigger = false;
+                Frames(3);
+                return Object.FindObjectOfType<VRSketch4.Dialog.DistanceKeypad>() != null;
+            }
+            var text_tr = label.ui_text.transform;
+            Assert.False(KeypadAfterPressAt(text_tr.position + text_tr.rotation * new Vector3(0.5f, 0f, 0f)));    // beside it, in its plane
+            Assert.True(KeypadAfterPressAt(text_tr.position));
+            VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.DistanceKeypad>();
+            DeviceState.right.trigger = false;
+            Frames(3);
         }
     }
 }
