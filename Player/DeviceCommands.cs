@@ -7,7 +7,7 @@
 //   ctrl L|R pos X Y Z [YAW PITCH ROLL]   move a controller
 //   ctrl L|R trigger|grip|menu down|up    press or release a button
 //   ctrl L|R pad X Y touch|press|release  the touchpad (X, Y in -1..1)
-//   click PATH                            the UI object at that hierarchy path gets a pointer click
+//   click PATH                            the UI object at that hierarchy path is pressed and released (NAME[N]: the Nth so named)
 //   type TEXT                             keyboard text to the focused input field
 //   screen                                what would be drawn
 //   quit
@@ -70,7 +70,7 @@ namespace VRSketch4.Player
                         Controller(w);
                         break;
                     case "click":
-                        Click(line.Substring(line.IndexOf("click", StringComparison.Ordinal) + 5).Trim());
+                        Click(line.Substring(line.IndexOf("click", StringComparison.Ordinal) + 6));     /* names may have spaces */
                         break;
                     case "type":
                         Type(line.Substring(line.IndexOf("type", StringComparison.Ordinal) + 4).TrimStart());
@@ -122,19 +122,36 @@ namespace VRSketch4.Player
             }
         }
 
+        /* the active object at PATH: names separated by '/', NAME[N] being the Nth (from 1) of the siblings so named */
+        static GameObject FindPath(string path)
+        {
+            Transform t = null;
+            foreach (string part in path.Split('/'))
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(part, @"^(.*)\[(\d+)\]$");
+                string name = m.Success ? m.Groups[1].Value : part;
+                var candidates = t == null ? new[] { GameObject.Find("/" + name)?.transform } : t.Cast<Transform>();
+                t = candidates.Where(c => c != null && c.name == name && c.gameObject.activeInHierarchy)
+                              .Skip(m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0).FirstOrDefault();
+                if (t == null)
+                    return null;
+            }
+            return t.gameObject;
+        }
+
+        /* a press and release of the pointer on it, through the app's input module (keys type on the press) */
         void Click(string path)
         {
-            GameObject go = GameObject.Find(path);
+            GameObject go = FindPath(path);
             if (go == null)
             {
                 output.WriteLine("click: no active object at " + path);
                 return;
             }
-            var data = new PointerEventData(EventSystem.current);
-            for (Transform t = go.transform; t != null; t = t.parent)
-                if (ExecuteEvents.Execute(t.gameObject, data, ExecuteEvents.pointerClickHandler))
-                    return;
-            output.WriteLine("click: nothing at " + path + " takes a click");
+            if (ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) == null && ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) == null
+                && go.GetComponentInParent<VRSketch4.Dialog.KeyboardManager>() == null)
+                output.WriteLine("click: nothing at " + path + " takes a click");
+            PopupVRInputModule.Click(go);
         }
 
         void Type(string text)

@@ -358,6 +358,8 @@ namespace VRSketch4.Player
                     note.allColors[note.allColors.Length - 1] = Color.clear;
                 else if (tool is T_Select select)   /* the toolbox's undo and redo items */
                     (select.undoPrefab.toolName, select.redoPrefab.toolName) = ("Undo", "Redo");
+                else if (tool is T_Teleport teleport)
+                    teleport.configurationPrefab.toolName = "Settings";
             }
             EditorFields.Fill(tsel);
         }

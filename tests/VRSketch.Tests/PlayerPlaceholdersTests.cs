@@ -33,18 +33,19 @@ namespace VRSketch.Tests
             for (int i = 1; i <= steps; i++) { DeviceState.right.position = Vector3.Lerp(from, to, i / (float)steps); Frames(1); }
         }
 
-        /* opens the toolbox, moves the controller onto the item named 'name' (through the items it extends from) and lets go */
+        /* opens the toolbox, moves the controller onto the item named 'name' (through the items it extends from) and lets
+         * go; in one frame, as a jump: its sideways part counts 1.5 times */
         static void PickFromToolbox(string name)
         {
             DeviceState.SetTouchpad(DeviceState.right, 0, 0, "press");
             Frames(2);
-            Vector3 start = DeviceState.right.position - new Vector3(0f, -0.07f, 0f) * tsel.transform.localScale.y;
+            Vector3 start = DeviceState.right.position + new Vector3(0f, 0.07f, 0f) * tsel.transform.localScale.y;
             var path = new System.Collections.Generic.List<GrayTool>();
             for (var gt = tsel.GetComponentsInChildren<GrayTool>(true).Single(g => g.toolName == name); gt != null; gt = gt.submenuFrom)
                 path.Insert(0, gt);
             foreach (var gt in path)
             {
-                MoveRight(start + gt.original_xyz * tsel.transform.localScale.y);
+                DeviceState.right.position = start + Vector3.Scale(gt.original_xyz, new Vector3(1 / 1.5f, 1, 1)) * tsel.transform.localScale.y;
                 Frames(30);         // the items extending from it show
             }
             DeviceState.SetTouchpad(DeviceState.right, 0, 0, "release");
@@ -75,13 +76,16 @@ namespace VRSketch.Tests
         }
 
         [Fact]
-        public void UndoAndRedoArePickedFromTheToolbox()
+        public void UndoRedoAndSettingsArePickedFromTheToolbox()
         {
             Drain();
             PickFromToolbox("Undo");
             Assert.Equal("edit_undo", (string)Received("edit_undo")["cmd"]);
             PickFromToolbox("Redo");
             Assert.Equal("edit_redo", (string)Received("edit_redo")["cmd"]);
+            PickFromToolbox("Settings");
+            Assert.NotNull(VRSketch4.Dialog.PopupDialogsContainer.GetDialog<VRSketch4.Dialog.SettingsDialog>());
+            VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.SettingsDialog>();
         }
 
         [Fact]
@@ -128,7 +132,7 @@ namespace VRSketch.Tests
         }
 
         [Fact]
-        public void TextLabelIsMovedByTheTextTool_AndItsLoudspeakerOpensTheTapePlayer()
+        public void TextLabelIsMovedAndEditedWithTheKeysByTheTextTool_AndItsLoudspeakerOpensTheTapePlayer()
         {
             // group 20's definition again, with a label (leader, arrow, sound) pointing at its triangle
             var label = new double[] { 6 + 32 + 64 + 256, 40, 2, 2, 30, 2, 2, 36, 2, 'h', 'i' };
@@ -152,7 +156,11 @@ namespace VRSketch.Tests
             DeviceState.right.position = box.transform.TransformPoint(box.center);
             Frames(3);
             Stroke(Vector3.zero);
-            Assert.NotNull(Object.FindObjectOfType<TextNoteEdit>());
+            var edit = Object.FindObjectOfType<TextNoteEdit>();      // its keys, pressed by the device command
+            string keys = VRSketch4.Player.DeviceCommands.Path(edit.articulation) + "[1]/K-";
+            foreach (string key in new[] { "a", " " })
+                new VRSketch4.Player.DeviceCommands(System.IO.TextWriter.Null).Execute("click " + keys + key);
+            Assert.Contains("a ", edit.inputField.text);
             VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<TextNoteEdit>();
 
             PickFromToolbox("Teleport");    // another tool on the loudspeaker
