@@ -86,6 +86,11 @@ namespace VRSketch.Tests
             PickFromToolbox("Settings");
             Assert.NotNull(VRSketch4.Dialog.PopupDialogsContainer.GetDialog<VRSketch4.Dialog.SettingsDialog>());
             VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.SettingsDialog>();
+
+            var no_undo = Enumerable.Repeat(1.0, Model.AA_READONLY).ToArray();
+            no_undo[(int)Permissions.ACTION.UNDO] = 0;
+            Send(new QCommand { cmd = "setconfig", name = "allowed_actions", v = no_undo });
+            Assert.Equal(("Teleport", "Undo (disabled)"), (ToolBase.FindTool<T_Teleport>().GetComponent<GrayTool>().toolName, ToolBase.FindTool<T_Select>().undoPrefab.toolName));
         }
 
         [Fact]

@@ -457,7 +457,7 @@ namespace VRSketch4
                 ReactivateTools();
             }
 
-            GrayTool undo_gt = ToolBase.FindTool<T_Select>().undoPrefab;
+            GrayTool undo_gt = GetComponentInChildren<T_Select>(true).undoPrefab;
             string undo_name = undo_gt.toolName;
             if (model.allowed_actions[(int)Permissions.ACTION.UNDO])
                 undo_gt.SetExtensionToolName("");
