@@ -86,7 +86,7 @@ namespace VRSketch.Tests
         }
 
         /* the controller pressing on 'slider' at 'from' (0..1 along it), dragging to 'to' and releasing there */
-        static void Slide(Slider slider, float from, float to)
+        internal static void Slide(Slider slider, float from, float to)
         {
             var area = (RectTransform)slider.handleRect.parent;
             Vector3 At(float f) => area.TransformPoint(new Vector3(area.rect.xMin + f * area.rect.width, 0, 0));
@@ -243,6 +243,62 @@ namespace VRSketch.Tests
 
         static void UseTool<T>() where T : ToolBase
             => SceneLoader.Get<ToolSelectionUI>().ChangeSelectedTool(Ctrl(1), ToolBase.FindTool<T>().GetComponent<GrayTool>());
+
+        [Fact]
+        public void MaterialsDialog_PicksCopiesRenamesRecoloursAndDeletesAMaterial()
+        {
+            var hand = DeviceState.right;
+            var rest = hand.position;
+            void PressAt(Component c) { hand.position = c.transform.position; ToolsTests.Frames(2); hand.trigger = true; ToolsTests.Frames(2); hand.trigger = false; ToolsTests.Frames(2); }
+            /* the menu of the material's knob, and the command clicked in it */
+            MaterialSphere Brick() => PopupDialogsContainer.GetDialog<MaterialsDialog>().GetComponentsInChildren<MaterialSphere>().Single(m => m.materialIndex == 1);
+            void Menu(string command)
+            {
+                hand.position = Brick().transform.position;      // its highlight shows the knob
+                ToolsTests.Frames(3);
+                PressAt(Brick().GetComponentInChildren<GraphicWithClick>());
+                Click(UnityEngine.Object.FindObjectOfType<PopupMenu>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text == command));
+                ToolsTests.Frames(3);
+            }
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    ToolsTests.Send(new QCommand { cmd = "materials", names = new[] { "Brick" }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
+                    ToolsTests.Send(new QCommand { cmd = "material", name = "Brick", material_def = new QMaterialDef { display_name = "Brick", color = 0x3030c0 } });
+                    GrayTool palette = null;                // the bucket's "palette" icon
+                    ToolBase.FindTool<T_Bucket>().PrepareMenuOptions((gt, parent) => palette = gt);
+                    palette.executeCmd(Ctrl(1));
+                    ToolsTests.Frames(3);
+                    PressAt(Brick());
+                    Assert.Equal("Brick", SceneLoader.Get<Model>().materials.GetSelectedMaterial().display_name);
+                    ToolsTests.Drain();
+
+                    Menu("copy material");
+                    Assert.Equal("Brick", (string)ToolsTests.Received("edit_new_material")["name"]);
+                    Menu("rename...");
+                    var keypad = PopupDialogsContainer.GetDialog<TextKeypad>();
+                    keypad.inputField.text = "Tile";
+                    Click(DialogsTests.Btn(keypad, "S28"));
+                    Assert.Equal("Tile", (string)ToolsTests.Received("edit_rename_material")["new_display_name"]);
+                    Menu("change color...");
+                    var colour = PopupDialogsContainer.GetDialog<ColorDialog>();
+                    DialogsTests.Slide(colour.sliderR, 0.5f, 1f);
+                    Click(DialogsTests.Btn(colour, "OK"));
+                    Assert.Equal(0x3030ffu, (uint)ToolsTests.Received("edit_color_material")["color"]);     // red (low byte) to its end
+                    Menu("delete material");
+                    Assert.Equal("Brick", (string)ToolsTests.Received("edit_delete_material")["name"]);
+                }));
+            }
+            finally
+            {
+                hand.position = rest;
+                PopupDialogsContainer.CloseDialog<MaterialsDialog>();
+                UseTool<T_Teleport>();
+            }
+        }
+
+        static void Click(Component c) => PopupVRInputModule.Click(c.gameObject, Ctrl(1));
 
         [Fact]
         public void DistanceKeypad_TakesALengthByItsKeysAndCloses_AndTheLineIsDrawnThatLong()
