@@ -77,7 +77,7 @@ namespace VRSketch.Tests
             return PopupDialogsContainer.GetDialog<SettingsDialog>();
         }
 
-        static T OpenPage<T>(string name) where T : PageDlg
+        internal static T OpenPage<T>(string name) where T : PageDlg
         {
             var dlg = OpenSettings();
             Click(dlg.GetComponentsInChildren<ButtonWithTransition>().First(b => b.GetComponentInChildren<Text>().text == name));
@@ -257,8 +257,7 @@ namespace VRSketch.Tests
                 hand.position = Brick().transform.position;      // its highlight shows the knob
                 ToolsTests.Frames(3);
                 PressAt(Brick().GetComponentInChildren<GraphicWithClick>());
-                Click(UnityEngine.Object.FindObjectOfType<PopupMenu>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text == command));
-                ToolsTests.Frames(3);
+                MenuCommand(command);
             }
             try
             {
@@ -299,6 +298,76 @@ namespace VRSketch.Tests
         }
 
         static void Click(Component c) => PopupVRInputModule.Click(c.gameObject, Ctrl(1));
+
+        /* the command clicked in the popup menu shown */
+        static void MenuCommand(string text)
+        {
+            Click(UnityEngine.Object.FindObjectOfType<PopupMenu>().GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text));
+            ToolsTests.Frames(3);
+        }
+
+        [Fact]
+        public void EntityInfo_OpensFromTheSelectToolsMenu_AndShowsTheSelection()
+        {
+            var hand = DeviceState.right;
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    UseTool<T_Select>();
+                    ToolsTests.Send(new QCommand { cmd = "selection", id_list = new[] { 10 }, v = new double[0] });
+                    hand.menu = true; ToolsTests.Frames(2); hand.menu = false; ToolsTests.Frames(2);
+                    MenuCommand("entity info");
+                    var info = PopupDialogsContainer.GetDialog<EntityInfoDlg>();
+                    Assert.Equal("face", info.titleText.text);
+                    Assert.StartsWith("area:", info.entityInfoText.text);
+                    ToolsTests.Send(new QCommand { cmd = "selection", id_list = new[] { 20 }, v = new double[0] });
+                    ToolsTests.Frames(3);
+                    Assert.Equal("group", info.titleText.text);         // follows the selection
+                }));
+            }
+            finally
+            {
+                PopupDialogsContainer.CloseDialog<EntityInfoDlg>();
+                UseTool<T_Teleport>();
+            }
+        }
+
+        [Fact]
+        public void ScenesAndComponentsPages_AddASceneAndPlaceAComponentWithTheirTools()
+        {
+            var hand = DeviceState.right;
+            void ClickTrigger() { hand.trigger = true; ToolsTests.Frames(2); hand.trigger = false; ToolsTests.Frames(2); }
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    var scenes = DialogsTests.OpenPage<SettingsScenes>("Scenes");
+                    Click(scenes.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == "add scenes..."));
+                    ToolsTests.Frames(3);
+                    ToolsTests.Drain();
+                    ClickTrigger();                         // a scene where the user stands
+                    Assert.NotNull(ToolsTests.Received("edit_add_scene")["eye"]);
+                    ToolBase.CancelFollowTool();
+
+                    ToolsTests.Send(new QCommand { cmd = "components", names = new[] { "Chair" }, id_list = new[] { 7 }, transform = new double[] { 0, 0, 0, 10, 10, 30, 0, 0, 0 } });
+                    var components = DialogsTests.OpenPage<SettingsComponents>("Components");
+                    Click(components.GetComponentsInChildren<GraphicWithClick>().Single(g => g.name.StartsWith("ComponentItem")));
+                    ToolsTests.Frames(3);
+                    hand.position = ModelPoint(5, 5);       // on the face
+                    ToolsTests.Frames(3);
+                    ToolsTests.Drain();
+                    ClickTrigger();
+                    Assert.Equal(7, (int)ToolsTests.Received("edit_add_component")["cdef_id"]);
+                }));
+            }
+            finally
+            {
+                ToolBase.CancelFollowTool();
+                PopupDialogsContainer.CloseDialog<SettingsDialog>();
+                ToolsTests.Frames(2);
+            }
+        }
 
         [Fact]
         public void DistanceKeypad_TakesALengthByItsKeysAndCloses_AndTheLineIsDrawnThatLong()
