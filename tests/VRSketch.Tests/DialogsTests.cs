@@ -196,6 +196,29 @@ namespace VRSketch.Tests
             }
         }
 
+        /* the rect of 't' lies across 'outer' (left to right) */
+        static bool Within(Transform t, Transform outer)
+        {
+            var (r, o) = (((RectTransform)t).rect, ((RectTransform)outer).rect);
+            float left = outer.InverseTransformPoint(t.TransformPoint(new Vector3(r.xMin, 0))).x, right = outer.InverseTransformPoint(t.TransformPoint(new Vector3(r.xMax, 0))).x;
+            return left >= o.xMin && right <= o.xMax;
+        }
+
+        [Fact]
+        public void ListItemsAndKeypadKeys_LieWithinTheirPanels()
+        {
+            var tags = OpenPage<SettingsLayers>("Tags");
+            Assert.All(tags.contentRtr.GetComponentsInChildren<Button>(), b => Assert.True(Within(b.transform, tags.contentRtr.parent), b.name));
+            Assert.Contains(tags.contentRtr.GetComponentsInChildren<Button>(), b => b.GetComponentInChildren<Text>().text == "add tag");
+            PopupDialogsContainer.CloseDialog<SettingsDialog>();
+            DistanceKeypad.OpenKeypad(Ctrl, 0f, 1.0, null);
+            Frames(2);
+            var keypad = PopupDialogsContainer.GetDialog<DistanceKeypad>();
+            Assert.All(keypad.digitPanel.GetComponentsInChildren<Button>(), b => Assert.True(Within(b.transform, keypad.GetComponentInChildren<PopupDialogCanvas>().transform), b.name));
+            DistanceKeypad.CloseKeypad();
+            Frames(2);
+        }
+
         [Fact]
         public void MessageBoxes_ShowOneAtATime_AndTheButtonClickedReachesTheCaller()
         {
@@ -239,7 +262,8 @@ namespace VRSketch.Tests
         }
 
         static Controller Ctrl(int i) => Baroque.GetControllers()[i];
-        static Vector3 ModelPoint(float x, float y) => SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(x, 0, y) * 0.0254f);
+        static readonly double[] Identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        static Vector3 ModelPoint(float x, float y, float z = 0) => SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(x, z, y) * 0.0254f);
 
         static void UseTool<T>() where T : ToolBase
             => SceneLoader.Get<ToolSelectionUI>().ChangeSelectedTool(Ctrl(1), ToolBase.FindTool<T>().GetComponent<GrayTool>());
@@ -263,7 +287,7 @@ namespace VRSketch.Tests
             {
                 Assert.Empty(SceneFixture.Exceptions(() =>
                 {
-                    ToolsTests.Send(new QCommand { cmd = "materials", names = new[] { "Brick" }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
+                    ToolsTests.Send(new QCommand { cmd = "materials", names = new[] { "Brick" }, transform = Identity });
                     ToolsTests.Send(new QCommand { cmd = "material", name = "Brick", material_def = new QMaterialDef { display_name = "Brick", color = 0x3030c0 } });
                     GrayTool palette = null;                // the bucket's "palette" icon
                     ToolBase.FindTool<T_Bucket>().PrepareMenuOptions((gt, parent) => palette = gt);
@@ -280,6 +304,10 @@ namespace VRSketch.Tests
                     keypad.inputField.text = "Tile";
                     Click(DialogsTests.Btn(keypad, "S28"));
                     Assert.Equal("Tile", (string)ToolsTests.Received("edit_rename_material")["new_display_name"]);
+                    Menu("change color...");                // closed without OK: nothing is sent
+                    DialogsTests.Slide(PopupDialogsContainer.GetDialog<ColorDialog>().sliderR, 0.5f, 0f);
+                    PopupDialogsContainer.CloseDialog<ColorDialog>();
+                    ToolsTests.Frames(2);
                     Menu("change color...");
                     var colour = PopupDialogsContainer.GetDialog<ColorDialog>();
                     DialogsTests.Slide(colour.sliderR, 0.5f, 1f);
@@ -304,6 +332,27 @@ namespace VRSketch.Tests
         {
             Click(UnityEngine.Object.FindObjectOfType<PopupMenu>().GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text));
             ToolsTests.Frames(3);
+        }
+
+        [Fact]
+        public void AudioPlayer_OfANote_OpensWithItsButtons_AndItsCloseButtonClosesIt()
+        {
+            // a text note "A" at (5, 5, 10) with a leader (no group changed: 8 zero bytes first)
+            ToolsTests.Send(new QCommand { cmd = "start_update", id_list = new[] { 0 }, transform = Identity });
+            ToolsTests.Send(new QCommand { cmd = "addentities", id = 0 }, new byte[8].Concat(ToolsTests.Entities(new double[] { 6 + 32, 40, 5, 5, 0, 5, 5, 10, 1, 'A' })).ToArray());
+            ToolsTests.Send(new QCommand { cmd = "updatecomplete", v = new double[] { 0 } });
+            var note = SceneLoader.Get<TextNotes>().GetComponentInChildren<TextNoteDisplay>();
+            Assert.Empty(SceneFixture.Exceptions(() =>
+            {
+                T_Text.StartSound(Ctrl(1), note);         // the text tool's "tape player"
+                ToolsTests.Frames(3);
+                var player = PopupDialogsContainer.GetDialog<AudioDlgPlayer>();
+                Assert.False(player.playButton.transform.GetChild(1).gameObject.activeSelf);     // no sound yet: nothing to play
+                Assert.True(player.recButton.interactable);
+                Click(player.closeButton);
+                ToolsTests.Frames(2);
+            }));
+            Assert.Null(PopupDialogsContainer.GetDialog<AudioDlgPlayer>());
         }
 
         [Fact]

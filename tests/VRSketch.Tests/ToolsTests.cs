@@ -59,7 +59,7 @@ namespace VRSketch.Tests
                 desktop_in.ReadBytes(desktop_in.ReadInt32());
         }
 
-        static byte[] Entities(params double[][] blocks)
+        internal static byte[] Entities(params double[][] blocks)
         {
             return blocks.SelectMany(b => new double[] { b[0] + (b.Length << 10) }.Concat(b.Skip(1)))
                          .SelectMany(BitConverter.GetBytes).ToArray();

@@ -659,7 +659,7 @@ namespace VRSketch4.Dialog
                 n++;
             }
             int row = (n + per_row - 1) / per_row;
-            Btn<Button>(parent, "K-back", "⌫", -150, 100 - 50 * row, 96, 46);
+            Btn<Button>(parent, "K-back", "⌫", letters ? -150 : 0, 100 - 50 * row, 96, 46);
             if (letters)
             {
                 Btn<Button>(parent, "K-clear", "clear", -50, 100 - 50 * row, 96, 46);
