@@ -1,6 +1,7 @@
 // Stand-in for the dialog prefabs (Unity assets that are not part of the sources): builds in code, inactive, each
 // popup dialog the first commit opens with PopupDialogsContainer.OpenDialog<T> or PopupMenu.ShowPopup, with just
-// the controls its code looks up or binds, under the names it uses, and the button/slider events its prefab wired.
+// the controls its code looks up or binds, under the names it uses, and the button/slider events its prefab wired
+// (persistent calls, which Instantiate copies to the opened dialog).
 // The start (Player) calls Build() when it creates the scene.
 using System.Linq;
 using UnityEditor.Events;
