@@ -335,6 +335,28 @@ namespace VRSketch.Tests
         }
 
         [Fact]
+        public void DisplayPage_ShadowTimeSlider_SendsTheTimeOfDayToTheDesktop()
+        {
+            long june1 = (long)(new DateTime(2026, 6, 1) - new DateTime(1970, 1, 1)).TotalSeconds;
+            ToolsTests.Send(new QCommand { cmd = "shadow_info", v = new double[] { 0, 0, -1, 0, june1 } });   // the desktop's date and time
+            try
+            {
+                var page = DialogsTests.OpenPage<SettingsRendering>("Display");
+                if (!page.useTimeDateToggle.isOn)
+                    Click(page.useTimeDateToggle);
+                ToolsTests.Drain();
+                DialogsTests.Slide(page.shadowTimeSlider, 0.5f, 0.5f);
+                Assert.Equal(june1 + 12 * 3600, (long)ToolsTests.Received("shadow_time")["time_t"]);     // noon
+                Assert.Equal("12:00", page.shadowTimeSlider.GetComponentInChildren<Text>(true).text);
+            }
+            finally
+            {
+                PopupDialogsContainer.CloseDialog<SettingsDialog>();
+                ToolsTests.Frames(2);
+            }
+        }
+
+        [Fact]
         public void AudioPlayer_OfANote_OpensWithItsButtons_AndItsCloseButtonClosesIt()
         {
             // a text note "A" at (5, 5, 10) with a leader (no group changed: 8 zero bytes first)
