@@ -88,7 +88,7 @@ namespace VRSketch.Tests
         }
 
         /* the controller pressing on 'slider' at 'from' (0..1 along it), dragging to 'to' and releasing there */
-        static void Slide(Slider slider, float from, float to)
+        internal static void Slide(Slider slider, float from, float to)
         {
             var area = (RectTransform)slider.handleRect.parent;
             Vector3 At(float f) => area.TransformPoint(new Vector3(area.rect.xMin + f * area.rect.width, 0, 0));
@@ -193,6 +193,29 @@ namespace VRSketch.Tests
             }
         }
 
+        /* the rect of 't' lies across 'outer' (left to right) */
+        static bool Within(Transform t, Transform outer)
+        {
+            var (r, o) = (((RectTransform)t).rect, ((RectTransform)outer).rect);
+            float left = outer.InverseTransformPoint(t.TransformPoint(new Vector3(r.xMin, 0))).x, right = outer.InverseTransformPoint(t.TransformPoint(new Vector3(r.xMax, 0))).x;
+            return left >= o.xMin && right <= o.xMax;
+        }
+
+        [Fact]
+        public void ListItemsAndKeypadKeys_LieWithinTheirPanels()
+        {
+            var tags = OpenPage<SettingsLayers>("Tags");
+            Assert.All(tags.contentRtr.GetComponentsInChildren<Button>(), b => Assert.True(Within(b.transform, tags.contentRtr.parent), b.name));
+            Assert.Contains(tags.contentRtr.GetComponentsInChildren<Button>(), b => b.GetComponentInChildren<Text>().text == "add tag");
+            PopupDialogsContainer.CloseDialog<SettingsDialog>();
+            DistanceKeypad.OpenKeypad(Ctrl, 0f, 1.0, null);
+            Frames(2);
+            var keypad = PopupDialogsContainer.GetDialog<DistanceKeypad>();
+            Assert.All(keypad.digitPanel.GetComponentsInChildren<Button>(), b => Assert.True(Within(b.transform, keypad.GetComponentInChildren<PopupDialogCanvas>().transform), b.name));
+            DistanceKeypad.CloseKeypad();
+            Frames(2);
+        }
+
         [Fact]
         public void MessageBoxes_ShowOneAtATime_AndTheButtonClickedReachesTheCaller()
         {
@@ -236,10 +259,183 @@ namespace VRSketch.Tests
         }
 
         static Controller Ctrl(int i) => Baroque.GetControllers()[i];
-        static Vector3 ModelPoint(float x, float y) => SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(x, 0, y) * 0.0254f);
+        static readonly double[] Identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        static Vector3 ModelPoint(float x, float y, float z = 0) => SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(x, z, y) * 0.0254f);
 
         static void UseTool<T>() where T : ToolBase
             => SceneLoader.Get<ToolSelectionUI>().ChangeSelectedTool(Ctrl(1), ToolBase.FindTool<T>().GetComponent<GrayTool>());
+
+        [Fact]
+        public void MaterialsDialog_PicksCopiesRenamesRecoloursAndDeletesAMaterial()
+        {
+            var hand = DeviceState.right;
+            var rest = hand.position;
+            void PressAt(Component c) { hand.position = c.transform.position; ToolsTests.Frames(2); hand.trigger = true; ToolsTests.Frames(2); hand.trigger = false; ToolsTests.Frames(2); }
+            /* the menu of the material's knob, and the command clicked in it */
+            MaterialSphere Brick() => PopupDialogsContainer.GetDialog<MaterialsDialog>().GetComponentsInChildren<MaterialSphere>().Single(m => m.materialIndex == 1);
+            void Menu(string command)
+            {
+                hand.position = Brick().transform.position;      // its highlight shows the knob
+                ToolsTests.Frames(3);
+                PressAt(Brick().GetComponentInChildren<GraphicWithClick>());
+                MenuCommand(command);
+            }
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    ToolsTests.Send(new QCommand { cmd = "materials", names = new[] { "Brick" }, transform = Identity });
+                    ToolsTests.Send(new QCommand { cmd = "material", name = "Brick", material_def = new QMaterialDef { display_name = "Brick", color = 0x3030c0 } });
+                    GrayTool palette = null;                // the bucket's "palette" icon
+                    ToolBase.FindTool<T_Bucket>().PrepareMenuOptions((gt, parent) => palette = gt);
+                    palette.executeCmd(Ctrl(1));
+                    ToolsTests.Frames(3);
+                    PressAt(Brick());
+                    Assert.Equal("Brick", SceneLoader.Get<Model>().materials.GetSelectedMaterial().display_name);
+                    ToolsTests.Drain();
+
+                    Menu("copy material");
+                    Assert.Equal("Brick", (string)ToolsTests.Received("edit_new_material")["name"]);
+                    Menu("rename...");
+                    var keypad = PopupDialogsContainer.GetDialog<TextKeypad>();
+                    keypad.inputField.text = "Tile";
+                    Click(DialogsTests.Btn(keypad, "S28"));
+                    Assert.Equal("Tile", (string)ToolsTests.Received("edit_rename_material")["new_display_name"]);
+                    Menu("change color...");                // closed without OK: nothing is sent
+                    DialogsTests.Slide(PopupDialogsContainer.GetDialog<ColorDialog>().sliderR, 0.5f, 0f);
+                    PopupDialogsContainer.CloseDialog<ColorDialog>();
+                    ToolsTests.Frames(2);
+                    Menu("change color...");
+                    var colour = PopupDialogsContainer.GetDialog<ColorDialog>();
+                    DialogsTests.Slide(colour.sliderR, 0.5f, 1f);
+                    Click(DialogsTests.Btn(colour, "OK"));
+                    Assert.Equal(0x3030ffu, (uint)ToolsTests.Received("edit_color_material")["color"]);     // red (low byte) to its end
+                    Menu("delete material");
+                    Assert.Equal("Brick", (string)ToolsTests.Received("edit_delete_material")["name"]);
+                }));
+            }
+            finally
+            {
+                hand.position = rest;
+                PopupDialogsContainer.CloseDialog<MaterialsDialog>();
+                UseTool<T_Teleport>();
+            }
+        }
+
+        static void Click(Component c) => PopupVRInputModule.Click(c.gameObject, Ctrl(1));
+
+        /* the command clicked in the popup menu shown */
+        static void MenuCommand(string text)
+        {
+            Click(UnityEngine.Object.FindObjectOfType<PopupMenu>().GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text));
+            ToolsTests.Frames(3);
+        }
+
+        [Fact]
+        public void DisplayPage_ShadowTimeSlider_SendsTheTimeOfDayToTheDesktop()
+        {
+            long june1 = (long)(new DateTime(2026, 6, 1) - new DateTime(1970, 1, 1)).TotalSeconds;
+            ToolsTests.Send(new QCommand { cmd = "shadow_info", v = new double[] { 0, 0, -1, 0, june1 } });   // the desktop's date and time
+            try
+            {
+                var page = DialogsTests.OpenPage<SettingsRendering>("Display");
+                if (!page.useTimeDateToggle.isOn)
+                    Click(page.useTimeDateToggle);
+                ToolsTests.Drain();
+                DialogsTests.Slide(page.shadowTimeSlider, 0.5f, 0.5f);
+                Assert.Equal(june1 + 12 * 3600, (long)ToolsTests.Received("shadow_time")["time_t"]);     // noon
+                Assert.Equal("12:00", page.shadowTimeSlider.GetComponentInChildren<Text>(true).text);
+            }
+            finally
+            {
+                PopupDialogsContainer.CloseDialog<SettingsDialog>();
+                ToolsTests.Frames(2);
+            }
+        }
+
+        [Fact]
+        public void AudioPlayer_OfANote_OpensWithItsButtons_AndItsCloseButtonClosesIt()
+        {
+            // a text note "A" at (5, 5, 10) with a leader (no group changed: 8 zero bytes first)
+            ToolsTests.Send(new QCommand { cmd = "start_update", id_list = new[] { 0 }, transform = Identity });
+            ToolsTests.Send(new QCommand { cmd = "addentities", id = 0 }, new byte[8].Concat(ToolsTests.Entities(new double[] { 6 + 32, 40, 5, 5, 0, 5, 5, 10, 1, 'A' })).ToArray());
+            ToolsTests.Send(new QCommand { cmd = "updatecomplete", v = new double[] { 0 } });
+            var note = SceneLoader.Get<TextNotes>().GetComponentInChildren<TextNoteDisplay>();
+            Assert.Empty(SceneFixture.Exceptions(() =>
+            {
+                T_Text.StartSound(Ctrl(1), note);         // the text tool's "tape player"
+                ToolsTests.Frames(3);
+                var player = PopupDialogsContainer.GetDialog<AudioDlgPlayer>();
+                Assert.False(player.playButton.transform.GetChild(1).gameObject.activeSelf);     // no sound yet: nothing to play
+                Assert.True(player.recButton.interactable);
+                Click(player.closeButton);
+                ToolsTests.Frames(2);
+            }));
+            Assert.Null(PopupDialogsContainer.GetDialog<AudioDlgPlayer>());
+        }
+
+        [Fact]
+        public void EntityInfo_OpensFromTheSelectToolsMenu_AndShowsTheSelection()
+        {
+            var hand = DeviceState.right;
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    UseTool<T_Select>();
+                    ToolsTests.Send(new QCommand { cmd = "selection", id_list = new[] { 10 }, v = new double[0] });
+                    hand.menu = true; ToolsTests.Frames(2); hand.menu = false; ToolsTests.Frames(2);
+                    MenuCommand("entity info");
+                    var info = PopupDialogsContainer.GetDialog<EntityInfoDlg>();
+                    Assert.Equal("face", info.titleText.text);
+                    Assert.StartsWith("area:", info.entityInfoText.text);
+                    ToolsTests.Send(new QCommand { cmd = "selection", id_list = new[] { 20 }, v = new double[0] });
+                    ToolsTests.Frames(3);
+                    Assert.Equal("group", info.titleText.text);         // follows the selection
+                }));
+            }
+            finally
+            {
+                PopupDialogsContainer.CloseDialog<EntityInfoDlg>();
+                UseTool<T_Teleport>();
+            }
+        }
+
+        [Fact]
+        public void ScenesAndComponentsPages_AddASceneAndPlaceAComponentWithTheirTools()
+        {
+            var hand = DeviceState.right;
+            void ClickTrigger() { hand.trigger = true; ToolsTests.Frames(2); hand.trigger = false; ToolsTests.Frames(2); }
+            try
+            {
+                Assert.Empty(SceneFixture.Exceptions(() =>
+                {
+                    var scenes = DialogsTests.OpenPage<SettingsScenes>("Scenes");
+                    Click(scenes.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == "add scenes..."));
+                    ToolsTests.Frames(3);
+                    ToolsTests.Drain();
+                    ClickTrigger();                         // a scene where the user stands
+                    Assert.NotNull(ToolsTests.Received("edit_add_scene")["eye"]);
+                    ToolBase.CancelFollowTool();
+
+                    ToolsTests.Send(new QCommand { cmd = "components", names = new[] { "Chair" }, id_list = new[] { 7 }, transform = new double[] { 0, 0, 0, 10, 10, 30, 0, 0, 0 } });
+                    var components = DialogsTests.OpenPage<SettingsComponents>("Components");
+                    Click(components.GetComponentsInChildren<GraphicWithClick>().Single(g => g.name.StartsWith("ComponentItem")));
+                    ToolsTests.Frames(3);
+                    hand.position = ModelPoint(5, 5);       // on the face
+                    ToolsTests.Frames(3);
+                    ToolsTests.Drain();
+                    ClickTrigger();
+                    Assert.Equal(7, (int)ToolsTests.Received("edit_add_component")["cdef_id"]);
+                }));
+            }
+            finally
+            {
+                ToolBase.CancelFollowTool();
+                PopupDialogsContainer.CloseDialog<SettingsDialog>();
+                ToolsTests.Frames(2);
+            }
+        }
 
         [Fact]
         public void DistanceKeypad_TakesALengthByItsKeysAndCloses_AndTheLineIsDrawnThatLong()
