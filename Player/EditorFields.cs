@@ -150,7 +150,7 @@ namespace VRSketch4.Player
                 go = NewAsset(name);
             if (ft == typeof(Transform) || ft == typeof(RectTransform))
                 return go.transform;
-            if (typeof(Renderer).IsAssignableFrom(ft) || typeof(O_Mesh).IsAssignableFrom(ft))
+            if (typeof(Renderer).IsAssignableFrom(ft) || ft == typeof(MeshFilter) || typeof(O_Mesh).IsAssignableFrom(ft))
                 AddMesh(go, name);
             if (typeof(Overlay).IsAssignableFrom(ft))
                 AddIcon(go, name);

@@ -313,6 +313,11 @@ namespace VRSketch4.Player
                     Child(Child(tr.GetComponent<GrayTool>().toolPrefab.transform, "Bucket"), "Paint", typeof(MeshRenderer))
                         .GetComponent<MeshRenderer>().sharedMaterial = new Material(EditorFields.DefaultShader) { name = "Paint" };
                 EditorFields.Fill(tool);
+                if (tool is T_Scale scale)      /* T_Scale.PickBox takes the handles' size from the prefab's root */
+                {
+                    scale.scaleBoxPrefab.transform.localScale = Vector3.one * 0.02f;
+                    scale.scaleBoxPrefab.transform.Find("Icon").localScale = Vector3.one;
+                }
             }
             EditorFields.Fill(tsel);
         }

@@ -1,97 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VRSketch4;
 using Xunit;
+using static VRSketch.Tests.SceneDesktop;
 
 namespace VRSketch.Tests
 {
-    // What every tool runs through: the selection, overlay lists, T_Select's pick messages going to the desktop.
+    // What every tool runs through: the selection, overlay lists, T_Select's pick messages going to the desktop (the tools
+    // themselves: EditingToolsTests).
     [Collection("scene")]
-    public class ToolsTests : IClassFixture<ToolsTests.Desktop>
+    public class ToolsTests : IClassFixture<SceneDesktop>
     {
-        // The desktop: a loopback socket handed to the Player scene's NetworkConn, which receives a small model
-        // through it (once for this class; other classes may load theirs before or after).
-        public class Desktop : IDisposable
-        {
-            readonly TcpClient client = new TcpClient();
-            public Desktop() { LoadModel(client); }
-            public void Dispose() { client.Dispose(); }
-        }
-
-        static BinaryReader desktop_in;
-        static NetworkStream desktop_out;
-
-        static void Send(QCommand cmd, byte[] raw = null)
-        {
-            var p = GenericThreadConnection.EncodePacket(cmd, raw);
-            desktop_out.Write(p, 0, p.Length);
-            Frames(6);
-        }
-
-        static void Frames(int n)      // with time for the background threads (geometry, closest finder)
-        {
-            for (int i = 0; i < n; i++) { Thread.Sleep(20); EngineLoop.RunFrame(); }
-        }
-
-        /* the next outbound packet 'only' (or any but usage statistics, selection and headset updates) */
-        static JObject Received(string only = null)
-        {
-            while (true)
-            {
-                var json = JObject.Parse(Encoding.UTF8.GetString(desktop_in.ReadBytes(desktop_in.ReadInt32())));
-                desktop_in.ReadBytes((int?)json["rawlength"] ?? 0);
-                string cmd = (string)json["cmd"];
-                if (only != null ? cmd == only : !new[] { "stat", "selection", "position" }.Contains(cmd))
-                    return json;
-            }
-        }
-
-        static void Drain()
-        {
-            while (desktop_out.DataAvailable)
-                desktop_in.ReadBytes(desktop_in.ReadInt32());
-        }
-
-        static byte[] Entities(params double[][] blocks)
-        {
-            return blocks.SelectMany(b => new double[] { b[0] + (b.Length << 10) }.Concat(b.Skip(1)))
-                         .SelectMany(BitConverter.GetBytes).ToArray();
-        }
-        static double[] Edge(int id, double x1, double y1, double z1, double x2, double y2, double z2, int flags = 0)
-            => new double[] { 1 + flags, id, x1, y1, z1, x2, y2, z2 };
-        static double[] Face(int id, params double[] loop)      // horizontal, default materials
-            => new double[] { 5, id, 0, 0, 1, -1, -1 }.Concat(loop).Append(0).ToArray();
-        static double[] Group(int id, int cdef, int flags = 0)
-            => new double[] { 3 + flags, id, cdef, -1, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-
-        static void LoadModel(TcpClient desktop)
-        {
-            SceneFixture.ConnectDesktop(desktop);
-            desktop.ReceiveTimeout = 5000;
-            desktop_out = desktop.GetStream();
-            desktop_in = new BinaryReader(desktop_out);
-
-            Send(new QCommand { cmd = "clearmodel", id = 190000, v = new double[] { 2, 0 }, transform = new double[] { 0, 0, 0, 40, 40, 40 } });
-            var identity = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-            Send(new QCommand { cmd = "materials", names = new string[0], transform = identity });
-            Send(new QCommand { cmd = "start_update", id_list = new[] { 0, 7 }, transform = identity });
-            // a 10" square face (10), a lone edge (5), and a group (20) holding a triangle (30)
-            Send(new QCommand { cmd = "setentities", id = 0 }, Entities(
-                Edge(1, 0, 0, 0, 10, 0, 0, 64), Edge(2, 10, 0, 0, 10, 10, 0, 64), Edge(3, 10, 10, 0, 0, 10, 0, 64), Edge(4, 0, 10, 0, 0, 0, 0, 64),
-                Face(10, 1, 2, 3, 4), Edge(5, 0, 0, 20, 10, 0, 20), Group(20, 7)));
-            Send(new QCommand { cmd = "setentities", id = 7 }, Entities(
-                Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64), Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, 31, 32, 33)));
-            Send(new QCommand { cmd = "modelcomplete", v = new double[] { 0 } });
-            for (int i = 0; i < 100 && !Selection.IsReady(); i++) { Thread.Sleep(20); EngineLoop.RunFrame(); }
-        }
-
         static Selection selection => SceneLoader.Get<Selection>();
 
         static Geometry geometry => SceneLoader.Get<Model>().geometry;
@@ -99,30 +20,6 @@ namespace VRSketch.Tests
             => selection.TurnToSelection(geometry.topggeom.gdef.cdef.face_edge_definitions.OfType<FaceDefinition>().Single(f => f.entity_id == id));
         static Selection.SelectGroup GroupSel(int id) => selection.TryTurnToSelection(geometry.topggeom.children.Single(g => g.gdef.group_id == id));
         static readonly Vector3d E1 = new Vector3d(0, 20, 0) * 0.0254, E2 = new Vector3d(10, 20, 0) * 0.0254;   // the lone edge, metres Y up
-
-        [Fact]
-        public void SelectToolClickTogglesWhatItTouchesAndTheDesktopHearsOfIt()
-        {
-            selection.ClearSelection();
-            Send(new QCommand { cmd = "setconfig", name = "allowed_actions", v = Enumerable.Repeat(1.0, Model.AA_READONLY).ToArray() });
-            var ctrl = BaroqueUI.Baroque.GetControllers()[1];
-            SceneLoader.Get<ToolSelectionUI>().ChangeSelectedTool(ctrl, ToolBase.FindTool<T_Select>().GetComponent<GrayTool>());
-            var hand = BaroqueUI.DeviceState.right;
-            var rest = hand.position;
-            hand.position = SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(5, 0.2f, 5) * 0.0254f);   // on face 10
-            Frames(10);
-            Drain();
-            void Click() { hand.trigger = true; Frames(3); hand.trigger = false; Frames(3); }
-
-            Click();
-            Assert.True(selection.currently_selected.Single().SameAs(FaceSel(10)));
-            Assert.Equal(new[] { 10 }, Received("selection")["id_list"].ToObject<int[]>());
-            Click();
-            Assert.False(selection.HasSelection());
-            Assert.Empty(Received("selection")["id_list"]);
-            hand.position = rest;
-            SceneLoader.Get<ToolSelectionUI>().ChangeSelectedTool(ctrl, ToolBase.FindTool<T_Teleport>().GetComponent<GrayTool>());
-        }
 
         [Fact]
         public void SelectionTakesOnlyFacesEdgesAndSubgroups()
