@@ -152,6 +152,17 @@ namespace VRSketch.Tests
         }
 
         [Fact]
+        public void EditAnimation()
+        {
+            Pick<T_Animation>();
+            MenuItem(At(3, 3, 40), "add animation...");     // pointing at the group
+            Drag(At(3, 3, 36), At(3, 3, 42));               // a 6" move up
+            var anim = Sent("edit_set_animation");
+            Assert.Equal((20, 2), ((int)anim["group_id"], (int)anim["varindex"]));
+            Assert.Equal(6, (double)anim["amount"], 0.5);
+        }
+
+        [Fact]
         public void Eraser()
         {
             Pick<T_Eraser>();
