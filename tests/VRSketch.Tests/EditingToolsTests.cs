@@ -64,8 +64,10 @@ namespace VRSketch.Tests
         {
             Pick<T_Box>();
             Drag(At(20, 0, 0), At(24, 4, 4));
-            var face = Sent("edit_add_face")["v_list"].ToObject<double[]>();
-            Assert.Equal(12, face.Length);
+            Sent("apply_geometry");                   // six faces, their corners between the two points
+            var v = Operation.Where(j => (string)j["cmd"] == "edit_add_face").SelectMany(j => j["v_list"].ToObject<double[]>()).ToArray();
+            Assert.Equal(6 * 4 * 3, v.Length);
+            Assert.All(v, (x, i) => Assert.Contains(Math.Round(x), i % 3 == 0 ? new[] { 20.0, 24 } : new[] { 0.0, 4 }));
         }
 
         [Fact]
@@ -96,6 +98,7 @@ namespace VRSketch.Tests
             Near(new JArray(v.Take(3)), 20, 0, 0);
             Near(new JArray(v.TakeLast(3)), 24, 2, 0);
         }
+
         [Fact]
         public void Move()
         {
@@ -169,6 +172,7 @@ namespace VRSketch.Tests
             Drag(At(5, 0, 20));                   // the lone edge
             var pick = Sent("edit_pick_new_edge");
             Assert.Equal(10, Math.Abs((double)pick["v1"][0] - (double)pick["v2"][0]), 0.01);
+            Assert.Equal("edit_delete", (string)Operation[1]["cmd"]);
         }
 
         [Fact]
@@ -179,6 +183,18 @@ namespace VRSketch.Tests
             ClickPointingDown(At(8, 8, 40));               // the laser onto face 10
             Assert.Equal(0, (int)Sent("edit_paint")["matid"]);
             Assert.Equal(10, (int)Operation.Single(j => (string)j["cmd"] == "edit_pick_face")["id"]);
+        }
+
+        [Fact]
+        public void TexturePosition()
+        {
+            Pick<T_Bucket>();
+            MenuItem(At(5, 5, 0.5), "texture position...");   // over the wooden face 10
+            Drag(At(0, 0, 0.2), At(2, 1, 0.2));       // the tile's origin handle, from the corner to (2, 1)
+            Drag(At(20, 20, 20));                     // a click away from the face: done
+            var uv = Sent("edit_setuv");
+            Assert.Equal(10, (int)uv["id"]);
+            Near(uv["v_list"], 2, 1, 0, 12, 1, 0, 2, 11, 0);
         }
 
         [Fact]
