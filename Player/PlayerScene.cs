@@ -400,6 +400,11 @@ namespace VRSketch4.Player
                     (select.undoPrefab.toolName, select.redoPrefab.toolName) = ("Undo", "Redo");
                 else if (tool is T_Teleport teleport)
                     teleport.configurationPrefab.toolName = "Settings";
+                else if (tool is T_Scale scale)     /* T_Scale.PickBox takes the handles' size from the prefab's root */
+                {
+                    scale.scaleBoxPrefab.transform.localScale = Vector3.one * 0.02f;
+                    scale.scaleBoxPrefab.transform.Find("Icon").localScale = Vector3.one;
+                }
             }
             EditorFields.Fill(tsel);
         }

@@ -251,11 +251,11 @@ namespace VRSketch.Tests
 
     // The dialogs that edit the model (issue 17), with ToolsTests' desktop and its model: what they send it.
     [Collection("scene")]
-    public class DialogEditsTests : IClassFixture<ToolsTests.Desktop>
+    public class DialogEditsTests : IClassFixture<SceneDesktop>
     {
-        public DialogEditsTests(SceneFixture scene, ToolsTests.Desktop desktop)
+        public DialogEditsTests(SceneFixture scene, SceneDesktop desktop)
         {
-            ToolsTests.Send(new QCommand { cmd = "setconfig", name = "allowed_actions", v = Enumerable.Repeat(1.0, Model.AA_READONLY).ToArray() });
+            SceneDesktop.Send(new QCommand { cmd = "setconfig", name = "allowed_actions", v = Enumerable.Repeat(1.0, Model.AA_READONLY).ToArray() });
         }
 
         static Controller Ctrl(int i) => Baroque.GetControllers()[i];
@@ -270,13 +270,13 @@ namespace VRSketch.Tests
         {
             var hand = DeviceState.right;
             var rest = hand.position;
-            void PressAt(Component c) { hand.position = c.transform.position; ToolsTests.Frames(2); hand.trigger = true; ToolsTests.Frames(2); hand.trigger = false; ToolsTests.Frames(2); }
+            void PressAt(Component c) { hand.position = c.transform.position; SceneDesktop.Frames(2); hand.trigger = true; SceneDesktop.Frames(2); hand.trigger = false; SceneDesktop.Frames(2); }
             /* the menu of the material's knob, and the command clicked in it */
             MaterialSphere Brick() => PopupDialogsContainer.GetDialog<MaterialsDialog>().GetComponentsInChildren<MaterialSphere>().Single(m => m.materialIndex == 1);
             void Menu(string command)
             {
                 hand.position = Brick().transform.position;      // its highlight shows the knob
-                ToolsTests.Frames(3);
+                SceneDesktop.Frames(3);
                 PressAt(Brick().GetComponentInChildren<GraphicWithClick>());
                 MenuCommand(command);
             }
@@ -284,34 +284,34 @@ namespace VRSketch.Tests
             {
                 Assert.Empty(SceneFixture.Exceptions(() =>
                 {
-                    ToolsTests.Send(new QCommand { cmd = "materials", names = new[] { "Brick" }, transform = Identity });
-                    ToolsTests.Send(new QCommand { cmd = "material", name = "Brick", material_def = new QMaterialDef { display_name = "Brick", color = 0x3030c0 } });
+                    SceneDesktop.Send(new QCommand { cmd = "materials", names = new[] { "Brick" }, transform = Identity });
+                    SceneDesktop.Send(new QCommand { cmd = "material", name = "Brick", material_def = new QMaterialDef { display_name = "Brick", color = 0x3030c0 } });
                     GrayTool palette = null;                // the bucket's "palette" icon
                     ToolBase.FindTool<T_Bucket>().PrepareMenuOptions((gt, parent) => palette = gt);
                     palette.executeCmd(Ctrl(1));
-                    ToolsTests.Frames(3);
+                    SceneDesktop.Frames(3);
                     PressAt(Brick());
                     Assert.Equal("Brick", SceneLoader.Get<Model>().materials.GetSelectedMaterial().display_name);
-                    ToolsTests.Drain();
+                    SceneDesktop.Drain();
 
                     Menu("copy material");
-                    Assert.Equal("Brick", (string)ToolsTests.Received("edit_new_material")["name"]);
+                    Assert.Equal("Brick", (string)SceneDesktop.Received("edit_new_material")["name"]);
                     Menu("rename...");
                     var keypad = PopupDialogsContainer.GetDialog<TextKeypad>();
                     keypad.inputField.text = "Tile";
                     Click(DialogsTests.Btn(keypad, "S28"));
-                    Assert.Equal("Tile", (string)ToolsTests.Received("edit_rename_material")["new_display_name"]);
+                    Assert.Equal("Tile", (string)SceneDesktop.Received("edit_rename_material")["new_display_name"]);
                     Menu("change color...");                // closed without OK: nothing is sent
                     DialogsTests.Slide(PopupDialogsContainer.GetDialog<ColorDialog>().sliderR, 0.5f, 0f);
                     PopupDialogsContainer.CloseDialog<ColorDialog>();
-                    ToolsTests.Frames(2);
+                    SceneDesktop.Frames(2);
                     Menu("change color...");
                     var colour = PopupDialogsContainer.GetDialog<ColorDialog>();
                     DialogsTests.Slide(colour.sliderR, 0.5f, 1f);
                     Click(DialogsTests.Btn(colour, "OK"));
-                    Assert.Equal(0x3030ffu, (uint)ToolsTests.Received("edit_color_material")["color"]);     // red (low byte) to its end
+                    Assert.Equal(0x3030ffu, (uint)SceneDesktop.Received("edit_color_material")["color"]);     // red (low byte) to its end
                     Menu("delete material");
-                    Assert.Equal("Brick", (string)ToolsTests.Received("edit_delete_material")["name"]);
+                    Assert.Equal("Brick", (string)SceneDesktop.Received("edit_delete_material")["name"]);
                 }));
             }
             finally
@@ -328,28 +328,28 @@ namespace VRSketch.Tests
         static void MenuCommand(string text)
         {
             Click(UnityEngine.Object.FindObjectOfType<PopupMenu>().GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text));
-            ToolsTests.Frames(3);
+            SceneDesktop.Frames(3);
         }
 
         [Fact]
         public void DisplayPage_ShadowTimeSlider_SendsTheTimeOfDayToTheDesktop()
         {
             long june1 = (long)(new DateTime(2026, 6, 1) - new DateTime(1970, 1, 1)).TotalSeconds;
-            ToolsTests.Send(new QCommand { cmd = "shadow_info", v = new double[] { 0, 0, -1, 0, june1 } });   // the desktop's date and time
+            SceneDesktop.Send(new QCommand { cmd = "shadow_info", v = new double[] { 0, 0, -1, 0, june1 } });   // the desktop's date and time
             try
             {
                 var page = DialogsTests.OpenPage<SettingsRendering>("Display");
                 if (!page.useTimeDateToggle.isOn)
                     Click(page.useTimeDateToggle);
-                ToolsTests.Drain();
+                SceneDesktop.Drain();
                 DialogsTests.Slide(page.shadowTimeSlider, 0.5f, 0.5f);
-                Assert.Equal(june1 + 12 * 3600, (long)ToolsTests.Received("shadow_time")["time_t"]);     // noon
+                Assert.Equal(june1 + 12 * 3600, (long)SceneDesktop.Received("shadow_time")["time_t"]);     // noon
                 Assert.Equal("12:00", page.shadowTimeSlider.GetComponentInChildren<Text>(true).text);
             }
             finally
             {
                 PopupDialogsContainer.CloseDialog<SettingsDialog>();
-                ToolsTests.Frames(2);
+                SceneDesktop.Frames(2);
             }
         }
 
@@ -357,19 +357,19 @@ namespace VRSketch.Tests
         public void AudioPlayer_OfANote_OpensWithItsButtons_AndItsCloseButtonClosesIt()
         {
             // a text note "A" at (5, 5, 10) with a leader (no group changed: 8 zero bytes first)
-            ToolsTests.Send(new QCommand { cmd = "start_update", id_list = new[] { 0 }, transform = Identity });
-            ToolsTests.Send(new QCommand { cmd = "addentities", id = 0 }, new byte[8].Concat(ToolsTests.Entities(new double[] { 6 + 32, 40, 5, 5, 0, 5, 5, 10, 1, 'A' })).ToArray());
-            ToolsTests.Send(new QCommand { cmd = "updatecomplete", v = new double[] { 0 } });
+            SceneDesktop.Send(new QCommand { cmd = "start_update", id_list = new[] { 0 }, transform = Identity });
+            SceneDesktop.Send(new QCommand { cmd = "addentities", id = 0 }, new byte[8].Concat(SceneDesktop.Entities(new double[] { 6 + 32, 40, 5, 5, 0, 5, 5, 10, 1, 'A' })).ToArray());
+            SceneDesktop.Send(new QCommand { cmd = "updatecomplete", v = new double[] { 0 } });
             var note = SceneLoader.Get<TextNotes>().GetComponentInChildren<TextNoteDisplay>();
             Assert.Empty(SceneFixture.Exceptions(() =>
             {
                 T_Text.StartSound(Ctrl(1), note);         // the text tool's "tape player"
-                ToolsTests.Frames(3);
+                SceneDesktop.Frames(3);
                 var player = PopupDialogsContainer.GetDialog<AudioDlgPlayer>();
                 Assert.False(player.playButton.transform.GetChild(1).gameObject.activeSelf);     // no sound yet: nothing to play
                 Assert.True(player.recButton.interactable);
                 Click(player.closeButton);
-                ToolsTests.Frames(2);
+                SceneDesktop.Frames(2);
             }));
             Assert.Null(PopupDialogsContainer.GetDialog<AudioDlgPlayer>());
         }
@@ -383,14 +383,14 @@ namespace VRSketch.Tests
                 Assert.Empty(SceneFixture.Exceptions(() =>
                 {
                     UseTool<T_Select>();
-                    ToolsTests.Send(new QCommand { cmd = "selection", id_list = new[] { 10 }, v = new double[0] });
-                    hand.menu = true; ToolsTests.Frames(2); hand.menu = false; ToolsTests.Frames(2);
+                    SceneDesktop.Send(new QCommand { cmd = "selection", id_list = new[] { 10 }, v = new double[0] });
+                    hand.menu = true; SceneDesktop.Frames(2); hand.menu = false; SceneDesktop.Frames(2);
                     MenuCommand("entity info");
                     var info = PopupDialogsContainer.GetDialog<EntityInfoDlg>();
                     Assert.Equal("face", info.titleText.text);
                     Assert.StartsWith("area:", info.entityInfoText.text);
-                    ToolsTests.Send(new QCommand { cmd = "selection", id_list = new[] { 20 }, v = new double[0] });
-                    ToolsTests.Frames(3);
+                    SceneDesktop.Send(new QCommand { cmd = "selection", id_list = new[] { 20 }, v = new double[0] });
+                    SceneDesktop.Frames(3);
                     Assert.Equal("group", info.titleText.text);         // follows the selection
                 }));
             }
@@ -405,35 +405,35 @@ namespace VRSketch.Tests
         public void ScenesAndComponentsPages_AddASceneAndPlaceAComponentWithTheirTools()
         {
             var hand = DeviceState.right;
-            void ClickTrigger() { hand.trigger = true; ToolsTests.Frames(2); hand.trigger = false; ToolsTests.Frames(2); }
+            void ClickTrigger() { hand.trigger = true; SceneDesktop.Frames(2); hand.trigger = false; SceneDesktop.Frames(2); }
             try
             {
                 Assert.Empty(SceneFixture.Exceptions(() =>
                 {
                     var scenes = DialogsTests.OpenPage<SettingsScenes>("Scenes");
                     Click(scenes.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == "add scenes..."));
-                    ToolsTests.Frames(3);
-                    ToolsTests.Drain();
+                    SceneDesktop.Frames(3);
+                    SceneDesktop.Drain();
                     ClickTrigger();                         // a scene where the user stands
-                    Assert.NotNull(ToolsTests.Received("edit_add_scene")["eye"]);
+                    Assert.NotNull(SceneDesktop.Received("edit_add_scene")["eye"]);
                     ToolBase.CancelFollowTool();
 
-                    ToolsTests.Send(new QCommand { cmd = "components", names = new[] { "Chair" }, id_list = new[] { 7 }, transform = new double[] { 0, 0, 0, 10, 10, 30, 0, 0, 0 } });
+                    SceneDesktop.Send(new QCommand { cmd = "components", names = new[] { "Chair" }, id_list = new[] { 7 }, transform = new double[] { 0, 0, 0, 10, 10, 30, 0, 0, 0 } });
                     var components = DialogsTests.OpenPage<SettingsComponents>("Components");
                     Click(components.GetComponentsInChildren<GraphicWithClick>().Single(g => g.name.StartsWith("ComponentItem")));
-                    ToolsTests.Frames(3);
+                    SceneDesktop.Frames(3);
                     hand.position = ModelPoint(5, 5);       // on the face
-                    ToolsTests.Frames(3);
-                    ToolsTests.Drain();
+                    SceneDesktop.Frames(3);
+                    SceneDesktop.Drain();
                     ClickTrigger();
-                    Assert.Equal(7, (int)ToolsTests.Received("edit_add_component")["cdef_id"]);
+                    Assert.Equal(7, (int)SceneDesktop.Received("edit_add_component")["cdef_id"]);
                 }));
             }
             finally
             {
                 ToolBase.CancelFollowTool();
                 PopupDialogsContainer.CloseDialog<SettingsDialog>();
-                ToolsTests.Frames(2);
+                SceneDesktop.Frames(2);
             }
         }
 
@@ -446,25 +446,25 @@ namespace VRSketch.Tests
             {
                 UseTool<T_Pencil>();
                 right.position = ModelPoint(0, 0);
-                ToolsTests.Frames(3);
+                SceneDesktop.Frames(3);
                 right.trigger = true;                       // drawing a line...
-                ToolsTests.Frames(3);
+                SceneDesktop.Frames(3);
                 right.position = ModelPoint(20, -20);
-                ToolsTests.Frames(3);
+                SceneDesktop.Frames(3);
                 ToolBase.GetOverlays().EnumActiveOverlays().OfType<O_TextHint>().Single().GetClickZone(out var length_label, out _, out _);
                 left.position = length_label;               // ...the other controller clicks its length
-                ToolsTests.Frames(2);
-                left.trigger = true; ToolsTests.Frames(2); left.trigger = false; ToolsTests.Frames(2);
+                SceneDesktop.Frames(2);
+                left.trigger = true; SceneDesktop.Frames(2); left.trigger = false; SceneDesktop.Frames(2);
                 var keypad = PopupDialogsContainer.GetDialog<DistanceKeypad>();
                 foreach (var key in new[] { "K-1", "K-.", "K-5" })
                     PopupVRInputModule.Click(DialogsTests.Btn(keypad, key).gameObject, Ctrl(0));
                 PopupVRInputModule.Click(DialogsTests.Btn(keypad.typingColumn.transform, "m").gameObject, Ctrl(0));
-                ToolsTests.Frames(2);
+                SceneDesktop.Frames(2);
                 Assert.Null(PopupDialogsContainer.GetDialog<DistanceKeypad>());
-                ToolsTests.Drain();
+                SceneDesktop.Drain();
                 right.trigger = false;
-                ToolsTests.Frames(3);
-                var edge = ToolsTests.Received("edit_add_edge");
+                SceneDesktop.Frames(3);
+                var edge = SceneDesktop.Received("edit_add_edge");
                 var (v1, v2) = (edge["v1"].ToObject<double[]>(), edge["v2"].ToObject<double[]>());
                 Assert.Equal(1.5 / 0.0254, Math.Sqrt(v1.Zip(v2, (a, b) => (a - b) * (a - b)).Sum()), 6);
             }

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VRSketch4;
 using Xunit;
-using static VRSketch.Tests.ToolsTests;
+using static VRSketch.Tests.SceneDesktop;
 using DeviceState = BaroqueUI.DeviceState;
 
 namespace VRSketch.Tests
@@ -11,7 +11,7 @@ namespace VRSketch.Tests
     // The Player's placeholders for what the tools read (the scene's and the prefabs' parts), used through the tools
     // as a user would: the controllers, the toolbox, the desktop's commands.
     [Collection("scene")]
-    public class PlayerPlaceholdersTests : IClassFixture<ToolsTests.Desktop>
+    public class PlayerPlaceholdersTests : IClassFixture<SceneDesktop>
     {
         static Model model => SceneLoader.Get<Model>();
         static ToolSelectionUI tsel => SceneLoader.Get<ToolSelectionUI>();
@@ -134,6 +134,10 @@ namespace VRSketch.Tests
             Stroke(new Vector3(0.1f, 0f, 0f));
             var erase = Received("edit_set_note");
             Assert.Equal((key, 1), ((int)erase["key"], (int)erase["erase"]));
+            DeviceState.SetTouchpad(DeviceState.right, 0f, -0.9f, "touch");          // the first colour again, for the other tests
+            Frames(40);
+            DeviceState.SetTouchpad(DeviceState.right, 0, 0, "release");
+            Frames(3);
         }
 
         [Fact]
@@ -143,7 +147,7 @@ namespace VRSketch.Tests
             var label = new double[] { 6 + 32 + 64 + 256, 40, 2, 2, 30, 2, 2, 36, 2, 'h', 'i' };
             Send(new QCommand { cmd = "start_update", id_list = new[] { 7 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
             Send(new QCommand { cmd = "setentities", id = 7 }, Entities(Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64),
-                                                                          Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, 31, 32, 33), label));
+                                                                          Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, -1, null, 31, 32, 33), label));
             Send(new QCommand { cmd = "updatecomplete" });
             Frames(10);
             var label_tr = SceneLoader.Get<TextNotes>().GetTextNoteDisplayById(40).transform.parent;
