@@ -52,7 +52,7 @@ namespace SketchUp
             while ((line = Console.ReadLine()) != null)
                 if (line.Trim() != "")
                     foreach (var send in players.Values)
-                        send(GenericThreadConnection.EncodePacket(JObject.Parse(line), null));
+                        send(Packet(line));
             ws.Close();
             return 0;
         }

@@ -6,11 +6,12 @@
 // GenericThreadConnection frames them), then `setconfig allowed_actions` with editing, undo and saving allowed and
 // read-only off. Prints every packet the app sends, one line each (its JSON, and the raw block's size), `position`
 // packets left out; answers each `feedback` with `cancelwait` (no edit is applied: the model stays as sent). Each
-// line of standard input, a JSON object, is sent as one packet; the end of standard input closes the connection, and
-// the stand-in ends when the app closes it.  With --host, it plays the same part for each player of a collaboration
-// session on the cloud server (Hosting.cs).
+// line of standard input, a JSON object, is sent as one packet (its "raw" numbers, if any, as the raw block); the
+// end of standard input closes the connection, and the stand-in ends when the app closes it.  With --host, it plays
+// the same part for each player of a collaboration session on the cloud server (Hosting.cs).
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -74,9 +75,18 @@ namespace SketchUp
             string line;
             while ((line = Console.ReadLine()) != null)
                 if (line.Trim() != "")
-                    Send(GenericThreadConnection.EncodePacket(JObject.Parse(line), null));
+                    Send(Packet(line));
             client.Close();
             return 0;
+        }
+
+        /* a typed line as a packet: its "raw" numbers, if any, are the raw block (doubles, as "addentities" takes them) */
+        static byte[] Packet(string line)
+        {
+            var obj = JObject.Parse(line);
+            var raw = obj["raw"]?.Select(v => (double)v).SelectMany(BitConverter.GetBytes).ToArray();
+            obj.Remove("raw");
+            return GenericThreadConnection.EncodePacket(obj, raw);
         }
 
         /* the part for one app ('send' takes a packet to it): the model file, then what the app may do */

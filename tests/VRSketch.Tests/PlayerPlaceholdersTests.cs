@@ -137,7 +137,7 @@ namespace VRSketch.Tests
         }
 
         [Fact]
-        public void TextLabelIsMovedAndEditedWithTheKeysByTheTextTool_AndItsLoudspeakerOpensTheTapePlayer()
+        public void TextLabelIsMovedAndEditedWithTheKeysByTheTextTool_AndItsLoudspeakerPlaysTheRecording()
         {
             // group 20's definition again, with a label (leader, arrow, sound) pointing at its triangle
             var label = new double[] { 6 + 32 + 64 + 256, 40, 2, 2, 30, 2, 2, 36, 2, 'h', 'i' };
@@ -161,18 +161,25 @@ namespace VRSketch.Tests
             DeviceState.right.position = box.transform.TransformPoint(box.center);
             Frames(3);
             Stroke(Vector3.zero);
-            var edit = Object.FindObjectOfType<TextNoteEdit>();      // its keys, pressed by the device command
-            string keys = VRSketch4.Player.DeviceCommands.Path(edit.articulation) + "[1]/K-";
-            foreach (string key in new[] { "a", " " })
-                new VRSketch4.Player.DeviceCommands(System.IO.TextWriter.Null).Execute("click " + keys + key);
+            var edit = Object.FindObjectOfType<TextNoteEdit>();      // its keys and buttons, pressed by the device command
+            string keys = VRSketch4.Player.DeviceCommands.Path(edit.articulation) + "[1]/";
+            var commands = new VRSketch4.Player.DeviceCommands(System.IO.TextWriter.Null);
+            foreach (string key in new[] { "K-a", "K- " })
+                commands.Execute("click " + keys + key);
             Assert.Contains("a ", edit.inputField.text);
-            VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<TextNoteEdit>();
+            commands.Execute("click " + keys + "Cancel");
+            Stroke(Vector3.zero);           // opened again: OK sends the text Cancel left as it was
+            commands.Execute("click " + keys + "OK");
+            var set = Received();
+            Assert.Equal(("edit_move_text", "hi", 1), ((string)set["cmd"], (string)set["text"], (int)set["settext"]));
 
             PickFromToolbox("Teleport");    // another tool on the loudspeaker
             DeviceState.right.position = label_tr.GetComponentInChildren<T_Loudspeaker>().transform.position;
             Frames(3);
             Stroke(Vector3.zero);
             Assert.NotNull(Object.FindObjectOfType<VRSketch4.Dialog.AudioDlgPlayer>());
+            var play = Received("audio");      // the tape player asks the desktop for the recording
+            Assert.Equal((40, "play"), ((int)play["text_id"], (string)play["subcmd"]));
             VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.AudioDlgPlayer>();
         }
 
