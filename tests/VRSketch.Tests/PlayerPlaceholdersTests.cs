@@ -193,7 +193,19 @@ namespace VRSketch.Tests
             string folder = System.IO.Path.Combine(MessageBox.GetKnownFolderPath(MessageBox.FOLDERID_Pictures), "VR Sketch");
             var before = System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder) : new string[0];
             PickFromToolbox("Camera");
+            MenuItem(DeviceState.right.position, "fixed in model");     // the fixed camera's icon, dragged by the other controller
+            Transform Icon() => Object.FindObjectsOfType<O_Pointer>().First(p => p.name == "cameraIconPrefab(Clone)" && p.gameObject.activeInHierarchy).transform;
+            DeviceState.left.position = Icon().position;
+            DeviceState.left.trigger = true;
+            Frames(3);
+            DeviceState.left.position += new Vector3(0f, 0.1f, 0f);
+            Frames(5);
+            DeviceState.left.trigger = false;
+            Frames(3);
+            Assert.True(Vector3.Distance(DeviceState.left.position, Icon().position) < 1e-3f);
+            DeviceState.left.position = new Vector3(-0.2f, 1.2f, 0.3f);
             Stroke(Vector3.zero);
+            MenuItem(DeviceState.right.position, "handheld");
             Frames(10);
             var added = System.IO.Directory.GetFiles(folder).Except(before).ToArray();
             foreach (string f in added)
