@@ -131,6 +131,18 @@ namespace VRSketch.Tests
             var delta = Sent("edit_move")["delta"].ToObject<double[]>();
             Assert.Equal(2, delta[0], 0.1);
             Assert.Equal(-10, delta[12], 0.5);
+
+            // a narrow group added (21: the triangle 1" wide at x = 40), its corner handle 0.5" from the middle one
+            var identity = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            Send(new QCommand { cmd = "start_update", id_list = new[] { 0 }, transform = identity });
+            Send(new QCommand { cmd = "addentities", id = 0 }, BitConverter.GetBytes(0.0).Concat(Entities(
+                new double[] { 3, 21, 7, -1, 0.1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 40, 0, 0, 1 })).ToArray());
+            Send(new QCommand { cmd = "updatecomplete" });
+            Pick<T_Scale>();
+            Send(new QCommand { cmd = "selection", id_list = new[] { 21 } });
+            Drag(At(40, 0, 30), At(39, -10, 30)); // the corner's handle taken: twice as large about the other corner
+            delta = Sent("edit_move")["delta"].ToObject<double[]>();
+            Near(new JArray(delta[0], delta[5], delta[12], delta[13]), 2, 2, -41, -10);
         }
 
         [Fact]

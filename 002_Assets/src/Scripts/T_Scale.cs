@@ -111,7 +111,7 @@ public class T_Scale : ToolBase
                     double newsqd = from4.sqrMagnitude;
                     if (newsqd < sqd)
                     {
-                        newsqd = sqd * .8f;     //hysteresis
+                        sqd = newsqd * .8f;     //hysteresis
                         picked = new Vector3d(x, y, z);
                     }
                 }

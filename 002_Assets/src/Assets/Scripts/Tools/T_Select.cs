@@ -154,7 +154,6 @@ namespace VRSketch4
             var tool = laser ? (ToolBase)this : FindTool<T_LaserSelect>();
             var result = new List<PopupMenuItem>
             {
-                new PopupMenuItem("deselect all", PopupMenuItem.ActionIf(selection.HasSelection(), selection.ClearSelection)),
                 new PopupMenuItem("open group", PopupMenuItem.ActionIf(groups.Length == 1,
                     () => { selection.ClearSelection(); ActionOpenCloseGroup(groups[0].topggeom, 0, false); })),
                 new PopupMenuItem("close group", PopupMenuItem.ActionIf(!geometry.CurrentGroupIsTopLevel(),
