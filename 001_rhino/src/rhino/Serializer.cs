@@ -396,7 +396,7 @@ namespace VRSketchRhino
       double[] bounding_box = serializer.ConvertBBox(doc.Objects.BoundingBox);
       conn.Send(new QClearModel(doc.InstanceDefinitions.ActiveCount, bounding_box: bounding_box));
 
-      var used_materials = doc.Materials.Where(mat => !mat.IsDeleted).ToArray();
+      var used_materials = doc.Materials.ToArray();  // keep every slot so face material indices stay aligned
       conn.Send(new QMaterials(used_materials.Select(GetMatInternalName).ToArray()));
 
       var rendered_textures = new List<(QMatDefinition, RenderTexture)>();
