@@ -175,6 +175,18 @@ namespace VRSketch.Tests
             var anim = Sent("edit_set_animation");
             Assert.Equal((20, 2), ((int)anim["group_id"], (int)anim["varindex"]));
             Assert.Equal(6, (double)anim["amount"], 0.5);
+
+            // a group turned half round (22: group 20's triangle at x = 60..70), moved 6" along X: -6" along its own x
+            Send(new QCommand { cmd = "start_update", id_list = new[] { 0 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
+            Send(new QCommand { cmd = "addentities", id = 0 }, BitConverter.GetBytes(0.0).Concat(Entities(
+                new double[] { 3, 22, 7, -1, -1, 0, 0, 0, 0, -1, 0, 0, 0, 0, 1, 0, 70, 10, 0, 1 })).ToArray());
+            Send(new QCommand { cmd = "updatecomplete" });
+            Pick<T_Animation>();
+            MenuItem(At(67, 7, 40), "add animation...");
+            Drag(At(67, 7, 36), At(73, 7, 36));
+            anim = Sent("edit_set_animation");
+            Assert.Equal((22, 0), ((int)anim["group_id"], (int)anim["varindex"]));
+            Assert.Equal(-6, (double)anim["amount"], 0.5);
         }
 
         [Fact]

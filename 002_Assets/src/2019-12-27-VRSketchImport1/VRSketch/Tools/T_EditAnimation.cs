@@ -345,7 +345,7 @@ namespace VRSketch4
 		current_distance = OverlayDistanceKeypad(other_ctrl, origin,
 							 target_position, fixed_distance != 0,
 							 OnNumbersRecognized);
-		neg_distance = axis_delta[axis] < 0;
+		neg_distance = (Quaternion.Inverse(animate_rot) * axis_delta)[axis] < 0;
 		    
 		newpos = axis_delta;
 		AffineSpace.AffineSubspace subspace;
