@@ -208,9 +208,11 @@ namespace VRSketch4 {
 				}
 				Material new_mat = own_opaque_mat;
 				if (extra_alpha < 0.99f || bad_reception > 0.0f) {
-					new_mat = own_fadeout_mat;
 					bad_reception = Mathf.SmoothStep(0.0f, 1.0f, bad_reception);
-					new_mat.SetVector("_BadReception", new Vector4(bad_reception, 1.0f / transform.lossyScale.y, transform.position.y));
+					if (own_fadeout_mat != null) {
+						new_mat = own_fadeout_mat;
+						new_mat.SetVector("_BadReception", new Vector4(bad_reception, 1.0f / transform.lossyScale.y, transform.position.y));
+					}
 				}
 				new_mat.color = c;
 				brighterColorRenderer.material = new_mat;
