@@ -44,6 +44,7 @@ namespace VRSketch.Tests
             Assert.Equal(5, Compile("MAX(1, 5, 3)").ComputeDouble());
             Assert.Equal(20, Compile("IF(1 > 2, 10, 20)").ComputeDouble());
             Assert.Equal("ab", Compile("\"a\" & \"b\"").ComputeString());
+            Assert.Equal("say \"hi\" now", Compile("\"say \"hi\" now\"").ComputeString());     // inner quotes escaped
             Assert.Equal(1, Compile("\"abc\" < \"abd\"").ComputeDouble());
 
             var resolver = new Resolver();

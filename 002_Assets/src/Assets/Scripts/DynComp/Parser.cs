@@ -769,8 +769,10 @@ namespace VRSketch4.DynComp
 
         args.Add(ParseCompare());
 
-        if (_next != ";")
+        if (_kind == EKind.EOF)
           break;
+        if (_next != ";")
+          throw new AnimationError(_context, "unexpected '" + _next + "'");
       }
 
       return new FuncCall() {
