@@ -185,6 +185,21 @@ namespace VRSketch.Tests
             var play = Received("audio");      // the tape player asks the desktop for the recording
             Assert.Equal((40, "play"), ((int)play["text_id"], (string)play["subcmd"]));
             VRSketch4.Dialog.PopupDialogsContainer.CloseDialog<VRSketch4.Dialog.AudioDlgPlayer>();
+
+            // a second label (41), then the definition with the first one only: the second goes whole, its spheres too
+            int Labels() => SceneLoader.Get<TextNotes>().GetComponentsInChildren<SphereCollider>().Length / 2;
+            int labels = Labels();
+            var label2 = label.ToArray();
+            label2[1] = 41;
+            foreach (var labels_sent in new[] { new[] { label, label2 }, new[] { label } })
+            {
+                Send(new QCommand { cmd = "start_update", id_list = new[] { 7 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
+                Send(new QCommand { cmd = "setentities", id = 7 }, Entities(new[] { Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64),
+                                                                                    Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, -1, null, 31, 32, 33) }.Concat(labels_sent).ToArray()));
+                Send(new QCommand { cmd = "updatecomplete" });
+                Frames(10);
+            }
+            Assert.Equal(labels, Labels());
         }
 
         [Fact]

@@ -186,7 +186,7 @@ namespace VRSketch4
                 {
                     /* Destroy un-needed TextNoteDisplay instances */
                     while (display.Count > text_num)
-                        DestroyExtensions.DestroyGameObjectImmediate(display.Pop().mesh.gameObject);
+                        DestroyExtensions.DestroyGameObjectImmediate(display.Pop().mesh.transform.parent.gameObject);
                 }
             }
 
