@@ -154,6 +154,8 @@ namespace VRSketch4
 			{
 				angle = new_angle;
 				matrix = parent.matrix * GetRotatedGDefMatrix();
+				is_identity = matrix == Matrix4x4d.identity;
+				_inverse = new Lazy<Matrix4x4d>(_ComputeInverse);
 			}
 			else
 				angle = 0.0f;
