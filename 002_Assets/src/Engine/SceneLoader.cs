@@ -22,7 +22,9 @@ namespace VRSketch4 {
       internal static readonly T link;
       static Storage()
       {
-        link = loaded_components[typeof(T)] as T;
+        Object obj;
+        if (loaded_components != null && loaded_components.TryGetValue(typeof(T), out obj))
+          link = obj as T;
       }
     }
 
