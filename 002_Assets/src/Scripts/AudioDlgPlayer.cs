@@ -51,14 +51,14 @@ public class AudioDlgPlayer : MonoBehaviour {
                 MakeEmpty();
                 return;
             }
-            if (command.v[1] == text_date &&
+            if (command.v.Length >= 4 && command.v[1] == text_date &&
                 command.v[2] == 1 &&     // format
                 (int)command.v[3] == num_pages)
                 return;
             
             MakeEmpty();
 
-            if (command.v.Length >= 3) {
+            if (command.v.Length >= 4) {
                 if (command.v[2] != 1) {
                     NetworkConn.SetErrorTextOnController("bad\nformat");
                     return;
