@@ -634,7 +634,7 @@ namespace HugeSketchInternal
             int wanted_triangles_total = Mathf.Max(triangles.Count, 1);
             if (wanted_triangles_total > mesh_triangles_total || wanted_triangles_total < (mesh_triangles_total - 9000) / 2)
             {
-                mesh_triangles_total = Mathf.Max(mesh_triangles_total + mesh_triangles_total / 8 + 32, wanted_triangles_total + wanted_triangles_total / 16);;
+                mesh_triangles_total = wanted_triangles_total > mesh_triangles_total ? Mathf.Max(mesh_triangles_total + mesh_triangles_total / 8 + 32, wanted_triangles_total + wanted_triangles_total / 16) : wanted_triangles_total + wanted_triangles_total / 16;
                 int total = mesh_triangles_total;
                 actions += (mesh, cbs) =>
                 {
