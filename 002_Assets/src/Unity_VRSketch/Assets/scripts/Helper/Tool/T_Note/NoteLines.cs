@@ -165,7 +165,7 @@ namespace VRSketch4
                     continue;
                 }
                 if (go == null)
-                    color_objects[color] = go = CreateRendererLine(new Mesh(), QCommand.ColRGB(color),
+                    color_objects[color] = go = CreateRendererLine(new Mesh { indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 }, QCommand.ColRGB(color),
                                                                    SceneLoader.Get<Model>().transform);
                 var renderer = new BrokenLineRenderer(go.GetComponent<MeshFilter>().sharedMesh);
                 foreach (var qnl in same_color)
