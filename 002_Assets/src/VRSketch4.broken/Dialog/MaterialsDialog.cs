@@ -66,8 +66,8 @@ namespace VRSketch4.Dialog
 
             var go_show = (value == 0) ? mainHomePanel : mainSkmPanel;
             var go_hide = (prev_active_page == 0) ? mainHomePanel : mainSkmPanel;
-            var content_show = go_show.GetComponentInChildren<MaterialBaseContent>().transform;
-            var content_hide = go_hide.GetComponentInChildren<MaterialBaseContent>().transform;
+            var content_show = go_show.GetComponentInChildren<MaterialBaseContent>(true).transform;
+            var content_hide = go_hide.GetComponentInChildren<MaterialBaseContent>(true).transform;
 
             pages_saved_y[prev_active_page] = content_hide.localPosition;
             prev_active_page = value;
