@@ -107,6 +107,7 @@ namespace VRSketch4.Dialog
                         // would then immediately have it re-open. You need to move the pointer
                         // outside the click zone, in fact touch the trigger, before it will
                         // re-open.
+                        over_click_zone.SetToFutureFrame();
                         return true;
                     }
                 }
