@@ -104,7 +104,7 @@ namespace VRSketch4.Dialog
 				else if (sel is Selection.SelectOnFace selectfac) {
 					more_info = string.Format("area: {0}", ToolBase.Area2Text(selectfac.face.FaceArea()));
 				}
-				else if (sel is Selection.SelectGroup selectggr) {
+				else if (sel is Selection.SelectGroup selectggr && selectggr.topggeom != null) {
 					GroupDefinition gdef = selectggr.topggeom.gdef;
 					if (!gdef.cdef.is_image)
 						more_info = GetDynamicComponentOptions(gdef);
