@@ -200,6 +200,9 @@ public class FaceDefinition : FaceEdgeDefinition
                 holes[j] = Loop.TemporaryTransformedLoop(holes[j], transform);
         }
         plane = plane.Transform(transform).GrowRandomlyToPlane();
+        var axes = new FaceDefinition(0, loop, holes, plane, mat1, mat2);
+        ortho_x = axes.ortho_x;
+        ortho_y = axes.ortho_y;
         var new_uv1 = _TransformUV(uv1, ref inverse);
         var new_uv2 = _TransformUV(uv2, ref inverse);
         uv1 = new_uv1;
