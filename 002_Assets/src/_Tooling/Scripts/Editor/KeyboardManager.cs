@@ -209,6 +209,8 @@ namespace VRSketch4.Dialog
         {
             foreach (var info in key_infos.Values)
             {
+                if (info.alt_texts == null)
+                    continue;
                 info.key_insert = MapDeadKey(info.alt_texts[(int)shift_mode]);
                 info.UpdateText();
             }
