@@ -59,6 +59,7 @@ namespace VRSketch4
 
             Debug.Log($"Decoding custom scene bundles: bundle_s = {bundle_s.Length} bytes, bundle_t = {bundle_t.Length} bytes");
             if (loaded_bundles == null) loaded_bundles = new List<AssetBundle>();
+            this.MergeScenes(false);
             AssetBundleCreateRequest req1 = AssetBundle.LoadFromMemoryAsync(bundle_t);
             yield return req1;
             loaded_bundles.Add(req1.assetBundle);
