@@ -219,7 +219,7 @@ namespace VRSketch4
 
                         Color32 color = mat.color;
                         if (mat.texture != null)
-                            color = Color.white.CustomizeAlpha(color.a);
+                            color = new Color32(255, 255, 255, color.a);
 
                         wr.Write(BLK_PIECE);
                         wr.Write(color.r);
