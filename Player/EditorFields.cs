@@ -150,8 +150,8 @@ namespace VRSketch4.Player
             else
                 go = NewAsset(name);
             if (ft == typeof(Transform) || ft == typeof(RectTransform))
-                return go.transform;
-            if (typeof(Renderer).IsAssignableFrom(ft) || ft == typeof(MeshFilter) || typeof(O_Mesh).IsAssignableFrom(ft))
+                return ft == typeof(RectTransform) ? (go.transform as RectTransform ?? go.AddComponent<RectTransform>()) : go.transform;
+            if (ft == typeof(Renderer) || typeof(MeshRenderer).IsAssignableFrom(ft) || ft == typeof(MeshFilter) || typeof(O_Mesh).IsAssignableFrom(ft))
                 AddMesh(go, name);
             if (typeof(Overlay).IsAssignableFrom(ft))
                 AddIcon(go, name);
