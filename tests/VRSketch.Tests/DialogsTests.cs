@@ -13,7 +13,7 @@ using Xunit;
 
 namespace VRSketch.Tests
 {
-    // The dialogs as a user meets them (issue 8): the settings dialog opened from the teleport tool's
+    // The dialogs as a user meets them: the settings dialog opened from the teleport tool's
     // "configuration" icon, its Options page clicked; the message boxes the app queues.
     [Collection("scene")]
     public class DialogsTests : IClassFixture<DialogsTests.Desktop>
@@ -249,7 +249,7 @@ namespace VRSketch.Tests
         }
     }
 
-    // The dialogs that edit the model (issue 17), with ToolsTests' desktop and its model: what they send it.
+    // The dialogs that edit the model, with ToolsTests' desktop and its model: what they send it.
     [Collection("scene")]
     public class DialogEditsTests : IClassFixture<SceneDesktop>
     {

@@ -15,7 +15,7 @@ using static VRSketch.Tests.DialogsTests;
 
 namespace VRSketch.Tests
 {
-    // The 3D Warehouse page (issue 21) as a user meets it, its keyboard typing into the search field: WWW's requests for
+    // The 3D Warehouse page as a user meets it, its keyboard typing into the search field: WWW's requests for
     // the outside warehouse go to the local services, where the cloud stand-in serves the models of a folder.
     [Collection("scene")]
     public class WarehouseTests : IClassFixture<DialogsTests.Desktop>
