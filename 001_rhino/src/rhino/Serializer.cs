@@ -341,8 +341,8 @@ namespace VRSketchRhino
         var rtex = render_mat.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Diffuse);
         if (rtex != null)
         {
-          rtex.PixelSize(out int x, out int y, out int da_fuq);
-          if (x > 0 && y > 0 && da_fuq <= 1)
+          rtex.PixelSize(out int x, out int y, out int z);
+          if (x > 0 && y > 0 && z <= 1)
           {
             result.material_def.SetTextured(x, y);
             render_texture = rtex;

@@ -131,16 +131,16 @@ namespace VRSketch4 {
 			if (teleportArc != null) {
 				if (teleportArc.time_out > Timed.time) {
 					var model = SceneLoader.Get<Model>().transform;
-					var totransforM = model.localToWorldMatrix * teleportArc.movement;
+					var model_motion = model.localToWorldMatrix * teleportArc.movement;
 					teleportArc.movement = model.worldToLocalMatrix;
-					teleportArc.startPos = totransforM.MultiplyPoint(teleportArc.startPos);
-					teleportArc.projectileVelocity = totransforM.MultiplyVector(teleportArc.projectileVelocity);
-					float scale = totransforM.lossyScale.y;
+					teleportArc.startPos = model_motion.MultiplyPoint(teleportArc.startPos);
+					teleportArc.projectileVelocity = model_motion.MultiplyVector(teleportArc.projectileVelocity);
+					float scale = model_motion.lossyScale.y;
 					teleportArc.initial_beam_thickness *= scale;
 					teleportArc.final_beam_thickness *= scale;
-					teleportArc.current_half_gravity = totransforM.MultiplyVector(teleportArc.current_half_gravity);
+					teleportArc.current_half_gravity = model_motion.MultiplyVector(teleportArc.current_half_gravity);
 					if (teleportArc.floor_point != null)
-						teleportArc.floor_point = totransforM.MultiplyPoint(teleportArc.floor_point.Value);
+						teleportArc.floor_point = model_motion.MultiplyPoint(teleportArc.floor_point.Value);
 					teleportArc.DrawArc();
 				}
 				else

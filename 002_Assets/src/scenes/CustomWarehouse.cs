@@ -118,13 +118,13 @@ namespace VRSketch4
                 wr.Write(SIG2);
                 var header = new Header
                 {
-                    position = aal(force_identity_matrix ? Vector3.zero :
+                    position = Vector3ToFloats(force_identity_matrix ? Vector3.zero :
                                    model.transform.localPosition),
-                    rotation = aal(force_identity_matrix ? Vector3.zero :
+                    rotation = Vector3ToFloats(force_identity_matrix ? Vector3.zero :
                                    model.transform.localRotation.eulerAngles),
                     scale = force_identity_matrix ? 1f :
                             model.transform.localScale.y,
-                    light = aal(model.sun_light_transform.forward),
+                    light = Vector3ToFloats(model.sun_light_transform.forward),
                     piece_count = 0,
                 };
                 string written = JsonUtility.ToJson(header) + new string(' ', 64);
@@ -242,8 +242,8 @@ namespace VRSketch4
             }
         }
 
-        internal static float[] aal(Vector3 v) => new[] { v.x, v.y, v.z };
-        internal static Vector3 aam(float[] a) => new Vector3(a[0], a[1], a[2]);
+        internal static float[] Vector3ToFloats(Vector3 v) => new[] { v.x, v.y, v.z };
+        internal static Vector3 FloatsToVector3(float[] a) => new Vector3(a[0], a[1], a[2]);
 
         private const int SIG1 = 0x4B535256;    /* That's "VRSK" */
         private const int SIG2 = 0x0912867A;
@@ -305,11 +305,11 @@ namespace VRSketch4
 
                     CustomWarehouse config = SceneLoader.Get<CustomWarehouse>();
                     instance = UnityEngine.Object.Instantiate(config.customWarehousePrefab, static_geometry.transform);
-                    instance.transform.localPosition = aam(header.position);
-                    instance.transform.localRotation = Quaternion.Euler(aam(header.rotation));
+                    instance.transform.localPosition = FloatsToVector3(header.position);
+                    instance.transform.localRotation = Quaternion.Euler(FloatsToVector3(header.rotation));
                     instance.transform.localScale = Vector3.one * header.scale;
 
-                    light_direction = Quaternion.LookRotation(aam(header.light));
+                    light_direction = Quaternion.LookRotation(FloatsToVector3(header.light));
 
                     var dict_shared_mats = new Dictionary<(byte, byte, byte, byte, int), (Material, MaterialPropertyBlock)>();
                     var texturedefs = new List<TextureDef>();

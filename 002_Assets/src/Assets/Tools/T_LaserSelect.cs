@@ -46,8 +46,8 @@ namespace VRSketch4
              * The closest may be at right and a group at left but we can't change the selection because there
              * are conflicting groups.
              */
-            var pntrr = currently_selected ? minusPointer : plusPointer;
-            var pntrr_mat = currently_selected ? minusMat : plusMat;
+            var pointer = currently_selected ? minusPointer : plusPointer;
+            var pointer_mat = currently_selected ? minusMat : plusMat;
             if (closest != null &&
                 (closest is Selection.SelectOnFace ||                // never drag selections
                  closest.IsSubgroup(false)))                         // ignores changes inside a group
@@ -58,8 +58,8 @@ namespace VRSketch4
                 closest = null;
                 if (!drag)
                 {
-                    pntrr = minusPointer;
-                    pntrr_mat = cantApplyMat;
+                    pointer = minusPointer;
+                    pointer_mat = cantApplyMat;
                 }
 
                 length = model.transform.InverseTransformVector(
@@ -68,8 +68,8 @@ namespace VRSketch4
             }
             var r = GetRot(ctrl);
             vturn = Quaternion.FromToRotation(r * Vector3.forward, ray.direction);
-            OverlayPointer(GetPos(ctrl), vturn * r, pntrr);
-            OverlayRay(ray, length, pntrr_mat);
+            OverlayPointer(GetPos(ctrl), vturn * r, pointer);
+            OverlayRay(ray, length, pointer_mat);
 
             return closest_found;
         }

@@ -317,10 +317,10 @@ public class GeomBkgndThread
                     if (ggeom.visibility == GroupGeometry.Visibility.Hidden)
                         continue;
 
-                    GroupGeometry aalala = ggeom.parent;
-                    while (aalala != null && !aalala.gdef.cdef.always_facing_camera)
-                        aalala = aalala.parent;
-                    if (aalala != null)
+                    GroupGeometry facing_parent = ggeom.parent;
+                    while (facing_parent != null && !facing_parent.gdef.cdef.always_facing_camera)
+                        facing_parent = facing_parent.parent;
+                    if (facing_parent != null)
                         continue;
 
                     float estimate = ggeom.RoughEstimateOfDistanceSqr(towards);
@@ -1107,10 +1107,10 @@ public class GeomBkgndThread
             /* All the entities sent now are also considered changed: add their ids
              * to 'changed_groupids', and record the source edges.
              */
-            int countyy = rawdata_start, size = rawdata.Length;
-            while (countyy < size)
+            int rawdata_pos = rawdata_start, size = rawdata.Length;
+            while (rawdata_pos < size)
             {
-                int code = qent.ParseNext(rawdata, ref countyy);
+                int code = qent.ParseNext(rawdata, ref rawdata_pos);
 
                 changed_groupids.Add(qent.id);
 
@@ -1177,9 +1177,9 @@ public class GeomBkgndThread
              */
             rawdata_start = 0;
 
-            int countyy = rawdata_start, size = rawdata.Length;
-            while (countyy < size)
-                if (qent.ParseNext(rawdata, ref countyy) == 1)      /* edge */
+            int rawdata_pos = rawdata_start, size = rawdata.Length;
+            while (rawdata_pos < size)
+                if (qent.ParseNext(rawdata, ref rawdata_pos) == 1)      /* edge */
                     Th_AddSourceEdge(qent, rawdata);
 
             cdef.subgroups = null;
@@ -1200,12 +1200,12 @@ public class GeomBkgndThread
                 groupid_to_dyncomps[dyncomp.id] = dyncomp.attrs;
         }
 
-        for (int countyy = rawdata_start, size = rawdata.Length; countyy < size;)
+        for (int rawdata_pos = rawdata_start, size = rawdata.Length; rawdata_pos < size;)
         {
             if (shutdown)
                 return;
 
-            switch (qent.ParseNext(rawdata, ref countyy))
+            switch (qent.ParseNext(rawdata, ref rawdata_pos))
             {
                 case 5:                         // face
                     FaceDefinition face_def;

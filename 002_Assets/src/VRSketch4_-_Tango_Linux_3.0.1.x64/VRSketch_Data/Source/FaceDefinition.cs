@@ -235,61 +235,61 @@ public class FaceDefinition : FaceEdgeDefinition
 
     public override IEnumerable<SymEdge> EnumEdges()
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         for (int loop_index = 0; ; loop_index++)
         {
-            Vector3d prev = looopy[looopy.Length - 1];   /* last vertex of the loop */
-            for (int i = 0; i < looopy.Length; i++)
+            Vector3d prev = current_loop[current_loop.Length - 1];   /* last vertex of the loop */
+            for (int i = 0; i < current_loop.Length; i++)
             {
-                var next = looopy[i];
+                var next = current_loop[i];
                 yield return new SymEdge(prev, next);
                 prev = next;
             }
 
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index];
+            current_loop = holes[loop_index];
         }
     }
 
     public IEnumerable<SymEdge> EnumHiddenEdges()
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         for (int loop_index = 0; ; loop_index++)
         {
-            if (looopy.HasCustomEdgeFlags)
+            if (current_loop.HasCustomEdgeFlags)
             {
-                int count = looopy.Length;
+                int count = current_loop.Length;
                 int prev_i = count - 1;
                 for (int i = 0; i < count; i++)
                 {
-                    if (looopy.EdgeHidden(prev_i))
-                        yield return new SymEdge(looopy[prev_i], looopy[i]);
+                    if (current_loop.EdgeHidden(prev_i))
+                        yield return new SymEdge(current_loop[prev_i], current_loop[i]);
                     prev_i = i;
                 }
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index];
+            current_loop = holes[loop_index];
         }
     }
 
     public IEnumerable<SymEdge> EnumNonHiddenEdges()
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         for (int loop_index = 0; ; loop_index++)
         {
-            int count = looopy.Length;
+            int count = current_loop.Length;
             int prev_i = count - 1;
             for (int i = 0; i < count; i++)
             {
-                if (!looopy.EdgeHidden(prev_i))
-                    yield return new SymEdge(looopy[prev_i], looopy[i]);
+                if (!current_loop.EdgeHidden(prev_i))
+                    yield return new SymEdge(current_loop[prev_i], current_loop[i]);
                 prev_i = i;
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index];
+            current_loop = holes[loop_index];
         }
     }
 
@@ -303,66 +303,66 @@ public class FaceDefinition : FaceEdgeDefinition
 
     public bool EdgeIsSmooth(SymEdge edge)
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         for (int loop_index = 0; ; loop_index++)
         {
-            if (looopy.HasCustomNormals)
+            if (current_loop.HasCustomNormals)
             {
-                int count = looopy.Length;
+                int count = current_loop.Length;
                 int prev_i = count - 1;
                 for (int i = 0; i < count; i++)
                 {
-                    Vector3d v1 = looopy[prev_i];
-                    Vector3d v2 = looopy[i];
+                    Vector3d v1 = current_loop[prev_i];
+                    Vector3d v2 = current_loop[i];
                     if ((edge.v1 == v1 && edge.v2 == v2) ||
                         (edge.v1 == v2 && edge.v2 == v1))
-                        return looopy.EdgeSmooth(prev_i);
+                        return current_loop.EdgeSmooth(prev_i);
                     prev_i = i;
                 }
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index];
+            current_loop = holes[loop_index];
         }
         return false;
     }
 
     public override bool EdgeIsPartOfCurve(SymEdge edge)
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         for (int loop_index = 0; ; loop_index++)
         {
-            if (looopy.HasCustomEdgeFlags)
+            if (current_loop.HasCustomEdgeFlags)
             {
-                int count = looopy.Length;
+                int count = current_loop.Length;
                 int prev_i = count - 1;
                 for (int i = 0; i < count; i++)
                 {
-                    Vector3d v1 = looopy[prev_i];
-                    Vector3d v2 = looopy[i];
+                    Vector3d v1 = current_loop[prev_i];
+                    Vector3d v2 = current_loop[i];
                     if ((edge.v1 == v1 && edge.v2 == v2) ||
                         (edge.v1 == v2 && edge.v2 == v1))
-                        return looopy.EdgePartOfCurve(prev_i);
+                        return current_loop.EdgePartOfCurve(prev_i);
                     prev_i = i;
                 }
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index];
+            current_loop = holes[loop_index];
         }
         return false;
     }
 
     public IEnumerable<VertexTriplet> EnumBiDirVertexTriplets()
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         for (int loop_index = 0; ; loop_index++)
         {
-            Vector3d pprev = looopy[looopy.Length - 2]; /* next-previous vertex of the loop */
-            Vector3d prev = looopy[looopy.Length - 1]; /* previous vertex of the loop */
-            for (int i = 0; i < looopy.Length; i++)
+            Vector3d pprev = current_loop[current_loop.Length - 2]; /* next-previous vertex of the loop */
+            Vector3d prev = current_loop[current_loop.Length - 1]; /* previous vertex of the loop */
+            for (int i = 0; i < current_loop.Length; i++)
             {
-                var next = looopy[i];        /* next vertex */
+                var next = current_loop[i];        /* next vertex */
                 yield return new VertexTriplet { v1 = pprev, v2 = prev, v3 = next };
                 yield return new VertexTriplet { v3 = pprev, v2 = prev, v1 = next };
                 pprev = prev;
@@ -370,7 +370,7 @@ public class FaceDefinition : FaceEdgeDefinition
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index];
+            current_loop = holes[loop_index];
         }
     }
 
@@ -548,45 +548,45 @@ public class FaceDefinition : FaceEdgeDefinition
     public override IEnumerable<Vector3d> EnumVertices()
     {
         int hole_index = 0;
-        Loop looopy = loop;
+        Loop current_loop = loop;
         while (true)
         {
-            int total = looopy.Length;
+            int total = current_loop.Length;
             for (int i = 0; i < total; ++i)
-                yield return looopy[i];
+                yield return current_loop[i];
             if (holes == null || holes.Length == hole_index)
                 break;
-            looopy = holes[hole_index++];
+            current_loop = holes[hole_index++];
         }
     }
 
     public override bool ContainsVertex(Vector3d vertex)
     {
         int hole_index = 0;
-        Loop looopy = loop;
+        Loop current_loop = loop;
         while (true)
         {
-            int total = looopy.Length;
+            int total = current_loop.Length;
             for (int i = 0; i < total; ++i)
-                if (looopy[i] == vertex)
+                if (current_loop[i] == vertex)
                     return true;
             if (holes == null || holes.Length == hole_index)
                 break;
-            looopy = holes[hole_index++];
+            current_loop = holes[hole_index++];
         }
         return false;
     }
 
     public int ContainsEdgeOrientation(SymEdge edge)
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         int loop_index = 0;
         while (true)
         {
-            Vector3d prev = looopy[looopy.Length - 1];
-            for (int i = 0; i < looopy.Length; i++)
+            Vector3d prev = current_loop[current_loop.Length - 1];
+            for (int i = 0; i < current_loop.Length; i++)
             {
-                Vector3d next = looopy[i];
+                Vector3d next = current_loop[i];
                 if (edge.v1 == prev && edge.v2 == next)
                     return +1;
                 if (edge.v2 == prev && edge.v1 == next)
@@ -595,7 +595,7 @@ public class FaceDefinition : FaceEdgeDefinition
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index++];
+            current_loop = holes[loop_index++];
         }
         return 0;
     }
@@ -607,14 +607,14 @@ public class FaceDefinition : FaceEdgeDefinition
 
     public override bool ContainsApproxEdge(SymEdge edge)
     {
-        Loop looopy = loop;
+        Loop current_loop = loop;
         int loop_index = 0;
         while (true)
         {
-            Vector3d prev = looopy[looopy.Length - 1];
-            for (int i = 0; i < looopy.Length; i++)
+            Vector3d prev = current_loop[current_loop.Length - 1];
+            for (int i = 0; i < current_loop.Length; i++)
             {
-                Vector3d next = looopy[i];
+                Vector3d next = current_loop[i];
                 if (Vector3d.Distance2(prev, edge.v1) < 1e-5 * 1e-5 &&
                     Vector3d.Distance2(next, edge.v2) < 1e-5 * 1e-5)
                     return true;
@@ -625,7 +625,7 @@ public class FaceDefinition : FaceEdgeDefinition
             }
             if (holes == null || holes.Length == loop_index)
                 break;
-            looopy = holes[loop_index++];
+            current_loop = holes[loop_index++];
         }
         return false;
     }

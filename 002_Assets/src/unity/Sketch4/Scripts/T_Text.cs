@@ -452,16 +452,16 @@ namespace VRSketch4
                 PopupMenuItem.separator,
                 new PopupMenuItem("arrow style", PopupMenuItem.ECheckbox.Centered),
                 new PopupMenuItem("open arrow", PopupMenuItem.CheckedIf(style == TextDefinition.Style.Arrow),
-                    MyprepareAction(102)),
+                    StyleAction(102)),
                 new PopupMenuItem("dot", PopupMenuItem.CheckedIf(style == TextDefinition.Style.Dot),
-                    MyprepareAction(166)),
+                    StyleAction(166)),
                 new PopupMenuItem("no arrow", PopupMenuItem.CheckedIf(style == TextDefinition.Style.NoArrow),
-                    MyprepareAction(38)),
+                    StyleAction(38)),
                 new PopupMenuItem("hidden leader", PopupMenuItem.CheckedIf(style == TextDefinition.Style.NoLeader),
-                    MyprepareAction(6)),
+                    StyleAction(6)),
             };
 
-            UnityAction MyprepareAction(int flags) =>
+            UnityAction StyleAction(int flags) =>
                 PopupMenuItem.ActionIf(dpy != null, () =>
                     ExecuteMove(dpy, new KMoveText { flags = flags }, apply_arrow_style));
         }
