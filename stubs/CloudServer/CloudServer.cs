@@ -1,5 +1,5 @@
 // Stand-in for the VR Sketch cloud server, which can't be had: the messages of CloudNetworking and
-// DSoundClient (002_Assets/src/unity/Assets/VRSketchCloud, generated/VRSketchCloud), on 127.0.0.1.
+// DSoundClient (002_Assets/src/Assets/VRSketchCloud), on 127.0.0.1.
 //
 //  "/"   cloud models and their multiplayer rooms (CloudSession): a model is the file
 //        <models>/<key>.qstream holding desktop-link packets (GenericThreadConnection framing), sent
