@@ -145,11 +145,15 @@ namespace VRSketch.Tests
         {
             // group 20's definition again, with a label (leader, arrow, sound) pointing at its triangle
             var label = new double[] { 6 + 32 + 64 + 256, 40, 2, 2, 30, 2, 2, 36, 2, 'h', 'i' };
-            Send(new QCommand { cmd = "start_update", id_list = new[] { 7 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
-            Send(new QCommand { cmd = "setentities", id = 7 }, Entities(Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64),
-                                                                          Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, -1, null, 31, 32, 33), label));
-            Send(new QCommand { cmd = "updatecomplete" });
-            Frames(10);
+            void SendDefinition(params double[][] labels)
+            {
+                Send(new QCommand { cmd = "start_update", id_list = new[] { 7 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
+                Send(new QCommand { cmd = "setentities", id = 7 }, Entities(new[] { Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64),
+                                                                                    Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, -1, null, 31, 32, 33) }.Concat(labels).ToArray()));
+                Send(new QCommand { cmd = "updatecomplete" });
+                Frames(10);
+            }
+            SendDefinition(label);
             var label_tr = SceneLoader.Get<TextNotes>().GetTextNoteDisplayById(40).transform.parent;
             Drain();
 
@@ -191,14 +195,8 @@ namespace VRSketch.Tests
             int labels = Labels();
             var label2 = label.ToArray();
             label2[1] = 41;
-            foreach (var labels_sent in new[] { new[] { label, label2 }, new[] { label } })
-            {
-                Send(new QCommand { cmd = "start_update", id_list = new[] { 7 }, transform = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
-                Send(new QCommand { cmd = "setentities", id = 7 }, Entities(new[] { Edge(31, 0, 0, 30, 10, 0, 30, 64), Edge(32, 10, 0, 30, 0, 10, 30, 64),
-                                                                                    Edge(33, 0, 10, 30, 0, 0, 30, 64), Face(30, -1, null, 31, 32, 33) }.Concat(labels_sent).ToArray()));
-                Send(new QCommand { cmd = "updatecomplete" });
-                Frames(10);
-            }
+            SendDefinition(label, label2);
+            SendDefinition(label);
             Assert.Equal(labels, Labels());
         }
 
